@@ -1,13 +1,8 @@
 using System;
 using Bizgaze.CRM.Contacts.Infos;
-using Bizgaze.CRM.Organisations.ViewModels;
-using Bizgaze.Transact.Common.Info.ViewModel;
 using Bizgaze.Transact.Inventory.Infos;
-using Unibase.Data.Entity2;
 using Unibase.Security.Principal;
 using Unibase.Data.Sql;
-using Unibase.Core.Enums;
-using Unibase.Core.Infos;
 using Newtonsoft.Json;
 using Unibase.Platform.Data;
 

@@ -1,7 +1,4 @@
 using System;
-using Bizgaze.CRM.Common.ViewModels;
-using Bizgaze.Transact.Common.Info.ViewModel;
-using Bizgaze.Transact.Payments.Helpers;
 using Newtonsoft.Json;
 using Unibase.Platform.Data;
 

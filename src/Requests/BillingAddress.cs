@@ -2,7 +2,6 @@ using Unibase.Platform.Data;
 using Unibase.Platform.Keys;
 using System.Dynamic;
 using Newtonsoft.Json.Linq;
-using Unibase.Data.Helpers;
 
 namespace Welvivia.Requests
 {

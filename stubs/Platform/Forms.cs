@@ -1,0 +1,141 @@
+// Stand-in for the host platform's form engine (Unibase.Platform.Forms.*): forms are rows of
+// unibase_forms; a save runs the pre providers, writes the form's table, then runs the post providers
+// that unibase_formactions maps to the form.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Dynamic;
+using System.Linq;
+using System.Threading.Tasks;
+using Unibase.Data;
+using Unibase.Platform.Data;
+using Unibase.Platform.Forms.Infos;
+using Unibase.Platform.Forms.Providers;
+using Unibase.Platform.Managers;
+
+namespace Unibase.Platform.Forms.Infos
+{
+    public class Form
+    {
+        public long FormId { get; set; }
+        public string UniqueName { get; set; }
+        public string TableName { get; set; }
+        public string PkColumn { get; set; }
+        public long FormInstalledAppId { get; set; }
+    }
+}
+
+namespace Unibase.Platform.Forms.Providers
+{
+    public enum ActionProviderType { PRE = 1, POST = 2 }
+
+    public class DocParameter
+    {
+        public string DocType { get; set; }
+        public object Parameters { get; set; }
+    }
+
+    public class FormActionProviderObject
+    {
+        public IDictionary<string, object> RequestObject { get; set; }
+        public List<DocParameter> DocParametersList { get; set; } = new List<DocParameter>();
+        public long DefaultPKValue { get; set; }
+        public object IdValue { get; set; }
+    }
+
+    public class FormActionResponse
+    {
+        public object Obj { get; set; }
+        public long PkValue { get; set; }
+        public string Message { get; set; }
+    }
+
+    public interface IFormActionProvider
+    {
+        string ControllerClass { get; }
+        string FormActionName { get; }
+        string Description { get; }
+        Unibase.Platform.Keys.UniqueKey UniqueId { get; }
+        int ActionType { get; }
+        List<Unibase.Platform.Keys.UniqueKey> AppliedApps { get; }
+        Task<ActionResponse<FormActionResponse>> ExecuteAsync(ActionRequest request, FormActionProviderObject providerObject);
+    }
+
+    public class BaseFormActionProvider : BaseManager { }
+}
+
+namespace Unibase.Platform.Forms.Managers
+{
+    public interface IFormManager
+    {
+        Task<SelectResponse<Form>> GetFormAsync(SelectRequest request, string uniqueName);
+        Task<ActionResponse> SaveDynamicFormAsync(ActionRequest request, long formId, ExpandoObject values, object options = null, int mode = 0, bool runActions = true);
+    }
+
+    public class FormManager : BaseManager, IFormManager
+    {
+        public async Task<SelectResponse<Form>> GetFormAsync(SelectRequest request, string uniqueName)
+        {
+            var rows = Db.Map<Form>(await Db.TableAsync(request.Transaction,
+                "select formid, uniquename, tablename, pkcolumn, installedappid as forminstalledappid from unibase_forms where lower(uniquename) = lower(@n)",
+                new[] { new Parameter("n", uniqueName) }));
+            return rows.Count == 0 ? SelectResponse<Form>.CreateErrorResponse("404", "No form " + uniqueName) : SelectResponse<Form>.CreateSuccessResponse("Success", rows[0], 1);
+        }
+
+        private static async Task<List<IFormActionProvider>> ProvidersAsync(ActionRequest request, Form form, ActionProviderType type)
+        {
+            var table = await Db.TableAsync(request.Transaction, "select providerclass from unibase_formactions where lower(formuniquename) = lower(@n) and actiontype = @t order by formactionid",
+                new[] { new Parameter("n", form.UniqueName), new Parameter("t", (int)type) });
+            return table.Rows.Cast<DataRow>()
+                .Select(r => Host.PluginHost.FormActionProviders.First(p => p.FullName == (string)r[0]))
+                .Select(p => (IFormActionProvider)Activator.CreateInstance(p, true)).ToList();
+        }
+
+        public async Task<ActionResponse> SaveDynamicFormAsync(ActionRequest request, long formId, ExpandoObject values, object options = null, int mode = 0, bool runActions = true)
+        {
+            var forms = Db.Map<Form>(await Db.TableAsync(request.Transaction, "select formid, uniquename, tablename, pkcolumn, installedappid as forminstalledappid from unibase_forms where formid = @id", new[] { new Parameter("id", formId) }));
+            if (forms.Count == 0)
+                return ActionResponse.CreateErrorResponse("404", "No form " + formId);
+            var form = forms[0];
+            IDictionary<string, object> obj = values;
+            foreach (var pre in await ProvidersAsync(request, form, ActionProviderType.PRE))
+            {
+                var res = await pre.ExecuteAsync(request, new FormActionProviderObject { RequestObject = obj });
+                if (res.Status != ResponseStatus.Success)
+                    return ActionResponse.CreateErrorResponse(res.Code, res.Message);
+                if (res.Result?.Obj is IDictionary<string, object> changed)
+                    obj = changed;
+            }
+
+            var columns = (await Db.TableAsync(request.Transaction, "select column_name from information_schema.columns where table_name = lower(@t)", new[] { new Parameter("t", form.TableName) }))
+                .Rows.Cast<DataRow>().Select(r => (string)r[0]).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var row = obj.Where(kv => columns.Contains(kv.Key) && !kv.Key.Equals(form.PkColumn, StringComparison.OrdinalIgnoreCase))
+                .ToDictionary(kv => kv.Key.ToLowerInvariant(), kv => Scalar(kv.Value));
+            var key = obj.FirstOrDefault(kv => kv.Key.Equals(form.PkColumn, StringComparison.OrdinalIgnoreCase)).Value;
+            long id = key == null ? 0 : Convert.ToInt64(key);
+            var saved = await _repository.SaveAsync(request, new EntityOptions { TableName = form.TableName, PkColumn = form.PkColumn, IsIdentity = true, IsNewEntity = id == 0, Id = id }, row);
+            if (saved.Status != ResponseStatus.Success)
+                return saved;
+            id = (long)((IDictionary<string, object>)saved.Result)["_Id"];
+            obj[form.PkColumn.ToLowerInvariant()] = id;
+            row[form.PkColumn.ToLowerInvariant()] = id;
+
+            if (runActions)
+            {
+                foreach (var post in await ProvidersAsync(request, form, ActionProviderType.POST))
+                {
+                    var doc = new DocParameter { DocType = form.TableName, Parameters = new Dictionary<string, object>(row) };
+                    var requestObject = new Dictionary<string, object> { ["RequestObj"] = obj, ["DocParameters"] = new List<DocParameter> { doc } };
+                    var res = await post.ExecuteAsync(request, new FormActionProviderObject { RequestObject = requestObject, DocParametersList = new List<DocParameter> { doc }, DefaultPKValue = id, IdValue = id });
+                    if (res.Status != ResponseStatus.Success)
+                        return ActionResponse.CreateErrorResponse(res.Code, res.Message);
+                }
+            }
+            return ActionResponse.CreateSuccessResponse("Success", id);
+        }
+
+        /// <summary>JSON values (arrays, objects) are stored as their text.</summary>
+        private static object Scalar(object value) =>
+            value is string || value is null || value.GetType().IsPrimitive || value is decimal || value is DateTime ? value : Newtonsoft.Json.JsonConvert.SerializeObject(value);
+    }
+}
