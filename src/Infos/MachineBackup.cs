@@ -35,6 +35,8 @@ namespace Welvivia.Infos
 
 		public string HostName { get; set; }
 
+		public long ServerId { get; set; }
+
 		public List<Array> BackupFile { get; set; }
 
 		[JsonIgnore]
@@ -56,7 +58,8 @@ namespace Welvivia.Infos
 				"mb.BackupFileName",
 				"mb.ProcessId",
 				"m.branchid",
-				"s.hostname"
+				"s.hostname",
+				"m.serverid"
 			};
 
 			// Backups are joined through their machine to its server, so the server's host name is

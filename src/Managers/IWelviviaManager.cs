@@ -13,9 +13,6 @@ using Bizgaze.CRM.Contacts.Infos;
 using Bizgaze.Transact.Inventory.Infos;
 using Bizgaze.Transact.Wallets.Infos;
 using Unibase.Security.Principal;
-using Bizgaze.CRM.Contacts.ViewModels;
-using Bizgaze.CRM.Common.ViewModels;
-using Unibase.Webpages.Uploads.Infos;
 
 namespace Welvivia.Managers
 {

@@ -8,7 +8,6 @@ using Unibase.Platform.Data;
 using Unibase.Platform.Forms;
 using Unibase.Platform.Integrations;
 using Unibase.Data.Expressions;
-using Unibase.Platform.Attributes;
 using Unibase.Platform.DataSources.Attributes;
 using Unibase.Platform.DataSources.Requests;
 using Unibase.Platform.Integrations.Requests;
@@ -22,12 +21,9 @@ using Bizgaze.CRM.Companies.Infos;
 using Unibase.Platform.Integrations.Managers;
 using Welvivia.Infos;
 using System.Net.Http;
-using Unibase.Data.SQLBuilder;
-using Unibase.Platform.DataSources.Managers;
 using System.Text.Json;
 using System.Data;
 using System.Net.Http.Headers;
-using Unibase.Platform.SMS.Managers;
 namespace Welvivia.Managers
 {
     internal partial class WelviviaManager:BaseManager, IWelviviaManager

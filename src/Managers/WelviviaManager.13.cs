@@ -1,4 +1,6 @@
 using System;
+using Bizgaze.CRM.Leads.Enums;
+using Bizgaze.CRM.Enums;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -7,27 +9,17 @@ using System.Threading.Tasks;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
 using Unibase.Dependency;
-using Unibase.Platform.Core.Utilities;
 using Unibase.Platform.Data;
-using Unibase.Platform.Data.Enums;
-using Unibase.Platform.DataSource.Definitions;
-using Unibase.Platform.DataSource.Enums;
 using Unibase.Platform.DataSources.Attributes;
-using Unibase.Platform.DataSources.Enums;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Membership.Managers;
 using Unibase.Platform.Membership.Requests;
-using Unibase.Platform.Objects;
 using Unibase.Platform.Series.Requests;
-using Welvivia.Models;
 using Welvivia.Requests;
 using Unibase.Platform.Apps.Infos;
 using Bizgaze.CRM.Contacts.Infos;
 using Microsoft.Extensions.Configuration;
-using Unibase.Helpers.ExcelHelper;
 using System.Collections;
-using Bizgaze.CRM.Enums;
-using Bizgaze.CRM.Leads.Enums;
 using Bizgaze.CRM.Contacts.Managers;
 
 namespace Welvivia.Managers

@@ -1,10 +1,6 @@
-using Galmelio.CRM.Contacts.Infos;
-using Galmelio.Support.Infos;
-using Welvivia.FileInfos;
+using Bizgaze.CRM.Contacts.Infos;
+using Bizgaze.Support.Infos;
 using Welvivia.Infos;
-using Welvivia.Objects;
-using Welvivia.Processor;
-using Welvivia.Specialized;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Data;
@@ -36,7 +32,7 @@ namespace Welvivia.Managers
         public async Task<DataTable> GetStorageByIdAsync(SelectRequest sRequest, long StorageId)
         {
             // Selects straight from the storages table, not through the typed entity path.
-            var Select = new Select("galmeliowelvivia_storages").Where(Exp.Eq("storageid", StorageId));
+            var Select = new Select("bizgazewelvivia_storages").Where(Exp.Eq("storageid", StorageId));
             var param = Select.GetParameters(SqlDialect.Default());
             return await GetDataTableAsync(sRequest, Select, param);
         }
@@ -45,7 +41,7 @@ namespace Welvivia.Managers
         {
             var FExp = sRequest.Filter();
 
-            var OrgContact = new Select("galmeliocrm_orgcontacts")
+            var OrgContact = new Select("bizgazecrm_orgcontacts")
             .Columns("orgid")
             .Where(Exp.Eq("orgcontactid", ContactId));
 

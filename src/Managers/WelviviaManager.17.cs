@@ -1,27 +1,22 @@
 using Welvivia.Enums;
-using Welvivia.Helpers;
 using Welvivia.Infos;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
-using Ellano.Core.Helpers.AutoComplete;
-using Ellano.Data;
-using Ellano.Data.Expressions;
-using Ellano.Data.Sql;
-using Ellano.Platform.Apps.Infos;
-using Ellano.Platform.Apps.Managers;
-using Ellano.Platform.Data;
-using Ellano.Platform.DataSources.Attributes;
-using Ellano.Platform.DataSources.Managers;
-using Ellano.Platform.Log;
-using Ellano.Platform.Managers;
-using Ellano.Platform.Objects;
+using Unibase.Core.Helpers.AutoComplete;
+using Unibase.Data;
+using Unibase.Data.Expressions;
+using Unibase.Data.Sql;
+using Unibase.Platform.Apps.Infos;
+using Unibase.Platform.Apps.Managers;
+using Unibase.Platform.Data;
+using Unibase.Platform.DataSources.Attributes;
+using Unibase.Platform.Managers;
 namespace Welvivia.Managers
 {
-    internal class WelviviaManager : BaseManager, IWelviviaManager
+    internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
-        private readonly IStageManager _stageManager;
 
         /// <summary>
         /// Walks every server of the cluster and moves it to its start, stop or error stage
@@ -34,11 +29,11 @@ namespace Welvivia.Managers
             // Only servers in the given cluster are read, and servers whose stage status has
             // refstatusid 5 are left out.
             Exp expcond = !Exp.Eq("st.refstatusid", 5) & Exp.Eq("c.clusterid", clusterid);
-            Select query = new Select("galmeliowelvivia_servers hfs")
+            Select query = new Select("bizgazewelvivia_servers hfs")
                    .Columns("hfs.servername,hfs.serverid,hfs.hostname,hfs.stageid,hfs.installedappid,hfs.versionguid")
-                   .InnerJoin("galmeliowelvivia_clusters c", Exp.EqColumns("c.clusterid", "hfs.clusterid"))
-                   .InnerJoin("ellano_stages s", Exp.EqColumns("s.stageid", "hfs.stageid"))
-                   .InnerJoin("ellano_stagestatus st", Exp.EqColumns("st.stagestatusid", "s.stagestatusid"))
+                   .InnerJoin("bizgazewelvivia_clusters c", Exp.EqColumns("c.clusterid", "hfs.clusterid"))
+                   .InnerJoin("unibase_stages s", Exp.EqColumns("s.stageid", "hfs.stageid"))
+                   .InnerJoin("unibase_stagestatus st", Exp.EqColumns("st.stagestatusid", "s.stagestatusid"))
                    .Where(expcond);
             DataTable dt = await GetDataTableAsync(sRequest, query, query.GetParameters(SqlDialect.Default()));
             // If the cluster has no matching servers, nothing changes and the method still reports
@@ -135,7 +130,7 @@ namespace Welvivia.Managers
         {
             if (oldStageId != newStageId)
             {
-                var objStage = new Ellano.Platform.Apps.Requests.ChangeStage
+                var objStage = new Unibase.Platform.Apps.Requests.ChangeStage
                 {
                     VersionGuid = versionGuid,
                     InstalledAppId = installedAppId,

@@ -3,8 +3,6 @@ using Welvivia.Infos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Unibase.Platform.Apps.Data;
-using Unibase.Platform.Apps.Enums;
 using Unibase.Data;
 using Unibase.Data.Enums;
 using Unibase.Data.Expressions;

@@ -6,7 +6,6 @@ using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Unibase.Core.Data;
 using Unibase.Data;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
@@ -14,14 +13,12 @@ using Unibase.Helpers.FileHelper.Infos;
 using Unibase.Platform.Data;
 using Unibase.Platform.DataSources.Attributes;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Utilities;
 using Welvivia.Infos;
-using Unibase.Core.Infos;
 using Unibase.Platform.Apps.Infos;
 
 namespace Welvivia.Managers
 {
-    internal class WelviviaManager : BaseManager, IWelviviaManager
+    internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
         [ActionMethod(ApiName = "Get download data ", AppName = "hireserver", Description = "GetVirtualMachinesDataforFilter", UniqueName = "bizgaze_welvivia_servers_downloaddata", MethodName = "downloaddata", ModuleName = "machines", PackageName = "welvivia")]
         public async Task<SelectResponse<Unibase.Helpers.FileHelper.Infos.File>> DownloadDataAsync(ActionRequest request, ExpandoObject obj)

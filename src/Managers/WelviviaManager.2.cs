@@ -6,10 +6,8 @@ using System.Dynamic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Welvivia.Constants;
 using Welvivia.Infos;
 using Welvivia.Requests;
-using Unibase.Core.Extensions;
 using Unibase.Core.Helpers;
 using Unibase.Data;
 using Unibase.Data.Expressions;
@@ -22,29 +20,15 @@ using Unibase.Platform.Data;
 using Unibase.Platform.Forms.Infos;
 using Unibase.Platform.Forms.Managers;
 using Unibase.Platform.Forms.Requests;
-using Unibase.Platform.Integrations.Infos;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Integrations.Requests;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Objects.Infos;
-using Unibase.Platform.Objects.Managers;
-using Unibase.Platform.Myapps.Infos;
-using Unibase.Platform.Myapps.Requests;
-using Unibase.Platform.Myapps.Managers;
 using System.Net.Mail;
-using Unibase.Helpers.JsonHelper;
 using Unibase.Helpers.EmailHelper;
-using Unibase.Helpers.ExcelHelper;
 using Unibase.Helpers.FileHelper;
-using Unibase.Platform.Notifications.Managers;
-using Unibase.Platform.Notifications.Requests;
 using Microsoft.Extensions.Configuration;
-using Galmelio.Transact.Infos;
-using Galmelio.CRM.Infos;
 using SshKeyGenerator;
 using Unibase.Core;
-using Unibase.Platform.Workflows.Infos;
-using Unibase.Platform.Workflows.Managers;
 
 namespace Welvivia.Managers
 {
@@ -97,15 +81,15 @@ namespace Welvivia.Managers
                 // alone.
                 filter &= Exp.Ge("sr.availcores", NoOfCores);
             }
-            Select select = new Select("galmeliotransact_dcitems dci")
-                  .InnerJoin("galmeliotransact_dcs dcs", Exp.EqColumns("dcs.dcid", "dci.dcid"))
-                  .InnerJoin("galmeliotransact_stocks st", Exp.EqColumns("dci.dcitemid", "st.inwarddcitemid"))
-                  .InnerJoin("galmeliowelvivia_servers sr", Exp.EqColumns("st.stockid", "sr.stockid"))
+            Select select = new Select("bizgazetransact_dcitems dci")
+                  .InnerJoin("bizgazetransact_dcs dcs", Exp.EqColumns("dcs.dcid", "dci.dcid"))
+                  .InnerJoin("bizgazetransact_stocks st", Exp.EqColumns("dci.dcitemid", "st.inwarddcitemid"))
+                  .InnerJoin("bizgazewelvivia_servers sr", Exp.EqColumns("st.stockid", "sr.stockid"))
                   .InnerJoin("unibase_stages stg", Exp.EqColumns("stg.stageid", "dcs.stageid"))
                   .InnerJoin("unibase_stagestatus ss", Exp.EqColumns("ss.stagestatusid", "stg.stagestatusid"))
                   .InnerJoin("unibase_stages srstage", Exp.EqColumns("sr.stageid", "srstage.stageid"))
                   .InnerJoin("unibase_stagestatus srss", Exp.EqColumns("srstage.stagestatusid", "srss.stagestatusid"))
-                  .InnerJoin("galmeliocrm_contactaddress ca", Exp.EqColumns("dcs.shipbranchid", "ca.contactaddressid"))
+                  .InnerJoin("bizgazecrm_contactaddress ca", Exp.EqColumns("dcs.shipbranchid", "ca.contactaddressid"))
                   .Columns(columnsArr)
                   .GroupBy(gorupByColumns.ToArray())
                   .Where(filter)
@@ -163,7 +147,7 @@ namespace Welvivia.Managers
                 existsFields["serverid"] = 0;
             }
             existsFields["ippoolid"] = 0;
-            SelectResponse<Form> formInfo = await _formManager.GetFormAsync(sRequest,"Galmelio_WelviVia_Servers_Machines_App_Machines_CreateForm");
+            SelectResponse<Form> formInfo = await _formManager.GetFormAsync(sRequest,"Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm");
             if(formInfo.Result == null)
             {
                 return ActionResponse<Machine>.CreateErrorResponse("404", "Form Info doesn't exists");
@@ -353,8 +337,8 @@ namespace Welvivia.Managers
             
             // Both server id and branch id must match the machine's, so a cluster on the same
             // server but in another branch is not returned.
-            var dataFilter = sRequest.Filter() & Exp.InQuery(Cluster.Property.ServerId.ToString(), new Select("galmeliowelvivia_machines machine").Columns("machine.serverid").Where(Exp.Eq("machine.machineid", MachineId)));
-            dataFilter &= Exp.InQuery(Cluster.Property.BranchId.ToString(), new Select("galmeliowelvivia_machines machine").Columns("machine.branchid").Where(Exp.Eq("machine.machineid", MachineId)));
+            var dataFilter = sRequest.Filter() & Exp.InQuery(Cluster.Property.ServerId.ToString(), new Select("bizgazewelvivia_machines machine").Columns("machine.serverid").Where(Exp.Eq("machine.machineid", MachineId)));
+            dataFilter &= Exp.InQuery(Cluster.Property.BranchId.ToString(), new Select("bizgazewelvivia_machines machine").Columns("machine.branchid").Where(Exp.Eq("machine.machineid", MachineId)));
             sRequest.Filter(dataFilter);
             return await GetSingleAsync<Cluster>(sRequest);
         }
@@ -369,10 +353,10 @@ namespace Welvivia.Managers
             var dataFilter = sRequest.Filter() & Exp.In("m.machineid",MachineIds) ;
             sRequest.Filter(dataFilter);
             
-            Select select = new Select("galmeliowelvivia_clusters clu")
-                  .InnerJoin("galmeliowelvivia_servers s", Exp.EqColumns("clu.clusterid", "s.clusterid"))
-                  .InnerJoin("galmeliocrm_branches b", Exp.EqColumns("clu.branchid", "b.branchid"))
-                  .LeftOuterJoin("galmeliowelvivia_machines m", Exp.EqColumns("s.serverid", "m.serverid"))
+            Select select = new Select("bizgazewelvivia_clusters clu")
+                  .InnerJoin("bizgazewelvivia_servers s", Exp.EqColumns("clu.clusterid", "s.clusterid"))
+                  .InnerJoin("bizgazecrm_branches b", Exp.EqColumns("clu.branchid", "b.branchid"))
+                  .LeftOuterJoin("bizgazewelvivia_machines m", Exp.EqColumns("s.serverid", "m.serverid"))
                   .Columns("clu.branchid,s.serverid,m.machineid,clu.clusterid")
                   .Where(dataFilter);
             var dt = await GetDataTableAsync(sRequest, select, select.GetParameters(SqlDialect.Default()));

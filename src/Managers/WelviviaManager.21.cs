@@ -1,6 +1,4 @@
-using Galmelio.CRM.Managers;
-using Galmelio.Support.Managers;
-using Galmelio.Transact.Managers;
+using Bizgaze.Support.Managers;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -13,15 +11,11 @@ using Unibase.Data;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
 using Unibase.Platform;
-using Unibase.Platform.Architecture;
-using Unibase.Platform.Auth.Managers;
 using Unibase.Platform.Data;
 using Unibase.Platform.DataSources.Attributes;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Integrations.Requests;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Objects;
-using Unibase.Platform.Objects.Managers;
 
 namespace Welvivia.Managers
 {
@@ -57,11 +51,11 @@ namespace Welvivia.Managers
                         // the group's rule rows. A machine can therefore appear several times and
                         // be sent to the firewall more than once. Machines with id 0 are excluded
                         // because 0 means unassigned.
-                        Select machinesQuery = new Select("galmeliowelvivia_firewallgroups  fwg").LeftOuterJoin("galmeliowelvivia_firewallrules fwr", Exp.EqColumns("fwg.firewallgroupid", "fwr.firewallgroupid"))
-                            .LeftOuterJoin("galmeliowelvivia_machines m", Exp.EqColumns("fwg.firewallgroupid", "m.firewallgroupid"))
-                            .LeftOuterJoin("galmeliowelvivia_servers s", Exp.EqColumns("m.serverid", "s.serverid"))
-                            .LeftOuterJoin("galmeliowelvivia_firewalls fw", Exp.EqColumns("fw.firewallid", "s.firewallid"))
-                            .LeftOuterJoin("galmeliowelvivia_firewallruletrackers fwt", Exp.EqColumns("m.machineid", "fwt.machineid"))
+                        Select machinesQuery = new Select("bizgazewelvivia_firewallgroups  fwg").LeftOuterJoin("bizgazewelvivia_firewallrules fwr", Exp.EqColumns("fwg.firewallgroupid", "fwr.firewallgroupid"))
+                            .LeftOuterJoin("bizgazewelvivia_machines m", Exp.EqColumns("fwg.firewallgroupid", "m.firewallgroupid"))
+                            .LeftOuterJoin("bizgazewelvivia_servers s", Exp.EqColumns("m.serverid", "s.serverid"))
+                            .LeftOuterJoin("bizgazewelvivia_firewalls fw", Exp.EqColumns("fw.firewallid", "s.firewallid"))
+                            .LeftOuterJoin("bizgazewelvivia_firewallruletrackers fwt", Exp.EqColumns("m.machineid", "fwt.machineid"))
                             .Columns("fwt.firewallruletrackerid,m.machineid,fw.apitoken,fw.firewallip,fwt.trackerid,fwr.ruletype")
                             .Where(Exp.Eq("fwg.firewallgroupid", (long)groupId) & !Exp.Eq("m.machineid", 0));
                         DataTable machinesDt = await GetDataTableAsync(sRequest, machinesQuery, machinesQuery.GetParameters(SqlDialect.Default()));
@@ -121,7 +115,7 @@ namespace Welvivia.Managers
                                         // firewallgroupid to 0.
                                         if (!String.IsNullOrEmpty(responseStatus) && responseStatus.Equals("200"))
                                         {
-                                            Update machinesFirewallgroupUpdateQuery = new Update("galmeliowelvivia_machines m").Value("firewallgroupid", 0).Where(Exp.Eq("m.machineid", (long)machineId));
+                                            Update machinesFirewallgroupUpdateQuery = new Update("bizgazewelvivia_machines m").Value("firewallgroupid", 0).Where(Exp.Eq("m.machineid", (long)machineId));
                                             await _repository.ExecuteAsync(aRequest, machinesFirewallgroupUpdateQuery);
                                             isGroupDataDeleted = true;
                                         }

@@ -9,33 +9,23 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Data;
-using Unibase.Common.EntityValues;
-using Unibase.Common.Entities;
 using Unibase.Platform.DataSources.Attributes;
-using Unibase.Common.Entities.OptionTypes;
 using Unibase.Platform.Common.Managers;
-using Unibase.Platform.Entities;
 using Welvivia.Infos;
 using Welvivia.Managers;
 using Welvivia;
 using Unibase.Data.Sql;
 using Unibase.Data.Expressions;
 using Microsoft.VisualBasic;
-using Unibase.Platform.Configurations;
 using Unibase;
 using Unibase.Core;
-using Unibase.Platform.Identities;
-using Unibase.Platform.Requests;
 using Unibase.Platform.Integrations.Requests;
 using Unibase.Platform.Integrations.Managers;
-using Unibase.Transact.Managers;
-using Unibase.Platform.Integrations.Infos;
 using System.Security.Policy;
 using System.Text.Encodings;
 using System.Text.Encodings.Web;
 using Unibase.Platform.Reminders.Managers;
 using Unibase.Platform.Reminders.Requests;
-using Welvivia.Infos.OptionTypes;
 using System.ComponentModel.DataAnnotations;
 
 namespace Welvivia.Managers;
@@ -64,7 +54,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
         values.Add("isbackupenabled",isBackupEnabled);
         if (MachineId != 0 && UserId != 0)
         {
-            var dmlQuery = new Update("galmeliowelvivia_machines").Values(values).Where(Exp.Eq("machineid", MachineId) & Exp.Eq("userid", UserId));
+            var dmlQuery = new Update("bizgazewelvivia_machines").Values(values).Where(Exp.Eq("machineid", MachineId) & Exp.Eq("userid", UserId));
             var response = await _repository.ExecuteAsync(aRequest, dmlQuery);
             if (response.Status == ResponseStatus.Error)
             {
@@ -160,7 +150,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
             for (int i = 0; i <machineList.Result.Count; i++)
             {
                 var machine = machineList.Result[i];
-                var response = await MachineActionAsync(aRequest, machine.MachineId, (int)MachineStatus.Terminated, false);
+                var response = await MachineActionAsync(aRequest, machine.MachineId, (int)Enums.MachineStatus.Delete, false);
                 if (response.Status == ResponseStatus.Error) { 
                     FailedMachines = FailedMachines + " , " + machine.MachineName;
                 }
@@ -187,12 +177,12 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
 
         Exp whereExp = Exp.LeC("timezone('utc', now())", "duedate + INTERVAL '+10 DAY'") & Exp.LeC("duedate", "timezone('utc', now())");
         whereExp &= Exp.LeC("fm.dueamount", "w.walletvalue");
-        whereExp &= !Exp.Eq("st.refstatusid", ((int)Machine.RefStatus.cd_canceled));
-        Select dbSelect = new Select("galmeliowelvivia_machines fm")
+        whereExp &= !Exp.Eq("st.refstatusid", ((int)Enums.MachineStatus.Delete));
+        Select dbSelect = new Select("bizgazewelvivia_machines fm")
         .Columns("ftt.noofdays,fm.tenuretypeid,fm.duedate,w.walletvalue,fm.orderid,fm.userid,fm.dueamount,w.walletgroupid,(w.walletvalue-fm.dueamount) as updatedamount,(duedate::date-current_date) as duedays,fm.walletid,w.contactid,fm.userid,fm.machineid,fm.dueamount,fm.machinename,fm.noofblocks")
         .InnerJoin("unibasecmn_users u", Exp.EqColumns("fm.userid", "u.userid"))
-        .InnerJoin("galmeliotransact_wallets w", Exp.EqColumns("w.contactid", "u.userid"))
-        .InnerJoin("galmeliowelvivia_tenuretypes ftt", Exp.EqColumns("fm.tenuretypeid", "ftt.tenuretypeid"))
+        .InnerJoin("bizgazetransact_wallets w", Exp.EqColumns("w.contactid", "u.userid"))
+        .InnerJoin("bizgazewelvivia_tenuretypes ftt", Exp.EqColumns("fm.tenuretypeid", "ftt.tenuretypeid"))
         .InnerJoin("unibase_stages us " , Exp.EqColumns("us.stageid", "fm.stageid"))
         .InnerJoin(" unibase_stagestatus st", Exp.EqColumns("st.stagestatusid", "us.stagestatusid "))
         .Where(whereExp);

@@ -3,19 +3,11 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Bizgaze.CRM.Contacts;
 using Bizgaze.CRM.Contacts.Infos;
-using Bizgaze.CRM.Contacts.Requests;
-using Bizgaze.CRM.Features.Infos;
-using Bizgaze.CRM.Features.Requests;
-using Bizgaze.Support.Ticket.Services;
 using Bizgaze.Transact;
-using Bizgaze.Transact.Inventories.Infos;
-using Bizgaze.Transact.Inventories.Requests;
 using Bizgaze.Transact.Orders.Enums;
 using Bizgaze.Transact.Orders.Infos;
 using Bizgaze.Transact.Orders.Requests;
 using Bizgaze.Transact.Payments.Enums;
-using Bizgaze.Transact.Variants.Infos;
-using Bizgaze.Transact.Variants.Requests;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Wallets.Requests;
 using Welvivia.Infos;
@@ -26,14 +18,11 @@ using Unibase.Helpers.EmailHelper;
 using Unibase.Helpers;
 using Unibase.Platform.Data;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Utilities;
 using Unibase.Platform.Integrations;
 using Unibase.Platform.Integrations.Requests;
 using System.Dynamic;
-using Unibase.Helpers.ExcelHelper;
 using System.Data;
 using Unibase.Core;
-using Unibase.Core.Services;
 using Unibase.Helpers.FileHelper;
 using System.Data.Common;
 using System.Text.Json;
@@ -106,8 +95,8 @@ namespace Welvivia.Managers
                     var walletUpdateResponse = 
                         
                         await _repository.ExecuteAsync(aRequest, new Unibase.Data.Sql.Update("bizgazetransact_wallets")
-                            .Value(Wallet.Property.WalletValue.ToString(), Math.Round(walletValue + intPaymentAmount, 2))
-                            .Where(Exp.Eq(Wallet.Property.WalletId.ToString(), walletResponse.Result.WalletId))
+                            .Value(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), Math.Round(walletValue + intPaymentAmount, 2))
+                            .Where(Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), walletResponse.Result.WalletId))
                         );
 
                     if (walletUpdateResponse.Status == ResponseStatus.Error)

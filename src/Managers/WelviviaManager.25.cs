@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Bizgaze.CRM.Managers;
-using Bizgaze.CRM.Services.Misc;
 using Unibase.Helpers.FileHelper;
 using Unibase.Platform.Data;
-using Unibase.Platform.Exceptions;
 using Unibase.Platform.Managers;
 
 namespace Welvivia.Managers

@@ -4,12 +4,9 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using Unibase.Platform.Data;
-using Unibase.Platform.Data.Requests;
 using Unibase.Platform.Forms.Infos;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Records.Requests;
-using Unibase.Platform.Security.Requests;
 
 namespace Welvivia.Managers
 {
@@ -26,7 +23,7 @@ namespace Welvivia.Managers
             {
                 // The "as" cast yields null when the request is not a ServersUptimeLog. Obj is
                 // never read below, so the lookup runs the same for any request type.
-                ServersUptimeLog Obj = request as ServersUptimeLog;
+                ServersUptimeLog Obj = (object)request as ServersUptimeLog;
                 var newIDs = new SelectRequest
                 {
                     Criterias = new()
@@ -81,7 +78,7 @@ namespace Welvivia.Managers
                 // The SelectResponse of Form is returned as the ActionResponse without further
                 // checks, so an empty match set passes straight to the caller.
                 var response = await HEM.ExecReqRespAsync<SelectResponse<Form>>(RequestType.FormsSelect, newIDs);
-                return response;
+                return new ActionResponse { Status = response.Status, Message = response.Message, Result = response.Result };
             }
             catch (Exception ex)
             {

@@ -3,25 +3,10 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Unibase.Platform.Authorizations.Abstract;
-using Unibase.Platform.Authorizations.Auths;
 using Unibase.Platform.Data;
-using Unibase.Platform.Entities.Infos;
-using Unibase.Platform.Entities.Managers;
 using Unibase.Platform.Forms.Infos;
 using Unibase.Platform.Forms.Managers;
-using Unibase.Platform.Logs.Managers;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Objects.Abstract;
-using Unibase.Platform.Packages.Infos;
-using Unibase.Platform.Packages.Managers;
-using Unibase.Platform.Query;
-using Unibase.Platform.Query.Infos;
-using Unibase.Platform.Query.Managers;
-using Unibase.Platform.Records.Managers;
-using Unibase.Platform.Schemas.Infos;
-using Unibase.Platform.Schemas.Managers;
-using Unibase.Platform.Utils;
 
 namespace Welvivia.Managers
 {
@@ -31,7 +16,7 @@ namespace Welvivia.Managers
         /// Turns an uptime-monitor notification into a new server up-time log record, returning a
         /// 404-coded error response when the form is absent or the save reports an error.
         /// </summary>
-        public async Task<ActionResponse> GetWelviviaPerformanceAsync(ActionRequest request, WelviviaPerformanceInfo Obj)
+        public async Task<ActionResponse> GetWelviviaPerformanceAsync(ActionRequest request, Welvivia.Requests.ServersUptimeLog Obj)
         {
             // Monitor and Heartbeat are round-tripped through JSON so their fields can be read by
             // key; a missing "name", "time" or "status" key throws KeyNotFoundException rather

@@ -1,21 +1,11 @@
-using Bizgaze.ManageEngine;
-using Welvivia.Extensions;
-using Welvivia.Impls;
 using Welvivia.Infos;
-using Unibase.Core.Utils;
 using Unibase.Data;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
 using Unibase.Platform;
-using Unibase.Platform.BizProcessor;
 using Unibase.Platform.Data;
 using Unibase.Platform.DataSources.Attributes;
-using Unibase.Platform.DataSources.Base;
-using Unibase.Platform.DataSources.Interface;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Managers.Base;
-using Unibase.Platform.Managers.Interface;
-using Unibase.Platform.Objects;
 using Unibase.Core.Helpers;
 using System;
 using System.Data;
@@ -72,7 +62,7 @@ namespace Welvivia.Managers
             var filter = srequest.Filter();
             // Combines the caller's filter with an Available status check and returns a single
             // match; which available address comes back depends on the request's ordering.
-            filter &= Exp.Eq(IPPool.Property.IpStatus.ToString(), (int)EnumIpStatus.Available);
+            filter &= Exp.Eq(IPPool.Property.IpStatus.ToString(), (int)Enums.IPStatus.Available);
             srequest.Filter(filter);
             return await GetSingleAsync<IPPool>(srequest);
         }

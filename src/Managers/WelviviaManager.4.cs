@@ -1,40 +1,23 @@
-using Galmelio.Managers;
-using Galmelio.Transact.Orders.Data;
-using Galmelio.Transact.Orders.Infos;
-using Galmelio.Transact.Orders.Requests;
-using Galmelio.Transact.Orders.Responses;
-using Galmelio.Transact.Wallets.Constants;
-using Galmelio.Transact.Orders.Managers;
-using Galmelio.Transact.Workflows.Constants;
-using Galmelio.Transact.Wallets.Data;
-using Galmelio.Transact.Wallets.Infos;
-using Welvivia.Constants;
+using Bizgaze.Transact.Orders.Infos;
+using Bizgaze.Transact.Orders.Requests;
+using Bizgaze.Transact.Orders.Managers;
+using Bizgaze.Transact.Wallets.Infos;
 using Welvivia.Enums;
-using Welvivia.Responses;
 using Welvivia.Infos;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using Ellano.Data.Expressions;
-using Ellano.Data.Sql;
-using Ellano.Platform.Core.Constants;
-using Ellano.Platform.Data;
-using Ellano.Platform.DataSources.Attributes;
-using Ellano.Core.Managers;
-using Ellano.Platform.Apps.Managers;
-using Ellano.Platform.Apps.Infos;
-using Ellano.Platform.Apps.Data;
-using Ellano.Platform.Managers;
-using Ellano.Platform.Search.Data;
-using Ellano.Platform.Apps.Requests;
-using Ellano.Platform.Apps.Responses;
-using Ellano.Platform.Contacts.Managers;
-using Ellano.Platform.Contacts.Responses;
-using Ellano.Helpers.FileHelper;
-using Welvivia.CustomHelpers.SSH;
-using static Welvivia.Constants.ErrorMsgs;
+using Unibase.Data.Expressions;
+using Unibase.Data.Sql;
+using Unibase.Platform.Data;
+using Unibase.Platform.DataSources.Attributes;
+using Unibase.Platform.Apps.Managers;
+using Unibase.Platform.Apps.Infos;
+using Unibase.Platform.Managers;
+using Unibase.Platform.Apps.Requests;
+using Unibase.Helpers.FileHelper;
 
 namespace Welvivia.Managers
 {
@@ -44,27 +27,18 @@ namespace Welvivia.Managers
     using System.Text.Json;
     using System.Text.Json.Nodes;
     using System.Threading.Tasks;
-    using Ellano.Data.Expressions;
-    using Ellano.Data.Sql;
-    using Ellano.Platform.Core.Constants;
-    using Ellano.Platform.Data;
-    using Ellano.Platform.DataSources.Attributes;
-    using Ellano.Platform.Search.Data;
+    using Unibase.Data.Expressions;
+    using Unibase.Data.Sql;
+    using Unibase.Platform.Data;
+    using Unibase.Platform.DataSources.Attributes;
     using Welvivia.Enums;
-    using Ellano.Core.Managers;
-    using Ellano.Data;
-    using Ellano.Platform.Managers;
-    using Ellano.Platform.Apps.Managers;
-    using Ellano.Platform.Apps.Infos;
-    using Ellano.Platform.Authentication.Managers;
-    using Welvivia.Constants;
-    using Ellano.Platform.Integrations.Managers;
-    using Ellano.Platform.Integrations.Requests;
-    using Ellano.Platform.Data.Validator;
-    using Galmelio.CRM.Artifacts.MarketTemplates.CalmCloud;
-    using Galmelio.CRM.Lookups.Constants;
-    using Galmelio.CRM.Analytics.Data;
-    using Galmelio.Transact.Wallets.Managers;
+    using Unibase.Data;
+    using Unibase.Platform.Managers;
+    using Unibase.Platform.Apps.Managers;
+    using Unibase.Platform.Apps.Infos;
+    using Unibase.Platform.Integrations.Managers;
+    using Unibase.Platform.Integrations.Requests;
+    using Bizgaze.Transact.Wallets.Managers;
 
     internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
@@ -115,7 +89,7 @@ namespace Welvivia.Managers
                         updateValues.Add(Server.Property.Storage.ToString(), (serverInfo.Result.Storage + machineInfo.Result.Storage));
 
 
-                        update = new Update("galmeliowelvivia_servers")
+                        update = new Update("bizgazewelvivia_servers")
                                    .Values(updateValues)
                                    .Where(Exp.Eq(Server.Property.ServerId.ToString(), serverInfo.Result.ServerId));
 
@@ -132,9 +106,9 @@ namespace Welvivia.Managers
                         updateValues = new Dictionary<string, object>();
                         updateValues.Add(IPPool.Property.MachineId.ToString(), 0);
                         updateValues.Add(IPPool.Property.UserId.ToString(), 0);
-                        updateValues.Add(IPPool.Property.IpStatus.ToString(), (int)WelviviaIPStatus.Expired);
+                        updateValues.Add(IPPool.Property.IpStatus.ToString(), (int)IPStatus.Available);
 
-                        update = new Update("galmeliowelvivia_ippool")
+                        update = new Update("bizgazewelvivia_ippool")
                                    .Values(updateValues)
                                    .Where(Exp.Eq(IPPool.Property.IPPoolId.ToString(), machineInfo.Result.IpPoolId));
 
@@ -151,9 +125,9 @@ namespace Welvivia.Managers
                         updateValues = new Dictionary<string, object>();
                         updateValues.Add(PublicIP.Property.MachineId.ToString(), 0);
                         updateValues.Add(PublicIP.Property.UserId.ToString(), 0);
-                        updateValues.Add(PublicIP.Property.IpStatus.ToString(), (int)WelviviaIPStatus.Expired);
+                        updateValues.Add(PublicIP.Property.IpStatus.ToString(), (int)IPStatus.Available);
 
-                        update = new Update("galmeliowelvivia_publicips")
+                        update = new Update("bizgazewelvivia_publicips")
                                    .Values(updateValues)
                                    .Where(Exp.Eq(PublicIP.Property.PublicIpId.ToString(), machineInfo.Result.PublicIpId));
 
@@ -185,7 +159,7 @@ namespace Welvivia.Managers
                         updateValues.Add("availablestorage", Math.Round((availStorage + machineInfo.Result.Storage),2));
                         updateValues.Add("consumedstorage", Math.Round((consumedStorage - machineInfo.Result.Storage),2));
 
-                        update = new Update("galmeliowelvivia_storages")
+                        update = new Update("bizgazewelvivia_storages")
                                    .Values(updateValues)
                                    .Where(Exp.Eq("storageid", machineInfo.Result.StorageId));
 
@@ -202,7 +176,7 @@ namespace Welvivia.Managers
                         updateValues = new Dictionary<string, object>();
                         updateValues.Add(Machine.Property.DeletedDate.ToString(), DateTime.UtcNow);
 
-                        update = new Update("galmeliowelvivia_machines")
+                        update = new Update("bizgazewelvivia_machines")
                                    .Values(updateValues)
                                    .Where(Exp.Eq(Machine.Property.MachineId.ToString(), machineInfo.Result.MachineId));
 
@@ -323,8 +297,8 @@ namespace Welvivia.Managers
                             Columns("fw.groupname," +
                             "fw.description," +
                             "fw.firewallgroupid")
-                            .From("galmeliowelvivia_machines m")
-                            .InnerJoin(" galmeliowelvivia_firewallgroups fw", Exp.EqColumns("m.firewallgroupid", " fw.firewallgroupid"))
+                            .From("bizgazewelvivia_machines m")
+                            .InnerJoin(" bizgazewelvivia_firewallgroups fw", Exp.EqColumns("m.firewallgroupid", " fw.firewallgroupid"))
                             .Where("m.machineid", machineInfo.Result.MachineId);
 
                         List<Parameter> p1 = new List<Parameter>();
@@ -362,7 +336,7 @@ namespace Welvivia.Managers
                         }
 
                         //To Update The Invoice stage
-                        var fn = new Select("galmeliotransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
+                        var fn = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
                         DataTable dt = await GetDataTableAsync(sRequest, fn, fn.GetParameters(SqlDialect.Default()));
                         if (dt.Rows.Count != 0 && dt != null)
                         {
@@ -412,7 +386,7 @@ namespace Welvivia.Managers
                 if (stageInfo.Result.StageName == "Onhold")
                 {
                     DateTime onholdeddate = DateTime.UtcNow;
-                    update = new Update("galmeliowelvivia_machines")
+                    update = new Update("bizgazewelvivia_machines")
                                     .Value("onholdeddate", onholdeddate)
                                     .Where(Exp.Eq("machineid", machineInfo.Result.MachineId));
 
@@ -461,7 +435,7 @@ namespace Welvivia.Managers
                 var stageInfo = await _stageManager.GetFirstStageAsync(requests, ordInfo.Result.InstalledAppId, OrderStatusId);
                 if (stageInfo != null && stageInfo.Result != null)
                 {
-                    Update update = new Update("galmeliotransact_orders")
+                    Update update = new Update("bizgazetransact_orders")
                                     .Value("stageid", stageInfo.Result.StageId)
                                     .Value("orderstatusid", OrderStatusId)
                                     .Where(Exp.Eq("OrderId", ordInfo.Result.OrderId));

@@ -5,20 +5,15 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Dynamic;
 using Bizgaze.CRM;
-using Bizgaze.Support.Cases.Managers;
 using Unibase.Platform.DataSources.Attributes;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Data;
 using Unibase.Data.Sql;
-using Unibase.Data.Sql.Dml;
-using Unibase.Data.Sql.Extensions;
-using static Unibase.Data.Sql.Extensions.DatabaseExtensions;
 using Unibase.Platform.DataSources.Requests;
 using System.Net.Mail;
 using Unibase.Data.Expressions;
 using Unibase.Core;
-using Unibase.Core.Managers;
 using Unibase.Platform.Integrations.Requests;
 using System.Data.Common;
 using Welvivia.Enums;
@@ -37,23 +32,23 @@ namespace Welvivia.Managers
             int stageStatus = 0;
             ActionResponse j = new ActionResponse();
 
-            if (StatusId == (int)MachineStatus.Started)
+            if (StatusId == (int)MachineStatus.Start)
             {
-                stageStatus = (int)MachineStatus.Starting;
+                stageStatus = (int)MachineStatus.PreStart;
                 payLoadAction = "On";
             }
-            else if (StatusId == (int)MachineStatus.Stopped)
+            else if (StatusId == (int)MachineStatus.Stop)
             {
-                stageStatus = (int)MachineStatus.Stopping;
+                stageStatus = (int)MachineStatus.PreStop;
                 payLoadAction = "ForceOff";
             }
-            else if (StatusId == (int)MachineStatus.Deleted)
+            else if (StatusId == (int)MachineStatus.Delete)
             {
-                stageStatus = (int)MachineStatus.Deleting;
+                stageStatus = (int)MachineStatus.PreDelete;
             }
-            else if (StatusId == (int)MachineStatus.Rebooted)
+            else if (StatusId == (int)MachineStatus.Reboot)
             {
-                stageStatus = (int)MachineStatus.Rebooted;
+                stageStatus = (int)MachineStatus.Reboot;
                 payLoadAction = "ForceRestart";
             }
 
@@ -72,7 +67,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", j.Message + "in stage updation");
             }
 
-            if ((MachineStatus)StatusId != MachineStatus.Deleted)
+            if ((MachineStatus)StatusId != MachineStatus.Delete)
             {
                 var response = new ExecuteService();
 
@@ -120,7 +115,7 @@ namespace Welvivia.Managers
             }
             if(orderInfo.Result.OrderStatusId == 1)
             {
-            var response = await UpdateMachineOrderStageAsync(request, OrderId, (int)MachineStatus.Started);
+            var response = await UpdateMachineOrderStageAsync(request, OrderId, (int)MachineStatus.Start);
             if (response.Status == ResponseStatus.Failed)
             {
                 return ActionResponse.CreateErrorResponse("404", response.Message);

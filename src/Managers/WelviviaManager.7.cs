@@ -10,7 +10,6 @@ using System.Dynamic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Welvivia.Managers;
-using Welvivia.Repositories;
 using Welvivia.Infos;
 using Welvivia.Requests;
 using Unibase.Data.Sql;
@@ -23,7 +22,6 @@ using Unibase.Core.Helpers;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Integrations.Requests;
 using Bizgaze.Transact.Wallets.Requests;
-using Bizgaze.Transact.Wallets.Enums;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Payments.Enums;
 

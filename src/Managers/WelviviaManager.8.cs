@@ -25,31 +25,16 @@ using Unibase.Platform.Managers;
 using Unibase.Platform.Series.Managers;
 using Unibase.Platform.Series.Requests;
 
-using Bizgaze.Transact.PriceLists.Enums;
 using Bizgaze.Transact.PriceLists.Infos;
-using Bizgaze.Transact.Wallets.Enums;
 using Bizgaze.Transact.Wallets.Infos;
 
-using Unibase.Helpers.Cookies;
 using Welvivia.Infos;
-using Unibase.Platform.Messaging.Managers;
-using Unibase.Platform.Messaging.Requests;
-using static Unibase.Platform.Platform;
-using Unibase.Platform.Users;
-using Unibase.Platform.CleanupServers;
-using Unibase.Pivot.Data;
-using Unibase.Platform.Data.ParquetInfos;
-using Unibase.Platform.Integrations.ParquetRequests;
-using Unibase.Platform.Master;
 using Unibase.Helpers;
 using System.Net.Http;
 using Unibase.Data.Sql;
 using Unibase.Data.Enums;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sorting;
-using Unibase.Platform.Managers.OrganizationManagement;
-using Unibase.Platform.Managers.OrganizationManagement.Requests;
-using Unibase.Platform.Managers.OrganizationManagement.Infos;
 using Bizgaze.Transact.PriceLists.Managers;
 
 namespace Welvivia.Managers

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 
 using Unibase.Data.Sql;
-using Unibase.Data.Sql.Dynamic;
 using Unibase.Data.Expressions;
 
 using Unibase.Platform;
@@ -15,56 +14,19 @@ using Unibase.Platform.Data;
 using Unibase.Platform.Apps.Infos;
 using Unibase.Platform.Apps.Managers;
 using Unibase.Platform.Apps.Requests;
-using Unibase.Platform.Apps.Responses;
-using Unibase.Platform.Apps.Services;
-using Unibase.Platform.Contacts.Managers;
-using Unibase.Platform.Contacts.Requests;
-using Unibase.Platform.Contacts.Responses;
-using Unibase.Platform.Contacts.Services;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Integrations.Requests;
-using Unibase.Platform.Integrations.Responses;
-using Unibase.Platform.Integrations.Services;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Metrices.Managers;
-using Unibase.Platform.Metrices.Services;
-using Unibase.Platform.Packages.BaseInfos;
-using Unibase.Platform.Packages.BaseRequests;
-using Unibase.Platform.Packages.BaseResponses;
-using Unibase.Platform.Packages.BaseServices;
-using Unibase.Platform.Users.Managers;
-using Unibase.Platform.Users.Requests;
-using Unibase.Platform.Users.Responses;
-using Unibase.Platform.Users.Services;
-using Unibase.Platform.Users.Services.Creation;
-using Unibase.Platform.Users.Services.Password;
-using Unibase.Platform.Users.Services.Validation;
-using Unibase.Platform.Utilities;
-using Unibase.Platform.Validation;
 
 using Unibase.Dependency;
-using Unibase.Identity;
 
-using Bizgaze.Core;
-using Bizgaze.Core.Services;
-using Bizgaze.Core.Services.Approvals;
-using Bizgaze.Core.Validation;
 
-using Bizgaze.CRM.Managers;
 using Bizgaze.Support;
 
 using Bizgaze.Transact.Invoices.Managers;
 using Bizgaze.Transact.Invoices.Requests;
-using Bizgaze.Transact.Invoices.Responses;
-using Bizgaze.Transact.Receipts.Managers;
-using Bizgaze.Transact.Receipts.Requests;
-using Bizgaze.Transact.Receipts.Responses;
 using Bizgaze.Transact.Wallets.Managers;
 using Bizgaze.Transact.Wallets.Requests;
-using Bizgaze.Transact.Wallets.Responses;
-using Bizgaze.Transact.Services;
-using Bizgaze.Transact.Payments.Requests;
-using Bizgaze.Transact.Payments.Responses;
 
 using Welvivia.Infos;
 
@@ -73,10 +35,7 @@ using Newtonsoft.Json;
 using Unibase.Platform.DataSources.Attributes;
 
 using System.Text.Json.Serialization;
-using Unibase.Platform.Data.Attributes;
 using Bizgaze.Transact.Invoices.Infos;
-using Unibase.Dynamics.Expressions;
-using Bizgaze.Transact.Payments.Infos;
 
 
 namespace Welvivia.Managers

@@ -1,4 +1,3 @@
-using Bizgaze.Transact.Infos;
 using Welvivia.Infos;
 using System;
 using System.Collections.Generic;
@@ -7,28 +6,17 @@ using System.Threading.Tasks;
 using System.Dynamic;
 using System.Text.Json;
 using Unibase.Data.Expressions;
-using Unibase.Data.Objects;
-using Unibase.Data.Services;
 using Unibase.Data.Sql;
-using Unibase.Helpers.ExcelHelper;
-using Unibase.Helpers.JsonHelper;
 using Unibase.Platform.Data;
 using Unibase.Platform.DataSources.Requests;
-using Unibase.Platform.Helpers;
-using Unibase.Platform.Infos;
 using Unibase.Platform.Integrations;
 using Unibase.Platform.Integrations.Requests;
 using Unibase.Platform.Managers;
 using Unibase.Helpers.FileHelper;
 using System.Security.Cryptography;
-using Welvivia.Models;
 using Unibase.Helpers.EmailHelper;
-using Bizgaze.Transact.Managers;
 using System.Data;
 using System.Data.Common;
-using Bizgaze.Transact.Requests;
-using Bizgaze.CRM.Managers;
-using Bizgaze.CRM.Infos;
 
 namespace Welvivia.Managers
 {
@@ -72,7 +60,7 @@ namespace Welvivia.Managers
                 updateWalletAmount["contactid"] = contactId;
                 updateWalletAmount["paymentdescription"] = "Amount debited from the wallet for machine creation";
                 // save wallet amount by request
-                var updateWalletResponse = await UpdateWalletAmountAsync(update_wallet_amount: (ExpandoObject)updateWalletAmount, actionRequest: request);
+                var updateWalletResponse = await UpdateWalletAmountAsync(request, (ExpandoObject)updateWalletAmount);
                 // chech wether the updation is Failed or not 
                 if (updateWalletResponse.Status == ResponseStatus.Error)
                 {
@@ -80,7 +68,7 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateWalletResponse.Message);
                 }
                 //update marchine order stage(6 : provisioning)
-                var updateOrderStageResonse = await UpdateMachineOrderStageAsync(actionRequest: request, orderId: orderId, orderStageId: 6);
+                var updateOrderStageResonse = await UpdateMachineOrderStageAsync(request, orderId, 6);
                 // chech wether the updation is Failed or not 
                 if (updateOrderStageResonse.Status == ResponseStatus.Error)
                 {
@@ -187,7 +175,7 @@ namespace Welvivia.Managers
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachnieStageResult = await UpdateMachineStageAsync(actionRequest: request, machineId: mInfo.MachineId, requestId: 11);
+                    var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                     //check whether the updation is Failed or not 
                     if (updateMachnieStageResult.Status == ResponseStatus.Error)
                     {
@@ -212,7 +200,7 @@ namespace Welvivia.Managers
                     if (exitstatus != "OK")
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(actionRequest: request, machineId: mInfo.MachineId, requestId: 11);
+                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         // The message comes from the service call, which succeeded, not from the
                         // exit status.
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
@@ -270,7 +258,7 @@ namespace Welvivia.Managers
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(actionRequest: request, machineId: mInfo.MachineId, requestId: 11);
+                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         //check whether the updation is Failed or not 
                         if (updateMachnieStageResult.Status == ResponseStatus.Error)
                         {
@@ -294,7 +282,7 @@ namespace Welvivia.Managers
                 if (configResponse.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachnieStageResult = await UpdateMachineStageAsync(actionRequest: request, machineId: mInfo.MachineId, requestId: 11);
+                    var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                     //check whether the updation is Failed or not 
                     if (updateMachnieStageResult.Status == ResponseStatus.Error)
                     {
@@ -324,7 +312,7 @@ namespace Welvivia.Managers
                     if(mountResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(actionRequest: request, machineId: mInfo.MachineId, requestId: 11);
+                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         //check whether the updation is Failed or not 
                         if (updateMachnieStageResult.Status == ResponseStatus.Error)
                         {

@@ -1,5 +1,3 @@
-using Bizgaze.Transact.Managers;
-using Bizgaze.Transact.Infos;
 using Welvivia.Infos;
 using Unibase.Platform.Managers;
 using System;
@@ -7,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Unibase.Platform.Data;
-using Unibase.Platform.Managers.Attributes;
 using Unibase.Platform;
 using Unibase.Platform.Apps.Infos;
 using Unibase.Platform.Apps;
@@ -19,14 +16,7 @@ using System.Text.Json;
 using Welvivia.Enums;
 using Unibase.Platform.DataSources.Requests;
 using Unibase.Platform.DataSources.Attributes;
-using Unibase.Core.Managers;
-using Bizgaze.CRM.Managers;
-using Bizgaze.CRM.Infos;
-using Bizgaze.CRM.Enums;
-using Bizgaze.CRM.Requests;
-using Bizgaze.Transact.Enums;
 using Bizgaze.Support.Managers;
-using Unibase.Helpers.JsonHelper;
 
 namespace Welvivia.Managers
 {

@@ -4,7 +4,6 @@ using Bizgaze.Support.Managers;
 using Bizgaze.Transact.Inventory.Managers;
 using Bizgaze.Transact.Invoices.Managers;
 using Bizgaze.Transact.Orders.Managers;
-using Bizgaze.Transact.Plans.Managers;
 using Bizgaze.Transact.PriceLists.Managers;
 using Bizgaze.Transact.Taxes.Managers;
 using Bizgaze.Transact.Wallets.Managers;

@@ -6,7 +6,6 @@ using Unibase.Platform.Managers;
 using Bizgaze.Transact.Invoices.Managers;
 using Bizgaze.Transact.Invoices.Infos;
 using Unibase.Platform.Templates.Managers;
-using Unibase.Platform.Templates.Infos;
 
 namespace Welvivia.Managers
 {

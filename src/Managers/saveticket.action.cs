@@ -17,13 +17,10 @@ using Bizgaze.CRM.Contacts.Infos;
 using Bizgaze.Transact.Invoices.Managers;
 using Unibase.Data.Expressions;
 using Unibase.Platform.Forms.Requests;
-using Unibase.Data.Models.Enums;
 using Unibase.Core.Helpers;
 using Unibase.Core.Helpers.FileHelper.Object;
 using Unibase.Dependency;
-using Unibase.Platform.Helpers;
 using System.Net.Mail;
-using Unibase.Helpers.ExcelHelper;
 using Bizgaze.Support.Managers;
 using Welvivia.Requests;
 

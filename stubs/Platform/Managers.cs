@@ -158,6 +158,20 @@ namespace Unibase.Platform.Managers
 
     public class JsonResult { public string Data { get; set; } }
 
+    public class RequestHandlers
+    {
+        /// <summary>FormsSelect: the first form whose unique name one of the request's criteria names.</summary>
+        public async Task<T> ExecReqRespAsync<T>(RequestType type, SelectRequest request) where T : class
+        {
+            var names = request.Criterias.SelectMany(c => c.Value).Select(v => Convert.ToString(v.Value?.Value)).ToArray();
+            var forms = Db.Map<Unibase.Platform.Forms.Infos.Form>(await Db.TableAsync(request.Transaction,
+                "select formid, uniquename, tablename, pkcolumn, installedappid as forminstalledappid from unibase_forms where lower(uniquename) = any(@n) order by formid",
+                new[] { new Parameter("n", names.Select(n => n.ToLowerInvariant()).ToArray()) }));
+            return (forms.Count == 0 ? SelectResponse<Unibase.Platform.Forms.Infos.Form>.CreateErrorResponse("404", "No form")
+                : SelectResponse<Unibase.Platform.Forms.Infos.Form>.CreateSuccessResponse("Success", forms[0], forms.Count)) as T;
+        }
+    }
+
     public abstract class BaseManager
     {
         protected readonly Repository _repository = new Repository();
@@ -190,6 +204,11 @@ namespace Unibase.Platform.Managers
             var table = await Db.TableAsync(request.Transaction, sql, options.Parameters as IEnumerable<Parameter>);
             return SelectResponse<JsonResult>.CreateSuccessResponse("Success", new JsonResult { Data = JsonConvert.SerializeObject(table.ToJson()) }, table.Rows.Count);
         }
+
+        /// <summary>The host's request handlers, by request type.</summary>
+        protected readonly RequestHandlers HEM = new RequestHandlers();
+
+        protected void MessageLog(string context, ref string message) => Console.Error.WriteLine(context + ": " + message);
 
         public RequestTransaction GetConnection(Request request) => request.Transaction;
         public Task<RequestTransaction> GetConnectionAsync(Request request) => Task.FromResult(request.Transaction);

@@ -64,6 +64,7 @@ namespace Unibase.Platform.Data
         public string UnibaseId { get; set; }
         public bool IsAdmin { get; set; }
         public string TenantName { get; set; }
+        public Unibase.Platform.Common.Managers.Tenant Tenant { get; set; }
         public Dictionary<string, Setting> Settings { get; set; } = new Dictionary<string, Setting>();
         public Setting GetSetting(string name) => Settings.TryGetValue(name, out var s) ? s : new Setting();
         public void ConfigureSettings() { }
@@ -120,6 +121,7 @@ namespace Unibase.Platform.Data
         public int Page { get; private set; }
         public int Rows { get; private set; }
         public void SetPaging(int page, int rows) { Page = page; Rows = rows; }
+        public List<Criteria> Criterias { get; set; } = new List<Criteria>();
     }
 
     // Error, Failed and Failure are one value here, so each of the plug-in's failure checks works as written.
@@ -182,6 +184,26 @@ namespace Unibase.Platform.Data
         public long StageId { get; set; }
         public abstract Unibase.Data.Sql.Select GetQuery();
     }
+
+    public enum ResponseCode { OK = 200, NoContent = 204 }
+    public enum Operator { Eq, Or, And }
+    public enum RequestType { FormsSelect }
+
+    /// <summary>A criteria group: its values joined by the operator.</summary>
+    public class Criteria
+    {
+        public Operator Operator { get; set; }
+        public List<CriteriaValue> Value { get; set; } = new List<CriteriaValue>();
+    }
+
+    public class CriteriaValue
+    {
+        public string Key { get; set; }
+        public Operator Operator { get; set; }
+        public CriteriaItem Value { get; set; }
+    }
+
+    public class CriteriaItem { public object Value { get; set; } }
 
     public interface IRequest { }
     public abstract class BaseRequest { }

@@ -55,7 +55,7 @@ create table bizgazetransact_wallets (walletid bigserial primary key, walletno t
 create table bizgazetransact_walletgroups (walletgroupid bigserial primary key, walletgroupname text);
 create table bizgazetransact_itemavailability (itemid bigint not null default 0);
 -- stand-in bookkeeping
-create table unibase_apps (installedappid bigserial primary key, appkeyid bigint not null default 0, uniquename text unique, apptitle text);
+create table unibase_apps (installedappid bigserial primary key, appkeyid bigint not null default 0, uniquename text unique, apptitle text, tablename text);
 create table unibase_forms (formid bigserial primary key, uniquename text unique, tablename text, pkcolumn text, installedappid bigint not null default 0);
 create table unibase_formactions (formactionid bigserial primary key, formuniquename text, providerclass text, actiontype int not null default 1);
 create table unibase_series (seriesid bigserial primary key, installedappid bigint not null default 0, appkeyid bigint not null default 0, prefix text, nextnumber bigint not null default 1);
@@ -65,7 +65,7 @@ create table unibase_reminders (reminderid bigserial primary key, remindertypeid
   fromusername text, fromunibaseid text, touserid bigint not null default 0, tousername text, subject text, message text, reminderdate timestamp);
 create table stub_outsideservice (kind text, key text, state jsonb, primary key (kind, key));
 create table unibase_collections (collection text, document jsonb);
-insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle) values (1, 1, 'Bizgaze_WelviVia_Servers_Machines_App_Machines', 'Machines');
+insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle, tablename) values (1, 1, 'Bizgaze_WelviVia_Servers_Machines_App_Machines', 'Machines', 'bizgazewelvivia_machines');
 insert into unibase_stagestatus (stagestatusid, refstatusid, stagestatusname) select n, n, s from unnest(array['Create','Configure','PreStart','Start','PreStop','Stop',
   'Reboot','Reinstall','PreDelete','Delete','Failed','Onhold']) with ordinality as t(s, n);
 insert into unibase_stages (stageid, stagestatusid, stagename, installedappid) select stagestatusid, stagestatusid, stagestatusname, 1 from unibase_stagestatus;

@@ -101,7 +101,7 @@ namespace WelviVia.Providers.ActionProviders
             // Match on both private IP and branch, so the same IP in a different branch is
             // allowed.
             Exp exp1= Exp.Eq("privateip", PrivateIP) & Exp.Eq("branchid", branchId);
-            Select select = new Select("galmeliowelvivia_ippool sr").Where((SqlExpression)exp1);
+            Select select = new Select("bizgazewelvivia_ippool sr").Where((SqlExpression)exp1);
             DataTable dataTable = await GetDataTableAsync(request1, select, select.GetParameters(SqlDialect.Default()));
             // Hand the request object and default key back unchanged so the save continues with
             // them.

@@ -1,8 +1,0 @@
-using Unibase.Platform.Managers;
-
-namespace Welvivia.Managers
-{
-    internal partial class WelviviaManager : BaseManager, IWelviviaManager
-    {
-    }
-}
