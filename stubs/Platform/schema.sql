@@ -73,3 +73,9 @@ insert into unibase_currency (currencyid, currencyname, currencyvalue, currencys
 insert into unibasecmn_users (userid, username) values (1, 'admin');
 select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','installedappid'), ('unibase_stagestatus','stagestatusid'), ('unibase_stages','stageid'),
   ('unibase_currency','currencyid'), ('unibasecmn_users','userid')) v(t, c);
+-- issue 4: catalogue, prices, look-ups
+-- issue 5: orders, payments, wallets, invoices
+-- issue 6: machine lifecycle
+-- issue 7: backups, firewall groups, thresholds
+-- issue 8: form action providers
+-- issue 9: billing profiles, tickets, support

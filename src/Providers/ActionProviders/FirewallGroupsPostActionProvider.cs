@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Welvivia.Managers;
-using Welvivia.Resources;
 using Unibase.Data;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;

@@ -1,7 +1,5 @@
 using Bizgaze.CRM.Companies.Managers;
 using Bizgaze.Transact.Inventory.Managers;
-using Bizgaze.Transact.Product.Manager;
-using WelviVia.Configurations;
 using Welvivia.Managers;
 using Serilog;
 using System;
@@ -9,21 +7,14 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using Unibase.Core;
-using Unibase.Core.Common.Manager;
-using Unibase.Core.Managers;
-using Unibase.Data.Entity;
 using Unibase.Data.Sql;
 using Unibase.Dependency;
-using Unibase.Helpers.ExcelHelper;
 using Unibase.Platform.Data;
 using Unibase.Platform.Forms.Managers;
-using Unibase.Platform.Forms.Managers.Transactions.Row;
 using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Managers.Resources;
-using Unibase.Platform.Objects;
 using Unibase.Platform.Reminders.Managers;
 
 namespace WelviVia.Providers.ActionProviders

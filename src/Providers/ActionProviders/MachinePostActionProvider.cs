@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Welvivia.Infos;
 using Welvivia.Managers;
 using Unibase.Data;
-using Unibase.Data.Bql;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
 using Unibase.Dependency;

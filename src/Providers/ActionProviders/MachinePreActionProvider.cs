@@ -13,7 +13,6 @@ using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Integrations.Managers;
 using Unibase.Platform.Integrations.Requests;
 using Unibase.Platform.Keys;
-using Unibase.Platform.Spaces.Managers;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Series.Managers;
 using Unibase.Data.Expressions;

@@ -13,11 +13,11 @@ using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Utilities;
 using System.Data;
 using Welvivia.Infos;
+using Welvivia;
 
-namespace Welvivia.Providers.ActionProviders
+namespace WelviVia.Providers.ActionProviders
 {
     /// <summary>
     /// After a marketplace app is saved, reads the ids in its os column. It looks up each operating
@@ -61,7 +61,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             string os;
             long id = 0L;
-            List<Infos.OperatingSystem> osInfo = new List<Infos.OperatingSystem>();
+            List<Welvivia.Infos.OperatingSystem> osInfo = new List<Welvivia.Infos.OperatingSystem>();
             os= dt.Rows[0]["os"].ToString();
             // os holds ids separated by pipes, so "3|7" looks up 3, then 7. An empty or
             // non-numeric part makes Convert.ToInt64 throw a FormatException.
@@ -69,7 +69,7 @@ namespace Welvivia.Providers.ActionProviders
             for (int j=0; j < osArray.Length; j++)
             {
                 id = Convert.ToInt64(osArray[j]);
-                SelectResponse<Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(sRequest, id);
+                SelectResponse<Welvivia.Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(sRequest, id);
                 // The first failed lookup ends the action before the update, so osobj is never
                 // written with only some of the systems.
                 if (osObj.Status == ResponseStatus.Error)

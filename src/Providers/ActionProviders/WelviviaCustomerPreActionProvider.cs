@@ -1,23 +1,17 @@
 using Bizgaze.CRM.Companies.Managers;
-using Bizgaze.CRM.Contacts.Properties;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using Unibase.Core;
-using Unibase.Data.Entity;
 using Unibase.Data.Expressions;
 using Unibase.Data.Sql;
 using Unibase.Dependency;
-using Unibase.Json;
 using Unibase.Platform.Data;
 using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Objects;
-using Unibase.Ext;
 using System.Linq;
-using Unibase.Data.Sql.Meta;
 using Unibase.Platform.Forms.Managers;
 
 namespace WelviVia.Providers.ActionProviders
