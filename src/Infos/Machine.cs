@@ -173,6 +173,7 @@ namespace Welvivia.Infos
 				"ser.hostname",
 				"con.contactname", 
 				"stage.stagename",
+				"stage.isactive",
 				"ip.privateip",
 				"ip.gatewayip as privategatewayip",
 				"ss.refstatusid",

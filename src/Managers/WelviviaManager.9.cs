@@ -42,7 +42,7 @@ namespace Welvivia.Managers
 {
     partial class WelviviaManager : BaseManager, IWelviviaManager
     {
-        [SelectMethod(ApiName = "To Get Wallets", AppName = "hireserver", Description = "To get wallets", MethodName = "getwalletsbycontactid", ModuleName = "machines", PackageName = "welvivia", UniqueName = "bizgaze_welvivia_servers_wallets_getwallets")]
+        [SelectMethod(ApiName = "To Get Wallets", AppName = "hireserver", Description = "To get wallets", MethodName = "getwalletsbycontactid", ModuleName = "machines", PackageName = "welvivia", UniqueName = "bizgaze_welvivia_servers_wallets_getwallets", ParamName1 = "contactid")]
         public async Task<SelectResponse<Object>> GetWalletsByContactIdAsync(SelectRequest sRequest, long ContactId)
         {
             if (ContactId == 0)
@@ -55,7 +55,7 @@ namespace Welvivia.Managers
             return SelectResponse<Object>.CreateSuccessResponse("Success", JsonConvert.SerializeObject(response), response.Result.Count);
         }
 
-        [SelectMethod(ApiName = "To Get Wallet Payouts", AppName = "hireserver", Description = "To get wallet payouts", MethodName = "getwalletpayoutsbywalletid", ModuleName = "machines", PackageName = "welvivia", UniqueName = "bizgaze_welvivia_servers_wallets_getwalletpayouts")]
+        [SelectMethod(ApiName = "To Get Wallet Payouts", AppName = "hireserver", Description = "To get wallet payouts", MethodName = "getwalletpayoutsbywalletid", ModuleName = "machines", PackageName = "welvivia", UniqueName = "bizgaze_welvivia_servers_wallets_getwalletpayouts", ParamName1 = "walletid")]
         public async Task<SelectResponse<Object>> GetWalletPayoutsByWalletIdAsync(SelectRequest sRequest, long WalletId)
         {
             if (WalletId == 0)

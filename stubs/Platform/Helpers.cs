@@ -48,9 +48,12 @@ namespace Unibase.Core.Helpers
     {
         public static string Root => Unibase.Configurations.ConfigurationRegistry.Configuration["Files:Root"] ?? ".";
 
+        /// <summary>A path under the working folder (the host's content root) taken as under Root instead.</summary>
+        public static string Under(string path) => Path.Combine(Root, Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.GetFullPath(path)));
+
         public Unibase.Helpers.FileHelper.Infos.File GetFileInfo(string path)
         {
-            var bytes = System.IO.File.ReadAllBytes(path);
+            var bytes = System.IO.File.ReadAllBytes(Under(path));
             return new Unibase.Helpers.FileHelper.Infos.File { FileName = Path.GetFileNameWithoutExtension(path), FileType = Path.GetExtension(path).TrimStart('.'), FileData = Convert.ToBase64String(bytes), ByteData = bytes };
         }
 
@@ -68,6 +71,7 @@ namespace Unibase.Core.Helpers
         /// <summary>Writes the table as a CSV file in the folder and returns the file's name.</summary>
         public static string DataTabletoCsv(string folder, DataTable table)
         {
+            folder = LocalFileHelper.Under(folder);
             Directory.CreateDirectory(folder);
             var name = "data.csv";
             string Cell(object v) { var s = v is DBNull ? "" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); return s.IndexOfAny(new[] { ',', '"', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s; }

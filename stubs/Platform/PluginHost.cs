@@ -68,7 +68,8 @@ namespace Unibase.Platform.Host
                 UserId = long.Parse(section["UserId"] ?? "1"),
                 Name = section["Name"],
                 UnibaseId = section["UnibaseId"],
-                IsAdmin = bool.Parse(section["IsAdmin"] ?? "false")
+                IsAdmin = bool.Parse(section["IsAdmin"] ?? "false"),
+                Settings = section.GetSection("Settings").GetChildren().ToDictionary(s => s.Key, s => new Setting { SettingValue = s.Value })
             };
         }
 

@@ -74,6 +74,12 @@ insert into unibasecmn_users (userid, username) values (1, 'admin');
 select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','installedappid'), ('unibase_stagestatus','stagestatusid'), ('unibase_stages','stageid'),
   ('unibase_currency','currencyid'), ('unibasecmn_users','userid')) v(t, c);
 -- issue 4: catalogue, prices, look-ups
+alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0, add column if not exists statusid int not null default 1;
+alter table bizgazetransact_items add column if not exists taxgroupid bigint not null default 0;
+create table if not exists bizgazetransact_taxgroups (taxgroupid bigserial primary key, taxgroupname text);
+create table if not exists bizgazetransact_taxes (taxid bigserial primary key, taxgroupid bigint not null default 0, displaytext text, rate numeric(18,2) not null default 0);
+create table if not exists bizgazetransact_walletpayouts (walletpayoutid bigserial primary key, walletid bigint not null default 0, payoutvalue numeric(18,2) not null default 0,
+  requesttype int not null default 0, description text, payoutdate timestamp default timezone('utc', now()));
 -- issue 5: orders, payments, wallets, invoices
 -- issue 6: machine lifecycle
 -- issue 7: backups, firewall groups, thresholds
