@@ -49,7 +49,11 @@ namespace Unibase.Core.Helpers
         public static string Root => Unibase.Configurations.ConfigurationRegistry.Configuration["Files:Root"] ?? ".";
 
         /// <summary>A path under the working folder (the host's content root) taken as under Root instead.</summary>
-        public static string Under(string path) => Path.Combine(Root, Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.GetFullPath(path)));
+        public static string Under(string path)
+        {
+            var relative = Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.GetFullPath(path));
+            return relative.StartsWith("..") || Path.IsPathRooted(relative) ? path : Path.Combine(Root, relative);
+        }
 
         public Unibase.Helpers.FileHelper.Infos.File GetFileInfo(string path)
         {

@@ -234,7 +234,7 @@ namespace Bizgaze.Transact.Taxes.Managers
             return SelectResponse<List<Tax>>.CreateSuccessResponse("Success", t, t.Count);
         }
 
-        /// <summary>The item's tax group; within the branch's state when the address is in it, else across states.</summary>
+        /// <summary>The item's tax group (one per item here, whatever the branch and address).</summary>
         public async Task<SelectResponse<TaxGroup>> GetTaxGroupAsync(SelectRequest request, InvoiceApplyType applyType, long itemId, long branchId, long contactAddressId)
         {
             var g = Db.Map<TaxGroup>(await Db.TableAsync(request.Transaction,
