@@ -78,4 +78,25 @@ select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','i
 -- issue 6: machine lifecycle
 -- issue 7: backups, firewall groups, thresholds
 -- issue 8: form action providers
+insert into unibase_forms (formid, uniquename, tablename, pkcolumn) values (801, 'Bizgaze_WelviVia_Servers_IPPool_App_IPPool_CreateForm', 'bizgazewelvivia_ippool', 'ippoolid'),
+  (802, 'Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm', 'bizgazewelvivia_marketplace', 'marketplaceid'),
+  (803, 'Bizgaze_Extension_Transact_InwardDc_App_InwardDc_CreateForm', 'bizgazetransact_dcs', 'dcid'),
+  (804, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'bizgazecrm_contacts', 'contactid');
+insert into unibase_formactions (formactionid, formuniquename, providerclass, actiontype) values
+  (801, 'Bizgaze_WelviVia_Servers_IPPool_App_IPPool_CreateForm', 'WelviVia.Providers.ActionProviders.IPPoolPreActionProvider', 1),
+  (802, 'Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm', 'WelviVia.Providers.ActionProviders.MarketPlacePostActionProvider', 2),
+  (803, 'Bizgaze_Extension_Transact_InwardDc_App_InwardDc_CreateForm', 'WelviVia.Providers.ActionProviders.GenerateSerialNumbersPostActionProvider', 2),
+  (804, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'WelviVia.Providers.ActionProviders.WelviviaCustomerPreActionProvider', 1),
+  (805, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'WelviVia.Providers.ActionProviders.WelviviaCustomerPostActionProvider', 2);
+alter table bizgazetransact_dcitems add column if not exists packs numeric not null default 0, add column if not exists in_deliveredqty numeric not null default 0;
+alter table bizgazetransact_items add column if not exists sku text, add column if not exists enableserialno boolean not null default false,
+  add column if not exists seriestypeid int not null default 0, add column if not exists snoseriesid bigint not null default 0;
+alter table bizgazetransact_stocks add column if not exists itemid bigint not null default 0, add column if not exists stockstatusid int not null default 0,
+  add column if not exists stocktypeid int not null default 0, add column if not exists quantity numeric not null default 0, add column if not exists stageid bigint not null default 0;
+create sequence if not exists bizgazecrm_contacts_contactid_seq start 800000;
+alter table bizgazecrm_contacts alter column contactid set default nextval('bizgazecrm_contacts_contactid_seq'), add column if not exists branchid bigint not null default 0;
+alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0, add column if not exists statusid int not null default 1;
+create table if not exists unibase_followers (followerid bigserial primary key, followid bigint not null default 0, userid bigint not null default 0);
+create table if not exists bizgazetransact_pricecoderules (pricecoderuleid bigserial primary key, lobid bigint not null default 0, pricecodeid bigint not null default 0);
+create table if not exists bizgazetransact_contactpricecodes (contactid bigint not null default 0, lobid bigint not null default 0, pricecodeid bigint not null default 0);
 -- issue 9: billing profiles, tickets, support

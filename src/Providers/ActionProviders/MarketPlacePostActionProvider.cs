@@ -69,7 +69,7 @@ namespace WelviVia.Providers.ActionProviders
             for (int j=0; j < osArray.Length; j++)
             {
                 id = Convert.ToInt64(osArray[j]);
-                SelectResponse<Welvivia.Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(sRequest, id);
+                SelectResponse<Welvivia.Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(SelectRequest.FromRequest(request), id);
                 // The first failed lookup ends the action before the update, so osobj is never
                 // written with only some of the systems.
                 if (osObj.Status == ResponseStatus.Error)
