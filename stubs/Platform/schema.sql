@@ -101,7 +101,6 @@ alter table bizgazetransact_stocks add column if not exists itemid bigint not nu
   add column if not exists stocktypeid int not null default 0, add column if not exists quantity numeric not null default 0, add column if not exists stageid bigint not null default 0;
 create sequence if not exists bizgazecrm_contacts_contactid_seq start 800000;
 alter table bizgazecrm_contacts alter column contactid set default nextval('bizgazecrm_contacts_contactid_seq'), add column if not exists branchid bigint not null default 0;
-alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0, add column if not exists statusid int not null default 1;
 create table if not exists unibase_followers (followerid bigserial primary key, followid bigint not null default 0, userid bigint not null default 0);
 create table if not exists bizgazetransact_pricecoderules (pricecoderuleid bigserial primary key, lobid bigint not null default 0, pricecodeid bigint not null default 0);
 create table if not exists bizgazetransact_contactpricecodes (contactid bigint not null default 0, lobid bigint not null default 0, pricecodeid bigint not null default 0);
