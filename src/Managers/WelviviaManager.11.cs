@@ -326,7 +326,7 @@ namespace Welvivia.Managers
             IDictionary<string, dynamic> updateService = new ExpandoObject();
             updateService["vmid"] = machineInfo.Result.VMID.ToString();
             updateService["storage"] = "backup";
-            var clusterInfo = await GetClusterByMachineIdAsync(sRequest, MachineId);
+            var clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
             if (clusterInfo == null || clusterInfo.Result == null)
             {
                 return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");

@@ -31,14 +31,14 @@ namespace Welvivia.Managers
         [ActionMethod(ApiName = "CreateMachineBackups", AppName = "hireserver", Description = "To Backup Machines", UniqueName = "bizgaze_welvivia_servers_createmachinebackups", MethodName = "createmachinebackups", ModuleName = "machines", PackageName = "welvivia")]
         public async Task<ActionResponse> CreateMachineBackups(ActionRequest aRequest)
         {
-            // The same request object is reused for every query below, so the filters set on it
-            // carry forward to later lookups.
+            // The same request object is reused for the queries below; the machine filter is
+            // replaced before the backup records are read.
             SelectRequest sRequest = SelectRequest.FromRequest(aRequest);
             // Branches are fetched before the machine filter is applied, so that filter does not
             // restrict this branch lookup.
             SelectResponse<List<Branch>> locations = await _companyManager.GetBranchesAsync(sRequest);
-            // Only machines with backup enabled and a status outside 10 and 12 are selected. This
-            // filter stays on the request and also shapes the backup-record query further down.
+            // Only machines with backup enabled and a status outside 10 and 12 are selected. The
+            // backup-record query further down is limited to these machines.
             sRequest.Filter(!Exp.In("refstatusid", new long[] { 10, 12 }) &
                             Exp.Eq(Machine.Property.IsBackupEnabled.ToString(), true));
             SelectResponse<List<Machine>> machineList = await GetMachinesAsync(sRequest);
@@ -52,7 +52,7 @@ namespace Welvivia.Managers
             var machineIds = machineList.Result.Select(m => m.MachineId).ToArray();
             // Clusters are fetched once for all selected machines. Each machine and each backup
             // record is then matched to its cluster by ServerId.
-            List<Cluster> clusterInfo = await GetClustersByMachineIdsAsync(sRequest, machineIds);
+            List<Cluster> clusterInfo = await GetClustersByMachineIdsAsync(SelectRequest.FromRequest(aRequest), machineIds);
             if (clusterInfo == null)
             {
                 return ActionResponse.CreateErrorResponse("404", "No clusters found");
@@ -149,7 +149,7 @@ namespace Welvivia.Managers
 
 
 
-                                SelectResponse<Form> form = await _formManager.GetFormAsync(sRequest, "Bizgaze_WelviVia_Servers_MachinesBackup_App_MachinesBackup_CreateForm");
+                                SelectResponse<Form> form = await _formManager.GetFormAsync(sRequest, "Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups_CreateForm");
                                 if (form.Status == ResponseStatus.Failure)
                                 {
                                     return ActionResponse.CreateErrorResponse("404", "machines backup form doesnot exist");
@@ -164,7 +164,7 @@ namespace Welvivia.Managers
                                 // The backup name is the machine name, an underscore, and a
                                 // 12-digit UTC stamp in day, month, four-digit year, hour, minute
                                 // order.
-                                formParams.Add("backupname", lMachines[j].MachineName + "_" + DateTime.UtcNow.ToString("ddMMyyyyHHmm"));
+                                formParams.Add("backupfilename", lMachines[j].MachineName + "_" + DateTime.UtcNow.ToString("ddMMyyyyHHmm"));
 
                                 ActionResponse formRes = await _formManager.SaveDynamicFormAsync(aRequest, form.Result.FormId, formParams as ExpandoObject, null, 0, true);
                                 if (formRes.Status == ResponseStatus.Failure)
@@ -181,6 +181,7 @@ namespace Welvivia.Managers
             }
             // This phase goes through every backup record the request returns, including records
             // saved in earlier runs, not only those created above.
+            sRequest.Filter(Exp.In(MachineBackup.Property.MachineId.ToString(), machineIds));
             SelectResponse<List<MachineBackup>> machineBackups = await GetListAsync<MachineBackup>(sRequest);
             ExecuteService executeParamsForTask = new ExecuteService();
             ExecuteService executeParamsForTaskLog = new ExecuteService();

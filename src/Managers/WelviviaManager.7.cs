@@ -303,7 +303,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", "Machine info does not exists");
             }
-            var clusterInfo = await GetClusterByMachineIdAsync(sRequest,MachineId);
+            var clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request),MachineId);
             if(clusterInfo==null || clusterInfo.Result==null)
             {
                 return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");

@@ -125,7 +125,9 @@ namespace Unibase.Platform.Forms.Managers
                 foreach (var post in await ProvidersAsync(request, form, ActionProviderType.POST))
                 {
                     var doc = new DocParameter { DocType = form.TableName, Parameters = new Dictionary<string, object>(row) };
-                    var requestObject = new Dictionary<string, object> { ["RequestObj"] = obj, ["DocParameters"] = new List<DocParameter> { doc } };
+                    IDictionary<string, object> requestObject = new ExpandoObject();
+                    requestObject["RequestObj"] = obj;
+                    requestObject["DocParameters"] = new List<DocParameter> { doc };
                     var res = await post.ExecuteAsync(request, new FormActionProviderObject { RequestObject = requestObject, DocParametersList = new List<DocParameter> { doc }, DefaultPKValue = id, IdValue = id });
                     if (res.Status != ResponseStatus.Success)
                         return ActionResponse.CreateErrorResponse(res.Code, res.Message);
@@ -136,6 +138,7 @@ namespace Unibase.Platform.Forms.Managers
 
         /// <summary>JSON values (arrays, objects) are stored as their text.</summary>
         private static object Scalar(object value) =>
+            value is System.Text.Json.JsonElement e ? (e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : e.ValueKind == System.Text.Json.JsonValueKind.Null ? null : e.GetRawText()) :
             value is string || value is null || value.GetType().IsPrimitive || value is decimal || value is DateTime ? value : Newtonsoft.Json.JsonConvert.SerializeObject(value);
     }
 }

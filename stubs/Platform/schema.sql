@@ -77,5 +77,14 @@ select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','i
 -- issue 5: orders, payments, wallets, invoices
 -- issue 6: machine lifecycle
 -- issue 7: backups, firewall groups, thresholds
+alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0;
+alter table bizgazecrm_branches add column if not exists statusid int not null default 1;
+insert into unibase_apps (appkeyid, uniquename, apptitle, tablename) values (0, 'Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups', 'Machines Backups', 'bizgazewelvivia_machinebackups'),
+  (0, 'Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups', 'Firewall Groups', 'bizgazewelvivia_firewallgroups');
+insert into unibase_series (installedappid, prefix) select installedappid, 'MB' from unibase_apps where uniquename = 'Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups';
+insert into unibase_forms (uniquename, tablename, pkcolumn, installedappid) select a.uniquename || '_CreateForm', a.tablename, f.pk, a.installedappid from unibase_apps a
+  join (values ('Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups', 'machinebackupid'), ('Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups', 'firewallgroupid')) f(app, pk) on f.app = a.uniquename;
+insert into unibase_forms (uniquename, tablename, pkcolumn, installedappid) values ('Bizgaze_WelviVia_Servers_Machines_App_Notifications_CreateForm', 'bizgazewelvivia_notificationthresholds', 'notificationthresholdid', 1);
+insert into unibase_formactions (formuniquename, providerclass, actiontype) values ('Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups_CreateForm', 'WelviVia.Providers.ActionProviders.FirewallGroupsPostActionProvider', 2);
 -- issue 8: form action providers
 -- issue 9: billing profiles, tickets, support

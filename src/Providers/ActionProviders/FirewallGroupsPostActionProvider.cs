@@ -225,7 +225,7 @@ namespace WelviVia.Providers.ActionProviders
                                             DependencyConfig.Resolve<IWelviviaManager>();
                                             var updateNat = await WelviviaManager.UpdateFirewallNatAsync(
                                                 selectRequest, ipAddress, apiToken,
-                                                tracker);
+                                                (long)tracker);
                                             // If the tracker lookup returns no result, the whole
                                             // action fails. Rules and machines handled earlier in
                                             // this run have already been changed on the firewall

@@ -18,6 +18,8 @@ namespace Unibase.Platform.Services
                 case "proxmoxdc_updatebackupjob":
                 case "proxmoxdc_gettasklog":
                     return await BackupAsync(request, code, service);
+                case "proxmoxdc_gettaskstatusbyupid": // issue 7's stand-in until the VM-task one answers it
+                    return await BackupTaskStatusAsync(request, service);
             }
             return ActionResponse.CreateErrorResponse("404", "No service " + code);
         }

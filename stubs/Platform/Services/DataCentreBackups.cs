@@ -1,6 +1,11 @@
 // Stand-in for the data-centre VM API's backups (proxmoxdc_* backup codes): backup jobs, archives and
-// the logs of backup tasks.
+// the logs of backup tasks. Jobs are rows "dc.backupjob" (key location/id, state {id, vmid}), archives
+// "dc.archive" (key location/node/file), tasks "dc.task" (key upid, state {status, exitstatus, log}).
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Unibase.Platform.Data;
 using Unibase.Platform.Integrations.Requests;
 
@@ -10,7 +15,61 @@ namespace Unibase.Platform.Services
     {
         private static async Task<ActionResponse> BackupAsync(ActionRequest request, string code, ExecuteService service)
         {
+            var p = BackupOptions(service);
+            var body = service.PayLoad == null ? new JObject() : JObject.FromObject(service.PayLoad);
+            string location = p.GetValueOrDefault("location"), node = p.GetValueOrDefault("node");
+            switch (code)
+            {
+                case "proxmoxdc_getbackupjobs":
+                    var jobs = (await ServiceState.ListAsync(request, "dc.backupjob")).Where(j => j.Key.StartsWith(location + "/")).Select(j => j.State);
+                    return ServiceState.Answer(new { data = jobs });
+                case "proxmoxdc_updatebackupjob":
+                    var job = await ServiceState.GetAsync(request, "dc.backupjob", location + "/" + p["id"]);
+                    if (job == null)
+                        return ActionResponse.CreateErrorResponse("404", "No backup job " + p["id"]);
+                    job["vmid"] = string.Join(",", ((string)body["vmid"]).Split(',').Where(v => v != "").Distinct());
+                    await ServiceState.SetAsync(request, "dc.backupjob", location + "/" + p["id"], job);
+                    return ServiceState.Answer(new { data = (object)null });
+                case "proxmoxdc_createbackup":
+                    var vmid = (string)body["vmid"];
+                    var now = DateTime.UtcNow;
+                    var upid = $"UPID:{node}:{Guid.NewGuid():N}:vzdump:{vmid}:root@pam:";
+                    var file = $"vzdump-qemu-{vmid}-{now:yyyy_MM_dd-HH_mm_ss}.vma.zst";
+                    var log = new[] { $"starting new backup job: vzdump {vmid} --storage {body["storage"]} --node {node}", $"Starting Backup of VM {vmid} (qemu)",
+                        $"Backup started at {now:yyyy-MM-dd HH:mm:ss}", "status = running", $"VM Name: vm{vmid}", $"include disk 'scsi0' 'local-lvm:vm-{vmid}-disk-0'",
+                        "backup mode: snapshot", "ionice priority: 7", $"creating vzdump archive '/mnt/{body["storage"]}/dump/{file}'",
+                        $"Finished Backup of VM {vmid}", "Backup job finished successfully" }.Select(l => "INFO: " + l);
+                    var task = new JObject { ["upid"] = upid, ["node"] = node, ["type"] = "vzdump", ["id"] = vmid, ["status"] = "stopped", ["exitstatus"] = "OK", ["log"] = new JArray(log) };
+                    await ServiceState.SetAsync(request, "dc.task", upid, task);
+                    await ServiceState.SetAsync(request, "dc.archive", $"{location}/{node}/{file}", new JObject { ["volid"] = $"{body["storage"]}:backup/{file}", ["vmid"] = vmid });
+                    return ServiceState.Answer(new JObject(task.Properties().Where(t => t.Name != "log")));
+                case "proxmoxdc_gettasklog":
+                    var logged = await ServiceState.GetAsync(request, "dc.task", p["upid"]);
+                    if (logged == null)
+                        return ActionResponse.CreateErrorResponse("404", "No task " + p["upid"]);
+                    return ServiceState.Answer(new { data = logged["log"].Select((t, i) => new { n = i + 1, t = (string)t }) });
+                case "proxmoxdc_deletebackup":
+                    var key = $"{location}/{node}/{p["volume"]}";
+                    if (await ServiceState.GetAsync(request, "dc.archive", key) == null)
+                        return ActionResponse.CreateErrorResponse("404", "No backup " + p["volume"]);
+                    await ServiceState.DeleteAsync(request, "dc.archive", key);
+                    return ServiceState.Answer(new { data = (object)null });
+            }
             return ActionResponse.CreateErrorResponse("404", "No service " + code);
+        }
+
+        private static Dictionary<string, string> BackupOptions(ExecuteService service) =>
+            (service.SetOptions?.Parameters ?? service.GetOptions?.Parameters ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key, kv => Convert.ToString(kv.Value));
+
+        /// <summary>proxmoxdc_gettaskstatusbyupid for the backup tasks, until the VM-task stand-in answers it.</summary>
+        private static async Task<ActionResponse> BackupTaskStatusAsync(ActionRequest request, ExecuteService service)
+        {
+            var upid = BackupOptions(service)["data"];
+            var status = await ServiceState.GetAsync(request, "dc.task", upid);
+            if (status == null)
+                return ActionResponse.CreateErrorResponse("404", "No task " + upid);
+            status.Remove("log");
+            return ServiceState.Answer(status);
         }
     }
 }
