@@ -136,7 +136,7 @@ namespace Unibase.Platform.Forms.Managers
             return ActionResponse.CreateSuccessResponse("Success", id);
         }
 
-        /// <summary>JSON values (arrays, objects) are stored as their text.</summary>
+        /// <summary>JSON values (arrays, objects, System.Text.Json elements) are stored as their text.</summary>
         private static object Scalar(object value) =>
             value is System.Text.Json.JsonElement e ? (e.ValueKind == System.Text.Json.JsonValueKind.String ? e.GetString() : e.ValueKind == System.Text.Json.JsonValueKind.Null ? null : e.GetRawText()) :
             value is string || value is null || value.GetType().IsPrimitive || value is decimal || value is DateTime ? value : Newtonsoft.Json.JsonConvert.SerializeObject(value);

@@ -18,7 +18,7 @@ namespace Unibase.Platform.Services
                 case "proxmoxdc_updatebackupjob":
                 case "proxmoxdc_gettasklog":
                     return await BackupAsync(request, code, service);
-                case "proxmoxdc_gettaskstatusbyupid": // issue 7's stand-in until the VM-task one answers it
+                case "proxmoxdc_gettaskstatusbyupid": // backup tasks, in DataCentreBackups.cs
                     return await BackupTaskStatusAsync(request, service);
             }
             return ActionResponse.CreateErrorResponse("404", "No service " + code);
