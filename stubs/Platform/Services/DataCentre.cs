@@ -18,6 +18,8 @@ namespace Unibase.Platform.Services
                 case "proxmoxdc_updatebackupjob":
                 case "proxmoxdc_gettasklog":
                     return await BackupAsync(request, code, service);
+                case "proxmoxdc_gettaskstatusbyupid": // backup tasks, in DataCentreBackups.cs
+                    return await BackupTaskStatusAsync(request, service);
             }
             return ActionResponse.CreateErrorResponse("404", "No service " + code);
         }
