@@ -83,8 +83,6 @@ create table if not exists bizgazetransact_walletpayouts (walletpayoutid bigseri
 -- issue 5: orders, payments, wallets, invoices
 -- issue 6: machine lifecycle
 -- issue 7: backups, firewall groups, thresholds
-alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0;
-alter table bizgazecrm_branches add column if not exists statusid int not null default 1;
 insert into unibase_apps (appkeyid, uniquename, apptitle, tablename) values (0, 'Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups', 'Machines Backups', 'bizgazewelvivia_machinebackups'),
   (0, 'Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups', 'Firewall Groups', 'bizgazewelvivia_firewallgroups');
 insert into unibase_series (installedappid, prefix) select installedappid, 'MB' from unibase_apps where uniquename = 'Bizgaze_WelviVia_Servers_MachinesBackups_App_MachinesBackups';
