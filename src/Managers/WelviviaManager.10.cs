@@ -33,7 +33,7 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", "Machine info doesn't exists");
                 }
 
-                SelectResponse<OperatingSystem> osInfo = await GetOperatingSystemAsync(sRequest, OsId);
+                SelectResponse<OperatingSystem> osInfo = await GetOperatingSystemAsync(SelectRequest.FromRequest(request), OsId);
                 if (osInfo.Result == null)
                 {
                     return ActionResponse.CreateErrorResponse("404", "Can not find operating system info");
@@ -86,7 +86,7 @@ namespace Welvivia.Managers
 
                 // Checked only after the machine actions have run, so a machine without a cluster
                 // has already gone through actions 6 and 10 when this error is returned.
-                SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(sRequest, MachineId);
+                SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
                 if (clusterInfo == null || clusterInfo.Result == null)
                 {
                     return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");

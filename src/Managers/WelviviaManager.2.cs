@@ -187,7 +187,7 @@ namespace Welvivia.Managers
                 return ActionResponse<Machine>.CreateErrorResponse("404", "Machine not found");
             }
 
-            SelectResponse<Infos.OperatingSystem> osInfo = await GetOperatingSystemAsync(sRequest, machineInfo.Result.OsId);
+            SelectResponse<Infos.OperatingSystem> osInfo = await GetOperatingSystemAsync(SelectRequest.FromRequest(request), machineInfo.Result.OsId);
 
             if(osInfo.Result == null)
             {
@@ -236,7 +236,7 @@ namespace Welvivia.Managers
             }
             // The cluster is found through the machine's server and branch, and its id is sent as
             // the "location" option for both integration calls.
-            SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(sRequest, MachineId);
+            SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
             if (clusterInfo == null || clusterInfo.Result == null)
             {
                 return ActionResponse<Machine>.CreateErrorResponse("404", "No cluster selected in server of current machine");

@@ -44,7 +44,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
     public async Task<ActionResponse> UpdateMachineDescriptionAsync(ActionRequest aRequest, ExpandoObject Obj)
     {
         IDictionary<string, object> request = Obj;
-        var MachineId = Convert.ToInt64(request["machineId"].ToString());
+        var MachineId = Convert.ToInt64(request["machineid"].ToString());
         var UserId = Convert.ToInt64(request["userid"].ToString());
         var description = request["description"].ToString();
         var isBackupEnabled = Convert.ToBoolean(request["isbackupenabled"].ToString());

@@ -73,7 +73,7 @@ namespace Welvivia.Managers
                 {
                     if (machineInfo.Result.StageName != MachineStatus.Delete.ToString())
                     {
-                        var serverInfo = await GetServerByServerIdAsync(sRequest, machineInfo.Result.ServerId);
+                        var serverInfo = await GetServerByServerIdAsync(SelectRequest.FromRequest(request), machineInfo.Result.ServerId);
                         if (serverInfo.Result == null)
                         {
                             if (reqTran.StartedLocal)

@@ -105,7 +105,7 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", UpdateStageResult.Message);
                 }
             }
-            var clusterInfo = await GetClusterByMachineIdAsync(sRequest,MachineId);
+            var clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(aRequest),MachineId);
             if(clusterInfo == null || clusterInfo.Result == null) {
 
                 return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");

@@ -76,6 +76,19 @@ select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','i
 -- issue 4: catalogue, prices, look-ups
 -- issue 5: orders, payments, wallets, invoices
 -- issue 6: machine lifecycle
+insert into unibase_forms (uniquename, tablename, pkcolumn, installedappid) values ('Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm', 'bizgazewelvivia_machines', 'machineid', 1);
+insert into unibase_formactions (formuniquename, providerclass, actiontype) values
+  ('Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm', 'WelviVia.Providers.ActionProviders.MachinePreActionProvider', 1),
+  ('Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm', 'WelviVia.Providers.ActionProviders.MachinePostActionProvider', 2);
+insert into unibase_series (installedappid, appkeyid, prefix, nextnumber) values (1, 1, '', 5001);
+insert into unibase_apps (appkeyid, uniquename, apptitle, tablename) values (2, 'Bizgaze_WelviVia_Servers_Servers_App_Servers', 'Servers', 'bizgazewelvivia_servers');
+with s as (insert into unibase_stagestatus (refstatusid, stagestatusname) select n, s from unnest(array['Start','Stop','Reboot','Critical','Delete','Create','Configure','Online','Offline'])
+  with ordinality as t(s, n) returning stagestatusid, stagestatusname)
+insert into unibase_stages (stagestatusid, stagename, installedappid) select s.stagestatusid, s.stagestatusname, a.installedappid from s, unibase_apps a
+  where a.uniquename = 'Bizgaze_WelviVia_Servers_Servers_App_Servers';
+create table if not exists bizgazetransact_walletpayoutrequests (payoutrequestid bigserial primary key, contactid bigint not null default 0, walletid bigint not null default 0,
+  redeemvalue numeric(18,2) not null default 0, walletvalue numeric(18,2) not null default 0, requesttype int not null default 0, paymentamount numeric(18,2) not null default 0,
+  description text, payoutrequestdate timestamp);
 -- issue 7: backups, firewall groups, thresholds
 -- issue 8: form action providers
 -- issue 9: billing profiles, tickets, support

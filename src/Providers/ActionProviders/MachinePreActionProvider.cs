@@ -82,11 +82,10 @@ namespace WelviVia.Providers.ActionProviders
                 if (ipPoolId == 0 || publicIpId == 0)
                     return ActionResponse<FormActionResponse>.CreateErrorResponse("0", "Public or private ip id can't be zero");
             } else {
-                // These filters stay on sRequest, so every later lookup that reuses it, including
-                // the public IP pick, the OS lookup and the series lookup, runs with the branch
-                // and status filters applied.
+                // These filters stay on sRequest for the IP picks only; the later lookups each
+                // take a request of their own.
                 sRequest.Filter(Exp.Eq(IPPool.Property.BranchId.ToString(), branchId));
-                sRequest.Filter(Exp.Eq(IPPool.Property.IpStatus.ToString(), 5));
+                sRequest.Filter(sRequest.Filter() & Exp.Eq(IPPool.Property.IpStatus.ToString(), 5));
                 var privateIpInfo = await welviviaManager.PickAvailableIPAsync(sRequest);
                 if (privateIpInfo.Status == ResponseStatus.Error || privateIpInfo.Result == null) {
                     // On failure a linked order is moved to stage 1 before returning; the stage
@@ -111,7 +110,7 @@ namespace WelviVia.Providers.ActionProviders
                 dictObj["publicipid"] = publicIpInfo.Result.PublicIpId;
             }
 
-            var osInfo = await welviviaManager.GetOperatingSystemAsync(sRequest, osId);
+            var osInfo = await welviviaManager.GetOperatingSystemAsync(SelectRequest.FromRequest(request), osId);
             // The OS file name is required because it is passed as the archive to restore on the
             // cluster node.
             if (osInfo.Result == null) {
@@ -137,7 +136,7 @@ namespace WelviVia.Providers.ActionProviders
             }
             var vmId = Convert.ToInt64(generatedSeries.Result.SeriesCode);
             dictObj["vmid"] = vmId;
-            var serverInfo = await welviviaManager.GetServerByServerIdAsync(sRequest, serverId);
+            var serverInfo = await welviviaManager.GetServerByServerIdAsync(SelectRequest.FromRequest(request), serverId);
             if (seriesInfo.Status == ResponseStatus.Error)
                 return ActionResponse<FormActionResponse>.CreateErrorResponse("0", seriesInfo.Message);
             // Storage selection and restore run only when creating (no primary key yet); updates
@@ -163,7 +162,7 @@ namespace WelviVia.Providers.ActionProviders
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("0", "No storage available in server : " + serverInfo.Result.ServerName);
                     }
                     dictObj["storageid"] = Convert.ToInt64(dt.Rows[0]["storageid"]);
-                    var clusterInfo = await welviviaManager.GetClusterByServerIdAsync(sRequest, serverId);
+                    var clusterInfo = await welviviaManager.GetClusterByServerIdAsync(SelectRequest.FromRequest(request), serverId);
                     if (clusterInfo == null || clusterInfo.Result == null)
                     {
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("404", "No cluster selected in server of current machine");
