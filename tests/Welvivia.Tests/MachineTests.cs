@@ -151,14 +151,8 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
             Assert.Equal("MachineStarted successfully", res.Result);
             Assert.Equal("running", Vm(66));
             Assert.Equal(4, Stage(id));
-            var audits = (ActionResponse)await DependencyConfig().ExecuteRequestByServiceCodeAsync(new ActionRequest(), "audits_getaudits",
-                new Unibase.Platform.Integrations.Requests.ExecuteService { PayLoad = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(
-                    "{\"refguid\":\"" + Host.Sql("select versionguid from bizgazewelvivia_machines where machineid = @m", ("m", id)) + "\"}") });
-            Assert.Contains("Stage changed to PreStart", (string)audits.Result);
+            Assert.Equal(1L, Host.Sql("select count(*) from unibase_audits a join bizgazewelvivia_machines m on m.versionguid = a.refguid where m.machineid = @m and a.message = 'Stage changed to PreStart'", ("m", id)));
         }
-
-        private static Unibase.Platform.Integrations.Managers.IIntegratorManager DependencyConfig() =>
-            Unibase.Dependency.DependencyConfig.Resolve<Unibase.Platform.Integrations.Managers.IIntegratorManager>();
 
         [Fact]
         public async Task MachineActionRefusesADeletedMachine()
@@ -173,11 +167,22 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
         public async Task BareMetalActionsPowersTheServerOffThroughItsBmc()
         {
             var id = Machine(68, 4, "", 2);
-            Host.Sql("update bizgazewelvivia_machines set serverid = (select serverid from bizgazewelvivia_servers where hostname = 'pve6-68') where machineid = @m", ("m", id));
             var res = await Act("baremetalactions", id, ("statusid", "6"), ("isreinstall", "false"));
             Assert.Equal("MachineStoped successfully", res.Result);
             Assert.Equal("Off", Host.Sql("select state->>'Power' from stub_outsideservice where kind = 'bmc' and key = 'ilo6-68'"));
             Assert.Equal(6, Stage(id));
+        }
+
+        [Fact]
+        public async Task MountIsoPowersOffMountsTheImageBootsFromItAndPowersOn()
+        {
+            var id = Machine(86, 1, "", 2);
+            var manager = Unibase.Dependency.DependencyConfig.Resolve<Welvivia.Managers.IWelviviaManager>();
+            var os = Convert.ToInt64(Host.Sql("select operatingsystemid from bizgazewelvivia_operatingsystems where operatingsystemname = 'os6-86'"));
+            var res = await manager.MountIsoAsync(new ActionRequest { Identity = PluginHost.Identity() }, os, "ilo6-86", id);
+            Assert.Equal("ISO mounted Succesfully", res.Result);
+            Assert.Equal("On|os6-86.vma|Cd", Host.Sql("select concat_ws('|', state->>'Power', state->>'Image', state#>>'{Boot,BootSourceOverrideTarget}') from stub_outsideservice where kind = 'bmc' and key = 'ilo6-86'"));
+            Assert.Equal(4, Stage(id));
         }
 
         [Fact]
@@ -188,9 +193,13 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
         }
 
         [Fact]
-        public async Task UpdateMachineStageToDeleteGivesTheServerItsResourcesBack()
+        public async Task UpdateMachineStageToDeleteGivesTheResourcesBackAndRefundsTheUnusedDays()
         {
             var id = Machine(69, 4);
+            Owner(id, 69, 0);
+            Host.Sql("insert into bizgazetransact_orders (orderid, totalamount) values (96069, 310); " +
+                "update bizgazewelvivia_machines set duedate = timezone('utc', now()) + interval '10 days 1 hour' where machineid = @m; " +
+                "insert into unibase_audits (refguid, message) select versionguid, 'Stage changed to Start' from bizgazewelvivia_machines where machineid = @m", ("m", id));
             var res = await Act("updatemachinestage", id, ("statusid", "10"));
             Assert.Equal(ResponseStatus.Success, res.Status);
             Assert.Equal(10, Stage(id));
@@ -199,6 +208,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
             Assert.Equal(5, Host.Sql("select ipstatus from bizgazewelvivia_publicips where branchid = 96069"));
             Assert.Equal(450m, Host.Sql("select availablestorage from bizgazewelvivia_storages where storagename = 'local-69'"));
             Assert.True((bool)Host.Sql("select deleteddate is not null from bizgazewelvivia_machines where machineid = @m", ("m", id)));
+            Assert.Equal(100m, Host.Sql("select walletvalue from bizgazetransact_wallets where walletno = 'w6-69'"));
         }
 
         [Fact]
@@ -276,16 +286,24 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
         }
 
         [Fact]
-        public async Task DeleteMachineInVmStopsRecentlyDeletedMachinesAndRefusesDeletedOnes()
+        public async Task DeleteMachineInVmStopsTheVmOfARecentlyDeletedMachine()
         {
-            var live = Machine(77, 4, "running");
-            var gone = Machine(78, 10, "stopped");
-            Host.Sql("update bizgazewelvivia_machines set deleteddate = timezone('utc', now()) - interval '1 day' where machineid in (@a, @b)", ("a", live), ("b", gone));
+            var id = Machine(77, 4, "running");
+            Host.Sql("update bizgazewelvivia_machines set deleteddate = timezone('utc', now()) - interval '1 day' where machineid = @m", ("m", id));
             var res = await Act("deletemachineinvm", 0);
             Assert.Equal("stopped", Vm(77));
-            Assert.Equal(10, Stage(live));
+            Assert.Equal(10, Stage(id));
             Assert.DoesNotContain("m6-77", (string)res.Result);
+        }
+
+        [Fact]
+        public async Task DeleteMachineInVmReportsAMachineAlreadyInTheDeleteStage()
+        {
+            var id = Machine(78, 10, "running");
+            Host.Sql("update bizgazewelvivia_machines set deleteddate = timezone('utc', now()) - interval '1 day' where machineid = @m", ("m", id));
+            var res = await Act("deletemachineinvm", 0);
             Assert.Contains(", m6-78", (string)res.Result);
+            Assert.Equal("running", Vm(78));
         }
 
         [Fact]
