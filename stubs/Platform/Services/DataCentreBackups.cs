@@ -60,16 +60,5 @@ namespace Unibase.Platform.Services
 
         private static Dictionary<string, string> BackupOptions(ExecuteService service) =>
             (service.SetOptions?.Parameters ?? service.GetOptions?.Parameters ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key, kv => Convert.ToString(kv.Value));
-
-        /// <summary>proxmoxdc_gettaskstatusbyupid for the backup tasks, until the VM-task stand-in answers it.</summary>
-        private static async Task<ActionResponse> BackupTaskStatusAsync(ActionRequest request, ExecuteService service)
-        {
-            var upid = BackupOptions(service)["data"];
-            var status = await ServiceState.GetAsync(request, "dc.task", upid);
-            if (status == null)
-                return ActionResponse.CreateErrorResponse("404", "No task " + upid);
-            status.Remove("log");
-            return ServiceState.Answer(status);
-        }
     }
 }
