@@ -216,7 +216,8 @@ namespace Welvivia.Managers
             UniqueName = "bizgaze_welvivia_servers_createinvoiceformachine",
             MethodName = "createinvoiceformachine",
             ModuleName = "machines",
-            PackageName = "welvivia")]
+            PackageName = "welvivia",
+            ParamName1 = "orderid")]
         public async Task<ActionResponse<Invoice>> CreateInvoiceForMachineAsync(ActionRequest aRequest, long OrderId)
         {
 

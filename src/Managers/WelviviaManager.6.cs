@@ -72,7 +72,7 @@ namespace Welvivia.Managers
             var contactId = userId;
             if (blockId == 0)
                 return ActionResponse.CreateErrorResponse("404", "Blockid shouldn't be zero");
-            var addressInfo = await GetAddressByOrgOrSpocAsync(sRequest, contactId);
+            var addressInfo = await GetAddressByOrgOrSpocAsync(SelectRequest.FromRequest(request), contactId);
             if (addressInfo.Result == null)
                 return ActionResponse.CreateErrorResponse("404", "Address info doesn't exists");
             var lobId = await GetLobByContactAsync(sRequest, contactId);
@@ -138,6 +138,7 @@ namespace Welvivia.Managers
                 numberOfBlocks = Convert.ToInt32(itemInfo.Result.PackCount);
                 dictObj["noofblocks"] = numberOfBlocks;
             }
+            sRequest = SelectRequest.FromRequest(request);
             using (var reqTran = await request.BeginTransactionAsync())
             {
                 //prepareing postmachine payload

@@ -233,6 +233,10 @@ namespace Welvivia.Managers
                 }
                 return ActionResponse.CreateErrorResponse("404", "Payment failed in payment gateway");
             }
+            if (paymentResponse[0]["payment_status"].ToString() != "SUCCESS")
+            {
+                return ActionResponse.CreateErrorResponse("404", "Payment not completed in payment gateway");
+            }
             IDictionary<string, object> walletAmountPrms = new ExpandoObject();
             walletAmountPrms["walletpayouttype"] = 1;
             walletAmountPrms["walletgroupid"] = curPaymentInfo.Result.WalletGroupId;

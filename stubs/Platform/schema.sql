@@ -75,6 +75,39 @@ select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','i
   ('unibase_currency','currencyid'), ('unibasecmn_users','userid')) v(t, c);
 -- issue 4: catalogue, prices, look-ups
 -- issue 5: orders, payments, wallets, invoices
+alter table bizgazetransact_orders add column if not exists installedappid bigint not null default 0, add column if not exists organizationid bigint not null default 0,
+  add column if not exists branchid bigint not null default 0, add column if not exists lobid bigint not null default 0, add column if not exists description text,
+  add column if not exists versionguid text default gen_random_uuid()::text;
+create table if not exists bizgazetransact_orderitems (orderitemid bigserial primary key, orderid bigint not null default 0, itemid bigint not null default 0,
+  quantity numeric not null default 0, unitprice numeric(18,2) not null default 0);
+alter table bizgazetransact_items add column if not exists taxgroupid bigint not null default 0;
+create table if not exists bizgazetransact_taxes (taxid bigserial primary key, taxgroupid bigint not null default 0, displaytext text, rate numeric not null default 0);
+alter table bizgazetransact_invoices add column if not exists totalamount numeric(18,2) not null default 0, add column if not exists taxamount numeric(18,2) not null default 0,
+  add column if not exists systemnotes text;
+alter table bizgazecrm_branches add column if not exists companyid bigint not null default 0, add column if not exists statusid int not null default 1;
+create table if not exists bizgazetransact_walletpayouts (walletpayoutid bigserial primary key, walletid bigint not null default 0, payoutvalue numeric(18,2) not null default 0,
+  requesttype int not null default 0, description text, payoutdate timestamp);
+create table if not exists bizgazetransact_walletpayoutrequests (payoutrequestid bigserial primary key, contactid bigint not null default 0, walletid bigint not null default 0,
+  redeemvalue numeric(18,2) not null default 0, walletvalue numeric(18,2) not null default 0, requesttype int not null default 0,
+  paymentamount numeric(18,2) not null default 0, description text, payoutrequestdate timestamp);
+create table if not exists bizgazetransact_pricecodes (pricecodeid bigserial primary key, isitemwise boolean not null default false, percentage numeric not null default 0, fixedvalue numeric not null default 0);
+create table if not exists bizgazetransact_contactpricecodes (contactid bigint not null default 0, lobid bigint not null default 0, pricecodeid bigint not null default 0);
+create table if not exists unibase_printproviders (uniquekey text primary key, tablename text, pkcolumn text);
+insert into unibase_printproviders values ('welviviasalesinvoice', 'bizgazetransact_invoices', 'invoiceid');
+insert into unibase_apps (appkeyid, uniquename, apptitle, tablename) values (2, 'Bizgaze_Extension_Transact_SalesOrder_App_SalesOrder', 'Sales Order', 'bizgazetransact_orders'),
+  (3, 'Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice', 'Sales Invoice', 'bizgazetransact_invoices'),
+  (4, 'Bizgaze_WelviVia_Servers_WelviviaPayments_App_WelviviaPayments', 'Payments', 'bizgazewelvivia_payments'), (5, 'Bizgaze_Transact_Wallet_App_Wallet', 'Wallets', 'bizgazetransact_wallets');
+insert into unibase_stages (stagestatusid, stagename, installedappid) select s.id, s.name, a.installedappid from unibase_apps a,
+  (values (1, 'Open'), (2, 'Failed'), (4, 'Closed'), (6, 'Provisioning')) s(id, name) where a.uniquename = 'Bizgaze_Extension_Transact_SalesOrder_App_SalesOrder';
+insert into unibase_stages (stagestatusid, stagename, installedappid) select s.id, s.name, a.installedappid from unibase_apps a,
+  (values (1, 'Draft'), (3, 'Approved')) s(id, name) where a.uniquename = 'Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice';
+insert into unibase_series (installedappid, appkeyid, prefix) select installedappid, appkeyid, p from unibase_apps,
+  (values ('Bizgaze_Extension_Transact_SalesOrder_App_SalesOrder', 'SO-'), ('Bizgaze_WelviVia_Servers_WelviviaPayments_App_WelviviaPayments', 'PAY-')) v(n, p) where uniquename = n;
+insert into unibase_forms (uniquename, tablename, pkcolumn, installedappid) select f, t, k, a.installedappid from unibase_apps a, (values
+  ('Bizgaze_Transact_Wallet_App_Wallet_CreateForm', 'bizgazetransact_wallets', 'walletid', 'Bizgaze_Transact_Wallet_App_Wallet'),
+  ('Bizgaze_WelviVia_Servers_WelviviaPayments_App_WelviviaPayments_CreateForm', 'bizgazewelvivia_payments', 'paymentid', 'Bizgaze_WelviVia_Servers_WelviviaPayments_App_WelviviaPayments'),
+  ('Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice_CreateForm', 'bizgazetransact_invoices', 'invoiceid', 'Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice')) v(f, t, k, n)
+  where a.uniquename = v.n;
 -- issue 6: machine lifecycle
 -- issue 7: backups, firewall groups, thresholds
 -- issue 8: form action providers

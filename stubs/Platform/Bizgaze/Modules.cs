@@ -63,7 +63,12 @@ namespace Bizgaze.CRM.Companies.Managers
 
 namespace Bizgaze.CRM.Contacts.Infos
 {
-    public class Address { public long ContactAddressId { get; set; } public long ContactId { get; set; } }
+    public class Address : BaseInfo
+    {
+        public long ContactAddressId { get; set; }
+        public long ContactId { get; set; }
+        public override Unibase.Data.Sql.Select GetQuery() => new Unibase.Data.Sql.Select("bizgazecrm_contactaddress").Columns("contactaddressid", "contactid");
+    }
     public class Employee { public long EmployeeId { get; set; } public long ManagerId { get; set; } }
     public class Organization { public long OrganizationId { get; set; } public string OrganizationName { get; set; } }
 }
