@@ -58,6 +58,9 @@ namespace Welvivia
             public static UniqueKey WelviviaMarketPlacePostActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "WelviviaMarketPlacePostActionProvider");
             public static UniqueKey CheckIPAddress_PreAction = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "CheckIPAddress_PreAction");
             public static UniqueKey Firewallrule_PreAction = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "Firewallrule_PreAction");
+            public static UniqueKey CRMUpdateContactMailNoActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "CRMUpdateContactMailNoActionProvider");
+            public static UniqueKey StartTicketIssueActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "StartTicketIssueActionProvider");
+            public static UniqueKey StartKnowledgeMappingActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "StartKnowledgeMappingActionProvider");
         }
 
         public class App
@@ -71,6 +74,11 @@ namespace Welvivia
             /// type.
             /// </summary>
             public static UniqueKey Machines = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, "Machines", UniqueType.App, "Machines");
+        }
+
+        public static class Apps
+        {
+            public static UniqueKey WelviviaConfiguration = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, "WelviviaConfiguration", UniqueType.App, "WelviviaConfiguration");
         }
 
         public static class IntegrationProviders

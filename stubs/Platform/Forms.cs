@@ -29,13 +29,13 @@ namespace Unibase.Platform.Forms.Providers
 {
     public enum ActionProviderType { PRE = 1, POST = 2 }
 
-    public class DocParameter
+    public partial class DocParameter
     {
         public string DocType { get; set; }
-        public object Parameters { get; set; }
+        public dynamic Parameters { get; set; }
     }
 
-    public class FormActionProviderObject
+    public partial class FormActionProviderObject
     {
         public IDictionary<string, object> RequestObject { get; set; }
         public List<DocParameter> DocParametersList { get; set; } = new List<DocParameter>();
@@ -43,7 +43,7 @@ namespace Unibase.Platform.Forms.Providers
         public object IdValue { get; set; }
     }
 
-    public class FormActionResponse
+    public partial class FormActionResponse
     {
         public object Obj { get; set; }
         public long PkValue { get; set; }

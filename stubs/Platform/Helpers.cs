@@ -141,7 +141,7 @@ namespace Unibase.Platform.Forms.Managers
     using Unibase.Platform.Forms.Requests;
 
     public interface IFollowerManager { Task<ActionResponse> AddFollowerAsync(ActionRequest request, Follower follower); }
-    public interface ITagManager { Task<SelectResponse<List<Tag>>> GetTagsAsync(SelectRequest request); }
+    public partial interface ITagManager { Task<SelectResponse<List<Tag>>> GetTagsAsync(SelectRequest request); }
 
     public class FollowerManager : BaseManager, IFollowerManager
     {
@@ -154,7 +154,7 @@ namespace Unibase.Platform.Forms.Managers
     }
 
     /// <summary>Tags with their category, filtered by the request (e.g. CategoryName).</summary>
-    public class TagManager : BaseManager, ITagManager
+    public partial class TagManager : BaseManager, ITagManager
     {
         public async Task<SelectResponse<List<Tag>>> GetTagsAsync(SelectRequest request)
         {

@@ -172,7 +172,7 @@ namespace Unibase.Platform.Managers
         }
     }
 
-    public abstract class BaseManager
+    public abstract partial class BaseManager
     {
         protected readonly Repository _repository = new Repository();
         protected readonly DbContext _dbContext = new DbContext();

@@ -47,20 +47,20 @@ namespace Unibase.Platform.Apps.Requests
 
 namespace Unibase.Platform.Apps.Managers
 {
-    public interface IAppManager
+    public partial interface IAppManager
     {
         Task<SelectResponse<App>> GetInstalledAppAsync(SelectRequest request, string uniqueName);
         Task<SelectResponse<List<App>>> GetInstalledAppsAsync(SelectRequest request, string uniqueName);
     }
 
-    public interface IStageManager
+    public partial interface IStageManager
     {
         Task<SelectResponse<Stage>> GetFirstStageAsync(SelectRequest request, long installedAppId, int refStatusId);
         Task<SelectResponse<Stage>> GetStageByStageStatusAsync(SelectRequest request, long installedAppId, string stageStatusName);
         Task<ActionResponse> ChangeStageAsync(ActionRequest request, ChangeStage stage);
     }
 
-    public class AppManager : BaseManager, IAppManager
+    public partial class AppManager : BaseManager, IAppManager
     {
         private static async Task<List<App>> AppsAsync(Request request, string uniqueName) =>
             Db.Map<App>(await Db.TableAsync(request.Transaction, "select * from unibase_apps where lower(uniquename) = lower(@n)", new[] { new Parameter("n", uniqueName) }));
@@ -79,7 +79,7 @@ namespace Unibase.Platform.Apps.Managers
     }
 
     /// <summary>Stages of an app by their status's reference number; each change writes an audit row.</summary>
-    public class StageManager : BaseManager, IStageManager
+    public partial class StageManager : BaseManager, IStageManager
     {
         private const string Query = "select s.stageid, s.stagename, s.stagestatusid, ss.refstatusid, s.installedappid from unibase_stages s inner join unibase_stagestatus ss on ss.stagestatusid = s.stagestatusid ";
 
@@ -321,9 +321,9 @@ namespace Unibase.Platform.Membership.Managers
     using Unibase.Platform.Membership.Requests;
 
     public interface IMembershipManager { Task<ActionResponse<User>> SaveUserAsync(ActionRequest request, User user); }
-    public interface IIdentityManager { Task<AppIdentity> GetIdentityAsync(SelectRequest request, string userName); }
+    public partial interface IIdentityManager { Task<AppIdentity> GetIdentityAsync(SelectRequest request, string userName); }
 
-    public class MembershipManager : BaseManager, IMembershipManager, IIdentityManager
+    public partial class MembershipManager : BaseManager, IMembershipManager, IIdentityManager
     {
         public async Task<ActionResponse<User>> SaveUserAsync(ActionRequest request, User user)
         {

@@ -100,14 +100,14 @@ namespace Unibase.Platform.Data
         }
     }
 
-    public class ActionRequest : Request
+    public partial class ActionRequest : Request
     {
         public ActionRequest() { }
         public ActionRequest(RequestTransaction transaction) { Transaction = transaction; }
         public static ActionRequest FromRequest(Request request) => new ActionRequest(request.Transaction) { Identity = request.Identity };
     }
 
-    public class SelectRequest : Request
+    public partial class SelectRequest : Request
     {
         private Exp _filter;
         public SelectRequest() { }
@@ -139,7 +139,7 @@ namespace Unibase.Platform.Data
         public static SelectResponse<T> CreateSuccessResponse(string message, T result, int totalRecords) => new SelectResponse<T> { Code = message, Message = message, Result = result, TotalRecords = totalRecords };
     }
 
-    public class ActionResponse
+    public partial class ActionResponse
     {
         public ResponseStatus Status { get; set; } = ResponseStatus.Success;
         public string Code { get; set; }
@@ -150,7 +150,7 @@ namespace Unibase.Platform.Data
         public static ActionResponse CreateSuccessResponse(string message, object result = null) => new ActionResponse { Code = message, Message = message, Result = result };
     }
 
-    public class ActionResponse<T> : ActionResponse
+    public partial class ActionResponse<T> : ActionResponse
     {
         public new T Result { get => base.Result is T t ? t : default; set => base.Result = value; }
         public int TotalRecords { get; set; }
@@ -186,7 +186,7 @@ namespace Unibase.Platform.Data
     }
 
     public enum ResponseCode { OK = 200, NoContent = 204 }
-    public enum Operator { Eq, Or, And }
+    public enum Operator { Eq, Or, And, Equal = Eq }
     public enum RequestType { FormsSelect }
 
     /// <summary>A criteria group: its values joined by the operator.</summary>

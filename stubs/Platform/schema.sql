@@ -79,3 +79,33 @@ select setval(pg_get_serial_sequence(t, c), 100) from (values ('unibase_apps','i
 -- issue 7: backups, firewall groups, thresholds
 -- issue 8: form action providers
 -- issue 9: billing profiles, tickets, support
+create table if not exists bizgazesupport_ticketgroups (ticketgroupid bigserial primary key, groupname text, code text, queuetype text, parentgroupid bigint, supportsettingid bigint not null default 0,
+  appid bigint not null default 0, tagid bigint not null default 0, lobid bigint not null default 0, statusid int not null default 1);
+create table if not exists bizgazesupport_ticketgroupusers (ticketgroupid bigint not null default 0, userid bigint not null default 0);
+create table if not exists bizgazesupport_categorygroups (type bigint not null default 0, category bigint not null default 0, groupid bigint not null default 0);
+create table if not exists bizgazesupport_issues (issueid bigserial primary key, issuename text, code text, groupcode text, parentid bigint not null default 0, appid bigint not null default 0,
+  ticketimpactid bigint not null default 0, stagestatusid bigint not null default 0, tickettypeid bigint not null default 0, ticketcategoryid bigint not null default 0,
+  problemdescriptionid bigint not null default 0, diagnosticsmessage text);
+create table if not exists bizgazesupport_ticketissues (ticketissueid bigserial primary key, ticketid bigint not null default 0, issueid bigint not null default 0, installedappid bigint not null default 0,
+  parentname text, subname text, supportsettingid bigint not null default 0, userrolekey bigint not null default 0);
+create table if not exists bizgazesupport_knowledgemappings (mappingid bigserial primary key, issueid bigint not null default 0, articleid bigint not null default 0, isactive boolean not null default true);
+create table if not exists bizgazesupport_ticketarticles (ticketid bigint not null default 0, articleid bigint not null default 0);
+create table if not exists bizgazesupport_helpsettings (helpsettingid bigserial primary key, branchid bigint not null default 0, roleid bigint not null default 0, value bigint not null default 0);
+create table if not exists bizgazesupport_smsemailrecords (recordid bigserial primary key, ticketid bigint not null default 0, contactid bigint not null default 0, issms boolean not null default false,
+  priorityid bigint not null default 0, createdby bigint not null default 0);
+create table if not exists bizgazesupport_tickettags (tickettagid bigserial primary key, ticketid bigint not null default 0, groupname text, tagvalue text, userrolekey bigint not null default 0);
+create table if not exists unibasepermissions_roles (roleid bigserial primary key, rolename text, isadmin boolean not null default false);
+create table if not exists unibase_statecategories (statecategoryid bigserial primary key, name text, stageid bigint not null default 0);
+create table if not exists bizgazecrm_contactparents (contactid bigint not null default 0, parentid bigint not null default 0, userid bigint not null default 0, isfromdefaultportal boolean not null default true);
+alter table unibasecmn_tags add column if not exists tagname text;
+alter table unibasecmn_tagcategories add column if not exists appid bigint not null default 0;
+alter table unibasecmn_tagcategories add column if not exists entityname text;
+alter table bizgazesupport_tickets add column if not exists description text;
+alter table bizgazesupport_tickets add column if not exists priorityid bigint not null default 0;
+alter table bizgazesupport_tickets add column if not exists documentid text;
+insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle, tablename) values (901, 901, 'Bizgaze_Extension_Support_Support_App_Support', 'Support', 'bizgazesupport_tickets');
+insert into unibase_forms (formid, uniquename, tablename, pkcolumn, installedappid) values (901, 'Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'bizgazesupport_tickets', 'ticketid', 901);
+insert into unibase_series (seriesid, installedappid, appkeyid, prefix, nextnumber) values (901, 901, 901, 'TKT-', 1);
+insert into unibase_formactions (formuniquename, providerclass, actiontype) values
+  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPreActionProvider', 1),
+  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPostActionProvider', 2);

@@ -22,8 +22,8 @@ using Bizgaze.CRM.Companies.Managers;
 using Bizgaze.CRM.Contacts.Managers;
 using Unibase.Platform.Membership.Managers;
 using Unibase.Platform.Membership.Requests;
-using Unibase.Platform.Membership.Infos;
 using Unibase.Platform.Common.Managers;
+using TicketIssue = Bizgaze.Support.Requests.TicketIssue;
 
 namespace Welvivia.Providers.ActionProviders
 {

@@ -22,16 +22,12 @@ using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Membership.Requests;
-using Constants = Unibase.Platform.Constants;
 using Exception = System.Exception;
-using IParameter = Unibase.Platform.IParameter;
 using StringSplitOptions = System.StringSplitOptions;
 using Bizgaze.CRM.Companies.Managers;
 using Unibase.Platform.Apps.Infos;
 using Unibase.Platform.Membership.Managers;
-using Unibase.Platform.Rights;
 using Stage = Unibase.Platform.Apps.Infos.Stage;
-using MemberShipConstants = Unibase.Platform.Membership.Constants;
 using TicketIssue = Bizgaze.Support.Requests.TicketIssue;
 
 
@@ -39,7 +35,7 @@ namespace Welvivia.Providers.ActionProviders
 {
     public partial class SupportPostActionProvider : BaseManager, IFormActionProvider
     {
-        public async Task<ActionResponse<FormActionResponse>> OnPostAsync(ActionRequest request, FormProviderRequest providerObject)
+        public async Task<ActionResponse<FormActionResponse>> OnPostAsync(ActionRequest request, FormActionProviderObject providerObject)
         {
 
             var parameter = SelectRequest.FromRequest(request);

@@ -11,10 +11,8 @@ using Bizgaze.Support.Infos;
 using Bizgaze.Support.Managers;
 using Bizgaze.Support.Requests;
 using Bitbus.Azref;
-using Unibase.Helpers.ExcelHelper;
 using Unibase.Platform.Apps.Infos;
 using Unibase.Platform.Apps.Managers;
-using Unibase.Platform.Application.Helpers;
 using Unibase.Platform.Data;
 using Unibase.Platform.Forms.Helpers;
 using Unibase.Platform.Forms.Infos;
@@ -23,16 +21,14 @@ using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Membership.Infos;
 using Unibase.Platform.Membership.Managers;
-using Unibase.Platform.Objects;
 using Unibase.Platform.Queries;
 using Newtonsoft.Json;
-using Welvivia.Controllers.Managers;
 using Unibase.Platform.Membership;
-using Bizgaze.CRM.Organizations;
 using System.Linq.Expressions;
 using System.Data.Common;
+using TicketIssue = Bizgaze.Support.Requests.TicketIssue;
+using Tag = Bizgaze.Support.Infos.Tag;
 
 namespace Welvivia.Providers.ActionProviders
 {
@@ -365,44 +361,24 @@ namespace Welvivia.Providers.ActionProviders
 
         public async Task<ActionResponse<FormActionResponse>> ExecuteAsync(ActionRequest request, FormActionProviderObject providerObject)
         {
-            var actionResponse = new ActionResponse<FormActionResponse>();
-
-            var formData = request.RequestData.Where(x => x.SourceId == providerObject.SourceId && x.TargetId == providerObject.TargetId).FirstOrDefault();
-
-            var providerId = providerObject.TargetId.ToString();
-
-            // Only the form target with this id is handled. formData is dereferenced without a
-            // null check, so if no request data matches the source and target, this line throws.
-            if (providerId == "38372098250334300" && formData.DataObject != null)
-            {
-
-                var dictobj = formData.DataObject as IDictionary<string, object>;
-
-                var contactDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_contacts");
-
-                var ticketDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazesupport_tickets");
-
-                var ContactEmailListDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_contactemails");
-                var ContactNumberListDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_contactnumbers");
-
-                var organizationDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_organizations");
-                var userBranchDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_userbranches");
-                var contactAddressDocParameter = formData.DocParameters.Find(x => x.DocType == "bizgazecrm_contactaddress");
-                var userRoleDocParameter = formData.DocParameters.Find(x => x.DocType == "unibasepermissions_userroles");
-
-                if (ticketDocParameter != null)
-                {
-                    IDictionary<string, object> ticketObj = new ExpandoObject();
-                    ticketObj = ticketDocParameter.Resource as IDictionary<string, object>;
-
-                }
-            }
-
-            return actionResponse;
+            return await OnPostAsync(request, providerObject);
         }
 
         #region CustomMethods
 
+        private async Task UpdateTicketsByTicketGroup(long ticketGroupId, Ticket ticket, Contact contact)
+        {
+            var request = new ActionRequest();
+            await _repository.ExecuteAsync(request, new Unibase.Data.Sql.Update("bizgazesupport_tickets").Value("ticketgroupid", ticketGroupId).Value("contactid", contact.WireId).Where(Unibase.Data.Expressions.Exp.Eq("ticketid", ticket.WireId)));
+            foreach (var issue in ticket.TicketIssues)
+            {
+                issue.TicketId = issue.Ticket.WireId;
+                await GetService<ISupportManager>().SaveTicketIssueAsync(request, issue);
+            }
+            foreach (var tag in ticket.GroupWiseTags)
+                await _repository.SaveAsync(request, new EntityOptions { IsIdentity = true, IsNewEntity = true, TableName = "bizgazesupport_tickettags", PkColumn = "tickettagid" },
+                    new Dictionary<string, object> { { "ticketid", tag.Ticket.WireId }, { "groupname", tag.GroupName }, { "tagvalue", tag.Tag.TagValue }, { "userrolekey", tag.UserRoleKey } });
+        }
         #endregion
 
 

@@ -33,7 +33,7 @@ namespace Welvivia.Providers.ActionProviders
     /// separate repository call, so an early error return leaves the writes made before it in
     /// place.
     /// </summary>
-    public class SupportPreActionProvider : BaseManager, IFormActionProvider
+    public partial class SupportPreActionProvider : BaseManager, IFormActionProvider
     {
         public async Task<ActionResponse<FormActionResponse>> Execute(ActionRequest request, List<DocParameter> docParametersList, IDictionary<string, object> obj)
         {

@@ -27,7 +27,7 @@ namespace Welvivia.Providers.ActionProviders
     /// "Description", "Workflow", "TicketStateId") is indexed directly, so the form must define
     /// them or the indexer throws.
     /// </summary>
-    public class SupportPreActionProvider : BaseManager, IFormActionProvider
+    public partial class SupportPreActionProvider : BaseManager, IFormActionProvider
     {
         /// <summary>
         /// Returns the same form instance it was given, mutated in place; the response is always

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Bizgaze.CRM.Contacts.Managers;
-using Bizgaze.CRM.Contacts.Requests;
 using Bizgaze.Support.Infos;
 using Bizgaze.Support.Managers;
 using Bizgaze.Support.Requests;
@@ -22,13 +21,12 @@ using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Membership.Managers;
 using Unibase.Platform.Membership.Requests;
-using Unibase.Platform.Objects.Http;
 
 namespace Welvivia.Providers.ActionProviders
 {
     public partial class SupportPreActionProvider : BaseManager, IFormActionProvider
     {
-        public async Task<ActionResponse<FormActionResponse>> OnAfterSave(ActionRequest request, ProviderObject providerObject)
+        public async Task<ActionResponse<FormActionResponse>> OnAfterSave(ActionRequest request, FormActionProviderObject providerObject)
         {
             var req = SelectRequest.FromRequest(request);
             var supMan = DependencyConfig.Resolve<ISupportManager>();

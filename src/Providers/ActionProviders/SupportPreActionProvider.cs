@@ -2,7 +2,6 @@ using Bizgaze.CRM.Contacts.Managers;
 using Bizgaze.Support;
 using Bizgaze.Support.Infos;
 using Bizgaze.Support.Managers;
-using Welvivia.Core;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -19,9 +18,7 @@ using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Forms.Requests;
 using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
-using Unibase.Platform.Membership.Infos;
 using Unibase.Platform.Membership.Managers;
-using static Unibase.Core.Keys.UniqueKeyHelper;
 
 namespace Welvivia.Providers.ActionProviders
 {
@@ -442,14 +439,11 @@ namespace Welvivia.Providers.ActionProviders
                 {
                     return new ActionResponse<FormActionResponse>()
                     {
-                        Status = new ActionStatus()
-                        {
-                            Fail = !IsResult.Status.Success,
-                            Message = !String.IsNullOrEmpty(IsResult.Status.Message) ? IsResult.Status.Message : (IsResult.Status.Success ? "Ticket Support Pre Action Sucessfully Done" : IsResult.Status.Message)
-                        },
+                        Status = IsResult.Status,
+                        Message = !String.IsNullOrEmpty(IsResult.Message) ? IsResult.Message : (IsResult.Status == ResponseStatus.Success ? "Ticket Support Pre Action Sucessfully Done" : IsResult.Message),
                         Result = new FormActionResponse()
                         {
-                            Message = !String.IsNullOrEmpty(IsResult.Status.Message) ? IsResult.Status.Message : (IsResult.Status.Success ? "Ticket Support Pre Action Sucessfully Done" : IsResult.Status.Message)
+                            Message = !String.IsNullOrEmpty(IsResult.Message) ? IsResult.Message : (IsResult.Status == ResponseStatus.Success ? "Ticket Support Pre Action Sucessfully Done" : IsResult.Message)
                         },
                         Additional = IsResult.Additional
                     };
@@ -482,6 +476,12 @@ namespace Welvivia.Providers.ActionProviders
                 };
             }
 
+        }
+
+        private async Task<ActionResponse> InsertSMSEmailRecord(long ticketId, long contactId, bool isSms, RequestContext context, long priorityId, long createdBy)
+        {
+            var values = new Dictionary<string, object> { { "ticketid", ticketId }, { "contactid", contactId }, { "issms", isSms }, { "priorityid", priorityId }, { "createdby", createdBy } };
+            return await _repository.SaveAsync(new ActionRequest { Context = context }, new EntityOptions { IsIdentity = true, IsNewEntity = true, TableName = "bizgazesupport_smsemailrecords", PkColumn = "recordid" }, values);
         }
 
         /// <summary>
@@ -828,7 +828,7 @@ namespace Welvivia.Providers.ActionProviders
                         mm.Message += IsResult.Message;
                         // The contact update's success flag replaces the status in mm, so it
                         // decides Fail in the returned response.
-                        mm.Status.Success = IsResult.Status.Success;
+                        mm.Status = IsResult.Status;
                         // The contact update's Additional is cast to string and appended after the
                         // issue diagnostics and the knowledge-mapping flag.
                         mm.Additional += (string)IsResult.Additional;
@@ -840,12 +840,8 @@ namespace Welvivia.Providers.ActionProviders
                 {
                     return new ActionResponse<FormActionResponse>()
                     {
-                        Status = new ActionStatus()
-                        {
-                            Fail = false,
-                            Success = true,
-                            Message = ""
-                        },
+                        Status = ResponseStatus.Success,
+                        Message = "",
                         Result = new FormActionResponse()
                         {
                             Message = ""
@@ -858,11 +854,8 @@ namespace Welvivia.Providers.ActionProviders
                 {
                     return new ActionResponse<FormActionResponse>()
                     {
-                        Status = new ActionStatus()
-                        {
-                            Fail = !mm.Status.Success,
-                            Message = mm.Message
-                        },
+                        Status = mm.Status,
+                        Message = mm.Message,
                         Result = new FormActionResponse()
                         {
                             Message = mm.Message
@@ -877,12 +870,8 @@ namespace Welvivia.Providers.ActionProviders
                 // Any state other than Completed returns an empty success and does nothing.
                 return new ActionResponse<FormActionResponse>()
                 {
-                    Status = new ActionStatus()
-                    {
-                        Fail = false,
-                        Success = true,
-                        Message = ""
-                    },
+                    Status = ResponseStatus.Success,
+                    Message = "",
                     Result = new FormActionResponse()
                     {
                         Message = ""

@@ -72,7 +72,7 @@ namespace Bizgaze.CRM.Contacts.Managers
 {
     using Bizgaze.CRM.Contacts.Infos;
 
-    public interface IContactManager
+    public partial interface IContactManager
     {
         Task<SelectResponse<Contact>> GetContactAsync(SelectRequest request, long contactId);
         Task<SelectResponse<Employee>> GetEmployeeByNameAsync(SelectRequest request, string name);
@@ -82,7 +82,7 @@ namespace Bizgaze.CRM.Contacts.Managers
     public interface IAddressManager { Task<SelectResponse<List<Address>>> GetAddressesByContactIdAsync(SelectRequest request, long contactId); }
     public interface IOrganizationManager { Task<SelectResponse<Organization>> GetOrganizationByIdAsync(SelectRequest request, long organizationId); }
 
-    public class ContactManager : BaseManager, IContactManager, IAddressManager, IOrganizationManager
+    public partial class ContactManager : BaseManager, IContactManager, IAddressManager, IOrganizationManager
     {
         private static SelectResponse<T> One<T>(List<T> rows, string what) =>
             rows.Count == 0 ? SelectResponse<T>.CreateErrorResponse("404", what + " doesn't exist") : SelectResponse<T>.CreateSuccessResponse("Success", rows[0], 1);
@@ -440,9 +440,9 @@ namespace Bizgaze.Transact.Automation.Managers
 
 namespace Bizgaze.Support.Infos
 {
-    public class TicketGroup { public long TicketGroupId { get; set; } public long SupportSettingId { get; set; } }
+    public partial class TicketGroup { public long TicketGroupId { get; set; } public long SupportSettingId { get; set; } }
 
-    public class Ticket : BaseInfo
+    public partial class Ticket : BaseInfo
     {
         public enum Property { TICKETID, TicketNo }
         public long TicketId { get; set; }
@@ -454,7 +454,7 @@ namespace Bizgaze.Support.Infos
 
 namespace Bizgaze.Support.Managers
 {
-    public interface ISupportManager { Task<SelectResponse<Infos.TicketGroup>> GetTicketGroupAsync(SelectRequest request, long ticketGroupId); }
+    public partial interface ISupportManager { Task<SelectResponse<Infos.TicketGroup>> GetTicketGroupAsync(SelectRequest request, long ticketGroupId); }
 }
 
 namespace Bizgaze.Transact.Wallets.Infos

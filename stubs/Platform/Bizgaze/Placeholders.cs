@@ -1,7 +1,7 @@
 // Stand-in for the host's ERP modules (Bizgaze.*): types the plug-in names.
 namespace Bizgaze.CRM.Contacts.Infos
 {
-    public class Contact
+    public partial class Contact
     {
         public long ContactId { get; set; }
         public string ContactName { get; set; }

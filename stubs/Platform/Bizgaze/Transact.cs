@@ -127,7 +127,7 @@ namespace Bizgaze.Transact.Automation.Managers
 
 namespace Bizgaze.Support.Managers
 {
-    public class SupportManager : BaseManager, ISupportManager
+    public partial class SupportManager : BaseManager, ISupportManager
     {
         public async Task<SelectResponse<Infos.TicketGroup>> GetTicketGroupAsync(SelectRequest request, long ticketGroupId)
         {
