@@ -103,6 +103,7 @@ alter table unibasecmn_tagcategories add column if not exists entityname text;
 alter table bizgazesupport_tickets add column if not exists description text;
 alter table bizgazesupport_tickets add column if not exists priorityid bigint not null default 0;
 alter table bizgazesupport_tickets add column if not exists documentid text;
+create table if not exists unibase_followers (followerid bigserial primary key, followid bigint not null default 0, userid bigint not null default 0);
 insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle, tablename) values (901, 901, 'Bizgaze_Extension_Support_Support_App_Support', 'Support', 'bizgazesupport_tickets');
 insert into unibase_forms (formid, uniquename, tablename, pkcolumn, installedappid) values (901, 'Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'bizgazesupport_tickets', 'ticketid', 901);
 insert into unibase_series (seriesid, installedappid, appkeyid, prefix, nextnumber) values (901, 901, 901, 'TKT-', 1);
