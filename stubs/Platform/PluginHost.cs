@@ -99,10 +99,18 @@ namespace Unibase.Platform.Host
                     args.Add(name != null && parameters.TryGetValue(name, out var text) ? Convert(text, type) : (type.IsValueType ? Activator.CreateInstance(type) : null));
                 }
                 else
-                    args.Add(body == null ? null : JsonConvert.DeserializeObject(body, type == typeof(object) ? typeof(ExpandoObject) : type));
+                    args.Add(body == null ? null : Bind(JsonConvert.DeserializeObject(body, type == typeof(object) ? typeof(ExpandoObject) : type)));
             }
             var result = api.Method.Invoke(Instance(api.Method.DeclaringType), args.ToArray());
             return await Await(result);
+        }
+
+        /// <summary>A request class's untyped properties hold the JSON as received (a JsonElement, as the host's binder gives them).</summary>
+        private static object Bind(object value)
+        {
+            foreach (var p in value.GetType().GetProperties().Where(p => p.PropertyType == typeof(object) && p.CanWrite && p.GetValue(value) is Newtonsoft.Json.Linq.JToken))
+                p.SetValue(value, System.Text.Json.JsonDocument.Parse(p.GetValue(value).ToString()).RootElement);
+            return value;
         }
 
         public static async Task<object> Await(object result)

@@ -108,5 +108,4 @@ insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle, tablen
 insert into unibase_forms (formid, uniquename, tablename, pkcolumn, installedappid) values (901, 'Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'bizgazesupport_tickets', 'ticketid', 901);
 insert into unibase_series (seriesid, installedappid, appkeyid, prefix, nextnumber) values (901, 901, 901, 'TKT-', 1);
 insert into unibase_formactions (formuniquename, providerclass, actiontype) values
-  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPreActionProvider', 1),
-  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPostActionProvider', 2);
+  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPreActionProvider', 1);

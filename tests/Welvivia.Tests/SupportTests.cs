@@ -31,5 +31,32 @@ namespace Welvivia.Tests
             var response = (ActionResponse)await Host.Call("savebillinginfo", Billing.Replace("\"CurrencyId\":1", "\"CurrencyId\":0"));
             Assert.Equal("Currency Id shouldn't be zero", response.Message);
         }
+    
+        private const string Ticket = "{\"ContactId\":9201,\"TicketGroupId\":9201,\"PriorityId\":2,\"Description\":\"Server down\",\"Documents\":\"0\"}";
+        private const string Document = "[{\"FileName\":\"log\",\"FileType\":\"txt\",\"FileData\":\"aGVsbG8=\"}]";
+
+        [Fact]
+        public async Task SaveTicketSavesTheTicketAndMailsTheAcknowledgement()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9201, 'Tara Nine'); insert into bizgazecrm_contactemails (contactid, emailaddress) values (9201, 'tara9@example.test');" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, supportsettingid) values (9201, 'Servers', 77); insert into unibasecmn_tagcategories (tagcategoryid, categoryname) values (9201, 'Support');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9201, 9201, 'Portal')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("\"0\"}", Document + "}"));
+            Assert.Equal("Ticket created successfully", response.Message);
+            var no = (string)Host.Sql("select ticketno from bizgazesupport_tickets where contactid = 9201 and description = 'Server down' and priorityid = 2");
+            Assert.StartsWith("TKT-", no);
+            Assert.Contains("log.txt", (string)Host.Sql("select documentid from bizgazesupport_tickets where ticketno = @n", ("n", no)));
+            var log = System.IO.File.ReadAllText(System.IO.File.ReadAllText("/tmp/welvivia-pg." + System.Environment.GetEnvironmentVariable("WELVIVIA_PGPORT") + ".state").Trim() + "/smtp.log");
+            Assert.Contains("Track Your Ticket Number : " + no, log);
+            Assert.Contains("tara9@example.test", log);
+        }
+
+        [Fact]
+        public async Task SaveTicketNeedsTheContactsEmail()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9202, 'No Mail')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("9201,\"Ticket", "9202,\"Ticket"));
+            Assert.Equal("No email found", response.Message);
+        }
     }
 }
