@@ -95,11 +95,11 @@ namespace Unibase.Platform.Managers
             return ActionResponse.CreateSuccessResponse("Success", await Db.ExecuteAsync(request.Transaction, sql, ctx.Parameters));
         }
 
-        /// <summary>Inserts (new entity) or updates by primary key; the key comes back as "_Id".</summary>
+        /// <summary>Inserts (new entity) or updates by primary key; the key comes back as "_Id". "__" entries are directives, not columns.</summary>
         public async Task<ActionResponse> SaveAsync(ActionRequest request, EntityOptions options, IDictionary<string, object> values)
         {
             var ctx = new SqlContext();
-            var columns = values.Where(v => !(options.IsIdentity && options.IsNewEntity && v.Key.Equals(options.PkColumn, StringComparison.OrdinalIgnoreCase))).ToList();
+            var columns = values.Where(v => !v.Key.StartsWith("__") && !(options.IsIdentity && options.IsNewEntity && v.Key.Equals(options.PkColumn, StringComparison.OrdinalIgnoreCase))).ToList();
             string sql;
             if (options.IsNewEntity)
                 sql = "insert into " + options.TableName + " (" + string.Join(", ", columns.Select(c => c.Key)) + ") values (" +

@@ -35,6 +35,8 @@ namespace Unibase.Platform.Host
             c.RegisterType<Bizgaze.Transact.Wallets.Managers.IWalletManager, Bizgaze.Transact.Wallets.Managers.WalletManager>();
             c.RegisterType<Bizgaze.Transact.Automation.Managers.IRuleManager, Bizgaze.Transact.Automation.Managers.RuleManager>();
             c.RegisterType<Bizgaze.Support.Managers.ISupportManager, Bizgaze.Support.Managers.SupportManager>();
+            c.RegisterType<Unibase.Data.IDbContext, Managers.DbContext>();
+            c.RegisterType<Apps.Managers.IStateCategoryManager, Apps.Managers.StageManager>();
         }
     }
 }

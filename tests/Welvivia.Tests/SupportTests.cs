@@ -1,4 +1,10 @@
+using System.Collections.Generic;
+using System.Dynamic;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Unibase.Platform.Forms.Providers;
+using Unibase.Platform.Host;
+using Welvivia.Providers.ActionProviders;
 using Unibase.Platform.Data;
 using Xunit;
 
@@ -57,6 +63,40 @@ namespace Welvivia.Tests
             Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9202, 'No Mail')");
             var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("9201,\"Ticket", "9202,\"Ticket"));
             Assert.Equal("No email found", response.Message);
+        }
+    
+        private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = JsonConvert.DeserializeObject<ExpandoObject>(JsonConvert.SerializeObject(values)) };
+
+        private static FormActionProviderObject Linking(string phone) => new FormActionProviderObject
+        {
+            RequestObject = new Dictionary<string, object> { ["RequestObj"] = new Dictionary<string, object> { ["con_installedappid"] = 0, ["contact_type"] = 0, ["unibaseid"] = "",
+                ["supportmap"] = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", ["navigationtag"] = "[{\"TagId\":9301,\"TicketGroupId\":9301}]", ["issueids"] = "9301|" } },
+            DocParametersList = new List<DocParameter> { Doc("bizgazecrm_contacts", new { contactid = 9301 }), Doc("bizgazecrm_contactemails", new { contactemailid = 9301, emailaddress = "lin9@example.test" }),
+                Doc("bizgazecrm_contactnumbers", new { contactnumberid = 9301, phonenumber = phone }), Doc("bizgazecrm_organizations", new { organizationid = 9302 }),
+                Doc("bizgazesupport_tickets", new { ticketid = 9301, installedappid = 901, createdby = 1 }) },
+            DefaultPKValue = 9301
+        };
+
+        [Fact]
+        public async Task PostProviderLinksTheTicketsContact()
+        {
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301); insert into bizgazecrm_contacts (contactid, contactname) values (9301, 'Lin'); insert into unibasecmn_users (userid) values (9301);" +
+                "insert into bizgazecrm_organizations (organizationid) values (9302); insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot');" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301); insert into bizgazesupport_helpsettings (branchid, roleid) values (9301, 9301)");
+            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("9876543210"));
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("9301|9301|17.4|1", (string)Host.Sql("select contactid || '|' || ticketgroupid || '|' || latitude || '|' || (select count(*) from bizgazesupport_ticketissues i where i.ticketid = t.ticketid and issueid = 9301) from bizgazesupport_tickets t where ticketid = 9301"));
+            Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
+            Assert.Equal("9876543210|lin9@example.test", Host.Sql("select phonenumber || '|' || emailaddress from unibasecmn_users where userid = 9301"));
+            Assert.Equal(3L, Host.Sql("select (select count(*) from bizgazecrm_userbranches where userid = 9301) + (select count(*) from unibasecmn_tagitems where refid = 9301) + (select count(*) from bizgazecrm_organizations where organizationid = 9301)"));
+        }
+
+        [Fact]
+        public async Task PostProviderNeedsATenDigitPhoneNumber()
+        {
+            Host.Start();
+            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("98765"));
+            Assert.Equal("Phone Number should contain 10 digits ", response.Message);
         }
     }
 }
