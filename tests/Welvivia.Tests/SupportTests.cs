@@ -98,5 +98,32 @@ namespace Welvivia.Tests
             var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("98765"));
             Assert.Equal("Phone Number should contain 10 digits ", response.Message);
         }
+    
+        private static Task<ActionResponse<FormActionResponse>> Route(long contactId) => new SupportPreActionProvider().ExecuteAsync(
+            new ActionRequest { Identity = PluginHost.Identity(), ActionState = ActionState.Completed, Parameters = new ActionParameters { FormValues = new Dictionary<string, object> { ["emailaddress"] = "new9@example.test" } } },
+            new FormActionProviderObject { DocParametersList = new List<DocParameter> { new DocParameter { DocType = "bizgazesupport_tickets", Parameters = new Dictionary<string, object> {
+                ["ticketId"] = 9401, ["ticketImpact"] = 5, ["ticketType"] = 3, ["ticketCategory"] = 4, ["email"] = contactId, ["queue"] = 9401, ["emptyKnowledgeMapping"] = "" } } } });
+
+        [Fact]
+        public async Task PreProviderRoutesTheTicket()
+        {
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, queuetype, parentgroupid) values (9401, 'Desk', 'queueUser', 9402), (9402, 'BOT: Issue Queue', 'queue', null);" +
+                "insert into bizgazesupport_issues (issueid, issuename, ticketimpactid, diagnosticsmessage) values (9401, 'Power', 5, 'Check power'); insert into bizgazesupport_knowledgemappings (issueid, articleid) values (9401, 77);" +
+                "insert into bizgazecrm_contacts (contactid, contactname) values (9401, 'Ola')");
+            var response = await Route(9401);
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("Check power@emptyKnowledgeMappingtrue", response.Additional);
+            Assert.Equal("9401|77|new9@example.test", Host.Sql("select i.issueid || '|' || a.articleid || '|' || e.emailaddress from bizgazesupport_ticketissues i, bizgazesupport_ticketarticles a, bizgazecrm_contacts c " +
+                "join bizgazecrm_contactemails e on e.contactemailid = c.defaultemailid where i.ticketid = 9401 and a.ticketid = 9401 and c.contactid = 9401"));
+        }
+
+        [Fact]
+        public async Task PreProviderFailsForAnUnknownContact()
+        {
+            Host.Start();
+            var response = await Route(9499);
+            Assert.Equal(ResponseStatus.Error, response.Status);
+            Assert.Equal("Contact 9499 doesn't exist", response.Message);
+        }
     }
 }
