@@ -125,5 +125,34 @@ namespace Welvivia.Tests
             Assert.Equal(ResponseStatus.Error, response.Status);
             Assert.Equal("Contact 9499 doesn't exist", response.Message);
         }
+    
+        private static Task<ActionResponse<FormActionResponse>> FieldService(long userId, long groupId)
+        {
+            var identity = PluginHost.Identity();
+            identity.UserId = userId;
+            var form = JsonConvert.DeserializeObject<ExpandoObject>("{\"ScreenIssue\":\"Cracked\",\"brand_tag\":\"Acme\",\"Notes\":\"\"}");
+            return new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = identity }, 9501, form,
+                new List<DocParameter> { Doc("bizgazesupport_tickets", new { TicketIssueId = 20, TicketGroupId = groupId, TicketId = 9501 }) }, 9501);
+        }
+
+        [Fact]
+        public async Task FieldServiceStoresTheTicketsIssuesAndTags()
+        {
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9501); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9501, 'Field Service');" +
+                "insert into bizgazecrm_contacts (contactid, contactname) values (9501, 'Uma'); insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle) values (9501, 1, 'FieldService9', 'OnPremise Field');" +
+                "insert into unibasepermissions_roles (roleid, rolename) values (9501, 'System')");
+            var response = await FieldService(9501, 9501);
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("9501|9501|ScreenIssue:Cracked|brand:Acme", Host.Sql("select t.contactid || '|' || t.ticketgroupid || '|' || i.parentname || ':' || i.subname || '|' || g.groupname || ':' || g.tagvalue " +
+                "from bizgazesupport_tickets t join bizgazesupport_ticketissues i on i.ticketid = t.ticketid join bizgazesupport_tickettags g on g.ticketid = t.ticketid where t.ticketid = 9501 and i.supportsettingid = 9501"));
+        }
+
+        [Fact]
+        public async Task FieldServiceNeedsTheUsersContact()
+        {
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9502, 'Field Two')");
+            var response = await FieldService(9599, 9502);
+            Assert.Equal("Invalid User, Please Login and Update Complete Details to Submit", response.Message);
+        }
     }
 }

@@ -255,7 +255,7 @@ namespace Bizgaze.Support.Infos
         public long WireId { get; set; }
         public string GroupName { get; set; }
         public override Unibase.Data.Sql.Select GetQuery() => new Unibase.Data.Sql.Select("bizgazesupport_ticketgroups")
-            .Columns("*", "ticketgroupid as id", "ticketgroupid as wireid", "groupname as name", "lobid as lobid", "statusid as status");
+            .Columns("*", "ticketgroupid as id", "ticketgroupid as wireid", "groupname as name", "statusid as status");
     }
 
     public class QueueGroup { public long ID { get; set; } public string Name { get; set; } public string QueueType { get; set; } public long? Group { get; set; } public List<long> Users { get; set; } }
