@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Unibase.Platform.Forms.Infos;
 using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Host;
 using Welvivia.Providers.ActionProviders;
@@ -153,6 +154,26 @@ namespace Welvivia.Tests
             Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9502, 'Field Two')");
             var response = await FieldService(9599, 9502);
             Assert.Equal("Invalid User, Please Login and Update Complete Details to Submit", response.Message);
+        }
+    
+        [Fact]
+        public async Task TicketRequestFormIsPrefilled()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0); insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601);" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96');" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601)");
+            var form = new FormView();
+            foreach (var name in new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow" })
+                form.Data.Fields[name] = new FormField { Disabled = true };
+            var request = new ActionRequest { Identity = PluginHost.Identity(), Session = new Session { UserId = 9601, AppId = 9601 } };
+            var response = await new SupportPreActionProvider().ExecuteActionAsync(request, new FormActionProviderObject { CurrentApp = new CurrentApp { Id = 9601, Code = "portal" }, Form = form });
+            var fields = response.Response.Form.Data.Fields;
+            Assert.Equal(9602L, fields["RequestForId"].Value);
+            Assert.Equal(9601L, fields["TicketGroup"].Value);
+            var point = Assert.Single(fields["TicketPoint"].Options);
+            Assert.Equal("A9 Desk", point.Label);
+            Assert.Equal("Disk", Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)point.Extended["children"]).Name);
+            Assert.False(fields["Name"].Disabled);
         }
     }
 }

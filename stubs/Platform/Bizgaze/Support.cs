@@ -77,7 +77,15 @@ namespace Unibase.Platform.Data
         public int Skip { get; set; }
         public int Take { get; set; }
         public List<string> Columns { get; set; }
-        public List<Unibase.Platform.Forms.Requests.Sort> Sorts { get; set; }
+        public List<Unibase.Platform.Forms.Requests.Sort> Sorts
+        {
+            set
+            {
+                var sort = new Unibase.Data.Sorting.SortList();
+                sort.AddRange(value.Select(s => new Unibase.Data.Sorting.Sort(s.Key, s.Direction == Unibase.Platform.Forms.Requests.SortDirections.Descending ? Unibase.Data.Enums.SortOrder.Descending : Unibase.Data.Enums.SortOrder.Ascending)));
+                SortBy(sort);
+            }
+        }
         public long WireId { get; set; }
         public IList Fillers { get; set; }
         public Unibase.Platform.Keys.UniqueKey UniqueId { get; set; }
@@ -385,7 +393,7 @@ namespace Bizgaze.Support.Managers
         }
 
         public async Task<ListResponse<Dictionary<string, List<TicketIssue>>>> GetTicketIssueDictAsync() =>
-            new ListResponse<Dictionary<string, List<TicketIssue>>>((await Rows.Async<TicketIssue>(new SelectRequest(), Issues, null, "order by id"))
+            new ListResponse<Dictionary<string, List<TicketIssue>>>((await Rows.Async<TicketIssue>(new SelectRequest(), Issues + " where groupcode is not null", null, "order by id"))
                 .GroupBy(i => i.GroupCode).ToDictionary(g => g.Key, g => g.ToList()));
 
         public async Task<ListResponse<List<T>>> GetSelectAsync<T>(SelectRequest request) where T : new() => new ListResponse<List<T>>((await GetListAsync<T>(request)).Result);
