@@ -1,0 +1,179 @@
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Unibase.Platform.Forms.Infos;
+using Unibase.Platform.Forms.Providers;
+using Unibase.Platform.Host;
+using Welvivia.Providers.ActionProviders;
+using Unibase.Platform.Data;
+using Xunit;
+
+namespace Welvivia.Tests
+{
+    public class SupportTests
+    {
+        private const string Billing = "{\"OrganizationType\":1,\"OrganizationId\":9101,\"ContactId\":9102,\"ContactName\":\"Ravi Nine\",\"OrganizationName\":\"Acme Nine\",\"CityId\":7," +
+            "\"PhoneNumber\":\"9876543210\",\"ZipCode\":\"500001\",\"AddressLine1\":\"1 Main Road\",\"CurrencyId\":1,\"BillingInfoExists\":false,\"LobId\":0}";
+
+        [Fact]
+        public async Task SaveBillingInfoWritesTheOrganisationsProfile()
+        {
+            Host.Sql("insert into bizgazecrm_organizations (organizationid) values (9101); insert into bizgazecrm_contacts (contactid, contactname) values (9101, 'Acme'), (9102, 'Ravi'), (9103, 'Hire Server Employee');" +
+                "insert into unibasecmn_users (userid, username) values (9101, 'acme'), (9102, 'ravi'); insert into bizgazecrm_contactnumbers (contactid, phonenumber) values (9101, '1');" +
+                "insert into unibasecmn_taggroups (taggroupid, groupname) values (9101, 'HireServer'); insert into unibasecmn_tagcategories (tagcategoryid, categoryname) values (9101, 'Organizations');" +
+                "insert into unibasecmn_tags (tagid, taggroupid, tagcategoryid) values (9101, 9101, 9101); insert into bizgazecmn_lobs (lobid, taggroupid) values (9101, 9101)");
+            var response = (ActionResponse)await Host.Call("savebillinginfo", Billing);
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("1 Main Road", Host.Sql("select a.addressline1 from bizgazecrm_contacts c join bizgazecrm_contactaddress a on a.contactaddressid = c.defaultaddressid where c.contactid = 9101"));
+            Assert.Equal("Acme Nine|Ravi Nine|9876543210", Host.Sql("select c.contactname || '|' || u.username || '|' || n.phonenumber from bizgazecrm_contacts c, unibasecmn_users u, bizgazecrm_contactnumbers n where c.contactid = 9101 and u.userid = 9102 and n.contactid = 9101"));
+            Assert.Equal(1L, Host.Sql("select currencyid from bizgazewelvivia_usercurrencies where userid = 9101"));
+            Assert.Equal(9103L, Host.Sql("select employeeid from bizgazecrm_managers where lobid = 9101"));
+            Assert.Equal(1L, Host.Sql("select count(*) from unibase_followers where followid = 9101"));
+        }
+
+        [Fact]
+        public async Task SaveBillingInfoNeedsACurrency()
+        {
+            var response = (ActionResponse)await Host.Call("savebillinginfo", Billing.Replace("\"CurrencyId\":1", "\"CurrencyId\":0"));
+            Assert.Equal("Currency Id shouldn't be zero", response.Message);
+        }
+    
+        private const string Ticket = "{\"ContactId\":9201,\"TicketGroupId\":9201,\"PriorityId\":2,\"Description\":\"Server down\",\"Documents\":\"0\"}";
+        private const string Document = "[{\"FileName\":\"log\",\"FileType\":\"txt\",\"FileData\":\"aGVsbG8=\"}]";
+
+        [Fact]
+        public async Task SaveTicketSavesTheTicketAndMailsTheAcknowledgement()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9201, 'Tara Nine'); insert into bizgazecrm_contactemails (contactid, emailaddress) values (9201, 'tara9@example.test');" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, supportsettingid) values (9201, 'Servers', 77); insert into unibasecmn_tagcategories (tagcategoryid, categoryname) values (9201, 'Support');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9201, 9201, 'Portal')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("\"0\"}", Document + "}"));
+            Assert.Equal("Ticket created successfully", response.Message);
+            var no = (string)Host.Sql("select ticketno from bizgazesupport_tickets where contactid = 9201 and description = 'Server down' and priorityid = 2");
+            Assert.StartsWith("TKT-", no);
+            Assert.Contains("log.txt", (string)Host.Sql("select documentid from bizgazesupport_tickets where ticketno = @n", ("n", no)));
+            var log = System.IO.File.ReadAllText(System.IO.File.ReadAllText("/tmp/welvivia-pg." + System.Environment.GetEnvironmentVariable("WELVIVIA_PGPORT") + ".state").Trim() + "/smtp.log");
+            Assert.Contains("Track Your Ticket Number : " + no, log);
+            Assert.Contains("tara9@example.test", log);
+        }
+
+        [Fact]
+        public async Task SaveTicketNeedsTheContactsEmail()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9202, 'No Mail')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("9201,\"Ticket", "9202,\"Ticket"));
+            Assert.Equal("No email found", response.Message);
+        }
+    
+        private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = JsonConvert.DeserializeObject<ExpandoObject>(JsonConvert.SerializeObject(values)) };
+
+        private static FormActionProviderObject Linking(string phone) => new FormActionProviderObject
+        {
+            RequestObject = new Dictionary<string, object> { ["RequestObj"] = new Dictionary<string, object> { ["con_installedappid"] = 0, ["contact_type"] = 0, ["unibaseid"] = "",
+                ["supportmap"] = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", ["navigationtag"] = "[{\"TagId\":9301,\"TicketGroupId\":9301}]", ["issueids"] = "9301|" } },
+            DocParametersList = new List<DocParameter> { Doc("bizgazecrm_contacts", new { contactid = 9301 }), Doc("bizgazecrm_contactemails", new { contactemailid = 9301, emailaddress = "lin9@example.test" }),
+                Doc("bizgazecrm_contactnumbers", new { contactnumberid = 9301, phonenumber = phone }), Doc("bizgazecrm_organizations", new { organizationid = 9302 }),
+                Doc("bizgazesupport_tickets", new { ticketid = 9301, installedappid = 901, createdby = 1 }) },
+            DefaultPKValue = 9301
+        };
+
+        [Fact]
+        public async Task PostProviderLinksTheTicketsContact()
+        {
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301); insert into bizgazecrm_contacts (contactid, contactname) values (9301, 'Lin'); insert into unibasecmn_users (userid) values (9301);" +
+                "insert into bizgazecrm_organizations (organizationid) values (9302); insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot');" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301); insert into bizgazesupport_helpsettings (branchid, roleid) values (9301, 9301)");
+            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("9876543210"));
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("9301|9301|17.4|1", (string)Host.Sql("select contactid || '|' || ticketgroupid || '|' || latitude || '|' || (select count(*) from bizgazesupport_ticketissues i where i.ticketid = t.ticketid and issueid = 9301) from bizgazesupport_tickets t where ticketid = 9301"));
+            Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
+            Assert.Equal("9876543210|lin9@example.test", Host.Sql("select phonenumber || '|' || emailaddress from unibasecmn_users where userid = 9301"));
+            Assert.Equal(3L, Host.Sql("select (select count(*) from bizgazecrm_userbranches where userid = 9301) + (select count(*) from unibasecmn_tagitems where refid = 9301) + (select count(*) from bizgazecrm_organizations where organizationid = 9301)"));
+        }
+
+        [Fact]
+        public async Task PostProviderNeedsATenDigitPhoneNumber()
+        {
+            Host.Start();
+            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("98765"));
+            Assert.Equal("Phone Number should contain 10 digits ", response.Message);
+        }
+    
+        private static Task<ActionResponse<FormActionResponse>> Route(long contactId) => new SupportPreActionProvider().ExecuteAsync(
+            new ActionRequest { Identity = PluginHost.Identity(), ActionState = ActionState.Completed, Parameters = new ActionParameters { FormValues = new Dictionary<string, object> { ["emailaddress"] = "new9@example.test" } } },
+            new FormActionProviderObject { DocParametersList = new List<DocParameter> { new DocParameter { DocType = "bizgazesupport_tickets", Parameters = new Dictionary<string, object> {
+                ["ticketId"] = 9401, ["ticketImpact"] = 5, ["ticketType"] = 3, ["ticketCategory"] = 4, ["email"] = contactId, ["queue"] = 9401, ["emptyKnowledgeMapping"] = "" } } } });
+
+        [Fact]
+        public async Task PreProviderRoutesTheTicket()
+        {
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, queuetype, parentgroupid) values (9401, 'Desk', 'queueUser', 9402), (9402, 'BOT: Issue Queue', 'queue', null);" +
+                "insert into bizgazesupport_issues (issueid, issuename, ticketimpactid, diagnosticsmessage) values (9401, 'Power', 5, 'Check power'); insert into bizgazesupport_knowledgemappings (issueid, articleid) values (9401, 77);" +
+                "insert into bizgazecrm_contacts (contactid, contactname) values (9401, 'Ola')");
+            var response = await Route(9401);
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("Check power@emptyKnowledgeMappingtrue", response.Additional);
+            Assert.Equal("9401|77|new9@example.test", Host.Sql("select i.issueid || '|' || a.articleid || '|' || e.emailaddress from bizgazesupport_ticketissues i, bizgazesupport_ticketarticles a, bizgazecrm_contacts c " +
+                "join bizgazecrm_contactemails e on e.contactemailid = c.defaultemailid where i.ticketid = 9401 and a.ticketid = 9401 and c.contactid = 9401"));
+        }
+
+        [Fact]
+        public async Task PreProviderFailsForAnUnknownContact()
+        {
+            Host.Start();
+            var response = await Route(9499);
+            Assert.Equal(ResponseStatus.Error, response.Status);
+            Assert.Equal("Contact 9499 doesn't exist", response.Message);
+        }
+    
+        private static Task<ActionResponse<FormActionResponse>> FieldService(long userId, long groupId)
+        {
+            var identity = PluginHost.Identity();
+            identity.UserId = userId;
+            var form = JsonConvert.DeserializeObject<ExpandoObject>("{\"ScreenIssue\":\"Cracked\",\"brand_tag\":\"Acme\",\"Notes\":\"\"}");
+            return new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = identity }, 9501, form,
+                new List<DocParameter> { Doc("bizgazesupport_tickets", new { TicketIssueId = 20, TicketGroupId = groupId, TicketId = 9501 }) }, 9501);
+        }
+
+        [Fact]
+        public async Task FieldServiceStoresTheTicketsIssuesAndTags()
+        {
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9501); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9501, 'Field Service');" +
+                "insert into bizgazecrm_contacts (contactid, contactname) values (9501, 'Uma'); insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle) values (9501, 1, 'FieldService9', 'OnPremise Field');" +
+                "insert into unibasepermissions_roles (roleid, rolename) values (9501, 'System')");
+            var response = await FieldService(9501, 9501);
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("9501|9501|ScreenIssue:Cracked|brand:Acme", Host.Sql("select t.contactid || '|' || t.ticketgroupid || '|' || i.parentname || ':' || i.subname || '|' || g.groupname || ':' || g.tagvalue " +
+                "from bizgazesupport_tickets t join bizgazesupport_ticketissues i on i.ticketid = t.ticketid join bizgazesupport_tickettags g on g.ticketid = t.ticketid where t.ticketid = 9501 and i.supportsettingid = 9501"));
+        }
+
+        [Fact]
+        public async Task FieldServiceNeedsTheUsersContact()
+        {
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9502, 'Field Two')");
+            var response = await FieldService(9599, 9502);
+            Assert.Equal("Invalid User, Please Login and Update Complete Details to Submit", response.Message);
+        }
+    
+        [Fact]
+        public async Task TicketRequestFormIsPrefilled()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0); insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601);" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96');" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601)");
+            var form = new FormView();
+            foreach (var name in new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow" })
+                form.Data.Fields[name] = new FormField { Disabled = true };
+            var request = new ActionRequest { Identity = PluginHost.Identity(), Session = new Session { UserId = 9601, AppId = 9601 } };
+            var response = await new SupportPreActionProvider().ExecuteActionAsync(request, new FormActionProviderObject { CurrentApp = new CurrentApp { Id = 9601, Code = "portal" }, Form = form });
+            var fields = response.Response.Form.Data.Fields;
+            Assert.Equal(9602L, fields["RequestForId"].Value);
+            Assert.Equal(9601L, fields["TicketGroup"].Value);
+            var point = Assert.Single(fields["TicketPoint"].Options);
+            Assert.Equal("A9 Desk", point.Label);
+            Assert.Equal("Disk", Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)point.Extended["children"]).Name);
+            Assert.False(fields["Name"].Disabled);
+        }
+    }
+}
