@@ -1,5 +1,6 @@
 // Stand-in for the host program: `list`, `call <methodname> [param=value ...] [--body file.json]`,
-// `form <form unique name> --body file.json`.
+// `form <form unique name> --body file.json`,
+// `provider <provider class> [method] --body file.json` (a provider's public entry).
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -26,11 +27,14 @@ public static class Program
                 var parameters = rest.Skip(1).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a.Length > 1 ? a[1] : "", StringComparer.OrdinalIgnoreCase);
                 Console.WriteLine(PluginHost.ToJson(await PluginHost.CallAsync(rest.First(), parameters, body)));
                 return 0;
+            case "provider":
+                Console.WriteLine(PluginHost.ToJson(await PluginHost.ProviderAsync(rest.First(), rest.Skip(1).FirstOrDefault() ?? "ExecuteAsync", body)));
+                return 0;
             case "form":
                 Console.WriteLine(PluginHost.ToJson(await PluginHost.FormAsync(rest.First(), body)));
                 return 0;
         }
-        Console.Error.WriteLine("usage: host list | call <methodname> [param=value ...] [--body file.json] | form <form> --body file.json");
+        Console.Error.WriteLine("usage: host list | call <methodname> [param=value ...] [--body file.json] | form <form> --body file.json | provider <class> [method] --body file.json");
         return 2;
     }
 }

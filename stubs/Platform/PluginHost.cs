@@ -147,6 +147,29 @@ namespace Unibase.Platform.Host
             return await forms.SaveDynamicFormAsync(request, form.Result.FormId, JsonConvert.DeserializeObject<ExpandoObject>(body ?? "{}"));
         }
 
+        /// <summary>Calls a form action provider's public method: the request, and each other parameter
+        /// from the body's property of its name (RequestObject, DocParametersList, DefaultPKValue ... for the
+        /// provider object).</summary>
+        public static async Task<object> ProviderAsync(string provider, string method, string body)
+        {
+            var type = FormActionProviders.First(t => t.Name == provider || t.FullName == provider);
+            IDictionary<string, object> values = JsonConvert.DeserializeObject<ExpandoObject>(body ?? "{}");
+            object Value(string name) => values.FirstOrDefault(v => string.Equals(v.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            // Of the overloads, the one whose parameters the body names, else the one taking the provider object.
+            var overloads = type.GetMethods().Where(x => x.Name == method).OrderBy(x => x.GetParameters().Length).ToList();
+            var m = overloads.FirstOrDefault(x => x.GetParameters().All(p => p.ParameterType == typeof(ActionRequest) || Value(p.Name) != null)) ?? overloads.First();
+            List<Unibase.Platform.Forms.Providers.DocParameter> Docs(object list) => ((IEnumerable<object>)list ?? new object[0]).Cast<IDictionary<string, object>>()
+                .Select(d => new Unibase.Platform.Forms.Providers.DocParameter { DocType = (string)d["DocType"], Parameters = d["Parameters"] }).ToList();
+            var args = m.GetParameters().Select(p =>
+                p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity() }
+                : p.ParameterType == typeof(Unibase.Platform.Forms.Providers.FormActionProviderObject) ? new Unibase.Platform.Forms.Providers.FormActionProviderObject
+                    { RequestObject = Value("RequestObject") as IDictionary<string, object>, DocParametersList = Docs(Value("DocParametersList")), DefaultPKValue = System.Convert.ToInt64(Value("DefaultPKValue") ?? 0L), IdValue = Value("IdValue") }
+                : p.ParameterType == typeof(List<Unibase.Platform.Forms.Providers.DocParameter>) ? Docs(Value(p.Name))
+                : p.ParameterType == typeof(object) || p.ParameterType == typeof(ExpandoObject) ? Value(p.Name)
+                : Value(p.Name) == null ? null : Convert(System.Convert.ToString(Value(p.Name)), p.ParameterType)).ToArray();
+            return await Await(m.Invoke(Activator.CreateInstance(type, true), args));
+        }
+
         public static string ReadBody(string path) => path == null ? null : File.ReadAllText(path);
     }
 }
