@@ -62,6 +62,14 @@ namespace Unibase.Platform.Managers
                 return await cmd.ExecuteScalarAsync();
             });
 
+        /// <summary>The first row, or a "404" that says what is missing.</summary>
+        public static SelectResponse<T> One<T>(List<T> rows, string missing) =>
+            rows.Count == 0 ? SelectResponse<T>.CreateErrorResponse("404", missing) : SelectResponse<T>.CreateSuccessResponse("Success", rows[0], 1);
+
+        /// <summary>All the rows, or a "404" that says what is missing when there are none.</summary>
+        public static SelectResponse<List<T>> All<T>(List<T> rows, string missing) =>
+            rows.Count == 0 ? SelectResponse<List<T>>.CreateErrorResponse("404", missing) : SelectResponse<List<T>>.CreateSuccessResponse("Success", rows, rows.Count);
+
         /// <summary>Rows to objects, by column name, case-insensitively.</summary>
         public static List<T> Map<T>(DataTable table) =>
             JsonConvert.DeserializeObject<List<T>>(JsonConvert.SerializeObject(table.ToJson()), MapSettings);

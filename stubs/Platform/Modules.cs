@@ -68,13 +68,13 @@ namespace Unibase.Platform.Apps.Managers
         public async Task<SelectResponse<App>> GetInstalledAppAsync(SelectRequest request, string uniqueName)
         {
             var apps = await AppsAsync(request, uniqueName);
-            return apps.Count == 0 ? SelectResponse<App>.CreateErrorResponse("404", "App " + uniqueName + " is not installed") : SelectResponse<App>.CreateSuccessResponse("Success", apps[0], 1);
+            return Db.One(apps, "App " + uniqueName + " is not installed");
         }
 
         public async Task<SelectResponse<List<App>>> GetInstalledAppsAsync(SelectRequest request, string uniqueName)
         {
             var apps = await AppsAsync(request, uniqueName);
-            return apps.Count == 0 ? SelectResponse<List<App>>.CreateErrorResponse("404", "App " + uniqueName + " is not installed") : SelectResponse<List<App>>.CreateSuccessResponse("Success", apps, apps.Count);
+            return Db.All(apps, "App " + uniqueName + " is not installed");
         }
     }
 
@@ -84,7 +84,7 @@ namespace Unibase.Platform.Apps.Managers
         private const string Query = "select s.stageid, s.stagename, s.stagestatusid, ss.refstatusid, s.installedappid from unibase_stages s inner join unibase_stagestatus ss on ss.stagestatusid = s.stagestatusid ";
 
         private static SelectResponse<Stage> First(List<Stage> stages, string what) =>
-            stages.Count == 0 ? SelectResponse<Stage>.CreateErrorResponse("404", "No stage " + what) : SelectResponse<Stage>.CreateSuccessResponse("Success", stages[0], 1);
+            Db.One(stages, "No stage " + what);
 
         public async Task<SelectResponse<Stage>> GetFirstStageAsync(SelectRequest request, long installedAppId, int refStatusId) =>
             First(Db.Map<Stage>(await Db.TableAsync(request.Transaction, Query + "where s.installedappid = @a and ss.refstatusid = @r order by s.stageid",
@@ -156,7 +156,7 @@ namespace Unibase.Platform.Series.Managers
             Db.Map<Series>(await Db.TableAsync(request.Transaction, "select * from unibase_series " + where + " order by seriesid", parameters));
 
         private static SelectResponse<List<Series>> List(List<Series> s) =>
-            s.Count == 0 ? SelectResponse<List<Series>>.CreateErrorResponse("404", "No series") : SelectResponse<List<Series>>.CreateSuccessResponse("Success", s, s.Count);
+            Db.All(s, "No series");
 
         public async Task<SelectResponse<List<Series>>> GetSeriesByInstallAppIdAsync(SelectRequest request, long installedAppId) =>
             List(await SeriesAsync(request, "where installedappid = @a", new Parameter("a", installedAppId)));
@@ -164,7 +164,7 @@ namespace Unibase.Platform.Series.Managers
         public async Task<SelectResponse<Series>> GetSeriesByInstallAppIdandAppKeyidAsync(SelectRequest request, long installedAppId, long appKeyId)
         {
             var s = await SeriesAsync(request, "where installedappid = @a and appkeyid = @k", new Parameter("a", installedAppId), new Parameter("k", appKeyId));
-            return s.Count == 0 ? SelectResponse<Series>.CreateErrorResponse("404", "No series") : SelectResponse<Series>.CreateSuccessResponse("Success", s[0], 1);
+            return Db.One(s, "No series");
         }
 
         /// <summary>The series of the app whose form installed-app id the request's filter names, or all.</summary>
@@ -287,7 +287,7 @@ namespace Unibase.Platform.Common.Managers
         public async Task<SelectResponse<Tenant>> GetTenantByNameAsync(SelectRequest request, string name)
         {
             var t = Db.Map<Tenant>(await Db.TableAsync(request.Transaction, "select * from unibase_tenants where lower(tenantname) = lower(@n)", new[] { new Parameter("n", name) }));
-            return t.Count == 0 ? SelectResponse<Tenant>.CreateErrorResponse("404", "No tenant " + name) : SelectResponse<Tenant>.CreateSuccessResponse("Success", t[0], 1);
+            return Db.One(t, "No tenant " + name);
         }
     }
 
@@ -297,7 +297,7 @@ namespace Unibase.Platform.Common.Managers
         public async Task<SelectResponse<Unibase.Platform.Membership.Requests.User>> GetParentAnonymousUserAsync(SelectRequest request, long tenantId)
         {
             var u = Db.Map<Unibase.Platform.Membership.Requests.User>(await Db.TableAsync(request.Transaction, "select * from unibasecmn_users where isanonymous and defaulttenantid = @t order by userid", new[] { new Parameter("t", tenantId) }));
-            return u.Count == 0 ? SelectResponse<Unibase.Platform.Membership.Requests.User>.CreateErrorResponse("404", "No anonymous user") : SelectResponse<Unibase.Platform.Membership.Requests.User>.CreateSuccessResponse("Success", u[0], 1);
+            return Db.One(u, "No anonymous user");
         }
     }
 }

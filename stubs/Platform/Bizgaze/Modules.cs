@@ -39,7 +39,7 @@ namespace Bizgaze.CRM.Companies.Managers
         public async Task<SelectResponse<Branch>> GetBranchAsync(SelectRequest request, long branchId)
         {
             var b = Db.Map<Branch>(await Db.TableAsync(request.Transaction, Query + " where branchid = @b", new[] { new Parameter("b", branchId) }));
-            return b.Count == 0 ? SelectResponse<Branch>.CreateErrorResponse("404", "No branch " + branchId) : SelectResponse<Branch>.CreateSuccessResponse("Success", b[0], 1);
+            return Db.One(b, "No branch " + branchId);
         }
 
         /// <summary>The branches that match the request's filter (on Branch's properties).</summary>
@@ -90,7 +90,7 @@ namespace Bizgaze.CRM.Contacts.Managers
     public partial class ContactManager : BaseManager, IContactManager, IAddressManager, IOrganizationManager
     {
         private static SelectResponse<T> One<T>(List<T> rows, string what) =>
-            rows.Count == 0 ? SelectResponse<T>.CreateErrorResponse("404", what + " doesn't exist") : SelectResponse<T>.CreateSuccessResponse("Success", rows[0], 1);
+            Db.One(rows, what + " doesn't exist");
 
         public async Task<SelectResponse<Contact>> GetContactAsync(SelectRequest request, long contactId) =>
             One(Db.Map<Contact>(await Db.TableAsync(request.Transaction,
@@ -176,19 +176,19 @@ namespace Bizgaze.Transact.Inventory.Managers
         public async Task<SelectResponse<List<Item>>> GetItemsByProductIdAsync(SelectRequest request, long productId)
         {
             var items = Db.Map<Item>(await Db.TableAsync(request.Transaction, "select * from bizgazetransact_items where productid = @p order by itemid", new[] { new Parameter("p", productId) }));
-            return items.Count == 0 ? SelectResponse<List<Item>>.CreateErrorResponse("404", "No items of product " + productId) : SelectResponse<List<Item>>.CreateSuccessResponse("Success", items, items.Count);
+            return Db.All(items, "No items of product " + productId);
         }
 
         public async Task<SelectResponse<Item>> GetItemAsync(SelectRequest request, long itemId)
         {
             var items = Db.Map<Item>(await Db.TableAsync(request.Transaction, "select * from bizgazetransact_items where itemid = @i", new[] { new Parameter("i", itemId) }));
-            return items.Count == 0 ? SelectResponse<Item>.CreateErrorResponse("404", "No item " + itemId) : SelectResponse<Item>.CreateSuccessResponse("Success", items[0], 1);
+            return Db.One(items, "No item " + itemId);
         }
 
         public async Task<SelectResponse<SnoSeriesSetting>> GetSnoSeriesSettingAsync(SelectRequest request, long itemId)
         {
             var s = Db.Map<SnoSeriesSetting>(await Db.TableAsync(request.Transaction, "select enableserialno, seriestypeid, snoseriesid from bizgazetransact_items where itemid = @i", new[] { new Parameter("i", itemId) }));
-            return s.Count == 0 ? SelectResponse<SnoSeriesSetting>.CreateErrorResponse("404", "No item " + itemId) : SelectResponse<SnoSeriesSetting>.CreateSuccessResponse("Success", s[0], 1);
+            return Db.One(s, "No item " + itemId);
         }
 
         public async Task<SelectResponse<List<DcItem>>> GetDcItembydcIdAsync(SelectRequest request, long dcId)
@@ -245,7 +245,7 @@ namespace Bizgaze.Transact.Taxes.Managers
             var g = Db.Map<TaxGroup>(await Db.TableAsync(request.Transaction,
                 "select g.taxgroupid, g.taxgroupname from bizgazetransact_items i inner join bizgazetransact_taxgroups g on g.taxgroupid = i.taxgroupid where i.itemid = @i",
                 new[] { new Parameter("i", itemId) }));
-            return g.Count == 0 ? SelectResponse<TaxGroup>.CreateErrorResponse("404", "No tax group for item " + itemId) : SelectResponse<TaxGroup>.CreateSuccessResponse("Success", g[0], 1);
+            return Db.One(g, "No tax group for item " + itemId);
         }
     }
 }
@@ -272,7 +272,7 @@ namespace Bizgaze.Transact.PriceLists.Managers
     public class PriceListManager : BaseManager, IPriceListManager
     {
         private static SelectResponse<PriceCode> One(List<PriceCode> p) =>
-            p.Count == 0 ? SelectResponse<PriceCode>.CreateErrorResponse("404", "Price code not configured") : SelectResponse<PriceCode>.CreateSuccessResponse("Success", p[0], 1);
+            Db.One(p, "Price code not configured");
 
         public async Task<SelectResponse<PriceCode>> GetPriceCodeByContactAsync(SelectRequest request, long contactId, long lobId) =>
             One(Db.Map<PriceCode>(await Db.TableAsync(request.Transaction,

@@ -121,7 +121,7 @@ namespace Unibase.Platform.Data
             return Db.Map<T>(await Db.TableAsync(request.Transaction, sql, ctx.Parameters));
         }
         public static SelectResponse<T> One<T>(List<T> rows, string what) =>
-            rows.Count == 0 ? SelectResponse<T>.CreateErrorResponse("404", what + " doesn't exist") : SelectResponse<T>.CreateSuccessResponse("Success", rows[0], 1);
+            Db.One(rows, what + " doesn't exist");
         public static SelectResponse<List<T>> All<T>(List<T> rows) => SelectResponse<List<T>>.CreateSuccessResponse("Success", rows, rows.Count);
     }
 }
