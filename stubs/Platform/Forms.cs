@@ -113,6 +113,11 @@ namespace Unibase.Platform.Forms.Managers
                 .ToDictionary(kv => kv.Key.ToLowerInvariant(), kv => Scalar(kv.Value));
             var key = obj.FirstOrDefault(kv => kv.Key.Equals(form.PkColumn, StringComparison.OrdinalIgnoreCase)).Value;
             long id = key == null ? 0 : Convert.ToInt64(key);
+            if (id == 0 && columns.Contains("stageid") && columns.Contains("installedappid") && Convert.ToInt64(row.GetValueOrDefault("stageid") ?? 0L) == 0)
+            {   // a new document of an app starts in the app's first stage
+                obj["installedappid"] = row["installedappid"] = form.FormInstalledAppId;
+                obj["stageid"] = row["stageid"] = await Db.ScalarAsync(request.Transaction, "select coalesce(min(stageid), 0) from unibase_stages where installedappid = @a", new[] { new Parameter("a", form.FormInstalledAppId) });
+            }
             var saved = await _repository.SaveAsync(request, new EntityOptions { TableName = form.TableName, PkColumn = form.PkColumn, IsIdentity = true, IsNewEntity = id == 0, Id = id }, row);
             if (saved.Status != ResponseStatus.Success)
                 return saved;

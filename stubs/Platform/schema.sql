@@ -106,7 +106,7 @@ insert into unibase_apps (appkeyid, uniquename, apptitle, tablename) values (2, 
 insert into unibase_stages (stagestatusid, stagename, installedappid) select s.id, s.name, a.installedappid from unibase_apps a,
   (values (1, 'Open'), (2, 'Failed'), (4, 'Closed'), (6, 'Provisioning')) s(id, name) where a.uniquename = 'Bizgaze_Extension_Transact_SalesOrder_App_SalesOrder';
 insert into unibase_stages (stagestatusid, stagename, installedappid) select s.id, s.name, a.installedappid from unibase_apps a,
-  (values (1, 'Draft'), (3, 'Approved')) s(id, name) where a.uniquename = 'Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice';
+  (values (1, 'Draft'), (3, 'Approved'), (6, 'Closed')) s(id, name) where a.uniquename = 'Bizgaze_Extension_Transact_SalesInvoice_App_SalesInvoice';
 insert into unibase_series (installedappid, appkeyid, prefix) select installedappid, appkeyid, p from unibase_apps,
   (values ('Bizgaze_Extension_Transact_SalesOrder_App_SalesOrder', 'SO-'), ('Bizgaze_WelviVia_Servers_WelviviaPayments_App_WelviviaPayments', 'PAY-')) v(n, p) where uniquename = n;
 insert into unibase_forms (uniquename, tablename, pkcolumn, installedappid) select f, t, k, a.installedappid from unibase_apps a, (values

@@ -44,7 +44,7 @@ namespace Welvivia.Tests
         /// <summary>Three machines on server 440917 (vmids 44101-44103), the first with synced VM details.</summary>
         private static void SeedMachines() => Host.Sql(@"
             delete from bizgazewelvivia_machines where serverid = 440917; delete from unibase_collections where document->>'vmid' = '44101';
-            insert into bizgazewelvivia_machines (machinename, serverid, vmid, stageid) values ('vm-44a', 440917, 44101, 4), ('vm-44b', 440917, 44102, 4), ('vm-44c', 440917, 44103, 4);
+            insert into bizgazewelvivia_machines (machinename, serverid, vmid, stageid, installedappid) values ('vm-44a', 440917, 44101, 4, 1), ('vm-44b', 440917, 44102, 4, 1), ('vm-44c', 440917, 44103, 4, 1);
             insert into unibase_collections values ('bizgazewelvivia_virtualmachinedetails', '{""vmid"": 44101, ""status"": ""running""}')");
 
         private static JsonElement Rows(object response) => JsonDocument.Parse(((SelectResponse<string>)response).Result).RootElement;

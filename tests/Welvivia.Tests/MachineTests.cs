@@ -67,7 +67,8 @@ insert into bizgazecrm_contacts (contactid, contactname) values (96000 + @n, 'u6
 insert into bizgazewelvivia_usercurrencies (userid, currencyid) values (96000 + @n, 1);
 insert into bizgazewelvivia_tenuretypes (tenuretypename, noofdays) values ('Monthly', 30);
 insert into bizgazetransact_wallets (walletno, contactid, walletgroupid, walletvalue) values ('w6-' || @n, 96000 + @n, 6, @w);
-update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(walletid) from bizgazetransact_wallets), tenuretypeid = (select max(tenuretypeid) from bizgazewelvivia_tenuretypes)
+update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select walletid from bizgazetransact_wallets where walletno = 'w6-' || @n),
+  tenuretypeid = (select max(tenuretypeid) from bizgazewelvivia_tenuretypes where noofdays = 30)
   where machineid = @m;", ("n", n), ("w", wallet), ("m", machineId));
 
         private static string Reminder(string like) => Host.Sql("select message from unibase_reminders where message like @l order by reminderid desc limit 1", ("l", like)) as string;
@@ -197,7 +198,8 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
         {
             var id = Machine(69, 4);
             Owner(id, 69, 0);
-            Host.Sql("insert into bizgazetransact_orders (orderid, totalamount) values (96069, 310); " +
+            Host.Sql("insert into bizgazetransact_orders (orderid, totalamount) values (96069, 310); insert into bizgazetransact_invoices (orderid, installedappid, stageid) " +
+                "select 96069, s.installedappid, s.stageid from unibase_stages s join unibase_apps a using (installedappid) where a.uniquename like '%SalesInvoice' and s.stagename = 'Approved'; " +
                 "update bizgazewelvivia_machines set duedate = timezone('utc', now()) + interval '10 days 1 hour' where machineid = @m; " +
                 "insert into unibase_audits (refguid, message) select versionguid, 'Stage changed to Start' from bizgazewelvivia_machines where machineid = @m", ("m", id));
             var res = await Act("updatemachinestage", id, ("statusid", "10"));
@@ -209,6 +211,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select max(
             Assert.Equal(450m, Host.Sql("select availablestorage from bizgazewelvivia_storages where storagename = 'local-69'"));
             Assert.True((bool)Host.Sql("select deleteddate is not null from bizgazewelvivia_machines where machineid = @m", ("m", id)));
             Assert.Equal(100m, Host.Sql("select walletvalue from bizgazetransact_wallets where walletno = 'w6-69'"));
+            Assert.Equal("Closed", Host.Sql("select s.stagename from bizgazetransact_invoices i join unibase_stages s on s.stageid = i.stageid where i.orderid = 96069"));
         }
 
         [Fact]

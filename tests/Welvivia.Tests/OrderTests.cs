@@ -8,9 +8,9 @@ namespace Welvivia.Tests
     /// <summary>Orders, payments, wallets and invoices of contact 9501 (currency ZZC, server 9501 whose item 9501 costs 100 a block, tax 18%).</summary>
     public class OrderTests
     {
-        private const string Body = "{\"machinename\":\"vm9501\",\"machinetype\":1,\"noofblocks\":4,\"branchid\":9501,\"operatingsystemid\":1,\"itemid\":9501,\"orderid\":0," +
+        private const string Body = "{\"machinename\":\"vm9501\",\"machinetype\":1,\"noofblocks\":4,\"branchid\":9501,\"operatingsystemid\":9501,\"itemid\":9501,\"orderid\":0," +
             "\"tenuretypeid\":9501,\"username\":\"u\",\"password\":\"p\",\"sshkey\":\"\",\"osiconpath\":\"\",\"icon\":\"\",\"tempstatus\":\"\",\"branchname\":\"\",\"groupname\":\"\"," +
-            "\"operatingsystemname\":\"\",\"customscript\":\"\",\"blockid\":1,\"contactid\":9501}";
+            "\"operatingsystemname\":\"\",\"customscript\":\"\",\"blockid\":9501,\"contactid\":9501}";
 
         private static void Seed() => Host.Sql(@"
 delete from bizgazewelvivia_payments where contactid = 9501; delete from bizgazetransact_wallets where contactid = 9501;
@@ -27,7 +27,14 @@ insert into bizgazecmn_lobs (lobid, taggroupid) values (9501, 9501) on conflict 
 insert into bizgazewelvivia_tenuretypes (tenuretypeid, tenuretypename, noofdays) values (9501, 'Monthly', 30) on conflict do nothing;
 insert into bizgazecrm_branches (branchid, branchname) values (9501, 'Branch 9501') on conflict do nothing;
 insert into bizgazecrm_managers (managerid, employeeid, contactaddressid, lobid) values (9501, 9501, 9501, 9501) on conflict do nothing;
-insert into bizgazewelvivia_servers (serverid, itemid, stockid, stageid, numberofcores, availcores) values (9501, 9501, 9501, 1, 8, 8) on conflict do nothing;
+delete from bizgazewelvivia_servers where serverid = 9501; insert into bizgazewelvivia_servers (serverid, servername, hostname, clusterid, itemid, stockid, installedappid, stageid, numberofcores, availcores, ram, storage)
+  select 9501, 's9501', 'pve9501', 9501, 9501, 9501, a.installedappid, s.stageid, 8, 8, 64, 500 from unibase_apps a join unibase_stages s using (installedappid) where a.uniquename like '%Servers_App_Servers' and s.stagename = 'Start';
+insert into bizgazewelvivia_clusters (clusterid, clustername, branchid) values (9501, 'c9501', 9501) on conflict do nothing;
+delete from bizgazewelvivia_storages where serverid = 9501; insert into bizgazewelvivia_storages (serverid, storagename, availablestorage) values (9501, 'local-9501', 400);
+delete from bizgazewelvivia_ippool where branchid = 9501; insert into bizgazewelvivia_ippool (privateip, gatewayip, cidrblock, branchid) values ('10.95.1.10', '10.95.1.1', 24, 9501);
+delete from bizgazewelvivia_publicips where branchid = 9501; insert into bizgazewelvivia_publicips (publicip, gatewayip, cidrblock, branchid) values ('203.95.1.10', '203.95.1.1', 24, 9501);
+insert into bizgazewelvivia_operatingsystems (operatingsystemid, operatingsystemname, osfilename, imagesize) values (9501, 'os9501', 'os9501.vma', 20) on conflict do nothing;
+insert into bizgazewelvivia_blocks (blockid, blockname, ram, storage) values (9501, 'blk9501', 2, 25) on conflict do nothing;
 insert into bizgazetransact_stocks (stockid, inwarddcitemid) values (9501, 9501) on conflict do nothing;
 insert into bizgazetransact_dcitems (dcitemid, dcid, itemid) values (9501, 9501, 9501) on conflict do nothing;
 insert into bizgazetransact_dcs (dcid, dctypeid, shipbranchid, stageid) values (9501, 1, 9501, 4) on conflict do nothing;
@@ -58,6 +65,11 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             return refOrderId;
         }
 
+        /// <summary>Contact 9501's machine: its stage, its VM's power state and its order's invoice stage.</summary>
+        private static object Served() => Host.Sql("select concat_ws('|', s.stagename, v.state->>'status', si.stagename) from bizgazewelvivia_machines m " +
+            "join unibase_stages s on s.stageid = m.stageid join stub_outsideservice v on v.kind = 'dc.vm' and v.key = m.vmid::text " +
+            "join bizgazetransact_invoices i on i.orderid = m.orderid join unibase_stages si on si.stageid = i.stageid where m.userid = 9501");
+
         private static async Task<ActionResponse> CheckAsync(string refOrderId) =>
             (ActionResponse)await Host.Call("checkpaymentstatus", null, ("reforderid", refOrderId), ("contactid", "9501"), ("isrenewal", "false"));
 
@@ -74,9 +86,20 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
         }
 
         [Fact]
+        public async Task CreateMachineOrderWithinTheWalletDebitsItAndStartsTheMachine()
+        {
+            Seed();
+            var walletId = Wallet(500);
+            var response = (ActionResponse)await Host.Call("createmachineorder", Body);
+            Assert.True(response.Status == ResponseStatus.Success, response.Message);
+            Assert.Equal(28m, Host.Sql("select walletvalue from bizgazetransact_wallets where walletid = @w", ("w", walletId)));
+            Assert.Equal("Start|running|Approved", Served());
+        }
+
+        [Fact]
         public async Task CreateMachineOrderRefusesBlockZero()
         {
-            var response = (ActionResponse)await Host.Call("createmachineorder", Body.Replace("\"blockid\":1", "\"blockid\":0"));
+            var response = (ActionResponse)await Host.Call("createmachineorder", Body.Replace("\"blockid\":9501", "\"blockid\":0"));
             Assert.Equal("Blockid shouldn't be zero", response.Message);
         }
 
@@ -106,6 +129,7 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.Equal("SUCCESS", Host.Sql("select orderstatus from bizgazewelvivia_payments where reforderid = @r and isamtadjusted", ("r", refOrderId)));
             Assert.Equal(472m, Host.Sql("select paymentamount from bizgazetransact_walletpayoutrequests where contactid = 9501 and requesttype = 1 order by payoutrequestid desc limit 1"));
             Assert.Equal("Provisioning", Host.Sql("select s.stagename from bizgazetransact_orders o inner join unibase_stages s on s.stageid = o.stageid where o.organizationid = 9501"));
+            Assert.Equal("Start|running|Approved", Served());
         }
 
         [Fact]

@@ -140,7 +140,7 @@ namespace Welvivia.Tests
         public async Task FieldServiceStoresTheTicketsIssuesAndTags()
         {
             Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9501); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9501, 'Field Service');" +
-                "insert into bizgazecrm_contacts (contactid, contactname) values (9501, 'Uma'); insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle) values (9501, 1, 'FieldService9', 'OnPremise Field');" +
+                "insert into bizgazecrm_contacts (contactid, contactname) values (9501, 'Uma') on conflict do nothing; insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle) values (9501, 1, 'FieldService9', 'OnPremise Field');" +
                 "insert into unibasepermissions_roles (roleid, rolename) values (9501, 'System')");
             var response = await FieldService(9501, 9501);
             Assert.Equal(ResponseStatus.Success, response.Status);
