@@ -387,7 +387,7 @@ namespace Welvivia.Managers
 
             var welviviaPaymentInfo = await GetPaymentsByContactIdAndOrderIdAsync(sRequest, ContactId, OrderId);
 
-            var previousPaymentIds = welviviaPaymentInfo.Result.Where(w => w.OrderStatus == "ACTIVE " && w.IsAmtAdjusted == false).Select(s => s.PaymentId).ToList();
+            var previousPaymentIds = welviviaPaymentInfo.Result.Where(w => w.OrderStatus == "ACTIVE" && w.IsAmtAdjusted == false).Select(s => s.PaymentId).ToList();
             if (previousPaymentIds.Count > 0)
             {
                 Dictionary<string, dynamic> pObject1 = new Dictionary<string, dynamic>();
