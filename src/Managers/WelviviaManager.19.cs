@@ -57,8 +57,8 @@ namespace Welvivia.Managers
             if (stage != "All")
             {
                 // The stage value is compared as a string against the column named by
-                // Stage.Property.active.
-                serverFilter = serverFilter & Exp.Eq(Unibase.Platform.Apps.Infos.Stage.Property.active.ToString(), stage);
+                // Stage.Property.IsActive.
+                serverFilter = serverFilter & Exp.Eq(Unibase.Platform.Apps.Infos.Stage.Property.IsActive.ToString(), stage);
             }
             if (serverFilter != null)
             {

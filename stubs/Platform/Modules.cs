@@ -25,7 +25,7 @@ namespace Unibase.Platform.Apps.Infos
 
     public class Stage
     {
-        public enum Property { StageId, StageName, IsActive, active }
+        public enum Property { StageId, StageName, IsActive }
         public long StageId { get; set; }
         public string StageName { get; set; }
         public long StageStatusId { get; set; }

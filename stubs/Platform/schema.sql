@@ -1,6 +1,6 @@
 -- Stand-in for the host platform: the host tables the plug-in touches (PostgreSQL), then the stand-in's own bookkeeping
 create table unibase_stages (stageid bigserial primary key, stagestatusid bigint not null default 0, stagename text, installedappid bigint not null default 0,
-  active text default '1', isactive text default '1');
+  isactive text default '1');
 create table unibase_stagestatus (stagestatusid bigserial primary key, refstatusid int not null default 0, stagestatusname text);
 create table unibase_currency (currencyid bigserial primary key, currencyname text, currencyvalue numeric not null default 0, currencysymbol text, countryid bigint not null default 0);
 create table unibasecmn_users (userid bigserial primary key, username text, phonenumber text, emailaddress text, cin text, unibaseid text, installedappid bigint not null default 0);

@@ -221,7 +221,7 @@ namespace Welvivia.Tests
         public async Task DownloadDataWritesTheFilteredMachinesAsCsvUnderTheFilesRoot()
         {
             SeedMachines();
-            var file = ((SelectResponse<FileInfo>)await Host.Call("downloaddata", "{\"ServerId\": 440917, \"Page\": 1, \"Rows\": 10}")).Result;
+            var file = ((SelectResponse<FileInfo>)await Host.Call("downloaddata", "{\"ServerId\": 440917, \"Page\": 1, \"Rows\": 10, \"Stage\": \"1\"}")).Result;
             var lines = Encoding.UTF8.GetString(file.ByteData).Split('\n');
             Assert.Equal("csv", file.FileType);
             Assert.Equal(4, lines.Count(l => l.StartsWith("vm-44") || l.StartsWith("machinename")));
