@@ -522,7 +522,7 @@ namespace Unibase.Platform.Apps.Managers
                 .Select(r => new InstalledApp { WireId = Convert.ToInt64(r["wireid"]), AppKey = (string)r["appkey"], App = new AppTitle { Name = (string)r["apptitle"] } }).ToList());
 
         public async Task<ListResponse<List<StageStatus>>> GetAppWorkflowsNameAsync(SelectRequest request) =>
-            new ListResponse<List<StageStatus>>(await Rows.Async<StageStatus>(request, "select stageid, case when active = '1' then 1 else 0 end as statusid from unibase_stages where installedappid = @a", null, "order by stageid",
+            new ListResponse<List<StageStatus>>(await Rows.Async<StageStatus>(request, "select stageid, case when isactive = '1' then 1 else 0 end as statusid from unibase_stages where installedappid = @a", null, "order by stageid",
                 new Parameter("a", request.Identity.GetSetting("AppId").SettingValue ?? "0")));
     }
 
