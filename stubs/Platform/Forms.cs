@@ -35,6 +35,31 @@ namespace Unibase.Platform.Forms.Providers
         public dynamic Parameters { get; set; }
     }
 
+    /// <summary>A saved row's values, which providers read as a dictionary or by member name.</summary>
+    public sealed class RowValues : System.Dynamic.DynamicObject, IDictionary<string, object>
+    {
+        private readonly IDictionary<string, object> _values;
+        public RowValues(IDictionary<string, object> values) { _values = new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase); }
+        public override bool TryGetMember(System.Dynamic.GetMemberBinder binder, out object result) => _values.TryGetValue(binder.Name, out result);
+        public override bool TrySetMember(System.Dynamic.SetMemberBinder binder, object value) { _values[binder.Name] = value; return true; }
+        public object this[string key] { get => _values[key]; set => _values[key] = value; }
+        public ICollection<string> Keys => _values.Keys;
+        public ICollection<object> Values => _values.Values;
+        public int Count => _values.Count;
+        public bool IsReadOnly => false;
+        public void Add(string key, object value) => _values.Add(key, value);
+        public bool ContainsKey(string key) => _values.ContainsKey(key);
+        public bool Remove(string key) => _values.Remove(key);
+        public bool TryGetValue(string key, out object value) => _values.TryGetValue(key, out value);
+        public void Add(KeyValuePair<string, object> item) => _values.Add(item);
+        public void Clear() => _values.Clear();
+        public bool Contains(KeyValuePair<string, object> item) => _values.Contains(item);
+        public void CopyTo(KeyValuePair<string, object>[] array, int index) => _values.CopyTo(array, index);
+        public bool Remove(KeyValuePair<string, object> item) => _values.Remove(item);
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => _values.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _values.GetEnumerator();
+    }
+
     public partial class FormActionProviderObject
     {
         public IDictionary<string, object> RequestObject { get; set; }
@@ -107,38 +132,58 @@ namespace Unibase.Platform.Forms.Managers
                     obj = changed;
             }
 
-            var columns = (await Db.TableAsync(request.Transaction, "select column_name from information_schema.columns where table_name = lower(@t)", new[] { new Parameter("t", form.TableName) }))
-                .Rows.Cast<DataRow>().Select(r => (string)r[0]).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var row = obj.Where(kv => columns.Contains(kv.Key) && !kv.Key.Equals(form.PkColumn, StringComparison.OrdinalIgnoreCase))
-                .ToDictionary(kv => kv.Key.ToLowerInvariant(), kv => Scalar(kv.Value));
-            var key = obj.FirstOrDefault(kv => kv.Key.Equals(form.PkColumn, StringComparison.OrdinalIgnoreCase)).Value;
-            long id = key == null ? 0 : Convert.ToInt64(key);
-            if (id == 0 && columns.Contains("stageid") && columns.Contains("installedappid") && Convert.ToInt64(row.GetValueOrDefault("stageid") ?? 0L) == 0)
-            {   // a new document of an app starts in the app's first stage
-                obj["installedappid"] = row["installedappid"] = form.FormInstalledAppId;
-                obj["stageid"] = row["stageid"] = await Db.ScalarAsync(request.Transaction, "select coalesce(min(stageid), 0) from unibase_stages where installedappid = @a", new[] { new Parameter("a", form.FormInstalledAppId) });
-            }
-            var saved = await _repository.SaveAsync(request, new EntityOptions { TableName = form.TableName, PkColumn = form.PkColumn, IsIdentity = true, IsNewEntity = id == 0, Id = id }, row);
+            var (saved, row) = await SaveRowAsync(request, form.TableName, form.PkColumn, obj, form.FormInstalledAppId);
             if (saved.Status != ResponseStatus.Success)
                 return saved;
-            id = (long)((IDictionary<string, object>)saved.Result)["_Id"];
-            obj[form.PkColumn.ToLowerInvariant()] = id;
-            row[form.PkColumn.ToLowerInvariant()] = id;
+            var id = (long)row[form.PkColumn.ToLowerInvariant()];
+            // A form over several tables holds the row of each further table under that table's name.
+            var docs = new List<DocParameter> { new DocParameter { DocType = form.TableName, Parameters = new RowValues(row) } };
+            foreach (DataRow table in (await Db.TableAsync(request.Transaction, "select tablename, pkcolumn from unibase_formtables where lower(formuniquename) = lower(@n) order by formtableid",
+                new[] { new Parameter("n", form.UniqueName) })).Rows)
+            {
+                if (!(obj.TryGetValue((string)table[0], out var value) && value is IDictionary<string, object> tableValues))
+                    continue;
+                var (childSaved, childRow) = await SaveRowAsync(request, (string)table[0], (string)table[1], tableValues, 0);
+                if (childSaved.Status != ResponseStatus.Success)
+                    return childSaved;
+                docs.Add(new DocParameter { DocType = (string)table[0], Parameters = new RowValues(childRow) });
+            }
 
             if (runActions)
             {
                 foreach (var post in await ProvidersAsync(request, form, ActionProviderType.POST))
                 {
-                    var doc = new DocParameter { DocType = form.TableName, Parameters = new Dictionary<string, object>(row) };
                     IDictionary<string, object> requestObject = new ExpandoObject();
                     requestObject["RequestObj"] = obj;
-                    requestObject["DocParameters"] = new List<DocParameter> { doc };
-                    var res = await post.ExecuteAsync(request, new FormActionProviderObject { RequestObject = requestObject, DocParametersList = new List<DocParameter> { doc }, DefaultPKValue = id, IdValue = id });
+                    requestObject["DocParameters"] = docs;
+                    var res = await post.ExecuteAsync(request, new FormActionProviderObject { RequestObject = requestObject, DocParametersList = docs, DefaultPKValue = id, IdValue = id });
                     if (res.Status != ResponseStatus.Success)
                         return ActionResponse.CreateErrorResponse(res.Code, res.Message);
                 }
             }
             return ActionResponse.CreateSuccessResponse("Success", id);
+        }
+
+        /// <summary>Inserts (no key) or updates the table's row from the values that are its columns; a new
+        /// document of an app starts in the app's first stage. The key goes back into the values.</summary>
+        private async Task<(ActionResponse Saved, Dictionary<string, object> Row)> SaveRowAsync(ActionRequest request, string table, string pkColumn, IDictionary<string, object> obj, long appId)
+        {
+            var columns = (await Db.TableAsync(request.Transaction, "select column_name from information_schema.columns where table_name = lower(@t)", new[] { new Parameter("t", table) }))
+                .Rows.Cast<DataRow>().Select(r => (string)r[0]).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var row = obj.Where(kv => columns.Contains(kv.Key) && !kv.Key.Equals(pkColumn, StringComparison.OrdinalIgnoreCase))
+                .ToDictionary(kv => kv.Key.ToLowerInvariant(), kv => Scalar(kv.Value));
+            var key = obj.FirstOrDefault(kv => kv.Key.Equals(pkColumn, StringComparison.OrdinalIgnoreCase)).Value;
+            long id = key == null ? 0 : Convert.ToInt64(key);
+            if (appId != 0 && id == 0 && columns.Contains("stageid") && columns.Contains("installedappid") && Convert.ToInt64(row.GetValueOrDefault("stageid") ?? 0L) == 0)
+            {
+                obj["installedappid"] = row["installedappid"] = appId;
+                obj["stageid"] = row["stageid"] = await Db.ScalarAsync(request.Transaction, "select coalesce(min(stageid), 0) from unibase_stages where installedappid = @a", new[] { new Parameter("a", appId) });
+            }
+            var saved = id != 0 && row.Count == 0 ? ActionResponse.CreateSuccessResponse("Success", new Dictionary<string, object> { ["_Id"] = id })
+                : await _repository.SaveAsync(request, new EntityOptions { TableName = table, PkColumn = pkColumn, IsIdentity = true, IsNewEntity = id == 0, Id = id }, row);
+            if (saved.Status == ResponseStatus.Success)
+                obj[pkColumn.ToLowerInvariant()] = row[pkColumn.ToLowerInvariant()] = (long)((IDictionary<string, object>)saved.Result)["_Id"];
+            return (saved, row);
         }
 
         /// <summary>JSON values (arrays, objects, System.Text.Json elements) are stored as their text.</summary>

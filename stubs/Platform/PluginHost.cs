@@ -159,7 +159,7 @@ namespace Unibase.Platform.Host
             var overloads = type.GetMethods().Where(x => x.Name == method).OrderBy(x => x.GetParameters().Length).ToList();
             var m = overloads.FirstOrDefault(x => x.GetParameters().All(p => p.ParameterType == typeof(ActionRequest) || Value(p.Name) != null)) ?? overloads.First();
             List<Unibase.Platform.Forms.Providers.DocParameter> Docs(object list) => ((IEnumerable<object>)list ?? new object[0]).Cast<IDictionary<string, object>>()
-                .Select(d => new Unibase.Platform.Forms.Providers.DocParameter { DocType = (string)d["DocType"], Parameters = d["Parameters"] }).ToList();
+                .Select(d => new Unibase.Platform.Forms.Providers.DocParameter { DocType = (string)d["DocType"], Parameters = new Unibase.Platform.Forms.Providers.RowValues((IDictionary<string, object>)d["Parameters"]) }).ToList();
             var args = m.GetParameters().Select(p =>
                 p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity() }
                 : p.ParameterType == typeof(Unibase.Platform.Forms.Providers.FormActionProviderObject) ? new Unibase.Platform.Forms.Providers.FormActionProviderObject

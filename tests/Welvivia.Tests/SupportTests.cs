@@ -68,23 +68,22 @@ namespace Welvivia.Tests
     
         private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = JsonConvert.DeserializeObject<ExpandoObject>(JsonConvert.SerializeObject(values)) };
 
-        private static FormActionProviderObject Linking(string phone) => new FormActionProviderObject
+        /// <summary>Saves the ticket-request form (ticket 9301 with its contact, e-mail, number and organisation) through the form engine.</summary>
+        private static Task<ActionResponse> Linking(string phone) => PluginHost.FormAsync("Bizgaze_Extension_Support_Support_App_Support_RequestForm", JsonConvert.SerializeObject(new
         {
-            RequestObject = new Dictionary<string, object> { ["RequestObj"] = new Dictionary<string, object> { ["con_installedappid"] = 0, ["contact_type"] = 0, ["unibaseid"] = "",
-                ["supportmap"] = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", ["navigationtag"] = "[{\"TagId\":9301,\"TicketGroupId\":9301}]", ["issueids"] = "9301|" } },
-            DocParametersList = new List<DocParameter> { Doc("bizgazecrm_contacts", new { contactid = 9301 }), Doc("bizgazecrm_contactemails", new { contactemailid = 9301, emailaddress = "lin9@example.test" }),
-                Doc("bizgazecrm_contactnumbers", new { contactnumberid = 9301, phonenumber = phone }), Doc("bizgazecrm_organizations", new { organizationid = 9302 }),
-                Doc("bizgazesupport_tickets", new { ticketid = 9301, installedappid = 901, createdby = 1 }) },
-            DefaultPKValue = 9301
-        };
+            ticketid = 9301, installedappid = 901, createdby = 1, con_installedappid = 0, contact_type = 0, unibaseid = "", issueids = "9301|",
+            supportmap = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", navigationtag = "[{\"TagId\":9301,\"TicketGroupId\":9301}]",
+            bizgazecrm_contacts = new { contactid = 9301 }, bizgazecrm_contactemails = new { emailaddress = "lin9@example.test" },
+            bizgazecrm_contactnumbers = new { phonenumber = phone }, bizgazecrm_organizations = new { organizationid = 9302 }
+        }));
 
         [Fact]
         public async Task PostProviderLinksTheTicketsContact()
         {
-            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301); insert into bizgazecrm_contacts (contactid, contactname) values (9301, 'Lin'); insert into unibasecmn_users (userid) values (9301);" +
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301) on conflict do nothing; insert into bizgazecrm_contacts (contactid, contactname) values (9301, 'Lin'); insert into unibasecmn_users (userid) values (9301);" +
                 "insert into bizgazecrm_organizations (organizationid) values (9302); insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot');" +
                 "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301); insert into bizgazesupport_helpsettings (branchid, roleid) values (9301, 9301)");
-            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("9876543210"));
+            var response = await Linking("9876543210");
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.Equal("9301|9301|17.4|1", (string)Host.Sql("select contactid || '|' || ticketgroupid || '|' || latitude || '|' || (select count(*) from bizgazesupport_ticketissues i where i.ticketid = t.ticketid and issueid = 9301) from bizgazesupport_tickets t where ticketid = 9301"));
             Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
@@ -95,8 +94,8 @@ namespace Welvivia.Tests
         [Fact]
         public async Task PostProviderNeedsATenDigitPhoneNumber()
         {
-            Host.Start();
-            var response = await new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = PluginHost.Identity() }, Linking("98765"));
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301) on conflict do nothing");
+            var response = await Linking("98765");
             Assert.Equal("Phone Number should contain 10 digits ", response.Message);
         }
     
