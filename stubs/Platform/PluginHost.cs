@@ -109,6 +109,10 @@ namespace Unibase.Platform.Host
         /// <summary>A request class's untyped properties hold the JSON as received (a JsonElement, as the host's binder gives them).</summary>
         private static object Bind(object value)
         {
+            // Arrays in a body read as their JSON text, as a real host's binder gives them.
+            if (value is IDictionary<string, object> fields)
+                foreach (var key in fields.Where(f => f.Value is List<object>).Select(f => f.Key).ToList())
+                    fields[key] = System.Text.Json.JsonDocument.Parse(JsonConvert.SerializeObject(fields[key])).RootElement;
             foreach (var p in value.GetType().GetProperties().Where(p => p.PropertyType == typeof(object) && p.CanWrite && p.GetValue(value) is Newtonsoft.Json.Linq.JToken))
                 p.SetValue(value, System.Text.Json.JsonDocument.Parse(p.GetValue(value).ToString()).RootElement);
             return value;

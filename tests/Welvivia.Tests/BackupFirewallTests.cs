@@ -110,7 +110,7 @@ namespace Welvivia.Tests
             Machine(7706, groupId: 7701);
             Machine(7707, groupId: 7702);
             NatAndRule("r7702");
-            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":\"[\\\"7701\\\",\\\"7702\\\"]\"}");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7701\",\"7702\"]}");
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.DoesNotContain("203.0.113.77", (string)Nat());
             Assert.Null(Host.Sql("select key from stub_outsideservice where kind = 'fw.rule' and key = '198.51.100.77/r7702'"));
@@ -125,7 +125,7 @@ namespace Welvivia.Tests
             Group(7703, 1, "9999");
             Machine(7708, groupId: 7703);
             NatAndRule("r7703");
-            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":\"[\\\"7703\\\"]\"}");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7703\"]}");
             Assert.Equal("Data not found in firewall", response.Message);
             Assert.Equal(7703L, Host.Sql("select firewallgroupid from bizgazewelvivia_machines where machineid = 7708"));
         }
