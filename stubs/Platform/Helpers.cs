@@ -166,11 +166,8 @@ namespace Unibase.Platform.Forms.Managers
     {
         public async Task<SelectResponse<List<Tag>>> GetTagsAsync(SelectRequest request)
         {
-            var ctx = new Unibase.Data.Sql.SqlContext();
-            var sql = "select * from (select t.tagid, t.tagname, t.tagcategoryid, c.categoryname from unibasecmn_tags t inner join unibasecmn_tagcategories c on c.tagcategoryid = t.tagcategoryid) q";
-            if (request.Filter() != null)
-                sql += " where " + request.Filter().Render(ctx);
-            var tags = Db.Map<Tag>(await Db.TableAsync(request.Transaction, sql + " order by tagid", ctx.Parameters));
+            var tags = await Db.QueryAsync<Tag>(request, "select t.tagid, t.tagname, t.tagcategoryid, c.categoryname from unibasecmn_tags t inner join unibasecmn_tagcategories c on c.tagcategoryid = t.tagcategoryid",
+                request.Filter(), "order by tagid");
             return SelectResponse<List<Tag>>.CreateSuccessResponse("Success", tags, tags.Count);
         }
     }

@@ -70,6 +70,15 @@ namespace Unibase.Platform.Managers
         public static SelectResponse<List<T>> All<T>(List<T> rows, string missing) =>
             rows.Count == 0 ? SelectResponse<List<T>>.CreateErrorResponse("404", missing) : SelectResponse<List<T>>.CreateSuccessResponse("Success", rows, rows.Count);
 
+        /// <summary>The rows of a query, filtered on its own columns, then the tail (e.g. its order).</summary>
+        public static async Task<List<T>> QueryAsync<T>(Request request, string query, Unibase.Data.Expressions.Exp filter = null, string tail = "", params Parameter[] parameters)
+        {
+            var ctx = new SqlContext();
+            ctx.Parameters.AddRange(parameters);
+            var sql = "select * from (" + query + ") q" + (filter == null ? "" : " where " + filter.Render(ctx)) + " " + tail;
+            return Map<T>(await TableAsync(request.Transaction, sql, ctx.Parameters));
+        }
+
         /// <summary>Rows to objects, by column name, case-insensitively.</summary>
         public static List<T> Map<T>(DataTable table) =>
             JsonConvert.DeserializeObject<List<T>>(JsonConvert.SerializeObject(table.ToJson()), MapSettings);

@@ -45,9 +45,7 @@ namespace Bizgaze.CRM.Companies.Managers
         /// <summary>The branches that match the request's filter (on Branch's properties).</summary>
         public async Task<SelectResponse<List<Branch>>> GetBranchesAsync(SelectRequest request)
         {
-            var ctx = new Unibase.Data.Sql.SqlContext();
-            var sql = "select * from (" + Query + ") q" + (request.Filter() == null ? "" : " where " + request.Filter().Render(ctx)) + " order by branchid";
-            var b = Db.Map<Branch>(await Db.TableAsync(request.Transaction, sql, ctx.Parameters));
+            var b = await Db.QueryAsync<Branch>(request, Query, request.Filter(), "order by branchid");
             return SelectResponse<List<Branch>>.CreateSuccessResponse("Success", b, b.Count);
         }
 

@@ -113,13 +113,6 @@ namespace Unibase.Platform.Data
 
     public static class Rows
     {
-        public static async Task<List<T>> Async<T>(Request request, string query, Exp filter = null, string tail = "", params Parameter[] p)
-        {
-            var ctx = new Unibase.Data.Sql.SqlContext();
-            ctx.Parameters.AddRange(p);
-            var sql = "select * from (" + query + ") q" + (filter == null ? "" : " where " + filter.Render(ctx)) + " " + tail;
-            return Db.Map<T>(await Db.TableAsync(request.Transaction, sql, ctx.Parameters));
-        }
         public static SelectResponse<T> One<T>(List<T> rows, string what) =>
             Db.One(rows, what + " doesn't exist");
         public static SelectResponse<List<T>> All<T>(List<T> rows) => SelectResponse<List<T>>.CreateSuccessResponse("Success", rows, rows.Count);
@@ -349,19 +342,19 @@ namespace Bizgaze.Support.Managers
 
         public ISupportManager WithUser(long userId) => this;
 
-        public async Task<SelectResponse<List<QueueGroup>>> SelectTicketGroupsAsync(SelectRequest request) => Rows.All(await Rows.Async<QueueGroup>(request, Groups, request.Filter()));
+        public async Task<SelectResponse<List<QueueGroup>>> SelectTicketGroupsAsync(SelectRequest request) => Rows.All(await Db.QueryAsync<QueueGroup>(request, Groups, request.Filter()));
 
         public async Task<SelectResponse<List<CategoryGroup>>> SelectCategoryGroupsAsync(SelectRequest request) =>
-            Rows.All(await Rows.Async<CategoryGroup>(request, "select type, category, groupid as group from bizgazesupport_categorygroups", request.Filter()));
+            Rows.All(await Db.QueryAsync<CategoryGroup>(request, "select type, category, groupid as group from bizgazesupport_categorygroups", request.Filter()));
 
-        public async Task<SelectResponse<List<TicketIssue>>> SelectTicketIssuesAsync(SelectRequest request) => Rows.All(await Rows.Async<TicketIssue>(request, Issues, request.Filter(), "order by id"));
+        public async Task<SelectResponse<List<TicketIssue>>> SelectTicketIssuesAsync(SelectRequest request) => Rows.All(await Db.QueryAsync<TicketIssue>(request, Issues, request.Filter(), "order by id"));
 
         /// <summary>Starts an issue on the ticket (the issue given in FormValues); answers the issue with its diagnostics.</summary>
         public async Task<ActionResponse> ExecuteUserRoleActionAsync(ActionRequest request, long ticketId)
         {
             var issue = (TicketIssue)request.Parameters.FormValues;
             await SaveTicketIssueAsync(request, new Requests.TicketIssue { TicketId = ticketId, IssueId = issue.TicketIssueID });
-            var rows = await Rows.Async<TicketIssue>(request, Issues, Exp.Eq("id", issue.TicketIssueID));
+            var rows = await Db.QueryAsync<TicketIssue>(request, Issues, Exp.Eq("id", issue.TicketIssueID));
             return new ActionResponse { Message = "Issue started", Additional = rows.FirstOrDefault() };
         }
 
@@ -375,10 +368,10 @@ namespace Bizgaze.Support.Managers
         }
 
         public async Task<SelectResponse<Issue>> GetIssueAsync(SelectRequest request, string name) =>
-            Rows.One(await Rows.Async<Issue>(request, "select issueid from bizgazesupport_issues where issuename = @n", null, "", new Parameter("n", name)), "Issue " + name);
+            Rows.One(await Db.QueryAsync<Issue>(request, "select issueid from bizgazesupport_issues where issuename = @n", null, "", new Parameter("n", name)), "Issue " + name);
 
         public async Task<SelectResponse<List<Requests.TicketIssue>>> GetTicketIssuesAsync(SelectRequest request, long ticketId, long issueId) =>
-            Rows.All(await Rows.Async<Requests.TicketIssue>(request, "select * from bizgazesupport_ticketissues where ticketid = @t and issueid = @i", null, "", new Parameter("t", ticketId), new Parameter("i", issueId)));
+            Rows.All(await Db.QueryAsync<Requests.TicketIssue>(request, "select * from bizgazesupport_ticketissues where ticketid = @t and issueid = @i", null, "", new Parameter("t", ticketId), new Parameter("i", issueId)));
 
         public async Task<ActionResponse> SaveTicketIssueAsync(ActionRequest request, Requests.TicketIssue i) =>
             ActionResponse.CreateSuccessResponse("Success", await Db.ScalarAsync(request.Transaction,
@@ -388,24 +381,24 @@ namespace Bizgaze.Support.Managers
 
         public async Task<SelectResponse<HelpSetting>> GetHelpSettingAsync(SelectRequest request)
         {
-            var h = await Rows.Async<HelpSetting>(request, "select * from bizgazesupport_helpsettings", null, "order by helpsettingid");
+            var h = await Db.QueryAsync<HelpSetting>(request, "select * from bizgazesupport_helpsettings", null, "order by helpsettingid");
             return SelectResponse<HelpSetting>.CreateSuccessResponse("Success", h.FirstOrDefault(), h.Count);
         }
 
         public async Task<ListResponse<Dictionary<string, List<TicketIssue>>>> GetTicketIssueDictAsync() =>
-            new ListResponse<Dictionary<string, List<TicketIssue>>>((await Rows.Async<TicketIssue>(new SelectRequest(), Issues + " where groupcode is not null", null, "order by id"))
+            new ListResponse<Dictionary<string, List<TicketIssue>>>((await Db.QueryAsync<TicketIssue>(new SelectRequest(), Issues + " where groupcode is not null", null, "order by id"))
                 .GroupBy(i => i.GroupCode).ToDictionary(g => g.Key, g => g.ToList()));
 
         public async Task<ListResponse<List<T>>> GetSelectAsync<T>(SelectRequest request) where T : new() => new ListResponse<List<T>>((await GetListAsync<T>(request)).Result);
 
         public async Task<ListResponse<List<TicketIssue>>> GetTicketIssueSelectAsync(SelectRequest request) =>
-            new ListResponse<List<TicketIssue>>(await Rows.Async<TicketIssue>(request, Issues.Replace(" code,", " groupcode as code,"), request.Filter(), "order by id"));
+            new ListResponse<List<TicketIssue>>(await Db.QueryAsync<TicketIssue>(request, Issues.Replace(" code,", " groupcode as code,"), request.Filter(), "order by id"));
 
         public async Task<ListResponse<List<Admin>>> GetAdminsAsync() =>
-            new ListResponse<List<Admin>>(await Rows.Async<Admin>(new SelectRequest(), "select roleid as id from unibasepermissions_roles where isadmin"));
+            new ListResponse<List<Admin>>(await Db.QueryAsync<Admin>(new SelectRequest(), "select roleid as id from unibasepermissions_roles where isadmin"));
 
         public async Task<ListResponse<List<HelpSetting>>> GetHelpSettingsAsync(SelectRequest request) =>
-            new ListResponse<List<HelpSetting>>(await Rows.Async<HelpSetting>(request, "select * from bizgazesupport_helpsettings", null, "order by helpsettingid"));
+            new ListResponse<List<HelpSetting>>(await Db.QueryAsync<HelpSetting>(request, "select * from bizgazesupport_helpsettings", null, "order by helpsettingid"));
 
         public async Task<ListResponse<List<TicketGroup>>> GetTicketGroupAsync(SelectRequest request) =>
             new ListResponse<List<TicketGroup>>((await GetListAsync<TicketGroup>(SelectRequestFor(request, "wireid", request.WireId))).Result);
@@ -453,7 +446,7 @@ namespace Bizgaze.CRM.Contacts.Managers
         private const string People = "select c.contactid as id, c.contactid as wireid, c.contactname as name, c.contactname as firstname, '' as lastname, c.userid, c.contactname as displayname";
 
         public async Task<SelectResponse<List<ContactSummary>>> SelectContactsAsync(SelectRequest request) =>
-            Rows.All(await Rows.Async<ContactSummary>(request, People + ", (select string_agg(emailaddress, ',' order by contactemailid) from bizgazecrm_contactemails e where e.contactid = c.contactid) as contactemails, " +
+            Rows.All(await Db.QueryAsync<ContactSummary>(request, People + ", (select string_agg(emailaddress, ',' order by contactemailid) from bizgazecrm_contactemails e where e.contactid = c.contactid) as contactemails, " +
                 "(select string_agg(phonenumber, ',' order by contactnumberid) from bizgazecrm_contactnumbers n where n.contactid = c.contactid) as contactnumbers from bizgazecrm_contacts c", request.Filter()));
 
         /// <summary>Updates the contact's mail and phone number: the form's values become its defaults, added where new.</summary>
@@ -475,11 +468,11 @@ namespace Bizgaze.CRM.Contacts.Managers
                 new[] { new Parameter("a", installedAppId) }) ?? "";
 
         public async Task<ListResponse<List<Contact>>> GetIndividualContactParentsAsync(long accountId, long userId, long appId) =>
-            new ListResponse<List<Contact>>(await Rows.Async<Contact>(new SelectRequest(), People + ", p.parentid, p.isfromdefaultportal from bizgazecrm_contactparents p inner join bizgazecrm_contacts c on c.contactid = p.contactid where p.userid = @u",
+            new ListResponse<List<Contact>>(await Db.QueryAsync<Contact>(new SelectRequest(), People + ", p.parentid, p.isfromdefaultportal from bizgazecrm_contactparents p inner join bizgazecrm_contacts c on c.contactid = p.contactid where p.userid = @u",
                 null, "order by id", new Parameter("u", userId)));
 
         public async Task<ListResponse<List<Contact>>> GetContactsAsync(SelectRequest request) =>
-            new ListResponse<List<Contact>>(await Rows.Async<Contact>(request, People + " from bizgazecrm_contacts c", request.Filter(), "order by id"));
+            new ListResponse<List<Contact>>(await Db.QueryAsync<Contact>(request, People + " from bizgazecrm_contacts c", request.Filter(), "order by id"));
     }
 }
 
@@ -515,31 +508,31 @@ namespace Unibase.Platform.Apps.Managers
     public partial class AppManager
     {
         public async Task<SelectResponse<App>> GetInstalledAppAsync(SelectRequest request, long installedAppId) =>
-            Rows.One(await Rows.Async<App>(request, "select * from unibase_apps where installedappid = @a", null, "", new Parameter("a", installedAppId)), "App " + installedAppId);
+            Rows.One(await Db.QueryAsync<App>(request, "select * from unibase_apps where installedappid = @a", null, "", new Parameter("a", installedAppId)), "App " + installedAppId);
 
         public async Task<ListResponse<List<InstalledApp>>> GetInstalledAppsByUserRoleAsync(SelectRequest request) =>
-            new ListResponse<List<InstalledApp>>((await Rows.Async<Dictionary<string, object>>(request, "select installedappid as wireid, appkeyid::text as appkey, apptitle from unibase_apps", request.Filter(), "order by wireid"))
+            new ListResponse<List<InstalledApp>>((await Db.QueryAsync<Dictionary<string, object>>(request, "select installedappid as wireid, appkeyid::text as appkey, apptitle from unibase_apps", request.Filter(), "order by wireid"))
                 .Select(r => new InstalledApp { WireId = Convert.ToInt64(r["wireid"]), AppKey = (string)r["appkey"], App = new AppTitle { Name = (string)r["apptitle"] } }).ToList());
 
         public async Task<ListResponse<List<StageStatus>>> GetAppWorkflowsNameAsync(SelectRequest request) =>
-            new ListResponse<List<StageStatus>>(await Rows.Async<StageStatus>(request, "select stageid, case when isactive = '1' then 1 else 0 end as statusid from unibase_stages where installedappid = @a", null, "order by stageid",
+            new ListResponse<List<StageStatus>>(await Db.QueryAsync<StageStatus>(request, "select stageid, case when isactive = '1' then 1 else 0 end as statusid from unibase_stages where installedappid = @a", null, "order by stageid",
                 new Parameter("a", request.Identity.GetSetting("AppId").SettingValue ?? "0")));
     }
 
     public partial class StageManager : IStateCategoryManager
     {
         public async Task<SelectResponse<StageStatus>> GeStageStatusByAppkeyAsync(SelectRequest request, long appKeyId, int refStatusId) =>
-            Rows.One(await Rows.Async<StageStatus>(request, "select s.stageid, ss.stagestatusname from unibase_stages s inner join unibase_stagestatus ss on ss.stagestatusid = s.stagestatusid " +
+            Rows.One(await Db.QueryAsync<StageStatus>(request, "select s.stageid, ss.stagestatusname from unibase_stages s inner join unibase_stagestatus ss on ss.stagestatusid = s.stagestatusid " +
                 "inner join unibase_apps a on a.installedappid = s.installedappid where a.appkeyid = @k and ss.refstatusid = @r", null, "order by stageid", new Parameter("k", appKeyId), new Parameter("r", refStatusId)), "Stage status " + refStatusId);
 
         public async Task<Workflow> GetByIdAsync(long stageId) =>
-            (await Rows.Async<Workflow>(new SelectRequest(), "select stageid as id, stagename as name, stagename as code, stagename as description from unibase_stages where stageid = @s", null, "", new Parameter("s", stageId))).FirstOrDefault();
+            (await Db.QueryAsync<Workflow>(new SelectRequest(), "select stageid as id, stagename as name, stagename as code, stagename as description from unibase_stages where stageid = @s", null, "", new Parameter("s", stageId))).FirstOrDefault();
 
         public async Task<ListResponse<List<Stage>>> GetStagesAsync(SelectRequest request) =>
-            new ListResponse<List<Stage>>(await Rows.Async<Stage>(request, "select * from unibase_stages", request.Filter(), "order by stageid"));
+            new ListResponse<List<Stage>>(await Db.QueryAsync<Stage>(request, "select * from unibase_stages", request.Filter(), "order by stageid"));
 
         public async Task<ListResponse<List<StateCategory>>> GetSelectAsync(int page, object options, string search, string stateIds) =>
-            new ListResponse<List<StateCategory>>(await Rows.Async<StateCategory>(new SelectRequest(), "select statecategoryid as id, name from unibase_statecategories where statecategoryid::text = any(string_to_array(@s, ','))",
+            new ListResponse<List<StateCategory>>(await Db.QueryAsync<StateCategory>(new SelectRequest(), "select statecategoryid as id, name from unibase_statecategories where statecategoryid::text = any(string_to_array(@s, ','))",
                 null, "order by id", new Parameter("s", stateIds ?? "")));
     }
 }
@@ -570,13 +563,13 @@ namespace Unibase.Platform.Membership.Managers
 
         /// <summary>The user's own contact and the contacts whose user it is.</summary>
         public ListResponse<List<RoleRow>> GetUserContactsAsync(long userId, long appId) =>
-            new ListResponse<List<RoleRow>>(Rows.Async<RoleRow>(new SelectRequest(), "select contactid as id from bizgazecrm_contacts where userid = @u or contactid = @u", null, "order by id", new Parameter("u", userId)).Result);
+            new ListResponse<List<RoleRow>>(Db.QueryAsync<RoleRow>(new SelectRequest(), "select contactid as id from bizgazecrm_contacts where userid = @u or contactid = @u", null, "order by id", new Parameter("u", userId)).Result);
 
         public async Task<ListResponse<List<RoleRow>>> GetUserRoleMappingAsync(long userId, long appId) =>
-            new ListResponse<List<RoleRow>>(await Rows.Async<RoleRow>(new SelectRequest(), "select roleid from unibasepermissions_userroles where userid = @u", null, "", new Parameter("u", userId)));
+            new ListResponse<List<RoleRow>>(await Db.QueryAsync<RoleRow>(new SelectRequest(), "select roleid from unibasepermissions_userroles where userid = @u", null, "", new Parameter("u", userId)));
 
         public async Task<ListResponse<List<RoleRow>>> GetUserRolesAsync(SelectRequest request) =>
-            new ListResponse<List<RoleRow>>(await Rows.Async<RoleRow>(request, "select roleid as wireid, roleid, rolename as name from unibasepermissions_roles", request.Filter(), "order by roleid"));
+            new ListResponse<List<RoleRow>>(await Db.QueryAsync<RoleRow>(request, "select roleid as wireid, roleid, rolename as name from unibasepermissions_roles", request.Filter(), "order by roleid"));
     }
 }
 
@@ -612,7 +605,7 @@ namespace Unibase.Platform.Forms.Managers
 
         /// <summary>Tag names of the tag request's filter (on the tag and its category), by name, at most Take.</summary>
         public async Task<ListResponse<GroupWiseTags>> GetGroupWiseTagsAsync(SelectRequest categoryRequest, SelectRequest tagRequest) =>
-            new ListResponse<GroupWiseTags>(new GroupWiseTags { Tags = new ListResponse<List<TagName>>(await Rows.Async<TagName>(tagRequest,
+            new ListResponse<GroupWiseTags>(new GroupWiseTags { Tags = new ListResponse<List<TagName>>(await Db.QueryAsync<TagName>(tagRequest,
                 "select t.tagname as name, c.appid, c.entityname from unibasecmn_tags t inner join unibasecmn_tagcategories c on c.tagcategoryid = t.tagcategoryid", tagRequest.Filter(),
                 "order by name" + (tagRequest.Take > 0 ? " limit " + tagRequest.Take : ""))) });
     }
