@@ -217,7 +217,8 @@ namespace Unibase.Platform.Managers
 
         public async Task<SelectResponse<JsonResult>> GetJsonAsync(SelectRequest request, string name, SelectOptions options)
         {
-            var sql = "select * from (" + options.Query + ") q" + (string.IsNullOrEmpty(options.DefaultSort) ? "" : " order by " + options.DefaultSort);
+            var sort = request.Sort?.ToSql() ?? options.DefaultSort;
+            var sql = "select * from (" + options.Query + ") q" + (string.IsNullOrEmpty(sort) ? "" : " order by " + sort);
             var table = await Db.TableAsync(request.Transaction, sql, options.Parameters as IEnumerable<Parameter>);
             return SelectResponse<JsonResult>.CreateSuccessResponse("Success", new JsonResult { Data = JsonConvert.SerializeObject(table.ToJson()) }, table.Rows.Count);
         }
