@@ -168,6 +168,9 @@ namespace Welvivia.Managers
                 machineExpObj.tempstatus = tempstatus;
                 machineExpObj.customscript = customscript;
                 machineExpObj.marketplaceid = marketPlaceId;
+                machineExpObj.serverid = serverId;
+                if (dictObj.ContainsKey("storageid"))
+                    machineExpObj.storageid = Convert.ToInt64(dictObj["storageid"].ToString());
 
                 var machineObj = JsonConvert.SerializeObject(machineExpObj);
                 var ordItems = new List<Bizgaze.Transact.Orders.Requests.OrderItem>();

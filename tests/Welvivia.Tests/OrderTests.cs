@@ -54,11 +54,18 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
         private static object Stage(string table, string key, long id) =>
             Host.Sql("select s.stagename from " + table + " t inner join unibase_stages s on s.stageid = t.stageid where t." + key + " = @i", ("i", id));
 
+        /// <summary>A bare-metal order of server 9501 (BMC ilo9501, powered on) and its storage.</summary>
+        private static string BareMetalBody()
+        {
+            Host.Sql("update bizgazewelvivia_servers set ilo = 'ilo9501' where serverid = 9501; delete from stub_outsideservice where kind = 'bmc' and key = 'ilo9501'");
+            return Body.Replace("\"machinetype\":1", "\"machinetype\":2,\"serverid\":9501,\"storageid\":" + Host.Sql("select storageid from bizgazewelvivia_storages where serverid = 9501"));
+        }
+
         /// <summary>A machine order beyond the (empty) wallet: its gateway order id; the gateway marks it with the status given.</summary>
-        private static async Task<string> PaymentAsync(string gatewayStatus = null)
+        private static async Task<string> PaymentAsync(string gatewayStatus = null, bool bareMetal = false)
         {
             Seed();
-            var response = (ActionResponse)await Host.Call("createmachineorder", Body);
+            var response = (ActionResponse)await Host.Call("createmachineorder", bareMetal ? BareMetalBody() : Body);
             var refOrderId = (string)((IDictionary<string, object>)response.Result)["reforderid"];
             if (gatewayStatus != null)
                 Host.Sql("update stub_outsideservice set state = jsonb_set(state, '{payment_status}', to_jsonb(@s::text)) where kind = 'paymentgateway' and key = @k", ("s", gatewayStatus), ("k", refOrderId));
@@ -69,6 +76,11 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
         private static object Served() => Host.Sql("select concat_ws('|', s.stagename, v.state->>'status', si.stagename) from bizgazewelvivia_machines m " +
             "join unibase_stages s on s.stageid = m.stageid join stub_outsideservice v on v.kind = 'dc.vm' and v.key = m.vmid::text " +
             "join bizgazetransact_invoices i on i.orderid = m.orderid join unibase_stages si on si.stageid = i.stageid where m.userid = 9501");
+
+        /// <summary>Contact 9501's bare-metal machine: its stage, its BMC's power and mounted image, its order's invoice stage.</summary>
+        private static object BareMetalServed() => Host.Sql("select concat_ws('|', s.stagename, b.state->>'Power', b.state->>'Image', si.stagename) from bizgazewelvivia_machines m " +
+            "join unibase_stages s on s.stageid = m.stageid join stub_outsideservice b on b.kind = 'bmc' and b.key = 'ilo9501' " +
+            "join bizgazetransact_invoices i on i.orderid = m.orderid join unibase_stages si on si.stageid = i.stageid where m.userid = 9501 and m.machinetype = 2");
 
         private static async Task<ActionResponse> CheckAsync(string refOrderId) =>
             (ActionResponse)await Host.Call("checkpaymentstatus", null, ("reforderid", refOrderId), ("contactid", "9501"), ("isrenewal", "false"));
@@ -94,6 +106,17 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.True(response.Status == ResponseStatus.Success, response.Message);
             Assert.Equal(28m, Host.Sql("select walletvalue from bizgazetransact_wallets where walletid = @w", ("w", walletId)));
             Assert.Equal("Start|running|Approved", Served());
+        }
+
+        [Fact]
+        public async Task CreateBareMetalOrderWithinTheWalletMountsTheImageAndStartsTheServer()
+        {
+            Seed();
+            var walletId = Wallet(500);
+            var response = (ActionResponse)await Host.Call("createmachineorder", BareMetalBody());
+            Assert.True(response.Status == ResponseStatus.Success, response.Message);
+            Assert.Equal(382m, Host.Sql("select walletvalue from bizgazetransact_wallets where walletid = @w", ("w", walletId)));
+            Assert.Equal("Start|On|os9501.vma|Approved", BareMetalServed());
         }
 
         [Fact]
@@ -130,6 +153,14 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.Equal(472m, Host.Sql("select paymentamount from bizgazetransact_walletpayoutrequests where contactid = 9501 and requesttype = 1 order by payoutrequestid desc limit 1"));
             Assert.Equal("Provisioning", Host.Sql("select s.stagename from bizgazetransact_orders o inner join unibase_stages s on s.stageid = o.stageid where o.organizationid = 9501"));
             Assert.Equal("Start|running|Approved", Served());
+        }
+
+        [Fact]
+        public async Task CheckPaymentStatusOfAPaidBareMetalOrderMountsTheImageAndStartsTheServer()
+        {
+            var response = await CheckAsync(await PaymentAsync("SUCCESS", true));
+            Assert.True(response.Status == ResponseStatus.Success, response.Message);
+            Assert.Equal("Start|On|os9501.vma|Approved", BareMetalServed());
         }
 
         [Fact]
