@@ -15,20 +15,20 @@ namespace Unibase.Platform.Services
     {
         private static async Task<ActionResponse> BackupAsync(ActionRequest request, string code, ExecuteService service)
         {
-            var p = BackupOptions(service);
+            string P(string name) => Opt(service, name);
             var body = service.PayLoad == null ? new JObject() : JObject.FromObject(service.PayLoad);
-            string location = p.GetValueOrDefault("location"), node = p.GetValueOrDefault("node");
+            string location = P("location"), node = P("node");
             switch (code)
             {
                 case "proxmoxdc_getbackupjobs":
                     var jobs = (await ServiceState.ListAsync(request, "dc.backupjob")).Where(j => j.Key.StartsWith(location + "/")).Select(j => j.State);
                     return ServiceState.Answer(new { data = jobs });
                 case "proxmoxdc_updatebackupjob":
-                    var job = await ServiceState.GetAsync(request, "dc.backupjob", location + "/" + p["id"]);
+                    var job = await ServiceState.GetAsync(request, "dc.backupjob", location + "/" + P("id"));
                     if (job == null)
-                        return ActionResponse.CreateErrorResponse("404", "No backup job " + p["id"]);
+                        return ActionResponse.CreateErrorResponse("404", "No backup job " + P("id"));
                     job["vmid"] = string.Join(",", ((string)body["vmid"]).Split(',').Where(v => v != "").Distinct());
-                    await ServiceState.SetAsync(request, "dc.backupjob", location + "/" + p["id"], job);
+                    await ServiceState.SetAsync(request, "dc.backupjob", location + "/" + P("id"), job);
                     return ServiceState.Answer(new { data = (object)null });
                 case "proxmoxdc_createbackup":
                     var vmid = (string)body["vmid"];
@@ -44,21 +44,18 @@ namespace Unibase.Platform.Services
                     await ServiceState.SetAsync(request, "dc.archive", $"{location}/{node}/{file}", new JObject { ["volid"] = $"{body["storage"]}:backup/{file}", ["vmid"] = vmid });
                     return ServiceState.Answer(new JObject(task.Properties().Where(t => t.Name != "log")));
                 case "proxmoxdc_gettasklog":
-                    var logged = await ServiceState.GetAsync(request, "dc.task", p["upid"]);
+                    var logged = await ServiceState.GetAsync(request, "dc.task", P("upid"));
                     if (logged == null)
-                        return ActionResponse.CreateErrorResponse("404", "No task " + p["upid"]);
+                        return ActionResponse.CreateErrorResponse("404", "No task " + P("upid"));
                     return ServiceState.Answer(new { data = logged["log"].Select((t, i) => new { n = i + 1, t = (string)t }) });
                 case "proxmoxdc_deletebackup":
-                    var key = $"{location}/{node}/{p["volume"]}";
+                    var key = $"{location}/{node}/{P("volume")}";
                     if (await ServiceState.GetAsync(request, "dc.archive", key) == null)
-                        return ActionResponse.CreateErrorResponse("404", "No backup " + p["volume"]);
+                        return ActionResponse.CreateErrorResponse("404", "No backup " + P("volume"));
                     await ServiceState.DeleteAsync(request, "dc.archive", key);
                     return ServiceState.Answer(new { data = (object)null });
             }
             return ActionResponse.CreateErrorResponse("404", "No service " + code);
         }
-
-        private static Dictionary<string, string> BackupOptions(ExecuteService service) =>
-            (service.SetOptions?.Parameters ?? service.GetOptions?.Parameters ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key, kv => Convert.ToString(kv.Value));
     }
 }
