@@ -104,7 +104,7 @@ namespace Unibase.Platform.Forms.Managers
             var rows = Db.Map<Form>(await Db.TableAsync(request.Transaction,
                 "select formid, uniquename, tablename, pkcolumn, installedappid as forminstalledappid from unibase_forms where lower(uniquename) = lower(@n)",
                 new[] { new Parameter("n", uniqueName) }));
-            return rows.Count == 0 ? SelectResponse<Form>.CreateErrorResponse("404", "No form " + uniqueName) : SelectResponse<Form>.CreateSuccessResponse("Success", rows[0], 1);
+            return Db.One(rows, "No form " + uniqueName);
         }
 
         private static async Task<List<IFormActionProvider>> ProvidersAsync(ActionRequest request, Form form, ActionProviderType type)

@@ -41,7 +41,7 @@ namespace Bizgaze.Transact.Orders.Managers
         public async Task<SelectResponse<Infos.Order>> GetOrderAsync(SelectRequest request, long orderId)
         {
             var o = Db.Map<Infos.Order>(await Db.TableAsync(request.Transaction, "select * from bizgazetransact_orders where orderid = @o", new[] { new Parameter("o", orderId) }));
-            return o.Count == 0 ? SelectResponse<Infos.Order>.CreateErrorResponse("404", "No order " + orderId) : SelectResponse<Infos.Order>.CreateSuccessResponse("Success", o[0], 1);
+            return Db.One(o, "No order " + orderId);
         }
     }
 }
@@ -80,7 +80,7 @@ namespace Bizgaze.Transact.Invoices.Managers
         public async Task<SelectResponse<Infos.Invoice>> GetInvoiceAsync(SelectRequest request, long invoiceId)
         {
             var i = Db.Map<Infos.Invoice>(await Db.TableAsync(request.Transaction, "select * from bizgazetransact_invoices where invoiceid = @i", new[] { new Parameter("i", invoiceId) }));
-            return i.Count == 0 ? SelectResponse<Infos.Invoice>.CreateErrorResponse("404", "No invoice " + invoiceId) : SelectResponse<Infos.Invoice>.CreateSuccessResponse("Success", i[0], 1);
+            return Db.One(i, "No invoice " + invoiceId);
         }
     }
 }
@@ -132,7 +132,7 @@ namespace Bizgaze.Support.Managers
         public async Task<SelectResponse<Infos.TicketGroup>> GetTicketGroupAsync(SelectRequest request, long ticketGroupId)
         {
             var g = Db.Map<Infos.TicketGroup>(await Db.TableAsync(request.Transaction, "select * from bizgazesupport_ticketgroups where ticketgroupid = @g", new[] { new Parameter("g", ticketGroupId) }));
-            return g.Count == 0 ? SelectResponse<Infos.TicketGroup>.CreateErrorResponse("404", "No ticket group " + ticketGroupId) : SelectResponse<Infos.TicketGroup>.CreateSuccessResponse("Success", g[0], 1);
+            return Db.One(g, "No ticket group " + ticketGroupId);
         }
     }
 }
