@@ -1,6 +1,6 @@
 // Stand-in for the host platform's form engine (Unibase.Platform.Forms.*): forms are rows of
-// unibase_forms; a save runs the pre providers, writes the form's table, then runs the post providers
-// that unibase_formactions maps to the form.
+// unibase_forms; a save runs the pre providers, writes the form's table, then runs the pre providers mapped
+// to the completed action state and the post providers that unibase_formactions maps to the form.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -107,10 +107,10 @@ namespace Unibase.Platform.Forms.Managers
             return Db.One(rows, "No form " + uniqueName);
         }
 
-        private static async Task<List<IFormActionProvider>> ProvidersAsync(ActionRequest request, Form form, ActionProviderType type)
+        private static async Task<List<IFormActionProvider>> ProvidersAsync(ActionRequest request, Form form, ActionProviderType type, ActionState state = ActionState.Beginning)
         {
-            var table = await Db.TableAsync(request.Transaction, "select providerclass from unibase_formactions where lower(formuniquename) = lower(@n) and actiontype = @t order by formactionid",
-                new[] { new Parameter("n", form.UniqueName), new Parameter("t", (int)type) });
+            var table = await Db.TableAsync(request.Transaction, "select providerclass from unibase_formactions where lower(formuniquename) = lower(@n) and actiontype = @t and actionstate = @s order by formactionid",
+                new[] { new Parameter("n", form.UniqueName), new Parameter("t", (int)type), new Parameter("s", (int)state) });
             return table.Rows.Cast<DataRow>()
                 .Select(r => Host.PluginHost.FormActionProviders.First(p => p.FullName == (string)r[0]))
                 .Select(p => (IFormActionProvider)Activator.CreateInstance(p, true)).ToList();
@@ -151,6 +151,16 @@ namespace Unibase.Platform.Forms.Managers
 
             if (runActions)
             {
+                // Pre providers mapped to the completed state run once the save has completed, with each table's form values and new key.
+                var completed = new ActionRequest { Context = request.Context, ActionState = ActionState.Completed, Parameters = new ActionParameters { FormValues = obj } };
+                var formDocs = docs.Select(d => new DocParameter { DocType = d.DocType, Parameters = d.DocType == form.TableName
+                    ? obj.Where(kv => !(kv.Value is IDictionary<string, object>)).ToDictionary(kv => kv.Key, kv => kv.Value) : obj[d.DocType] }).ToList();
+                foreach (var pre in await ProvidersAsync(request, form, ActionProviderType.PRE, ActionState.Completed))
+                {
+                    var res = await pre.ExecuteAsync(completed, new FormActionProviderObject { RequestObject = obj, DocParametersList = formDocs, DefaultPKValue = id, IdValue = id });
+                    if (res.Status != ResponseStatus.Success)
+                        return ActionResponse.CreateErrorResponse(res.Code, res.Message);
+                }
                 foreach (var post in await ProvidersAsync(request, form, ActionProviderType.POST))
                 {
                     IDictionary<string, object> requestObject = new ExpandoObject();

@@ -57,7 +57,7 @@ create table bizgazetransact_itemavailability (itemid bigint not null default 0)
 -- stand-in bookkeeping
 create table unibase_apps (installedappid bigserial primary key, appkeyid bigint not null default 0, uniquename text unique, apptitle text, tablename text);
 create table unibase_forms (formid bigserial primary key, uniquename text unique, tablename text, pkcolumn text, installedappid bigint not null default 0);
-create table unibase_formactions (formactionid bigserial primary key, formuniquename text, providerclass text, actiontype int not null default 1);
+create table unibase_formactions (formactionid bigserial primary key, formuniquename text, providerclass text, actiontype int not null default 1, actionstate int not null default 0);
 create table unibase_formtables (formtableid bigserial primary key, formuniquename text, tablename text, pkcolumn text);
 create table unibase_series (seriesid bigserial primary key, installedappid bigint not null default 0, appkeyid bigint not null default 0, prefix text, nextnumber bigint not null default 1);
 create table unibase_audits (auditid bigserial primary key, refguid text, installedappid bigint not null default 0, oldstageid bigint not null default 0, stageid bigint not null default 0,
@@ -187,10 +187,9 @@ create table if not exists unibase_followers (followerid bigserial primary key, 
 insert into unibase_apps (installedappid, appkeyid, uniquename, apptitle, tablename) values (901, 901, 'Bizgaze_Extension_Support_Support_App_Support', 'Support', 'bizgazesupport_tickets');
 insert into unibase_forms (formid, uniquename, tablename, pkcolumn, installedappid) values (901, 'Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'bizgazesupport_tickets', 'ticketid', 901);
 insert into unibase_series (seriesid, installedappid, appkeyid, prefix, nextnumber) values (901, 901, 901, 'TKT-', 1);
-insert into unibase_formactions (formuniquename, providerclass, actiontype) values
-  ('Bizgaze_Extension_Support_Support_App_Support_CreateForm', 'Welvivia.Providers.ActionProviders.SupportPreActionProvider', 1);
 insert into unibase_forms (formid, uniquename, tablename, pkcolumn, installedappid) values (902, 'Bizgaze_Extension_Support_Support_App_Support_RequestForm', 'bizgazesupport_tickets', 'ticketid', 901);
 insert into unibase_formtables (formuniquename, tablename, pkcolumn) select 'Bizgaze_Extension_Support_Support_App_Support_RequestForm', t, t2 from (values ('bizgazecrm_contacts', 'contactid'),
   ('bizgazecrm_contactemails', 'contactemailid'), ('bizgazecrm_contactnumbers', 'contactnumberid'), ('bizgazecrm_organizations', 'organizationid')) v(t, t2);
-insert into unibase_formactions (formuniquename, providerclass, actiontype) values
-  ('Bizgaze_Extension_Support_Support_App_Support_RequestForm', 'Welvivia.Providers.ActionProviders.SupportPostActionProvider', 2);
+insert into unibase_formactions (formuniquename, providerclass, actiontype, actionstate) values
+  ('Bizgaze_Extension_Support_Support_App_Support_RequestForm', 'Welvivia.Providers.ActionProviders.SupportPreActionProvider', 1, 1),
+  ('Bizgaze_Extension_Support_Support_App_Support_RequestForm', 'Welvivia.Providers.ActionProviders.SupportPostActionProvider', 2, 0);

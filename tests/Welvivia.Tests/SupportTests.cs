@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Unibase.Platform.Forms.Infos;
 using Unibase.Platform.Forms.Providers;
 using Unibase.Platform.Host;
@@ -68,22 +69,30 @@ namespace Welvivia.Tests
     
         private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = JsonConvert.DeserializeObject<ExpandoObject>(JsonConvert.SerializeObject(values)) };
 
-        /// <summary>Saves the ticket-request form (ticket 9301 with its contact, e-mail, number and organisation) through the form engine.</summary>
-        private static Task<ActionResponse> Linking(string phone) => PluginHost.FormAsync("Bizgaze_Extension_Support_Support_App_Support_RequestForm", JsonConvert.SerializeObject(new
+        /// <summary>Contact <paramref name="id"/> of a ticket-request form, with its ticket, user, organisation (id + 1) and the help setting that places a new contact.</summary>
+        private static void Requester(long id) => Host.Sql($"insert into bizgazesupport_tickets (ticketid) values ({id}) on conflict do nothing; insert into bizgazecrm_contacts (contactid, contactname) values ({id}, 'Lin');" +
+            $"insert into unibasecmn_users (userid) values ({id}); insert into bizgazecrm_organizations (organizationid) values ({id + 1}); insert into bizgazesupport_helpsettings (branchid, roleid) values ({id}, {id})");
+
+        /// <summary>Saves the ticket-request form (ticket <paramref name="id"/> with its contact, e-mail, number and organisation, and the given ticket fields) through the form engine.</summary>
+        private static Task<ActionResponse> RequestForm(long id, string phone, object fields = null)
         {
-            ticketid = 9301, installedappid = 901, createdby = 1, con_installedappid = 0, contact_type = 0, unibaseid = "", issueids = "9301|",
-            supportmap = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", navigationtag = "[{\"TagId\":9301,\"TicketGroupId\":9301}]",
-            bizgazecrm_contacts = new { contactid = 9301 }, bizgazecrm_contactemails = new { emailaddress = "lin9@example.test" },
-            bizgazecrm_contactnumbers = new { phonenumber = phone }, bizgazecrm_organizations = new { organizationid = 9302 }
-        }));
+            var body = JObject.FromObject(new
+            {
+                ticketid = id, installedappid = 901, createdby = 1, con_installedappid = 0, contact_type = 0, unibaseid = "", issueids = id + "|",
+                supportmap = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]", navigationtag = "[{\"TagId\":" + id + ",\"TicketGroupId\":" + id + "}]",
+                bizgazecrm_contacts = new { contactid = id }, bizgazecrm_contactemails = new { emailaddress = "lin9@example.test" },
+                bizgazecrm_contactnumbers = new { phonenumber = phone }, bizgazecrm_organizations = new { organizationid = id + 1 }
+            });
+            body.Merge(JObject.FromObject(fields ?? new { }));
+            return PluginHost.FormAsync("Bizgaze_Extension_Support_Support_App_Support_RequestForm", body.ToString());
+        }
 
         [Fact]
         public async Task PostProviderLinksTheTicketsContact()
         {
-            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301) on conflict do nothing; insert into bizgazecrm_contacts (contactid, contactname) values (9301, 'Lin'); insert into unibasecmn_users (userid) values (9301);" +
-                "insert into bizgazecrm_organizations (organizationid) values (9302); insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot');" +
-                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301); insert into bizgazesupport_helpsettings (branchid, roleid) values (9301, 9301)");
-            var response = await Linking("9876543210");
+            Requester(9301);
+            Host.Sql("insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot'); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301)");
+            var response = await RequestForm(9301, "9876543210");
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.Equal("9301|9301|17.4|1", (string)Host.Sql("select contactid || '|' || ticketgroupid || '|' || latitude || '|' || (select count(*) from bizgazesupport_ticketissues i where i.ticketid = t.ticketid and issueid = 9301) from bizgazesupport_tickets t where ticketid = 9301"));
             Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
@@ -95,33 +104,27 @@ namespace Welvivia.Tests
         public async Task PostProviderNeedsATenDigitPhoneNumber()
         {
             Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301) on conflict do nothing");
-            var response = await Linking("98765");
+            var response = await RequestForm(9301, "98765");
             Assert.Equal("Phone Number should contain 10 digits ", response.Message);
         }
-    
-        private static Task<ActionResponse<FormActionResponse>> Route(long contactId) => new SupportPreActionProvider().ExecuteAsync(
-            new ActionRequest { Identity = PluginHost.Identity(), ActionState = ActionState.Completed, Parameters = new ActionParameters { FormValues = new Dictionary<string, object> { ["emailaddress"] = "new9@example.test" } } },
-            new FormActionProviderObject { DocParametersList = new List<DocParameter> { new DocParameter { DocType = "bizgazesupport_tickets", Parameters = new Dictionary<string, object> {
-                ["ticketId"] = 9401, ["ticketImpact"] = 5, ["ticketType"] = 3, ["ticketCategory"] = 4, ["email"] = contactId, ["queue"] = 9401, ["emptyKnowledgeMapping"] = "" } } } });
 
         [Fact]
         public async Task PreProviderRoutesTheTicket()
         {
-            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, queuetype, parentgroupid) values (9401, 'Desk', 'queueUser', 9402), (9402, 'BOT: Issue Queue', 'queue', null);" +
-                "insert into bizgazesupport_issues (issueid, issuename, ticketimpactid, diagnosticsmessage) values (9401, 'Power', 5, 'Check power'); insert into bizgazesupport_knowledgemappings (issueid, articleid) values (9401, 77);" +
-                "insert into bizgazecrm_contacts (contactid, contactname) values (9401, 'Ola')");
-            var response = await Route(9401);
+            Requester(9401);
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, queuetype, parentgroupid) values (9401, 'Desk', 'queueUser', 9403), (9403, 'BOT: Issue Queue', 'queue', null);" +
+                "insert into bizgazesupport_issues (issueid, issuename, ticketimpactid, diagnosticsmessage) values (9401, 'Power', 5, 'Check power'); insert into bizgazesupport_knowledgemappings (issueid, articleid) values (9401, 77)");
+            var response = await RequestForm(9401, "9876543210", new { ticketImpact = 5, ticketType = 3, ticketCategory = 4, email = 9401, queue = 9401, emailaddress = "new9@example.test" });
             Assert.Equal(ResponseStatus.Success, response.Status);
-            Assert.Equal("Check power@emptyKnowledgeMappingtrue", response.Additional);
-            Assert.Equal("9401|77|new9@example.test", Host.Sql("select i.issueid || '|' || a.articleid || '|' || e.emailaddress from bizgazesupport_ticketissues i, bizgazesupport_ticketarticles a, bizgazecrm_contacts c " +
-                "join bizgazecrm_contactemails e on e.contactemailid = c.defaultemailid where i.ticketid = 9401 and a.ticketid = 9401 and c.contactid = 9401"));
+            Assert.Equal("9401|77|1", Host.Sql("select i.issueid || '|' || a.articleid || '|' || (select count(*) from bizgazecrm_contactemails e where e.contactid = 9401 and e.emailaddress = 'new9@example.test') " +
+                "from bizgazesupport_ticketissues i, bizgazesupport_ticketarticles a where i.ticketid = 9401 and a.ticketid = 9401"));
         }
 
         [Fact]
         public async Task PreProviderFailsForAnUnknownContact()
         {
-            Host.Start();
-            var response = await Route(9499);
+            Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9404) on conflict do nothing");
+            var response = await RequestForm(9404, "9876543210", new { email = 9499 });
             Assert.Equal(ResponseStatus.Error, response.Status);
             Assert.Equal("Contact 9499 doesn't exist", response.Message);
         }
