@@ -121,6 +121,17 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task PreProviderRoutesAStaffedCategoryGroupByImpactAlone()
+        {
+            Requester(9405);
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9405, 'Hardware'); insert into bizgazesupport_ticketgroupusers (ticketgroupid, userid) values (9405, 1);" +
+                "insert into bizgazesupport_categorygroups (type, category, groupid) values (93, 94, 9405); insert into bizgazesupport_issues (issueid, issuename, ticketimpactid) values (9406, 'Fan', 95)");
+            var response = await RequestForm(9405, "9876543210", new { ticketImpact = 95, ticketType = 93, ticketCategory = 94, queue = 9405 });
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazesupport_ticketissues where ticketid = 9405 and issueid = 9406"));
+        }
+
+        [Fact]
         public async Task PreProviderFailsForAnUnknownContact()
         {
             Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9404) on conflict do nothing");
