@@ -154,7 +154,7 @@ namespace Unibase.Platform.Forms.Managers
                 // Pre providers mapped to the completed state run once the save has completed, with each table's form values and new key.
                 var completed = new ActionRequest { Context = request.Context, ActionState = ActionState.Completed, Parameters = new ActionParameters { FormValues = obj } };
                 var formDocs = docs.Select(d => new DocParameter { DocType = d.DocType, Parameters = d.DocType == form.TableName
-                    ? obj.Where(kv => !(kv.Value is IDictionary<string, object>)).ToDictionary(kv => kv.Key, kv => kv.Value) : obj[d.DocType] }).ToList();
+                    ? obj.Where(kv => !docs.Exists(t => t.DocType == kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value) : obj[d.DocType] }).ToList();
                 foreach (var pre in await ProvidersAsync(request, form, ActionProviderType.PRE, ActionState.Completed))
                 {
                     var res = await pre.ExecuteAsync(completed, new FormActionProviderObject { RequestObject = obj, DocParametersList = formDocs, DefaultPKValue = id, IdValue = id });
