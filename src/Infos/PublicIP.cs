@@ -54,6 +54,7 @@ namespace Welvivia.Infos
 				"ip.machineid",
 				"ip.versionguid",
 				"ip.statusid",
+				"ip.branchid",
 				"ip.ipstatus"
 			};
 

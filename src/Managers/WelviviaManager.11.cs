@@ -387,6 +387,7 @@ namespace Welvivia.Managers
             mbackupData.Add("backupdate", DateTime.UtcNow);
             mbackupData.Add("backupfilename", machineInfo.Result.MachineName + "_backup");
             mbackupData.Add("machineid", MachineId);
+            mbackupData.Add("processid", schedTask["upid"].ToString());
             mbackupData.Add("code", "0");
             mbackupData.Add("seriesid", seriesInfo.Result[0].SeriesId);
 

@@ -164,7 +164,7 @@ namespace Welvivia.Managers
                                 // The backup name is the machine name, an underscore, and a
                                 // 12-digit UTC stamp in day, month, four-digit year, hour, minute
                                 // order.
-                                formParams.Add("backupfilename", lMachines[j].MachineName + "_" + DateTime.UtcNow.ToString("ddMMyyyyHHmm"));
+                                formParams.Add("backupname", lMachines[j].MachineName + "_" + DateTime.UtcNow.ToString("ddMMyyyyHHmm"));
 
                                 ActionResponse formRes = await _formManager.SaveDynamicFormAsync(aRequest, form.Result.FormId, formParams as ExpandoObject, null, 0, true);
                                 if (formRes.Status == ResponseStatus.Failure)

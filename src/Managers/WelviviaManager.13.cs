@@ -1,6 +1,4 @@
 using System;
-using Bizgaze.CRM.Leads.Enums;
-using Bizgaze.CRM.Enums;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -20,6 +18,8 @@ using Unibase.Platform.Apps.Infos;
 using Bizgaze.CRM.Contacts.Infos;
 using Microsoft.Extensions.Configuration;
 using System.Collections;
+using Bizgaze.CRM.Enums;
+using Bizgaze.CRM.Leads.Enums;
 using Bizgaze.CRM.Contacts.Managers;
 
 namespace Welvivia.Managers

@@ -85,7 +85,7 @@ namespace Welvivia.Managers
                         }
                         updateValues.Add(Server.Property.AvailCores.ToString(), (serverInfo.Result.AvailCores + machineInfo.Result.NoOfBlocks));
                         updateValues.Add(Server.Property.AllottedCores.ToString(), (serverInfo.Result.AllottedCores - machineInfo.Result.NoOfBlocks));
-                        updateValues.Add(Server.Property.Ram.ToString(), (serverInfo.Result.RAM + machineInfo.Result.RAM));
+                        updateValues.Add(Server.Property.Ram.ToString(), (serverInfo.Result.RAM + (machineInfo.Result.RAM / 1024m)));
                         updateValues.Add(Server.Property.Storage.ToString(), (serverInfo.Result.Storage + machineInfo.Result.Storage));
 
 

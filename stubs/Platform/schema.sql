@@ -144,7 +144,7 @@ insert into unibase_forms (formid, uniquename, tablename, pkcolumn) values (801,
   (804, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'bizgazecrm_contacts', 'contactid');
 insert into unibase_formactions (formactionid, formuniquename, providerclass, actiontype) values
   (801, 'Bizgaze_WelviVia_Servers_IPPool_App_IPPool_CreateForm', 'WelviVia.Providers.ActionProviders.IPPoolPreActionProvider', 1),
-  (802, 'Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm', 'WelviVia.Providers.ActionProviders.MarketPlacePostActionProvider', 2),
+  (802, 'Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm', 'Welvivia.Providers.ActionProviders.MarketPlacePostActionProvider', 2),
   (803, 'Bizgaze_Extension_Transact_InwardDc_App_InwardDc_CreateForm', 'WelviVia.Providers.ActionProviders.GenerateSerialNumbersPostActionProvider', 2),
   (804, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'WelviVia.Providers.ActionProviders.WelviviaCustomerPreActionProvider', 1),
   (805, 'Bizgaze_Platform_Crm_Customers_App_Customers_CreateForm', 'WelviVia.Providers.ActionProviders.WelviviaCustomerPostActionProvider', 2);

@@ -82,11 +82,12 @@ namespace Welvivia.Tests
             Host.Sql(@"update bizgazewelvivia_machines set isbackupenabled = false; delete from bizgazewelvivia_machinebackups where machineid = 7704;
                 delete from stub_outsideservice where key like '7701/pve-b7/vzdump-qemu-7704-%'");
             Machine(7704, backups: true);
-            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createmachinebackups")).Status);
+            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createsinglemachinebackup", null, ("machineid", "7704"))).Status);
             await Task.Delay(1100); // archive names carry the second
             Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createmachinebackups")).Status);
             Host.Sql("update bizgazewelvivia_machines set isbackupenabled = false where machineid = 7704");
             Assert.Equal(1L, Host.Sql("select count(*) from bizgazewelvivia_machinebackups where machineid = 7704"));
+            Assert.StartsWith("bk7-7704_", (string)Host.Sql("select backupname from bizgazewelvivia_machinebackups where machineid = 7704"));
             Assert.Equal(1L, Host.Sql(@"select count(*) from stub_outsideservice a join bizgazewelvivia_machinebackups b on a.key = '7701/pve-b7/' || b.backupfilename
                 where a.kind = 'dc.archive' and b.machineid = 7704 and a.key like '%vzdump-qemu-7704-%'"));
             Assert.Equal(1L, Host.Sql("select count(*) from stub_outsideservice where kind = 'dc.archive' and key like '7701/pve-b7/vzdump-qemu-7704-%'"));

@@ -82,6 +82,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         [Fact]
         public async Task SaveMachineRunsBothProvidersAndReturnsTheStoredMachine()
         {
+            Host.Sql("insert into bizgazewelvivia_publicips (publicip, branchid) values ('198.51.100.61', 96999)");
             Site(61);
             var saved = (ActionResponse<Machine>)await Host.Call("savemachine", SaveBody(61, 96061));
             Assert.Equal(ResponseStatus.Success, saved.Status);
@@ -92,6 +93,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
             Assert.StartsWith("UPID:pve6-61:", m.ProxmoxTaskId);
             Assert.Equal("stopped", Host.Sql("select state->>'status' from stub_outsideservice where kind = 'dc.vm' and key = @k", ("k", m.VMID.ToString())));
             Assert.Equal(6, Convert.ToInt32(Host.Sql("select ipstatus from bizgazewelvivia_ippool where ippoolid = @i", ("i", m.IpPoolId))));
+            Assert.Equal("203.0.61.10", Host.Sql("select publicip from bizgazewelvivia_publicips where publicipid = @p", ("p", m.PublicIpId)));
             Assert.Equal(4L, Host.Sql("select allottedcores from bizgazewelvivia_servers where serverid = @s", ("s", m.ServerId)));
         }
 
@@ -206,6 +208,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
             Assert.Equal(ResponseStatus.Success, res.Status);
             Assert.Equal(10, Stage(id));
             Assert.Equal(0L, Host.Sql("select allottedcores from bizgazewelvivia_servers where hostname = 'pve6-69'"));
+            Assert.Equal(68m, Host.Sql("select ram from bizgazewelvivia_servers where hostname = 'pve6-69'"));
             Assert.Equal(5, Host.Sql("select ipstatus from bizgazewelvivia_ippool where branchid = 96069"));
             Assert.Equal(5, Host.Sql("select ipstatus from bizgazewelvivia_publicips where branchid = 96069"));
             Assert.Equal(450m, Host.Sql("select availablestorage from bizgazewelvivia_storages where storagename = 'local-69'"));

@@ -95,7 +95,7 @@ namespace WelviVia.Providers.ActionProviders
                     }
                     return ActionResponse<FormActionResponse>.CreateErrorResponse("0", string.IsNullOrEmpty(privateIpInfo.Message) ? "Private IP not available" : privateIpInfo.Message);
                 }
-                sRequest.Filter(Exp.Eq(PublicIP.Property.IpStatus.ToString(), 5));
+                sRequest.Filter(sRequest.Filter() & Exp.Eq(PublicIP.Property.IpStatus.ToString(), 5));
                 var publicIpInfo = await welviviaManager.PickAvailablePublicIpAsync(sRequest);
                 if (publicIpInfo.Status == ResponseStatus.Error || publicIpInfo.Result == null) {
                     if (orderId != 0) {

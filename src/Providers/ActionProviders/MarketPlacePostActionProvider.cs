@@ -15,9 +15,8 @@ using Unibase.Platform.Keys;
 using Unibase.Platform.Managers;
 using System.Data;
 using Welvivia.Infos;
-using Welvivia;
 
-namespace WelviVia.Providers.ActionProviders
+namespace Welvivia.Providers.ActionProviders
 {
     /// <summary>
     /// After a marketplace app is saved, reads the ids in its os column. It looks up each operating
@@ -61,7 +60,7 @@ namespace WelviVia.Providers.ActionProviders
             }
             string os;
             long id = 0L;
-            List<Welvivia.Infos.OperatingSystem> osInfo = new List<Welvivia.Infos.OperatingSystem>();
+            List<Infos.OperatingSystem> osInfo = new List<Infos.OperatingSystem>();
             os= dt.Rows[0]["os"].ToString();
             // os holds ids separated by pipes, so "3|7" looks up 3, then 7. An empty or
             // non-numeric part makes Convert.ToInt64 throw a FormatException.
@@ -69,7 +68,7 @@ namespace WelviVia.Providers.ActionProviders
             for (int j=0; j < osArray.Length; j++)
             {
                 id = Convert.ToInt64(osArray[j]);
-                SelectResponse<Welvivia.Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(SelectRequest.FromRequest(request), id);
+                SelectResponse<Infos.OperatingSystem> osObj = await welviviaManager.GetOperatingSystemAsync(SelectRequest.FromRequest(request), id);
                 // The first failed lookup ends the action before the update, so osobj is never
                 // written with only some of the systems.
                 if (osObj.Status == ResponseStatus.Error)
