@@ -55,9 +55,3 @@ create procedure proc_deletemachinebackups(p_processid text) language sql as $$
 create procedure proc_deletefirewallrules(p_firewallgroupid bigint) language sql as $$
   delete from bizgazewelvivia_firewallrules where firewallgroupid = p_firewallgroupid;
   delete from bizgazewelvivia_firewallgroups where firewallgroupid = p_firewallgroupid $$;
--- issue 4: catalogue, prices, look-ups
--- issue 5: orders, payments, wallets, invoices
--- issue 6: machine lifecycle
--- issue 7: backups, firewall groups, thresholds
--- issue 8: form action providers
--- issue 9: billing profiles, tickets, support

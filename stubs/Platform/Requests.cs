@@ -157,7 +157,7 @@ namespace Unibase.Platform.Data
 
         public static new ActionResponse<T> CreateErrorResponse(string code, string message) => new ActionResponse<T> { Status = ResponseStatus.Error, Code = code, Message = message };
         public static ActionResponse<T> CreateSuccessResponse(string message, T result) => new ActionResponse<T> { Code = message, Message = message, Result = result };
-        public static new ActionResponse<T> CreateSuccessResponse(string message) => new ActionResponse<T> { Code = message, Message = message };
+        public static ActionResponse<T> CreateSuccessResponse(string message) => new ActionResponse<T> { Code = message, Message = message };
     }
 
     public class EntityOptions
