@@ -117,6 +117,8 @@ namespace Unibase.Platform.Managers
         {
             var ctx = new SqlContext();
             var columns = values.Where(v => !v.Key.StartsWith("__") && !(options.IsIdentity && options.IsNewEntity && v.Key.Equals(options.PkColumn, StringComparison.OrdinalIgnoreCase))).ToList();
+            if (options.IsNewEntity && !options.IsIdentity)
+                columns.Add(new KeyValuePair<string, object>(options.PkColumn, options.Id));
             string sql;
             if (options.IsNewEntity)
                 sql = "insert into " + options.TableName + " (" + string.Join(", ", columns.Select(c => c.Key)) + ") values (" +

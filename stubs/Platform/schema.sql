@@ -3,7 +3,7 @@ create table unibase_stages (stageid bigserial primary key, stagestatusid bigint
   isactive text default '1');
 create table unibase_stagestatus (stagestatusid bigserial primary key, refstatusid int not null default 0, stagestatusname text);
 create table unibase_currency (currencyid bigserial primary key, currencyname text, currencyvalue numeric not null default 0, currencysymbol text, countryid bigint not null default 0);
-create table unibasecmn_users (userid bigserial primary key, username text, phonenumber text, emailaddress text, cin text, unibaseid text, installedappid bigint not null default 0);
+create table unibasecmn_users (userid bigserial primary key, username text, phonenumber text, emailaddress text, cin text, unibaseid text, installedappid bigint not null default 0, defaulttenantid bigint not null default 0, isanonymous boolean not null default false);
 create table unibasecmn_tags (tagid bigserial primary key, taggroupid bigint not null default 0, tagcategoryid bigint not null default 0, parentid bigint not null default 0, parentrootid bigint not null default 0);
 create table unibasecmn_tagcategories (tagcategoryid bigserial primary key, categoryname text);
 create table unibasecmn_taggroups (taggroupid bigserial primary key, groupname text);

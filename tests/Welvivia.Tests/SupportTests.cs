@@ -34,6 +34,22 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task SaveBillingInfoCreatesTheNewContactsRows()
+        {
+            Host.Sql("insert into bizgazecrm_organizations (organizationid) values (9104); insert into bizgazecrm_contacts (contactid, contactname) values (9104, 'Org'), (9105, 'Hire Server Employee');" +
+                "insert into unibase_apps (installedappid, uniquename) values (9104, 'Bizgaze_Platform_Crm_Customers_App_Customers'), (9105, 'Bizgaze_Platform_CRM_PhoneBook_App_PhoneBook');" +
+                "insert into unibase_series (seriesid, prefix) values (9104, 'C91-'); insert into bizgazecrm_contactseriessettings (contactseriesid, appinstalledappid) values (9104, 9104);" +
+                "insert into unibase_stagestatus (stagestatusid, refstatusid, stagestatusname) values (9104, 1, 'New'); insert into unibase_stages (stageid, stagestatusid, installedappid) values (9104, 9104, 9104), (9105, 9104, 9105)");
+            var response = (ActionResponse)await Host.Call("savebillinginfo", Billing.Replace("9101", "9104").Replace("9102", "0").Replace("\"LobId\":0", "\"LobId\":9104"));
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            var user = (long)Host.Sql("select userid from unibasecmn_users where username = 'Ravi Nine' and cin = 'C91-1' and defaulttenantid = 1");
+            Assert.Equal(user, Host.Sql("select c.contactid from bizgazecrm_contacts c join bizgazecrm_orgcontacts o on o.orgcontactid = c.contactid and o.orgid = 9104 " +
+                "join bizgazecrm_organizations g on g.defaultorgcontactid = o.orgcontactid where c.userid = c.contactid"));
+            Assert.Equal("1 Main Road|1", Host.Sql("select a.addressline1 || '|' || u.currencyid from bizgazecrm_contacts c join bizgazecrm_contactaddress a on a.contactaddressid = c.defaultaddressid " +
+                "join bizgazewelvivia_usercurrencies u on u.userid = c.contactid where c.contactid = 9104"));
+        }
+
+        [Fact]
         public async Task SaveBillingInfoNeedsACurrency()
         {
             var response = (ActionResponse)await Host.Call("savebillinginfo", Billing.Replace("\"CurrencyId\":1", "\"CurrencyId\":0"));
