@@ -214,7 +214,7 @@ namespace Unibase.Platform.Managers
         public async Task<SelectResponse<T>> GetSingleAsync<T>(SelectRequest request) where T : new()
         {
             var (rows, _) = await Db.InfoAsync<T>(request);
-            return SelectResponse<T>.CreateSuccessResponse("Success", rows.FirstOrDefault(), rows.Count);
+            return SelectResponse<T>.CreateSuccessResponse(rows.Count == 0 ? null : "Success", rows.FirstOrDefault(), rows.Count);
         }
 
         public async Task<SelectResponse<JsonResult>> GetJsonAsync(SelectRequest request, string name, SelectOptions options)

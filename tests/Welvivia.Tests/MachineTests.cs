@@ -115,6 +115,15 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task PreProviderRefusesAMachineWhenNoPrivateIPIsFree()
+        {
+            Site(87);
+            Host.Sql("update bizgazewelvivia_ippool set ipstatus = 6 where branchid = 96087");
+            var saved = await PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", SaveBody(87, 0));
+            Assert.Equal("Private IP not available", saved.Message);
+        }
+
+        [Fact]
         public async Task PostProviderRefusesAMachineWithoutOrder()
         {
             Site(63);
