@@ -106,6 +106,8 @@ namespace Welvivia.Tests
             Assert.Equal(1L, Host.Sql("select count(*) from unibase_followers where followid = @c and userid = @c", ("c", id)));
             Assert.Equal("Hyderabad", Host.Sql("select a.aliasname from bizgazecrm_contacts c inner join bizgazecrm_userbranches ub on ub.userid = c.contactid and ub.branchid = c.defaultbranchid " +
                 "inner join bizgazecrm_contactaddress a on a.contactaddressid = ub.branchid where c.contactid = @c", ("c", id)));
+            await Form(CustomerForm, new { contactid = id, contactname = "Cust8", designationid = 0, branchid = 0 });
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazecrm_userbranches where userid = @c", ("c", id)));
         }
 
         [Fact]

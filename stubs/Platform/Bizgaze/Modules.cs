@@ -52,7 +52,7 @@ namespace Bizgaze.CRM.Companies.Managers
         public async Task<SelectResponse<List<Branch>>> GetUserBranchesAsync(SelectRequest request, long userId)
         {
             var b = Db.Map<Branch>(await Db.TableAsync(request.Transaction,
-                "select b.branchid, b.companyid, b.statusid, b.branchname from bizgazecrm_userbranches ub inner join bizgazecrm_branches b on b.branchid = ub.branchid where ub.userid = @u order by b.branchid",
+                "select ub.branchid, b.companyid, b.statusid, b.branchname from bizgazecrm_userbranches ub left join bizgazecrm_branches b on b.branchid = ub.branchid where ub.userid = @u order by ub.branchid",
                 new[] { new Parameter("u", userId) }));
             return SelectResponse<List<Branch>>.CreateSuccessResponse("Success", b, b.Count);
         }
