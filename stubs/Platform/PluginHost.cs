@@ -148,7 +148,7 @@ namespace Unibase.Platform.Host
             var form = await forms.GetFormAsync(SelectRequest.FromRequest(request), uniqueName);
             if (form.Status != ResponseStatus.Success)
                 return ActionResponse.CreateErrorResponse(form.Code, form.Message);
-            return await forms.SaveDynamicFormAsync(request, form.Result.FormId, JsonConvert.DeserializeObject<ExpandoObject>(body ?? "{}"));
+            return await forms.SaveDynamicFormAsync(request, form.Result.FormId, (ExpandoObject)Bind(JsonConvert.DeserializeObject<ExpandoObject>(body ?? "{}")));
         }
 
         /// <summary>Calls a form action provider's public method: the request, and each other parameter

@@ -157,7 +157,7 @@ namespace Welvivia.Tests
             Machine(7709, groupId: 7704);
             Machine(7710);
             NatAndRule("77");
-            var body = "{\"firewallgroupid\":7704,\"groupname\":\"bk7-g4\",\"machinesadded\":\"[\\\"7710\\\"]\",\"machinesremoved\":\"[\\\"7709\\\"]\"}";
+            var body = "{\"firewallgroupid\":7704,\"groupname\":\"bk7-g4\",\"machinesadded\":[\"7710\"],\"machinesremoved\":[\"7709\"]}";
             var response = await PluginHost.FormAsync(GroupForm, body);
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.Equal("7704 0", Host.Sql("select string_agg(firewallgroupid::text, ' ' order by machineid desc) from bizgazewelvivia_machines where machineid in (7709, 7710)"));
