@@ -138,14 +138,19 @@ namespace Unibase.Platform.Forms.Managers
             var id = (long)row[form.PkColumn.ToLowerInvariant()];
             // A form over several tables holds the row of each further table under that table's name.
             var docs = new List<DocParameter> { new DocParameter { DocType = form.TableName, Parameters = new RowValues(row) } };
+            var keys = new Dictionary<string, object> { [form.PkColumn.ToLowerInvariant()] = id };
             foreach (DataRow table in (await Db.TableAsync(request.Transaction, "select tablename, pkcolumn from unibase_formtables where lower(formuniquename) = lower(@n) order by formtableid",
                 new[] { new Parameter("n", form.UniqueName) })).Rows)
             {
                 if (!(obj.TryGetValue((string)table[0], out var value) && value is IDictionary<string, object> tableValues))
                     continue;
+                // The keys of the rows saved before it go to this row where its column is missing or 0.
+                foreach (var k in keys.Where(k => !tableValues.TryGetValue(k.Key, out var v) || Convert.ToInt64(v ?? 0L) == 0).ToList())
+                    tableValues[k.Key] = k.Value;
                 var (childSaved, childRow) = await SaveRowAsync(request, (string)table[0], (string)table[1], tableValues, 0);
                 if (childSaved.Status != ResponseStatus.Success)
                     return childSaved;
+                keys[((string)table[1]).ToLowerInvariant()] = childRow[((string)table[1]).ToLowerInvariant()];
                 docs.Add(new DocParameter { DocType = (string)table[0], Parameters = new RowValues(childRow) });
             }
 

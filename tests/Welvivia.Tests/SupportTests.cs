@@ -117,6 +117,17 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task RequestFormGivesANewContactItsEmailAndNumber()
+        {
+            Requester(9305);
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid) values (9305, 'Neo desk', 901)");
+            var response = await RequestForm(9305, "9876543210", new { bizgazecrm_contacts = new { contactid = 0, contactname = "Neo" } });
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("lin9@example.test|9876543210", Host.Sql("select e.emailaddress || '|' || n.phonenumber from bizgazecrm_contacts c join bizgazecrm_contactemails e on e.contactid = c.contactid " +
+                "join bizgazecrm_contactnumbers n on n.contactid = c.contactid where c.contactname = 'Neo'"));
+        }
+
+        [Fact]
         public async Task PostProviderNeedsATenDigitPhoneNumber()
         {
             Host.Sql("insert into bizgazesupport_tickets (ticketid) values (9301) on conflict do nothing");
