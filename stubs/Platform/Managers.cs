@@ -75,9 +75,13 @@ namespace Unibase.Platform.Managers
         {
             var ctx = new SqlContext();
             ctx.Parameters.AddRange(parameters);
-            var sql = "select * from (" + query + ") q" + (filter == null ? "" : " where " + filter.Render(ctx)) + " " + tail;
+            var sql = "select * from (" + query + ") q" + (filter == null ? "" : " where " + filter.Render(ctx)) + " " + tail + Window(request);
             return Map<T>(await TableAsync(request.Transaction, sql, ctx.Parameters));
         }
+
+        /// <summary>The rows a request's Take and Skip keep, where it sets them.</summary>
+        private static string Window(Request request) =>
+            request is SelectRequest s ? (s.Take > 0 ? " limit " + s.Take : "") + (s.Skip > 0 ? " offset " + s.Skip : "") : "";
 
         /// <summary>Rows to objects, by column name, case-insensitively.</summary>
         public static List<T> Map<T>(DataTable table) =>
@@ -97,6 +101,8 @@ namespace Unibase.Platform.Managers
                 paged += " order by " + sort.ToSql();
             if (request.Rows > 0)
                 paged += " limit " + request.Rows + " offset " + Math.Max(0, request.Page - 1) * request.Rows;
+            else
+                paged += Window(request);
             var rows = Map<T>(await TableAsync(request.Transaction, paged, ctx.Parameters));
             var total = request.Rows > 0 ? Convert.ToInt32(await ScalarAsync(request.Transaction, "select count(*) from (" + sql + ") c", ctx.Parameters)) : rows.Count;
             return (rows, total);

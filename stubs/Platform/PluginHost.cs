@@ -159,15 +159,17 @@ namespace Unibase.Platform.Host
             var type = FormActionProviders.First(t => t.Name == provider || t.FullName == provider);
             IDictionary<string, object> values = JsonConvert.DeserializeObject<ExpandoObject>(body ?? "{}");
             object Value(string name) => values.FirstOrDefault(v => string.Equals(v.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            T Bound<T>(string name) => JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(Value(name)));
             // Of the overloads, the one whose parameters the body names, else the one taking the provider object.
             var overloads = type.GetMethods().Where(x => x.Name == method).OrderBy(x => x.GetParameters().Length).ToList();
             var m = overloads.FirstOrDefault(x => x.GetParameters().All(p => p.ParameterType == typeof(ActionRequest) || Value(p.Name) != null)) ?? overloads.First();
             List<Unibase.Platform.Forms.Providers.DocParameter> Docs(object list) => ((IEnumerable<object>)list ?? new object[0]).Cast<IDictionary<string, object>>()
                 .Select(d => new Unibase.Platform.Forms.Providers.DocParameter { DocType = (string)d["DocType"], Parameters = new Unibase.Platform.Forms.Providers.RowValues((IDictionary<string, object>)d["Parameters"]) }).ToList();
             var args = m.GetParameters().Select(p =>
-                p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity() }
+                p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity(), Session = Bound<Session>("Session") ?? new Session() }
                 : p.ParameterType == typeof(Unibase.Platform.Forms.Providers.FormActionProviderObject) ? new Unibase.Platform.Forms.Providers.FormActionProviderObject
-                    { RequestObject = Value("RequestObject") as IDictionary<string, object>, DocParametersList = Docs(Value("DocParametersList")), DefaultPKValue = System.Convert.ToInt64(Value("DefaultPKValue") ?? 0L), IdValue = Value("IdValue") }
+                    { RequestObject = Value("RequestObject") as IDictionary<string, object>, DocParametersList = Docs(Value("DocParametersList")), DefaultPKValue = System.Convert.ToInt64(Value("DefaultPKValue") ?? 0L), IdValue = Value("IdValue"),
+                      Form = Bound<Unibase.Platform.Forms.Infos.FormView>("Form"), CurrentApp = Bound<Unibase.Platform.Forms.Providers.CurrentApp>("CurrentApp") ?? new Unibase.Platform.Forms.Providers.CurrentApp() }
                 : p.ParameterType == typeof(List<Unibase.Platform.Forms.Providers.DocParameter>) ? Docs(Value(p.Name))
                 : p.ParameterType == typeof(object) || p.ParameterType == typeof(ExpandoObject) ? Value(p.Name)
                 : Value(p.Name) == null ? null : Convert(System.Convert.ToString(Value(p.Name)), p.ParameterType)).ToArray();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -196,24 +197,36 @@ namespace Welvivia.Tests
             Assert.Equal("Invalid User, Please Login and Update Complete Details to Submit", response.Message);
         }
     
+        /// <summary>Runs the ticket-request pre-fill from the host for the user, the current app and the session's app.</summary>
+        private static async Task<Dictionary<string, FormField>> Prefill(long userId, object app, long sessionApp = 0)
+        {
+            var fields = new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow", "TicketStateId", "Tags" }.ToDictionary(n => n, n => new { Disabled = true });
+            var body = JsonConvert.SerializeObject(new { Form = new { Data = new { Fields = fields } }, CurrentApp = app, Session = new { UserId = userId, AppId = sessionApp } });
+            return ((ActionResponse<FormActionResponse>)await PluginHost.ProviderAsync("SupportPreActionProvider", "ExecuteActionAsync", body)).Result.Form.Data.Fields;
+        }
+
+        private static string Child(FormField point) => Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)Assert.Single(point.Options).Extended["children"]).Name;
+
         [Fact]
         public async Task TicketRequestFormIsPrefilled()
         {
-            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0); insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601);" +
-                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96');" +
-                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601)");
-            var form = new FormView();
-            foreach (var name in new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow" })
-                form.Data.Fields[name] = new FormField { Disabled = true };
-            var request = new ActionRequest { Identity = PluginHost.Identity(), Session = new Session { UserId = 9601, AppId = 9601 } };
-            var response = await new SupportPreActionProvider().ExecuteActionAsync(request, new FormActionProviderObject { CurrentApp = new CurrentApp { Id = 9601, Code = "portal" }, Form = form });
-            var fields = response.Response.Form.Data.Fields;
-            Assert.Equal(9602L, fields["RequestForId"].Value);
-            Assert.Equal(9601L, fields["TicketGroup"].Value);
-            var point = Assert.Single(fields["TicketPoint"].Options);
-            Assert.Equal("A9 Desk", point.Label);
-            Assert.Equal("Disk", Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)point.Extended["children"]).Name);
-            Assert.False(fields["Name"].Disabled);
+            // Stage 9601 is a workflow of app 901, the host identity's AppId (appsettings.json).
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0), (9605, 'Ada Org', 0);" +
+                "insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601), (9605, 9699, 9604);" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96'); insert into bizgazesupport_ticketgroups (groupname) select 'Z96 ' || n from generate_series(1, 11) n;" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603);" +
+                "insert into unibase_stages (stageid, stagename, installedappid) values (9601, 'Triage', 901); insert into unibase_statecategories (statecategoryid, name, stageid) values (9606, 'Open', 9601);" +
+                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9603, 9603, 'Noisy')");
+            var vik = await Prefill(9601, new { Id = 9601, Code = "portal" });
+            var ada = await Prefill(9604, new { Code = "self-appl-mgmt" }, 9603);
+            Assert.Equal(9602L, vik["RequestForId"].Value);
+            Assert.Equal(9605L, Assert.Single(ada["RequestForId"].Options).Value);
+            Assert.Equal(9601L, vik["TicketGroup"].Value);
+            Assert.Equal(10, ada["TicketGroup"].Options.Count);
+            Assert.Equal("Disk|Fan", Child(vik["TicketPoint"]) + "|" + Child(ada["TicketPoint"]));
+            Assert.Equal("9601|9601|9606", vik["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["TicketStateId"].Value);
+            Assert.Equal("Slow|Noisy", Assert.Single(((Dictionary<object, object>)vik["Tags"].ExtendedInfo["SuggestionMap"]).Keys) + "|" + Assert.Single(((Dictionary<object, object>)ada["Tags"].ExtendedInfo["SuggestionMap"]).Keys));
         }
     }
 }

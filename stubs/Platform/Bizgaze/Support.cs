@@ -516,7 +516,7 @@ namespace Unibase.Platform.Apps.Managers
 
         public async Task<ListResponse<List<StageStatus>>> GetAppWorkflowsNameAsync(SelectRequest request) =>
             new ListResponse<List<StageStatus>>(await Db.QueryAsync<StageStatus>(request, "select stageid, case when isactive = '1' then 1 else 0 end as statusid from unibase_stages where installedappid = @a", null, "order by stageid",
-                new Parameter("a", request.Identity.GetSetting("AppId").SettingValue ?? "0")));
+                new Parameter("a", Unibase.Platform.Host.PluginHost.Identity().GetSetting("AppId").SettingValue ?? "0")));
     }
 
     public partial class StageManager : IStateCategoryManager
@@ -607,6 +607,6 @@ namespace Unibase.Platform.Forms.Managers
         public async Task<ListResponse<GroupWiseTags>> GetGroupWiseTagsAsync(SelectRequest categoryRequest, SelectRequest tagRequest) =>
             new ListResponse<GroupWiseTags>(new GroupWiseTags { Tags = new ListResponse<List<TagName>>(await Db.QueryAsync<TagName>(tagRequest,
                 "select t.tagname as name, c.appid, c.entityname from unibasecmn_tags t inner join unibasecmn_tagcategories c on c.tagcategoryid = t.tagcategoryid", tagRequest.Filter(),
-                "order by name" + (tagRequest.Take > 0 ? " limit " + tagRequest.Take : ""))) });
+                "order by name")) });
     }
 }
