@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -31,6 +32,22 @@ namespace Welvivia.Tests
             Assert.Equal(1L, Host.Sql("select currencyid from bizgazewelvivia_usercurrencies where userid = 9101"));
             Assert.Equal(9103L, Host.Sql("select employeeid from bizgazecrm_managers where lobid = 9101"));
             Assert.Equal(1L, Host.Sql("select count(*) from unibase_followers where followid = 9101"));
+        }
+
+        [Fact]
+        public async Task SaveBillingInfoCreatesTheNewContactsRows()
+        {
+            Host.Sql("insert into bizgazecrm_organizations (organizationid) values (9104); insert into bizgazecrm_contacts (contactid, contactname) values (9104, 'Org'), (9105, 'Hire Server Employee');" +
+                "insert into unibase_apps (installedappid, uniquename) values (9104, 'Bizgaze_Platform_Crm_Customers_App_Customers'), (9105, 'Bizgaze_Platform_CRM_PhoneBook_App_PhoneBook');" +
+                "insert into unibase_series (seriesid, prefix) values (9104, 'C91-'); insert into bizgazecrm_contactseriessettings (contactseriesid, appinstalledappid) values (9104, 9104);" +
+                "insert into unibase_stagestatus (stagestatusid, refstatusid, stagestatusname) values (9104, 1, 'New'); insert into unibase_stages (stageid, stagestatusid, installedappid) values (9104, 9104, 9104), (9105, 9104, 9105)");
+            var response = (ActionResponse)await Host.Call("savebillinginfo", Billing.Replace("9101", "9104").Replace("9102", "0").Replace("\"LobId\":0", "\"LobId\":9104"));
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            var user = (long)Host.Sql("select userid from unibasecmn_users where username = 'Ravi Nine' and cin = 'C91-1' and defaulttenantid = 1");
+            Assert.Equal(user, Host.Sql("select c.contactid from bizgazecrm_contacts c join bizgazecrm_orgcontacts o on o.orgcontactid = c.contactid and o.orgid = 9104 " +
+                "join bizgazecrm_organizations g on g.defaultorgcontactid = o.orgcontactid where c.userid = c.contactid"));
+            Assert.Equal("1 Main Road|1", Host.Sql("select a.addressline1 || '|' || u.currencyid from bizgazecrm_contacts c join bizgazecrm_contactaddress a on a.contactaddressid = c.defaultaddressid " +
+                "join bizgazewelvivia_usercurrencies u on u.userid = c.contactid where c.contactid = 9104"));
         }
 
         [Fact]
@@ -98,6 +115,17 @@ namespace Welvivia.Tests
             Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
             Assert.Equal("9876543210|lin9@example.test", Host.Sql("select phonenumber || '|' || emailaddress from unibasecmn_users where userid = 9301"));
             Assert.Equal(3L, Host.Sql("select (select count(*) from bizgazecrm_userbranches where userid = 9301) + (select count(*) from unibasecmn_tagitems where refid = 9301) + (select count(*) from bizgazecrm_organizations where organizationid = 9301)"));
+        }
+
+        [Fact]
+        public async Task RequestFormGivesANewContactItsEmailAndNumber()
+        {
+            Requester(9305);
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid) values (9305, 'Neo desk', 901)");
+            var response = await RequestForm(9305, "9876543210", new { bizgazecrm_contacts = new { contactid = 0, contactname = "Neo" } });
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Equal("lin9@example.test|9876543210", Host.Sql("select e.emailaddress || '|' || n.phonenumber from bizgazecrm_contacts c join bizgazecrm_contactemails e on e.contactid = c.contactid " +
+                "join bizgazecrm_contactnumbers n on n.contactid = c.contactid where c.contactname = 'Neo'"));
         }
 
         [Fact]
@@ -169,24 +197,36 @@ namespace Welvivia.Tests
             Assert.Equal("Invalid User, Please Login and Update Complete Details to Submit", response.Message);
         }
     
+        /// <summary>Runs the ticket-request pre-fill from the host for the user, the current app and the session's app.</summary>
+        private static async Task<Dictionary<string, FormField>> Prefill(long userId, object app, long sessionApp = 0)
+        {
+            var fields = new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow", "TicketStateId", "Tags" }.ToDictionary(n => n, n => new { Disabled = true });
+            var body = JsonConvert.SerializeObject(new { Form = new { Data = new { Fields = fields } }, CurrentApp = app, Session = new { UserId = userId, AppId = sessionApp } });
+            return ((ActionResponse<FormActionResponse>)await PluginHost.ProviderAsync("SupportPreActionProvider", "ExecuteActionAsync", body)).Result.Form.Data.Fields;
+        }
+
+        private static string Child(FormField point) => Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)Assert.Single(point.Options).Extended["children"]).Name;
+
         [Fact]
         public async Task TicketRequestFormIsPrefilled()
         {
-            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0); insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601);" +
-                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96');" +
-                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601)");
-            var form = new FormView();
-            foreach (var name in new[] { "RequestForId", "TicketGroup", "TicketPoint", "Name", "Description", "Workflow" })
-                form.Data.Fields[name] = new FormField { Disabled = true };
-            var request = new ActionRequest { Identity = PluginHost.Identity(), Session = new Session { UserId = 9601, AppId = 9601 } };
-            var response = await new SupportPreActionProvider().ExecuteActionAsync(request, new FormActionProviderObject { CurrentApp = new CurrentApp { Id = 9601, Code = "portal" }, Form = form });
-            var fields = response.Response.Form.Data.Fields;
-            Assert.Equal(9602L, fields["RequestForId"].Value);
-            Assert.Equal(9601L, fields["TicketGroup"].Value);
-            var point = Assert.Single(fields["TicketPoint"].Options);
-            Assert.Equal("A9 Desk", point.Label);
-            Assert.Equal("Disk", Assert.Single((List<Bizgaze.Support.Infos.TicketIssue>)point.Extended["children"]).Name);
-            Assert.False(fields["Name"].Disabled);
+            // Stage 9601 is a workflow of app 901, the host identity's AppId (appsettings.json).
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0), (9605, 'Ada Org', 0);" +
+                "insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601), (9605, 9699, 9604);" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96'); insert into bizgazesupport_ticketgroups (groupname) select 'Z96 ' || n from generate_series(1, 11) n;" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603);" +
+                "insert into unibase_stages (stageid, stagename, installedappid) values (9601, 'Triage', 901); insert into unibase_statecategories (statecategoryid, name, stageid) values (9606, 'Open', 9601);" +
+                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9603, 9603, 'Noisy')");
+            var vik = await Prefill(9601, new { Id = 9601, Code = "portal" });
+            var ada = await Prefill(9604, new { Code = "self-appl-mgmt" }, 9603);
+            Assert.Equal(9602L, vik["RequestForId"].Value);
+            Assert.Equal(9605L, Assert.Single(ada["RequestForId"].Options).Value);
+            Assert.Equal(9601L, vik["TicketGroup"].Value);
+            Assert.Equal(10, ada["TicketGroup"].Options.Count);
+            Assert.Equal("Disk|Fan", Child(vik["TicketPoint"]) + "|" + Child(ada["TicketPoint"]));
+            Assert.Equal("9601|9601|9606", vik["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["TicketStateId"].Value);
+            Assert.Equal("Slow|Noisy", Assert.Single(((Dictionary<object, object>)vik["Tags"].ExtendedInfo["SuggestionMap"]).Keys) + "|" + Assert.Single(((Dictionary<object, object>)ada["Tags"].ExtendedInfo["SuggestionMap"]).Keys));
         }
     }
 }
