@@ -233,7 +233,7 @@ namespace Welvivia.Managers
 
                         parameters = new Dictionary<string, object>();
                         parameters.Add("contactname", Obj.ContactName);
-                        parameters.Add("cin", Obj.ZipCode);
+                        parameters.Add("cin", addSeriesResponse.Result.SeriesCode);
                         parameters.Add("installedappid", appInfo.Result.InstalledAppId);
                         parameters.Add("userid", userResponse.Result.UserId);
                         parameters.Add("stageid", customerStage.Result.StageId);
@@ -645,6 +645,14 @@ namespace Welvivia.Managers
                     };
 
                     var followerResponse = await followerManager.AddFollowerAsync(aRequest, follower);
+                    if (followerResponse.Status == ResponseStatus.Failure)
+                    {
+                        if (reqTran.StartedLocal)
+                        {
+                            await aRequest.RollbackTransactionAsync();
+                        }
+                        return ActionResponse.CreateErrorResponse("404", followerResponse.Message);
+                    }
                 }
                 if (reqTran.StartedLocal)
                 {

@@ -45,7 +45,7 @@ namespace Welvivia.Tests
             Assert.Equal(ResponseStatus.Success, response.Status);
             var user = (long)Host.Sql("select userid from unibasecmn_users where username = 'Ravi Nine' and cin = 'C91-1' and defaulttenantid = 1");
             Assert.Equal(user, Host.Sql("select c.contactid from bizgazecrm_contacts c join bizgazecrm_orgcontacts o on o.orgcontactid = c.contactid and o.orgid = 9104 " +
-                "join bizgazecrm_organizations g on g.defaultorgcontactid = o.orgcontactid where c.userid = c.contactid"));
+                "join bizgazecrm_organizations g on g.defaultorgcontactid = o.orgcontactid where c.userid = c.contactid and c.cin = 'C91-1'"));
             Assert.Equal("1 Main Road|1", Host.Sql("select a.addressline1 || '|' || u.currencyid from bizgazecrm_contacts c join bizgazecrm_contactaddress a on a.contactaddressid = c.defaultaddressid " +
                 "join bizgazewelvivia_usercurrencies u on u.userid = c.contactid where c.contactid = 9104"));
         }
