@@ -61,7 +61,7 @@ namespace Welvivia.Managers
             var document = JsonSerializer.Serialize(obj.Documents);
             string documentData = string.Empty;
             List<ExpandoObject> Documents = new List<ExpandoObject>();            
-            if (document != "\"\"" && document != "\"0\"" && document != "0")
+            if (document != "\"\"" && document != "\"0\"" && document != "0" && document != "null")
             {
                 var resultDownloads = JsonSerializer.Deserialize<List<ExpandoObject>>(document);
                 dynamic fileId = new ExpandoObject();
@@ -86,6 +86,10 @@ namespace Welvivia.Managers
             }
 
             var Supportsettingid = await _supportManager.GetTicketGroupAsync(sRequest, obj.TicketGroupId);
+            if (Supportsettingid.Result == null)
+            {
+                return ActionResponse<Ticket>.CreateErrorResponse("404", "Ticket group doesn't exist");
+            }
             long Supportsettingid1 = Supportsettingid.Result.SupportSettingId;
             sRequest.Filter(Exp.Eq(TagCategory.Property.CategoryName.ToString(), "Support"));
             var tags = await _tagManager.GetTagsAsync(sRequest);

@@ -77,6 +77,24 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task SaveTicketTakesATicketWithoutDocuments()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9203, 'Tom Nine'); insert into bizgazecrm_contactemails (contactid, emailaddress) values (9203, 'tom9@example.test');" +
+                "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname) values (9203, 'Disks'); insert into unibasecmn_tagcategories (tagcategoryid, categoryname) values (9203, 'Support');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9203, 9203, 'Portal')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("9201", "9203").Replace(",\"Documents\":\"0\"", ""));
+            Assert.Equal("Ticket created successfully", response.Message);
+        }
+
+        [Fact]
+        public async Task SaveTicketNeedsAnExistingTicketGroup()
+        {
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9204, 'Ida'); insert into bizgazecrm_contactemails (contactid, emailaddress) values (9204, 'ida9@example.test')");
+            var response = (ActionResponse)await Host.Call("saveticket", Ticket.Replace("9201", "9204"));
+            Assert.Equal("Ticket group doesn't exist", response.Message);
+        }
+
+        [Fact]
         public async Task SaveTicketNeedsTheContactsEmail()
         {
             Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (9202, 'No Mail')");
