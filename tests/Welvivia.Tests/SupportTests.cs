@@ -102,7 +102,7 @@ namespace Welvivia.Tests
             Assert.Equal("No email found", response.Message);
         }
     
-        private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = JsonConvert.DeserializeObject<ExpandoObject>(JsonConvert.SerializeObject(values)) };
+        private static DocParameter Doc(string table, object values) => new DocParameter { DocType = table, Parameters = new RowValues(JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(values))) };
 
         /// <summary>Contact <paramref name="id"/> of a ticket-request form, with its ticket, user, organisation (id + 1) and the help setting that places a new contact.</summary>
         private static void Requester(long id) => Host.Sql($"insert into bizgazesupport_tickets (ticketid) values ({id}) on conflict do nothing; insert into bizgazecrm_contacts (contactid, contactname) values ({id}, 'Lin');" +
@@ -127,12 +127,72 @@ namespace Welvivia.Tests
         {
             Requester(9301);
             Host.Sql("insert into bizgazesupport_issues (issueid, issuename) values (9301, 'No boot'); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid, tagid, lobid) values (9301, 'Field', 901, 9301, 9301)");
+            Host.Sql(OtherUserRole);
             var response = await RequestForm(9301, "9876543210");
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.Equal("9301|9301|17.4|1", (string)Host.Sql("select contactid || '|' || ticketgroupid || '|' || latitude || '|' || (select count(*) from bizgazesupport_ticketissues i where i.ticketid = t.ticketid and issueid = 9301) from bizgazesupport_tickets t where ticketid = 9301"));
-            Assert.StartsWith("901|9301|TKT-", (string)Host.Sql("select installedappid || '|' || defaultbranchid || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
+            Assert.StartsWith("901|true|TKT-", (string)Host.Sql("select installedappid || '|' || (defaultbranchid = (select branchid from bizgazesupport_helpsettings order by helpsettingid limit 1)) || '|' || cin from bizgazecrm_contacts where contactid = 9301"));
             Assert.Equal("9876543210|lin9@example.test", Host.Sql("select phonenumber || '|' || emailaddress from unibasecmn_users where userid = 9301"));
             Assert.Equal(3L, Host.Sql("select (select count(*) from bizgazecrm_userbranches where userid = 9301) + (select count(*) from unibasecmn_tagitems where refid = 9301) + (select count(*) from bizgazecrm_organizations where organizationid = 9301)"));
+            Assert.Equal("5:0|901", Host.Sql(UserRoles, ("c", 9301L)));
+        }
+
+        /// <summary>A user role row of another user whose key is the help setting's role id; <see cref="UserRoles"/> reads it and the contact's row of that role.</summary>
+        private const string OtherUserRole = "insert into unibasepermissions_userroles (userroleid, userid) select roleid, 5 from bizgazesupport_helpsettings order by helpsettingid limit 1 on conflict do nothing";
+        private const string UserRoles = "select u.userid || ':' || u.installedappid || '|' || (select r.installedappid from unibasepermissions_userroles r where r.userid = @c and r.roleid = h.roleid) " +
+            "from unibasepermissions_userroles u join (select roleid from bizgazesupport_helpsettings order by helpsettingid limit 1) h on u.userroleid = h.roleid";
+
+        [Fact]
+        public async Task PostProviderTakesAServiceWithoutTicketGroup()
+        {
+            Requester(9307);
+            var response = await RequestForm(9307, "9876543210");
+            Assert.Equal(ResponseStatus.Success, response.Status);
+        }
+
+        [Fact]
+        public async Task PostProviderKeepsAnExistingUsersCin()
+        {
+            Requester(9309);
+            Host.Sql("update unibasecmn_users set cin = 'K9' where userid = 9309");
+            await RequestForm(9309, "9876543210", new { con_installedappid = 901 });
+            Assert.Equal("K9", Host.Sql("select cin from unibasecmn_users where userid = 9309"));
+        }
+
+        /// <summary>Runs the provider's action for ticket <paramref name="id"/> of a <see cref="Requester"/>, with the ticket group and the form's installed app.</summary>
+        private static Task<ActionResponse<FormActionResponse>> Action(long id, long groupId, long appId = 0)
+        {
+            var values = new { ticketid = id, installedappid = 901, createdby = 1, con_installedappid = appId, contact_type = 0, unibaseid = "", supportmap = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]",
+                navigationtag = "[{\"TagId\":" + id + ",\"TicketGroupId\":" + groupId + "}]" };
+            var request = new ActionRequest { Identity = PluginHost.Identity(), Entity = new Dictionary<string, object> { ["RequestObj"] = Doc("", values).Parameters } };
+            return new SupportPostActionProvider().ExecuteActionAsync(request, null, null, null, new List<DocParameter> { Doc("bizgazecrm_contacts", new { contactid = id }),
+                Doc("bizgazecrm_contactemails", new { contactemailid = 0, emailaddress = "lin9@example.test" }), Doc("bizgazecrm_contactnumbers", new { contactnumberid = 0, phonenumber = "9876543210" }),
+                Doc("bizgazecrm_organizations", new { organizationid = id + 1 }), Doc("bizgazesupport_tickets", values) }, null, null);
+        }
+
+        [Fact]
+        public async Task ActionUpdatesTheContactsOwnUserRole()
+        {
+            Requester(9311);
+            Host.Sql("insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid) values (9311, 'Act desk', 901);" + OtherUserRole);
+            Assert.Equal(ResponseStatus.Success, (await Action(9311, 9311)).Status);
+            Assert.Equal("5:0|901", Host.Sql(UserRoles, ("c", 9311L)));
+        }
+
+        [Fact]
+        public async Task ActionTakesAServiceWithoutTicketGroup()
+        {
+            Requester(9313);
+            Assert.Equal(ResponseStatus.Success, (await Action(9313, 9399)).Status);
+        }
+
+        [Fact]
+        public async Task ActionKeepsAnExistingUsersCin()
+        {
+            Requester(9315);
+            Host.Sql("update unibasecmn_users set cin = 'K9' where userid = 9315");
+            await Action(9315, 9399, 901);
+            Assert.Equal("K9", Host.Sql("select cin from unibasecmn_users where userid = 9315"));
         }
 
         [Fact]
@@ -190,7 +250,7 @@ namespace Welvivia.Tests
         {
             var identity = PluginHost.Identity();
             identity.UserId = userId;
-            var form = JsonConvert.DeserializeObject<ExpandoObject>("{\"ScreenIssue\":\"Cracked\",\"brand_tag\":\"Acme\",\"Notes\":\"\"}");
+            var form = JsonConvert.DeserializeObject<ExpandoObject>("{\"ScreenIssue\":\"Cracked\",\"brand_tag\":\"Acme\",\"colourtag\":\"Red\",\"Notes\":\"\"}");
             return new SupportPostActionProvider().ExecuteAsync(new ActionRequest { Identity = identity }, 9501, form,
                 new List<DocParameter> { Doc("bizgazesupport_tickets", new { TicketIssueId = 20, TicketGroupId = groupId, TicketId = 9501 }) }, 9501);
         }
@@ -204,7 +264,8 @@ namespace Welvivia.Tests
             var response = await FieldService(9501, 9501);
             Assert.Equal(ResponseStatus.Success, response.Status);
             Assert.Equal("9501|9501|ScreenIssue:Cracked|brand:Acme", Host.Sql("select t.contactid || '|' || t.ticketgroupid || '|' || i.parentname || ':' || i.subname || '|' || g.groupname || ':' || g.tagvalue " +
-                "from bizgazesupport_tickets t join bizgazesupport_ticketissues i on i.ticketid = t.ticketid join bizgazesupport_tickettags g on g.ticketid = t.ticketid where t.ticketid = 9501 and i.supportsettingid = 9501"));
+                "from bizgazesupport_tickets t join bizgazesupport_ticketissues i on i.ticketid = t.ticketid join bizgazesupport_tickettags g on g.ticketid = t.ticketid where t.ticketid = 9501 and i.supportsettingid = 9501 and g.groupname = 'brand'"));
+            Assert.Equal("Red", Host.Sql("select tagvalue from bizgazesupport_tickettags where ticketid = 9501 and groupname = 'colourtag'"));
         }
 
         [Fact]

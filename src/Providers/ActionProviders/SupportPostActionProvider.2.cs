@@ -197,7 +197,7 @@ namespace Welvivia.Providers.ActionProviders
 
             // A stage and series number are derived only when the form has no installed app and
             // the ticket group names one. Otherwise StageId stays 0 and CIN stays empty, and both
-            // values are still written below.
+            // values are still written below when the form has no installed app.
             if (InstalledAppId == 0 && checkTicketGroup.Result != null && checkTicketGroup.Result.AppId != 0)
             {
                 var InstApp = await appManager.GetInstalledAppAsync(req, checkTicketGroup.Result.AppId);
@@ -303,11 +303,11 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 else
                 {
-                    userrole.Add("installedappid", checkTicketGroup.Result.AppId);
+                    userrole.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
                 }
-                // The row is matched by roleId, which is either the userroleid from the form or
-                // the help setting's RoleId.
-                uroleupdate.Values(userrole).Where(Exp.Eq("userroleid", roleId));
+                // The row is matched by the userroleid from the form, or else by the contact and
+                // the help setting's RoleId granted above.
+                uroleupdate.Values(userrole).Where(userRole != null ? Exp.Eq("userroleid", roleId) : Exp.Eq("userid", cId) & Exp.Eq("roleid", roleId));
                 await _repository.ExecuteAsync(request, uroleupdate);
 
             }
@@ -326,7 +326,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                attribute.Add("installedappid", checkTicketGroup.Result.AppId);
+                attribute.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
                 attribute.Add("stageid", StageId);
                 if (contact_Type == 0)
                 {
@@ -342,9 +342,12 @@ namespace Welvivia.Providers.ActionProviders
             var userattribute = new Dictionary<string, object>();
             userattribute.Add("phonenumber", phoneNumber);
             userattribute.Add("emailaddress", emailAddress);
-            // CIN is written to the user even when empty, which happens whenever an installed app
-            // was supplied.
-            userattribute.Add("cin", CIN);
+            // CIN is written to the user only when no installed app was supplied, as for the
+            // contact.
+            if (InstalledAppId == 0)
+            {
+                userattribute.Add("cin", CIN);
+            }
             // An empty or "0" unibaseid is replaced with a fresh GUID written as 32 hex digits
             // without dashes.
             if (!String.IsNullOrEmpty(unibaseId) && unibaseId != "0")
@@ -365,7 +368,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                userattribute.Add("installedappid", checkTicketGroup.Result.AppId);
+                userattribute.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
             update2.Values(userattribute).Where(Exp.Eq("userid", cId));
             await _repository.ExecuteAsync(request, update2);
@@ -380,7 +383,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                attribute1.Add("installedappid", checkTicketGroup.Result.AppId);
+                attribute1.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
             // Every email and phone row of the contact gets the app id, not just the default ones.
             update3.Values(attribute1).Where(Exp.Eq("contactid", cId));
@@ -396,7 +399,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                attribute2.Add("installedappid", checkTicketGroup.Result.AppId);
+                attribute2.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
             update4.Values(attribute2).Where(Exp.Eq("contactid", cId));
             await _repository.ExecuteAsync(request, update4);
@@ -408,7 +411,7 @@ namespace Welvivia.Providers.ActionProviders
                 var tagitem = new TagItem();
                 // A TagId of 0 on the ticket group means no tag, and group-wise tags are skipped
                 // too.
-                if (checkTicketGroup.Result.TagId != 0)
+                if (checkTicketGroup.Result != null && checkTicketGroup.Result.TagId != 0)
                 {
                     tagitem.RefId = Convert.ToInt64(cId);
                     tagitem.TagId = checkTicketGroup.Result.TagId;

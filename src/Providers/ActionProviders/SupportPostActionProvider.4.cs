@@ -204,8 +204,7 @@ namespace Welvivia.Providers.ActionProviders
                         contactstageId = stageResult.Result.StageId;
                 }
                 // This runs once per new contact and its value is written to both the contact's
-                // and the user's cin. For an existing contact the user's cin is set to the empty
-                // string.
+                // and the user's cin. An existing contact and its user keep their cin.
                 cinSeries = await contactManager.GenerateSeriesAsync(request,ticketGroup.Result.AppId);
                   
             }
@@ -263,8 +262,8 @@ namespace Welvivia.Providers.ActionProviders
 
 
                 // With no role on the form, the role id from the help setting is granted to the
-                // contact as a system-generated role. The update below then filters userroleid by
-                // that role id, not by a userrole row id.
+                // contact as a system-generated role. The update below then matches that row by
+                // the contact and role id, as it has no userrole row id.
                 if ( userRoleDocParameters== null)
                 {
 
@@ -293,16 +292,16 @@ namespace Welvivia.Providers.ActionProviders
 
                 userRolevalues.Add("userid", contactId);
                 // This is the same choice made for every table in this method: keep the contact's
-                // own installed app if set, else use the ticket group's app. That branch
-                // dereferences ticketGroup.Result.
+                // own installed app if set, else use the ticket group's app, or 0 when no ticket
+                // group was found.
                 if (installedAppId != 0)
                 {
                     userRolevalues.Add("installedappid", installedAppId);
                 }
                 else
-                    userRolevalues.Add("installedappid", ticketGroup.Result.AppId);
+                    userRolevalues.Add("installedappid", ticketGroup.Result?.AppId ?? 0);
 
-                userRoleupdateQuery.Values(userRolevalues).Where(Exp.Eq("userroleid", roleid));
+                userRoleupdateQuery.Values(userRolevalues).Where(userRoleDocParameters != null ? Exp.Eq("userroleid", roleid) : Exp.Eq("userid", contactId) & Exp.Eq("roleid", roleid));
                 await _repository.ExecuteAsync(request, userRoleupdateQuery);
 
             }
@@ -323,7 +322,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                values.Add("installedappid", ticketGroup.Result.AppId);
+                values.Add("installedappid", ticketGroup.Result?.AppId ?? 0);
                 values.Add("stageid", contactstageId);
                 if (contactType == 0)
                 {
@@ -342,7 +341,8 @@ namespace Welvivia.Providers.ActionProviders
             var uservalues = new Dictionary<string, object>();
             uservalues.Add("phonenumber", phoneNumber);
             uservalues.Add("emailaddress", contactEmail);
-            uservalues.Add("cin", cinSeries);
+            if (installedAppId == 0)
+                uservalues.Add("cin", cinSeries);
             // An empty or "0" unibaseid is replaced by a new GUID without dashes, which is 32 hex
             // characters.
             if (!string.IsNullOrEmpty(unibaseId) && unibaseId != "0")
@@ -361,7 +361,7 @@ namespace Welvivia.Providers.ActionProviders
                 uservalues.Add("installedappid", installedAppId);
             }
             else
-                uservalues.Add("installedappid", ticketGroup.Result.AppId);
+                uservalues.Add("installedappid", ticketGroup.Result?.AppId ?? 0);
 
             userupdateQuery.Values(uservalues).Where(Exp.Eq("userid", contactId));
             await _repository.ExecuteAsync(request, userupdateQuery);
@@ -378,7 +378,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                contactEmailvalues.Add("installedappid", ticketGroup.Result.AppId);
+                contactEmailvalues.Add("installedappid", ticketGroup.Result?.AppId ?? 0);
             }
             contactEmailsupdateQuery.Values(contactEmailvalues).Where(Exp.Eq("contactid", contactId));
             await _repository.ExecuteAsync(request, contactEmailsupdateQuery);
@@ -393,7 +393,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                contactNumbervalues.Add("installedappid", ticketGroup.Result.AppId);
+                contactNumbervalues.Add("installedappid", ticketGroup.Result?.AppId ?? 0);
             }
             contactNumbersupdateQuery.Values(contactNumbervalues).Where(Exp.Eq("contactid", contactId));
             await _repository.ExecuteAsync(request, contactNumbersupdateQuery);
@@ -407,7 +407,7 @@ namespace Welvivia.Providers.ActionProviders
                 var tagManager = DependencyConfig.Resolve<ITagManager>();
 
                 var tagItem = new TagItem();
-                if (ticketGroup.Result.TagId != 0)
+                if (ticketGroup.Result != null && ticketGroup.Result.TagId != 0)
                 {
                     tagItem.RefId = Convert.ToInt64(contactId);
                     tagItem.TagId = ticketGroup.Result.TagId;

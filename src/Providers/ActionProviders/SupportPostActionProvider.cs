@@ -301,11 +301,10 @@ namespace Welvivia.Providers.ActionProviders
                                                     }
                                                     else
                                                     {
-                                                        // This assumes the key contains an underscore. For
+                                                        // The part of the key before the first underscore. For
                                                         // "brand_tag" the group name is "brand". A tag key
-                                                        // without an underscore gives IndexOfCI a result of
-                                                        // -1, and Substring then throws.
-                                                        fieldtag.GroupName = kvp.Key.Substring(0, kvp.Key.IndexOfCI("_"));
+                                                        // without an underscore is the group name whole.
+                                                        fieldtag.GroupName = kvp.Key.IndexOfCI("_") >= 0 ? kvp.Key.Substring(0, kvp.Key.IndexOfCI("_")) : kvp.Key;
                                                     }
                                                     fieldtag.Tag = new Tag();
                                                     fieldtag.UserRoleKey = role.WireId;
