@@ -117,6 +117,15 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task PreProviderRefusesAMachineWhoseServerIsNotFound()
+        {
+            Site(94);
+            var body = Regex.Replace(SaveBody(94, 0), "\"serverid\":\\d+", "\"serverid\":0");
+            var saved = await PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", body);
+            Assert.Equal("Can not find server info", saved.Message);
+        }
+
+        [Fact]
         public async Task PreProviderRefusesAMachineWhenNoPrivateIPIsFree()
         {
             Site(87);

@@ -137,8 +137,8 @@ namespace WelviVia.Providers.ActionProviders
             var vmId = Convert.ToInt64(generatedSeries.Result.SeriesCode);
             dictObj["vmid"] = vmId;
             var serverInfo = await welviviaManager.GetServerByServerIdAsync(SelectRequest.FromRequest(request), serverId);
-            if (seriesInfo.Status == ResponseStatus.Error)
-                return ActionResponse<FormActionResponse>.CreateErrorResponse("0", seriesInfo.Message);
+            if (serverInfo.Status == ResponseStatus.Error || serverInfo.Result == null)
+                return ActionResponse<FormActionResponse>.CreateErrorResponse("0", string.IsNullOrEmpty(serverInfo.Message) ? "Can not find server info" : serverInfo.Message);
             // Storage selection and restore run only when creating (no primary key yet); updates
             // skip straight to returning the object.
             if (providerObject.DefaultPKValue == 0) {
@@ -157,8 +157,6 @@ namespace WelviVia.Providers.ActionProviders
                         {
                             var resultOrder = await welviviaManager.UpdateMachineOrderStageAsync(request, orderId, 1);
                         }
-                        // serverInfo is dereferenced here and below without its own status check,
-                        // so a missing server fails at this point.
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("0", "No storage available in server : " + serverInfo.Result.ServerName);
                     }
                     dictObj["storageid"] = Convert.ToInt64(dt.Rows[0]["storageid"]);
