@@ -58,6 +58,14 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task MarketPlaceFormStoresAnEmptyListWithoutOperatingSystem()
+        {
+            var saved = await Form("Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm", new { appname = "Mkt8 bare app" });
+            Assert.Equal(ResponseStatus.Success, saved.Status);
+            Assert.Equal("[]", Host.Sql("select osobj from bizgazewelvivia_marketplace where marketplaceid = @i", ("i", saved.Result)));
+        }
+
+        [Fact]
         public async Task MarketPlaceProviderRefusesAnItemThatIsNotStored()
         {
             Host.Start();

@@ -62,9 +62,10 @@ namespace Welvivia.Providers.ActionProviders
             long id = 0L;
             List<Infos.OperatingSystem> osInfo = new List<Infos.OperatingSystem>();
             os= dt.Rows[0]["os"].ToString();
-            // os holds ids separated by pipes, so "3|7" looks up 3, then 7. An empty or
-            // non-numeric part makes Convert.ToInt64 throw a FormatException.
-            string[] osArray = os.Split("|");
+            // os holds ids separated by pipes, so "3|7" looks up 3, then 7. Empty parts are
+            // skipped, so an app without an operating system gets an empty list; a non-numeric
+            // part makes Convert.ToInt64 throw a FormatException.
+            string[] osArray = os.Split("|", StringSplitOptions.RemoveEmptyEntries);
             for (int j=0; j < osArray.Length; j++)
             {
                 id = Convert.ToInt64(osArray[j]);
