@@ -119,6 +119,14 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task CustomerFormSavesACustomerWithoutDesignation()
+        {
+            Host.Sql("insert into bizgazecrm_contactaddress (aliasname) values ('Hyderabad')");
+            var saved = await Form(CustomerForm, new { contactname = "Cust8d", branchid = 0 });
+            Assert.Equal(ResponseStatus.Success, saved.Status);
+        }
+
+        [Fact]
         public async Task CustomerFormFailsWithoutTheDefaultBranchAddress()
         {
             Host.Start();

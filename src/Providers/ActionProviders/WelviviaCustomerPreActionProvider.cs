@@ -41,8 +41,8 @@ namespace WelviVia.Providers.ActionProviders
             SelectRequest sRequest = SelectRequest.FromRequest(request);
             IDictionary<string, dynamic> dictObj = providerObject.RequestObject;
             // The designation id is converted but not used afterwards; a missing key or a null
-            // value throws here.
-            var designationId = Convert.ToInt64(dictObj["designationid"].ToString());
+            // value gives 0.
+            var designationId = dictObj.TryGetValue("designationid", out var designation) ? Convert.ToInt64(designation?.ToString()) : 0;
 
             // A zero branch means none was chosen on the form; a non-numeric value throws instead
             // of being treated as zero.
