@@ -81,7 +81,7 @@ namespace Welvivia.Tests
             var series = Host.Sql("insert into unibase_series (prefix) values ('SN8-') returning seriesid");
             var item = Host.Sql("insert into bizgazetransact_items (itemname, enableserialno, seriestypeid, snoseriesid) values ('Dc8 server', true, 3, @s) returning itemid", ("s", series));
             var dc = (long)Host.Sql("insert into bizgazetransact_dcs (dctypeid) values (0) returning dcid");
-            Host.Sql("insert into bizgazetransact_dcitems (dcid, itemid, packs) values (@d, @i, 2)", ("d", dc), ("i", item));
+            Host.Sql("insert into bizgazetransact_dcitems (dcid, itemid, packs, in_deliveredqty) values (@d, @i, 2, 2)", ("d", dc), ("i", item));
             var saved = await Form(DcForm, new { dcid = dc, dctypeid = dcTypeId, shiptoaddressid = 8801 });
             Assert.Equal(ResponseStatus.Success, saved.Status);
             return dc;
@@ -92,6 +92,14 @@ namespace Welvivia.Tests
         {
             var dc = await DcWithSerialItemAsync(1);
             Assert.Equal("SN8-1,SN8-2", Host.Sql("select string_agg(s.serialno, ',' order by s.serialno) from bizgazetransact_stocks s " +
+                "inner join bizgazetransact_dcitems di on di.dcitemid = s.inwarddcitemid where di.dcid = @d", ("d", dc)));
+        }
+
+        [Fact]
+        public async Task InwardDcFormGivesEachPacksStockRowItsShareOfTheQuantity()
+        {
+            var dc = await DcWithSerialItemAsync(1);
+            Assert.Equal("1,1", Host.Sql("select string_agg(s.quantity::int::text, ',') from bizgazetransact_stocks s " +
                 "inner join bizgazetransact_dcitems di on di.dcitemid = s.inwarddcitemid where di.dcid = @d", ("d", dc)));
         }
 
