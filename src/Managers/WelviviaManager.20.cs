@@ -194,8 +194,13 @@ namespace Welvivia.Managers
                                 SKU = item.Sku
                             };
                             // Only the last registered stock is kept and returned in the success
-                            // response.
+                            // response; a failed registration returns at once, as a failed serial
+                            // number does.
                             info = await _dcManager.RegisterStockAsync(request, stock);
+                            if (info.Status == ResponseStatus.Error)
+                            {
+                                return ActionResponse<Stock>.CreateErrorResponse("1", info.Message);
+                            }
                         }
 
 

@@ -113,7 +113,9 @@ namespace WelviVia.Providers.ActionProviders
         public async Task<ActionResponse<ExpandoObject>> GenerateSerialNoAsync(ActionRequest request,long BranchId, long DcId)
         {
             var _iWelviviaManager = DependencyConfig.Resolve<IWelviviaManager>();
-            await _iWelviviaManager.HyperfuisonGenerateSerialNosAsync(request, BranchId, DcId);
+            var generated = await _iWelviviaManager.HyperfuisonGenerateSerialNosAsync(request, BranchId, DcId);
+            if (generated.Status == ResponseStatus.Error)
+                return ActionResponse<ExpandoObject>.CreateErrorResponse(generated.Code, generated.Message);
 
             return ActionResponse<ExpandoObject>.CreateSuccessResponse("You will get notification once serial numbers generated", null);
         }
