@@ -126,6 +126,15 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task PreProviderRefusesAMachineWhoseBlockIsNotFound()
+        {
+            Site(95);
+            var body = Regex.Replace(SaveBody(95, 0), "\"blockid\":\\d+", "\"blockid\":0");
+            var saved = await PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", body);
+            Assert.Equal("Can not find block info", saved.Message);
+        }
+
+        [Fact]
         public async Task PreProviderRefusesAMachineWhenNoPrivateIPIsFree()
         {
             Site(87);

@@ -55,9 +55,9 @@ namespace WelviVia.Providers.ActionProviders
             int numberOfBlocks = Convert.ToInt32(dictObj["noofblocks"].ToString());
             long orderId = Convert.ToInt64(dictObj["orderid"].ToString());
             var blockData = await welviviaManager.GetBlockAsync(sRequest,blockId);
-            // Only the error status is checked; an empty block table would throw on Rows[0] in the
-            // next lines.
+            // A block id that finds no block is refused before Rows[0] is read in the next lines.
             if (blockData.Status == ResponseStatus.Error) return ActionResponse<FormActionResponse>.CreateErrorResponse("404", blockData.Message);
+            if (blockData.Result.Rows.Count == 0) return ActionResponse<FormActionResponse>.CreateErrorResponse("404", "Can not find block info");
             // RAM is the per-block "ram" value times the block count, scaled by 1000 and rounded
             // to 2 places; e.g. 3 blocks of 1.5 give 3 * 1.5 * 1000 = 4500.
             var ram = Math.Round(numberOfBlocks * Convert.ToDecimal(blockData.Result.Rows[0]["ram"].ToString()) * 1000,2);
