@@ -116,23 +116,18 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
             Assert.Equal("Server id can not be zero", saved.Message);
         }
 
-        [Fact]
-        public async Task PreProviderRefusesAMachineWhoseServerIsNotFound()
+        /// <summary>Saves the machine form of site n with the given id set to 0.</summary>
+        private static Task<ActionResponse> SaveWithZero(int n, string key)
         {
-            Site(94);
-            var body = Regex.Replace(SaveBody(94, 0), "\"serverid\":\\d+", "\"serverid\":0");
-            var saved = await PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", body);
-            Assert.Equal("Can not find server info", saved.Message);
+            Site(n);
+            return PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", Regex.Replace(SaveBody(n, 0), "\"" + key + "\":\\d+", "\"" + key + "\":0"));
         }
 
         [Fact]
-        public async Task PreProviderRefusesAMachineWhoseBlockIsNotFound()
-        {
-            Site(95);
-            var body = Regex.Replace(SaveBody(95, 0), "\"blockid\":\\d+", "\"blockid\":0");
-            var saved = await PluginHost.FormAsync("Bizgaze_WelviVia_Servers_Machines_App_Machines_CreateForm", body);
-            Assert.Equal("Can not find block info", saved.Message);
-        }
+        public async Task PreProviderRefusesAMachineWhoseServerIsNotFound() => Assert.Equal("Can not find server info", (await SaveWithZero(94, "serverid")).Message);
+
+        [Fact]
+        public async Task PreProviderRefusesAMachineWhoseBlockIsNotFound() => Assert.Equal("Can not find block info", (await SaveWithZero(95, "blockid")).Message);
 
         [Fact]
         public async Task PreProviderRefusesAMachineWhenNoPrivateIPIsFree()
