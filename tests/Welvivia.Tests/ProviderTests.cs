@@ -58,6 +58,14 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task MarketPlaceFormStoresAnEmptyListWithoutOperatingSystem()
+        {
+            var saved = await Form("Bizgaze_WelviVia_Servers_MarketPlace_App_MarketPlace_CreateForm", new { appname = "Mkt8 bare app" });
+            Assert.Equal(ResponseStatus.Success, saved.Status);
+            Assert.Equal("[]", Host.Sql("select osobj from bizgazewelvivia_marketplace where marketplaceid = @i", ("i", saved.Result)));
+        }
+
+        [Fact]
         public async Task MarketPlaceProviderRefusesAnItemThatIsNotStored()
         {
             Host.Start();
@@ -73,7 +81,7 @@ namespace Welvivia.Tests
             var series = Host.Sql("insert into unibase_series (prefix) values ('SN8-') returning seriesid");
             var item = Host.Sql("insert into bizgazetransact_items (itemname, enableserialno, seriestypeid, snoseriesid) values ('Dc8 server', true, 3, @s) returning itemid", ("s", series));
             var dc = (long)Host.Sql("insert into bizgazetransact_dcs (dctypeid) values (0) returning dcid");
-            Host.Sql("insert into bizgazetransact_dcitems (dcid, itemid, packs) values (@d, @i, 2)", ("d", dc), ("i", item));
+            Host.Sql("insert into bizgazetransact_dcitems (dcid, itemid, packs, in_deliveredqty) values (@d, @i, 2, 2)", ("d", dc), ("i", item));
             var saved = await Form(DcForm, new { dcid = dc, dctypeid = dcTypeId, shiptoaddressid = 8801 });
             Assert.Equal(ResponseStatus.Success, saved.Status);
             return dc;
@@ -84,6 +92,14 @@ namespace Welvivia.Tests
         {
             var dc = await DcWithSerialItemAsync(1);
             Assert.Equal("SN8-1,SN8-2", Host.Sql("select string_agg(s.serialno, ',' order by s.serialno) from bizgazetransact_stocks s " +
+                "inner join bizgazetransact_dcitems di on di.dcitemid = s.inwarddcitemid where di.dcid = @d", ("d", dc)));
+        }
+
+        [Fact]
+        public async Task InwardDcFormGivesEachPacksStockRowItsShareOfTheQuantity()
+        {
+            var dc = await DcWithSerialItemAsync(1);
+            Assert.Equal("1,1", Host.Sql("select string_agg(s.quantity::int::text, ',') from bizgazetransact_stocks s " +
                 "inner join bizgazetransact_dcitems di on di.dcitemid = s.inwarddcitemid where di.dcid = @d", ("d", dc)));
         }
 
@@ -108,6 +124,14 @@ namespace Welvivia.Tests
                 "inner join bizgazecrm_contactaddress a on a.contactaddressid = ub.branchid where c.contactid = @c", ("c", id)));
             await Form(CustomerForm, new { contactid = id, contactname = "Cust8", designationid = 0, branchid = 0 });
             Assert.Equal(1L, Host.Sql("select count(*) from bizgazecrm_userbranches where userid = @c", ("c", id)));
+        }
+
+        [Fact]
+        public async Task CustomerFormSavesACustomerWithoutDesignation()
+        {
+            Host.Sql("insert into bizgazecrm_contactaddress (aliasname) values ('Hyderabad')");
+            var saved = await Form(CustomerForm, new { contactname = "Cust8d", branchid = 0 });
+            Assert.Equal(ResponseStatus.Success, saved.Status);
         }
 
         [Fact]
