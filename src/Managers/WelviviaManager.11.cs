@@ -347,7 +347,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", orderSchedularResp.Message + "- in Create Single Machine Backup");
             }
             var schedTask = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(orderSchedularResp.Result.ToString());
-            string exitStatus = schedTask["exitstatus"].ToString();
+            string exitStatus = schedTask.TryGetValue("exitstatus", out object exitStatusValue) ? exitStatusValue.ToString() : null;
             if (!string.IsNullOrEmpty(exitStatus))
             {
                 if (exitStatus != "OK")

@@ -121,10 +121,10 @@ namespace Welvivia.Managers
                                 {
                                     return ActionResponse.CreateErrorResponse("404", backupRes.Message + "- in machine(" + lMachines[j].MachineName + ") backup intialization");
                                 }
-                                // The result is read as a JSON object. A missing "exitstatus" or
-                                // "upid" key throws instead of returning an error response.
+                                // The result is read as a JSON object. A missing "upid" key
+                                // throws instead of returning an error response.
                                 var backupResult = JsonSerializer.Deserialize<Dictionary<string, object>>(backupRes.Result.ToString());
-                                string exitStatus = backupResult["exitstatus"].ToString();
+                                string exitStatus = backupResult.TryGetValue("exitstatus", out object backupExitStatus) ? backupExitStatus.ToString() : null;
 
                                 // An empty exit status and any value other than "OK" are both
                                 // treated as failures.
@@ -223,10 +223,15 @@ namespace Welvivia.Managers
                                     "proxmoxdc_gettaskstatusbyupid",
                                       executeParamsForTask);
                     // The task status comes back as a JSON object. Only a non-empty "OK" exit
-                    // status moves on to reading the task log; any other status skips the record
-                    // without an error.
+                    // status moves on to reading the task log; a failed status call, a task still
+                    // running (no exit status yet) or any other status skips the record without an
+                    // error.
+                    if (taskRes.Result == null)
+                    {
+                        continue;
+                    }
                     var result = JsonSerializer.Deserialize<Dictionary<string, object>>((taskRes.Result).ToString());
-                    string exitStatus = result["exitstatus"].ToString();
+                    string exitStatus = result.TryGetValue("exitstatus", out object taskExitStatus) ? taskExitStatus.ToString() : null;
                     if (!string.IsNullOrEmpty(exitStatus))
                     {
                         if (exitStatus == "OK")
@@ -257,14 +262,18 @@ namespace Welvivia.Managers
                             aRequest,
                            "proxmoxdc_gettasklog",
                              executeParamsForTaskLog);
+                            if (taskLogRes.Result == null)
+                            {
+                                continue;
+                            }
                             var resultLog = JsonSerializer.Deserialize<Dictionary<string, object>>((taskLogRes.Result).ToString());
                             if (!string.IsNullOrEmpty(resultLog["data"].ToString()))
                             {
                                 string backupFileName = string.Empty;
-                                // The log text is split on "}," and the ninth piece is taken. A
-                                // log with fewer than nine pieces throws here.
-                                backupFileName = resultLog["data"].ToString().Split("},")[8];
-                                // If the ninth piece has no archive-creation line, no file name is
+                                // The log text is split on "}," and the first piece with the
+                                // archive-creation line is taken.
+                                backupFileName = resultLog["data"].ToString().Split("},").FirstOrDefault(l => l.Contains("creating vzdump archive")) ?? string.Empty;
+                                // If no piece has an archive-creation line, no file name is
                                 // stored and no older backup is removed for this record.
                                 if (backupFileName.Contains("creating vzdump archive"))
                                 {
@@ -290,12 +299,14 @@ namespace Welvivia.Managers
                                         return ActionResponse.CreateErrorResponse("404", updateRes.Message);
                                     }
                                     //proc to remove old backupfile
-                                    Exp filter = !Exp.Eq(MachineBackup.Property.ProcessId.ToString(), machineBackup.ProcessId) & Exp.Eq(MachineBackup.Property.MachineId.ToString(), machineBackup.MachineId);
+                                    Exp filter = !Exp.Eq(MachineBackup.Property.ProcessId.ToString(), machineBackup.ProcessId) & Exp.Eq(MachineBackup.Property.MachineId.ToString(), machineBackup.MachineId) &
+                                        !Exp.Ge(MachineBackup.Property.MachineBackupId.ToString(), machineBackup.MachineBackupId);
                                     // This replaces or narrows the request filter. The request
                                     // then carries this machine-specific filter into any later
                                     // query that uses it.
                                     sRequest.Filter(filter);
-                                    // Only a single older record is fetched per completed task. If
+                                    // Only a single older record of the machine (a lower id) is
+                                    // fetched per completed task. If
                                     // there are several older backups, more runs are needed to
                                     // remove them all.
                                     SelectResponse<MachineBackup> oldBackupInfo = await GetSingleAsync<MachineBackup>(sRequest);

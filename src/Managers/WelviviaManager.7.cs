@@ -321,6 +321,10 @@ namespace Welvivia.Managers
             }
             var backupJob = JsonSerializer.Deserialize<Dictionary<string, object>>(backupJobInf.Result.ToString());
             var backupJobList = JsonSerializer.Deserialize<List<Dictionary<string, object>>>(backupJob["data"].ToString());
+            if (backupJobList.Count == 0)
+            {
+                return ActionResponse.CreateErrorResponse("404", "No backup jobs found- in Create Machine Backups");
+            }
             Params = new Dictionary<string, object>();
             Params.Add("location", clusterInfo.Result.ClusterId.ToString());
             Params.Add("id", backupJobList[0]["id"].ToString());

@@ -38,6 +38,23 @@ namespace Welvivia.Tests
             ('fw.nat', '198.51.100.77', '{""data"":[{""destination"":{""address"":""203.0.113.1"",""port"":""80""}},{""destination"":{""address"":""203.0.113.77"",""port"":""2222""}}]}'),
             ('fw.rule', '198.51.100.77/' || @r, '{}') on conflict (kind, key) do update set state = excluded.state", ("r", rule));
 
+        /// <summary>A machine with backups on and one single backup taken (its archive name not yet stored); returns the backup's task id.</summary>
+        private static async Task<string> Backed(long id)
+        {
+            Host.Sql(@"update bizgazewelvivia_machines set isbackupenabled = false; delete from bizgazewelvivia_machinebackups where machineid = @id;
+                delete from stub_outsideservice where key like '7701/pve-b7/vzdump-qemu-' || @id || '-%'", ("id", id));
+            Machine(id, backups: true);
+            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createsinglemachinebackup", null, ("machineid", id.ToString()))).Status);
+            return (string)Host.Sql("select max(processid) from bizgazewelvivia_machinebackups where machineid = @id", ("id", id));
+        }
+
+        private static async Task<ActionResponse> BackupAll(long id)
+        {
+            var response = (ActionResponse)await Host.Call("createmachinebackups");
+            Host.Sql("update bizgazewelvivia_machines set isbackupenabled = false where machineid = @id", ("id", id));
+            return response;
+        }
+
         private static object Nat() => Host.Sql("select state::text from stub_outsideservice where kind = 'fw.nat' and key = '198.51.100.77'");
 
         [Fact]
@@ -56,6 +73,15 @@ namespace Welvivia.Tests
             Machine(7702, serverId: 7702);
             var response = (ActionResponse)await Host.Call("createmachinebackup", null, ("machineid", "7702"));
             Assert.Equal("No cluster selected in server of current machine", response.Message);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupNeedsABackupJobOfTheCluster()
+        {
+            Machine(7712);
+            Host.Sql("delete from stub_outsideservice where kind = 'dc.backupjob' and key like '7701/%'");
+            var response = (ActionResponse)await Host.Call("createmachinebackup", null, ("machineid", "7712"));
+            Assert.Equal("No backup jobs found- in Create Machine Backups", response.Message);
         }
 
         [Fact]
@@ -101,6 +127,45 @@ namespace Welvivia.Tests
             var response = (ActionResponse)await Host.Call("createmachinebackups");
             Host.Sql("update bizgazewelvivia_machines set isbackupenabled = false where machineid = 7705");
             Assert.Equal("No clusters found", response.Message);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsKeepsTheNewerOfTwoStoredBackups()
+        {
+            await Backed(7713);
+            await Task.Delay(1100);
+            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createsinglemachinebackup", null, ("machineid", "7713"))).Status);
+            // Both archive names stored as a run stores them; at an inactive branch the run takes no new backup.
+            Host.Sql(@"insert into bizgazecrm_branches (branchid, branchname, statusid) values (7702, 'bk7x', 2) on conflict do nothing;
+                update bizgazewelvivia_machines set branchid = 7702 where machineid = 7713;
+                update bizgazewelvivia_machinebackups b set backupfilename = substring(t.state->>'log' from 'vzdump-qemu-[^'']*') from stub_outsideservice t
+                where t.kind = 'dc.task' and t.key = b.processid and b.machineid = 7713");
+            var newest = Host.Sql("select max(backupfilename) from bizgazewelvivia_machinebackups where machineid = 7713");
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7713)).Status);
+            Assert.Equal(newest, Host.Sql("select string_agg(backupfilename, ' ') from bizgazewelvivia_machinebackups where machineid = 7713"));
+            Assert.NotNull(Host.Sql("select key from stub_outsideservice where kind = 'dc.archive' and key = '7701/pve-b7/' || @f", ("f", newest)));
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsSkipsABackupWhoseTaskIsGone()
+        {
+            Host.Sql("delete from stub_outsideservice where kind = 'dc.task' and key = @k", ("k", await Backed(7714)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7714)).Status);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsSkipsABackupStillRunning()
+        {
+            Host.Sql("update stub_outsideservice set state = state - 'exitstatus' || jsonb_build_object('status', 'running') where kind = 'dc.task' and key = @k", ("k", await Backed(7715)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7715)).Status);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsFindsTheArchiveInATaskLogOfOtherLength()
+        {
+            Host.Sql("update stub_outsideservice set state = jsonb_set(state, '{log}', (state->'log') - 7) where kind = 'dc.task' and key = @k", ("k", await Backed(7716)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7716)).Status);
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazewelvivia_machinebackups where machineid = 7716"));
         }
 
         [Fact]
