@@ -306,15 +306,15 @@ namespace Welvivia.Managers
                     // A zero threshold disables each of the checks below. Each reminder is sent to
                     // the stored contact of the machine.
                     var cpuNotifications1 = query
-                    .Where(x => Convert.ToInt32(x.thresholdDiskRead) < Convert.ToInt32(x.proxmoxMem) && x.thresholdDiskRead!=0)
+                    .Where(x => Convert.ToInt64(x.thresholdDiskRead) < Convert.ToInt64(x.proxmoxDiskRead) && x.thresholdDiskRead!=0)
                     .ToList();
 
                     if (cpuNotifications1.Count > 0)
                     {
                         foreach (var not in cpuNotifications1)
                         {
-                            remobj.Message = string.Format("Your {0} DiskRead - {1} is greater than your threshold criteria", not.machineName, (double)not.proxmoxMem);
-                            remobj.Subject = string.Format("{0} DiskRead {1} ", not.machineName, (double)not.proxmoxMem);
+                            remobj.Message = string.Format("Your {0} DiskRead - {1} is greater than your threshold criteria", not.machineName, not.proxmoxDiskRead);
+                            remobj.Subject = string.Format("{0} DiskRead {1} ", not.machineName, not.proxmoxDiskRead);
                             remobj.ReminderDate = DateTime.UtcNow;
                             remobj.ToUserId = not.contactid;
                             remobj.ToUserName = not.ToUserName;
@@ -323,7 +323,7 @@ namespace Welvivia.Managers
                     }
 
                     var diskWriteNotification = query
-                    .Where(x => Convert.ToInt32(x.thresholdDiskwrite) <Convert.ToInt32(x.proxmoxDiskWrite)&& x.thresholdDiskwrite!=0)
+                    .Where(x => Convert.ToInt64(x.thresholdDiskwrite) <Convert.ToInt64(x.proxmoxDiskWrite)&& x.thresholdDiskwrite!=0)
                     .ToList();
 
                     if (diskWriteNotification.Count > 0)
@@ -340,7 +340,7 @@ namespace Welvivia.Managers
                     }
 
                     var netoutNotification = query
-                    .Where(x => Convert.ToInt32(x.thresholdNetin) < Convert.ToInt32(x.proxmoxNetin) && x.thresholdNetin!=0)
+                    .Where(x => Convert.ToInt64(x.thresholdNetin) < Convert.ToInt64(x.proxmoxNetin) && x.thresholdNetin!=0)
                     .ToList();
 
                     if (netoutNotification.Count > 0)
@@ -357,7 +357,7 @@ namespace Welvivia.Managers
                     }
 
                     var netinNotification = query
-                    .Where(x => Convert.ToInt32(x.thresholdnetout) < Convert.ToInt32(x.proxmoxNetOut) && x.thresholdnetout!=0)
+                    .Where(x => Convert.ToInt64(x.thresholdnetout) < Convert.ToInt64(x.proxmoxNetOut) && x.thresholdnetout!=0)
                     .ToList();
 
                     if (netinNotification.Count > 0)
@@ -374,7 +374,7 @@ namespace Welvivia.Managers
                     }
 
                     var diskusageNotification = query
-                    .Where(x => Convert.ToInt32(x.thresholdDisk) < Convert.ToInt32(x.proxmoxDisk) && x.thresholdDisk!=0)
+                    .Where(x => Convert.ToInt64(x.thresholdDisk) < Convert.ToInt64(x.proxmoxDisk) && x.thresholdDisk!=0)
                     .ToList();
 
                     if (diskusageNotification.Count > 0)

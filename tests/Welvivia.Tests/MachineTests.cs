@@ -291,6 +291,31 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
             Assert.NotNull(Host.Sql("select 1 from unibase_collections where collection = 'bizgazewelvivia_virtualmachinedetails' and document->>'vmid' = '7075'"));
         }
 
+        /// <summary>A running machine on site n whose VM reports the given counts, with a threshold row of the given disk-read threshold.</summary>
+        private static void Watched(int n, string counts, int diskRead)
+        {
+            var id = Machine(n, 4, "running");
+            Host.Sql("update stub_outsideservice set state = state || @c::jsonb where kind = 'dc.vm' and key = @k", ("c", counts), ("k", (7000 + n).ToString()));
+            Host.Sql("insert into bizgazecrm_contacts (contactid, contactname) values (96000 + @n, 'c6-' || @n); insert into bizgazewelvivia_notificationthresholds (machineid, contactid, cpuusage, diskiorate) values (@m, 96000 + @n, 0, @d)",
+                ("n", n), ("m", id), ("d", diskRead));
+        }
+
+        [Fact]
+        public async Task GetVirtualMachinesReadsByteCountsAboveTwoGigabytes()
+        {
+            Watched(88, "{\"disk\":3000000000,\"netin\":3000000000}", 0);
+            var res = (ActionResponse)await Host.Call("getvirtualmachines", null, ("start", "true"));
+            Assert.Equal(ResponseStatus.Success, res.Status);
+        }
+
+        [Fact]
+        public async Task GetVirtualMachinesRemindsOfDiskReadsAboveTheThreshold()
+        {
+            Watched(89, "{\"diskread\":500}", 10);
+            await Host.Call("getvirtualmachines", null, ("start", "true"));
+            Assert.Equal("Your m6-89 DiskRead - 500 is greater than your threshold criteria", Reminder("Your m6-89 DiskRead%"));
+        }
+
         [Fact]
         public async Task GetVirtualMachinesPutsTheServersOfAnUnreachableClusterInTheErrorStage()
         {
