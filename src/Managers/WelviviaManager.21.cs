@@ -47,15 +47,14 @@ namespace Welvivia.Managers
                     if (Convert.ToInt64(groupList[i]) != 0)
                     {
                         long groupId = Convert.ToInt64(groupList[i]);
-                        // The left joins give one row per machine and tracker pair, multiplied by
-                        // the group's rule rows. A machine can therefore appear several times and
-                        // be sent to the firewall more than once. Machines with id 0 are excluded
-                        // because 0 means unassigned.
+                        // The left joins give one row per machine and rule, with the machine's
+                        // tracker of that rule, so each tracker goes with its own rule's type.
+                        // Machines with id 0 are excluded because 0 means unassigned.
                         Select machinesQuery = new Select("bizgazewelvivia_firewallgroups  fwg").LeftOuterJoin("bizgazewelvivia_firewallrules fwr", Exp.EqColumns("fwg.firewallgroupid", "fwr.firewallgroupid"))
                             .LeftOuterJoin("bizgazewelvivia_machines m", Exp.EqColumns("fwg.firewallgroupid", "m.firewallgroupid"))
                             .LeftOuterJoin("bizgazewelvivia_servers s", Exp.EqColumns("m.serverid", "s.serverid"))
                             .LeftOuterJoin("bizgazewelvivia_firewalls fw", Exp.EqColumns("fw.firewallid", "s.firewallid"))
-                            .LeftOuterJoin("bizgazewelvivia_firewallruletrackers fwt", Exp.EqColumns("m.machineid", "fwt.machineid"))
+                            .LeftOuterJoin("bizgazewelvivia_firewallruletrackers fwt", Exp.EqColumns("m.machineid", "fwt.machineid") & Exp.EqColumns("fwr.firewallruleid", "fwt.firewallruleid"))
                             .Columns("fwt.firewallruletrackerid,m.machineid,fw.apitoken,fw.firewallip,fwt.trackerid,fwr.ruletype")
                             .Where(Exp.Eq("fwg.firewallgroupid", (long)groupId) & !Exp.Eq("m.machineid", 0));
                         DataTable machinesDt = await GetDataTableAsync(sRequest, machinesQuery, machinesQuery.GetParameters(SqlDialect.Default()));
@@ -119,6 +118,14 @@ namespace Welvivia.Managers
                                             await _repository.ExecuteAsync(aRequest, machinesFirewallgroupUpdateQuery);
                                             isGroupDataDeleted = true;
                                         }
+                                        else
+                                        {
+                                            return ActionResponse.CreateErrorResponse("404", "Firewall rule not deleted for machine " + machineId + ": " + deleteResponse.Message);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        return ActionResponse.CreateErrorResponse("404", "Firewall rule not deleted for machine " + machineId + ": " + deleteResponse.Message);
                                     }
                                 }
                                 else
@@ -133,9 +140,9 @@ namespace Welvivia.Managers
                         {
                             isGroupDataDeleted = true;
                         }
-                        // The group is deleted once at least one machine row succeeded, or when it
-                        // has no rows at all. Machines whose firewall call failed can therefore
-                        // lose their group here while keeping the group id in their own row.
+                        // The group is deleted once every machine row succeeded, or when it has
+                        // no rows at all. A failed firewall call ends the request above with the
+                        // group and its rules kept.
                         if (isGroupDataDeleted)
                         {
                             // Delete Firewall Group and rules.
@@ -149,7 +156,7 @@ namespace Welvivia.Managers
                     }
                 }
             }
-            // Success is reported even when every group was skipped or none could be deleted.
+            // Success is reported when every group was deleted or skipped for an id of 0.
             return ActionResponse.CreateSuccessResponse("Firewall group deleted successfully", "");
         }
     }

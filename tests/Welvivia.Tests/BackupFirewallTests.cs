@@ -38,6 +38,11 @@ namespace Welvivia.Tests
             ('fw.nat', '198.51.100.77', '{""data"":[{""destination"":{""address"":""203.0.113.1"",""port"":""80""}},{""destination"":{""address"":""203.0.113.77"",""port"":""2222""}}]}'),
             ('fw.rule', '198.51.100.77/' || @r, '{}') on conflict (kind, key) do update set state = excluded.state", ("r", rule));
 
+        /// <summary>A machine's tracker on a rule, with tracker id "r" and its id.</summary>
+        private static void Tracker(long id, long ruleId, long machineId, string port = "") => Host.Sql(@"delete from bizgazewelvivia_firewallruletrackers where firewallruletrackerid = @id;
+            insert into bizgazewelvivia_firewallruletrackers (firewallruletrackerid, firewallruleid, machineid, trackerid, destport) values (@id, @r, @m, 'r' || @id, @p)",
+            ("id", id), ("r", ruleId), ("m", machineId), ("p", port));
+
         /// <summary>A machine with backups on and one single backup taken (its archive name not yet stored); returns the backup's task id.</summary>
         private static async Task<string> Backed(long id)
         {
@@ -194,6 +199,34 @@ namespace Welvivia.Tests
             var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7703\"]}");
             Assert.Equal("Data not found in firewall", response.Message);
             Assert.Equal(7703L, Host.Sql("select firewallgroupid from bizgazewelvivia_machines where machineid = 7708"));
+        }
+
+        [Fact]
+        public async Task DeleteFirewallGroupsSendsEachTrackerToItsOwnRulesService()
+        {
+            Group(7712, 1, "2222");
+            Host.Sql("insert into bizgazewelvivia_firewallrules (firewallruleid, firewallgroupid, ruletype) values (7722, 7712, 0)");
+            Tracker(7722, 7722, 7717, "8080");
+            Machine(7717, groupId: 7712);
+            NatAndRule("r7722");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7712\"]}");
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Null(Host.Sql("select key from stub_outsideservice where kind = 'fw.rule' and key = '198.51.100.77/r7722'"));
+            Assert.Equal(0L, Host.Sql("select count(*) from bizgazewelvivia_firewallgroups where firewallgroupid = 7712"));
+        }
+
+        [Fact]
+        public async Task DeleteFirewallGroupsKeepsTheGroupWhileAMachinesRuleIsNotDeleted()
+        {
+            Group(7713, 0, "22");
+            Tracker(7723, 7713, 7725);
+            Machine(7718, groupId: 7713);
+            Machine(7725, groupId: 7713);
+            NatAndRule("r7713");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7713\"]}");
+            Assert.Equal(ResponseStatus.Error, response.Status);
+            Assert.Equal(7713L, Host.Sql("select firewallgroupid from bizgazewelvivia_machines where machineid = 7725"));
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazewelvivia_firewallgroups where firewallgroupid = 7713"));
         }
 
         [Fact]
