@@ -97,6 +97,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
         {
             sRequest.Filter(Exp.Eq(FirewallRuleTracker.Property.FirewallRuleTrackerId.ToString(), RuleTrackerId));
             var fwRuleTrackerInfo = await GetSingleAsync<FirewallRuleTracker>(sRequest);
+            if (fwRuleTrackerInfo.Result == null) { return SelectResponse<string>.CreateErrorResponse("404", "No rule tracker found"); }
 
             var actionReq = ActionRequest.FromRequest(sRequest);
             var rRequest = new Unibase.Platform.Integrations.Requests.ExecuteService();

@@ -10,13 +10,13 @@ namespace Welvivia.Tests
     {
         private const string GroupForm = "Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups_CreateForm";
 
-        /// <summary>Branch 7701 with cluster 7701 on server 7701 (node pve-b7, firewall 198.51.100.77); server 7702 has no cluster.</summary>
+        /// <summary>Branch 7701 with cluster 7701 on server 7701 (node pve-b7, firewall 198.51.100.77); server 7702 has no cluster, server 7703 no firewall.</summary>
         private static void Machine(long id, long serverId = 7701, long groupId = 0, bool backups = false)
         {
             Host.Sql(@"insert into bizgazecrm_branches (branchid, branchname, statusid) values (7701, 'bk7', 1) on conflict do nothing;
                 insert into bizgazewelvivia_clusters (clusterid, clustername, branchid) values (7701, 'bk7', 7701) on conflict do nothing;
                 insert into bizgazewelvivia_firewalls (firewallid, firewallip, apitoken) values (7701, '198.51.100.77', 'tok7') on conflict do nothing;
-                insert into bizgazewelvivia_servers (serverid, hostname, clusterid, firewallid) values (7701, 'pve-b7', 7701, 7701), (7702, 'pve-b7x', 0, 7701) on conflict do nothing;
+                insert into bizgazewelvivia_servers (serverid, hostname, clusterid, firewallid) values (7701, 'pve-b7', 7701, 7701), (7702, 'pve-b7x', 0, 7701), (7703, 'pve-b7y', 7701, 0) on conflict do nothing;
                 insert into bizgazewelvivia_publicips (publicipid, publicip) values (7701, '203.0.113.77') on conflict do nothing;
                 delete from bizgazewelvivia_machines where machineid = @id;
                 insert into bizgazewelvivia_machines (machineid, machinename, vmid, serverid, branchid, stageid, publicipid, firewallgroupid, isbackupenabled)
@@ -274,6 +274,39 @@ namespace Welvivia.Tests
             var body = "{\"firewallgroupid\":7706,\"groupname\":\"bk7-g6\",\"machinesadded\":\"[]\",\"machinesremoved\":\"[\\\"7711\\\"]\"}";
             var response = await PluginHost.FormAsync(GroupForm, body);
             Assert.Equal("Data not found in firewall", response.Message);
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormDeletesEachOfAMachinesEntriesInARule()
+        {
+            Group(7714, 0, "22", "[{\"machineid\":7721,\"trakerid\":77141},{\"machineid\":7721,\"trakerid\":77142}]");
+            Machine(7721, groupId: 7714);
+            NatAndRule("77141");
+            NatAndRule("77142");
+            var body = "{\"firewallgroupid\":7714,\"groupname\":\"bk7-g14\",\"machinesadded\":[],\"machinesremoved\":[\"7721\"]}";
+            Assert.Equal(ResponseStatus.Success, (await PluginHost.FormAsync(GroupForm, body)).Status);
+            Assert.Null(Host.Sql("select key from stub_outsideservice where kind = 'fw.rule' and key = '198.51.100.77/77142'"));
+            Assert.Equal("", Host.Sql("select trakerid from bizgazewelvivia_firewallrules where firewallruleid = 7714"));
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormTakesOutRemovedMachinesWithoutFirewallEntries()
+        {
+            Group(7715, 0, "22");
+            Machine(7722, groupId: 7715);
+            Machine(7723, serverId: 7703, groupId: 7715);
+            var body = "{\"firewallgroupid\":7715,\"groupname\":\"bk7-g15\",\"machinesadded\":[],\"machinesremoved\":[\"7722\",\"7723\"]}";
+            Assert.Equal(ResponseStatus.Success, (await PluginHost.FormAsync(GroupForm, body)).Status);
+            Assert.Equal(0L, Host.Sql("select count(*) from bizgazewelvivia_machines where machineid in (7722, 7723) and firewallgroupid <> 0"));
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormFailsWhenTheRuleTrackerIsMissing()
+        {
+            Group(7716, 1, "2222", "[{\"machineid\":7724,\"trakerid\":7799}]");
+            Machine(7724, groupId: 7716);
+            var body = "{\"firewallgroupid\":7716,\"groupname\":\"bk7-g16\",\"machinesadded\":[],\"machinesremoved\":[\"7724\"]}";
+            Assert.Equal("No rule tracker found", (await PluginHost.FormAsync(GroupForm, body)).Message);
         }
     }
 }

@@ -144,6 +144,9 @@ namespace WelviVia.Providers.ActionProviders
 
                 for (int i = 0; i < removedArray.Count; i++)
                 {
+                    var detachMachine = new Update("bizgazewelvivia_machines").Value("firewallgroupid", 0)
+                        .Where(Exp.Eq("bizgazewelvivia_machines.machineid", Convert.ToInt64(removedArray[i])));
+                    var isMachineTracked = false;
                     var getFirewallDetails = await GetDataTableAsync(selectRequest,
                         new Select()
                         .Columns("bizgazewelvivia_firewalls.apitoken,bizgazewelvivia_firewalls.firewallip")
@@ -157,11 +160,11 @@ namespace WelviVia.Providers.ActionProviders
                         new List<Parameter>() { new Parameter("bizgazewelvivia_machines.machineid",
                         Convert.ToInt64(removedArray[i])) });
 
-                    // A removed machine with no server/firewall chain gets no firewall work. It
-                    // also keeps its firewallgroupid, because the group reset happens only inside
-                    // the delete-success path.
+                    // A removed machine with no server/firewall chain gets no firewall work and is
+                    // detached from the group at once.
                     if (getFirewallDetails.Rows.Count == 0)
                     {
+                        await _repository.ExecuteAsync(request, detachMachine);
                         continue;
                     }
 
@@ -206,6 +209,7 @@ namespace WelviVia.Providers.ActionProviders
 
                                     if (machineid == Convert.ToInt64(removedArray[i]))
                                     {
+                                        isMachineTracked = true;
                                         var deleteNatRequest = new ExecuteService();
                                         IDictionary<string, object> payLoad = new ExpandoObject();
                                         payLoad["tracker"] = tracker;
@@ -263,12 +267,10 @@ namespace WelviVia.Providers.ActionProviders
                                             if (Code == "200")
                                             {
                                                 // Removing entry k shifts the later entries down one
-                                                // place, and k then still advances, so the entry
-                                                // that moves into slot k is never checked on this
-                                                // pass. For example, in a list of three with matches
-                                                // at 0 and 1, only the first is removed before the
-                                                // loop ends.
+                                                // place, so k steps back to check the entry that
+                                                // moves into slot k.
                                                 trackerids.RemoveAt(k);
+                                                k--;
                                                 var trackerdetailnew = "";
                                                 if (trackerids.Count > 0)
                                                 {
@@ -281,9 +283,9 @@ namespace WelviVia.Providers.ActionProviders
 
                                                 // This clears the machine's group only after the
                                                 // firewall reports code "200" for at least one of
-                                                // its entries. A machine with no matching tracker
-                                                // entries, or whose deletes all fail, stays in the
-                                                // group.
+                                                // its entries. A machine whose deletes all fail
+                                                // stays in the group; one with no matching tracker
+                                                // entries is detached below.
                                                 var removeMachineFirewall = await _repository.ExecuteAsync(request,
                                                     new Update("bizgazewelvivia_machines")
                                                     .Value("firewallgroupid", 0)
@@ -309,6 +311,10 @@ namespace WelviVia.Providers.ActionProviders
                                 }
                             }
                         }
+                    }
+                    if (!isMachineTracked)
+                    {
+                        await _repository.ExecuteAsync(request, detachMachine);
                     }
                 }
             }
