@@ -10,13 +10,13 @@ namespace Welvivia.Tests
     {
         private const string GroupForm = "Bizgaze_WelviVia_Servers_FirewallGroups_App_FirewallGroups_CreateForm";
 
-        /// <summary>Branch 7701 with cluster 7701 on server 7701 (node pve-b7, firewall 198.51.100.77); server 7702 has no cluster.</summary>
+        /// <summary>Branch 7701 with cluster 7701 on server 7701 (node pve-b7, firewall 198.51.100.77); server 7702 has no cluster, server 7703 no firewall.</summary>
         private static void Machine(long id, long serverId = 7701, long groupId = 0, bool backups = false)
         {
             Host.Sql(@"insert into bizgazecrm_branches (branchid, branchname, statusid) values (7701, 'bk7', 1) on conflict do nothing;
                 insert into bizgazewelvivia_clusters (clusterid, clustername, branchid) values (7701, 'bk7', 7701) on conflict do nothing;
                 insert into bizgazewelvivia_firewalls (firewallid, firewallip, apitoken) values (7701, '198.51.100.77', 'tok7') on conflict do nothing;
-                insert into bizgazewelvivia_servers (serverid, hostname, clusterid, firewallid) values (7701, 'pve-b7', 7701, 7701), (7702, 'pve-b7x', 0, 7701) on conflict do nothing;
+                insert into bizgazewelvivia_servers (serverid, hostname, clusterid, firewallid) values (7701, 'pve-b7', 7701, 7701), (7702, 'pve-b7x', 0, 7701), (7703, 'pve-b7y', 7701, 0) on conflict do nothing;
                 insert into bizgazewelvivia_publicips (publicipid, publicip) values (7701, '203.0.113.77') on conflict do nothing;
                 delete from bizgazewelvivia_machines where machineid = @id;
                 insert into bizgazewelvivia_machines (machineid, machinename, vmid, serverid, branchid, stageid, publicipid, firewallgroupid, isbackupenabled)
@@ -38,6 +38,28 @@ namespace Welvivia.Tests
             ('fw.nat', '198.51.100.77', '{""data"":[{""destination"":{""address"":""203.0.113.1"",""port"":""80""}},{""destination"":{""address"":""203.0.113.77"",""port"":""2222""}}]}'),
             ('fw.rule', '198.51.100.77/' || @r, '{}') on conflict (kind, key) do update set state = excluded.state", ("r", rule));
 
+        /// <summary>A machine's tracker on a rule, with tracker id "r" and its id.</summary>
+        private static void Tracker(long id, long ruleId, long machineId, string port = "") => Host.Sql(@"delete from bizgazewelvivia_firewallruletrackers where firewallruletrackerid = @id;
+            insert into bizgazewelvivia_firewallruletrackers (firewallruletrackerid, firewallruleid, machineid, trackerid, destport) values (@id, @r, @m, 'r' || @id, @p)",
+            ("id", id), ("r", ruleId), ("m", machineId), ("p", port));
+
+        /// <summary>A machine with backups on and one single backup taken (its archive name not yet stored); returns the backup's task id.</summary>
+        private static async Task<string> Backed(long id)
+        {
+            Host.Sql(@"update bizgazewelvivia_machines set isbackupenabled = false; delete from bizgazewelvivia_machinebackups where machineid = @id;
+                delete from stub_outsideservice where key like '7701/pve-b7/vzdump-qemu-' || @id || '-%'", ("id", id));
+            Machine(id, backups: true);
+            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createsinglemachinebackup", null, ("machineid", id.ToString()))).Status);
+            return (string)Host.Sql("select max(processid) from bizgazewelvivia_machinebackups where machineid = @id", ("id", id));
+        }
+
+        private static async Task<ActionResponse> BackupAll(long id)
+        {
+            var response = (ActionResponse)await Host.Call("createmachinebackups");
+            Host.Sql("update bizgazewelvivia_machines set isbackupenabled = false where machineid = @id", ("id", id));
+            return response;
+        }
+
         private static object Nat() => Host.Sql("select state::text from stub_outsideservice where kind = 'fw.nat' and key = '198.51.100.77'");
 
         [Fact]
@@ -56,6 +78,15 @@ namespace Welvivia.Tests
             Machine(7702, serverId: 7702);
             var response = (ActionResponse)await Host.Call("createmachinebackup", null, ("machineid", "7702"));
             Assert.Equal("No cluster selected in server of current machine", response.Message);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupNeedsABackupJobOfTheCluster()
+        {
+            Machine(7712);
+            Host.Sql("delete from stub_outsideservice where kind = 'dc.backupjob' and key like '7701/%'");
+            var response = (ActionResponse)await Host.Call("createmachinebackup", null, ("machineid", "7712"));
+            Assert.Equal("No backup jobs found- in Create Machine Backups", response.Message);
         }
 
         [Fact]
@@ -104,6 +135,45 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task CreateMachineBackupsKeepsTheNewerOfTwoStoredBackups()
+        {
+            await Backed(7713);
+            await Task.Delay(1100);
+            Assert.Equal(ResponseStatus.Success, ((ActionResponse)await Host.Call("createsinglemachinebackup", null, ("machineid", "7713"))).Status);
+            // Both archive names stored as a run stores them; at an inactive branch the run takes no new backup.
+            Host.Sql(@"insert into bizgazecrm_branches (branchid, branchname, statusid) values (7702, 'bk7x', 2) on conflict do nothing;
+                update bizgazewelvivia_machines set branchid = 7702 where machineid = 7713;
+                update bizgazewelvivia_machinebackups b set backupfilename = substring(t.state->>'log' from 'vzdump-qemu-[^'']*') from stub_outsideservice t
+                where t.kind = 'dc.task' and t.key = b.processid and b.machineid = 7713");
+            var newest = Host.Sql("select max(backupfilename) from bizgazewelvivia_machinebackups where machineid = 7713");
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7713)).Status);
+            Assert.Equal(newest, Host.Sql("select string_agg(backupfilename, ' ') from bizgazewelvivia_machinebackups where machineid = 7713"));
+            Assert.NotNull(Host.Sql("select key from stub_outsideservice where kind = 'dc.archive' and key = '7701/pve-b7/' || @f", ("f", newest)));
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsSkipsABackupWhoseTaskIsGone()
+        {
+            Host.Sql("delete from stub_outsideservice where kind = 'dc.task' and key = @k", ("k", await Backed(7714)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7714)).Status);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsSkipsABackupStillRunning()
+        {
+            Host.Sql("update stub_outsideservice set state = state - 'exitstatus' || jsonb_build_object('status', 'running') where kind = 'dc.task' and key = @k", ("k", await Backed(7715)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7715)).Status);
+        }
+
+        [Fact]
+        public async Task CreateMachineBackupsFindsTheArchiveInATaskLogOfOtherLength()
+        {
+            Host.Sql("update stub_outsideservice set state = jsonb_set(state, '{log}', (state->'log') - 7) where kind = 'dc.task' and key = @k", ("k", await Backed(7716)));
+            Assert.Equal(ResponseStatus.Success, (await BackupAll(7716)).Status);
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazewelvivia_machinebackups where machineid = 7716"));
+        }
+
+        [Fact]
         public async Task DeleteFirewallGroupsRemovesRulesPortForwardsAndGroups()
         {
             Group(7701, 1, "2222");
@@ -129,6 +199,34 @@ namespace Welvivia.Tests
             var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7703\"]}");
             Assert.Equal("Data not found in firewall", response.Message);
             Assert.Equal(7703L, Host.Sql("select firewallgroupid from bizgazewelvivia_machines where machineid = 7708"));
+        }
+
+        [Fact]
+        public async Task DeleteFirewallGroupsSendsEachTrackerToItsOwnRulesService()
+        {
+            Group(7712, 1, "2222");
+            Host.Sql("insert into bizgazewelvivia_firewallrules (firewallruleid, firewallgroupid, ruletype) values (7722, 7712, 0)");
+            Tracker(7722, 7722, 7717, "8080");
+            Machine(7717, groupId: 7712);
+            NatAndRule("r7722");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7712\"]}");
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            Assert.Null(Host.Sql("select key from stub_outsideservice where kind = 'fw.rule' and key = '198.51.100.77/r7722'"));
+            Assert.Equal(0L, Host.Sql("select count(*) from bizgazewelvivia_firewallgroups where firewallgroupid = 7712"));
+        }
+
+        [Fact]
+        public async Task DeleteFirewallGroupsKeepsTheGroupWhileAMachinesRuleIsNotDeleted()
+        {
+            Group(7713, 0, "22");
+            Tracker(7723, 7713, 7725);
+            Machine(7718, groupId: 7713);
+            Machine(7725, groupId: 7713);
+            NatAndRule("r7713");
+            var response = (ActionResponse)await Host.Call("deletefirewallgroups", "{\"groupid\":[\"7713\"]}");
+            Assert.Equal(ResponseStatus.Error, response.Status);
+            Assert.Equal(7713L, Host.Sql("select firewallgroupid from bizgazewelvivia_machines where machineid = 7725"));
+            Assert.Equal(1L, Host.Sql("select count(*) from bizgazewelvivia_firewallgroups where firewallgroupid = 7713"));
         }
 
         [Fact]
@@ -176,6 +274,39 @@ namespace Welvivia.Tests
             var body = "{\"firewallgroupid\":7706,\"groupname\":\"bk7-g6\",\"machinesadded\":\"[]\",\"machinesremoved\":\"[\\\"7711\\\"]\"}";
             var response = await PluginHost.FormAsync(GroupForm, body);
             Assert.Equal("Data not found in firewall", response.Message);
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormDeletesEachOfAMachinesEntriesInARule()
+        {
+            Group(7714, 0, "22", "[{\"machineid\":7721,\"trakerid\":77141},{\"machineid\":7721,\"trakerid\":77142}]");
+            Machine(7721, groupId: 7714);
+            NatAndRule("77141");
+            NatAndRule("77142");
+            var body = "{\"firewallgroupid\":7714,\"groupname\":\"bk7-g14\",\"machinesadded\":[],\"machinesremoved\":[\"7721\"]}";
+            Assert.Equal(ResponseStatus.Success, (await PluginHost.FormAsync(GroupForm, body)).Status);
+            Assert.Null(Host.Sql("select key from stub_outsideservice where kind = 'fw.rule' and key = '198.51.100.77/77142'"));
+            Assert.Equal("", Host.Sql("select trakerid from bizgazewelvivia_firewallrules where firewallruleid = 7714"));
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormTakesOutRemovedMachinesWithoutFirewallEntries()
+        {
+            Group(7715, 0, "22");
+            Machine(7722, groupId: 7715);
+            Machine(7723, serverId: 7703, groupId: 7715);
+            var body = "{\"firewallgroupid\":7715,\"groupname\":\"bk7-g15\",\"machinesadded\":[],\"machinesremoved\":[\"7722\",\"7723\"]}";
+            Assert.Equal(ResponseStatus.Success, (await PluginHost.FormAsync(GroupForm, body)).Status);
+            Assert.Equal(0L, Host.Sql("select count(*) from bizgazewelvivia_machines where machineid in (7722, 7723) and firewallgroupid <> 0"));
+        }
+
+        [Fact]
+        public async Task FirewallGroupFormFailsWhenTheRuleTrackerIsMissing()
+        {
+            Group(7716, 1, "2222", "[{\"machineid\":7724,\"trakerid\":7799}]");
+            Machine(7724, groupId: 7716);
+            var body = "{\"firewallgroupid\":7716,\"groupname\":\"bk7-g16\",\"machinesadded\":[],\"machinesremoved\":[\"7724\"]}";
+            Assert.Equal("No rule tracker found", (await PluginHost.FormAsync(GroupForm, body)).Message);
         }
     }
 }
