@@ -155,7 +155,6 @@ namespace Welvivia.Managers
                 machineExpObj.walletgroupid = walletGroupId;
                 machineExpObj.tenuretypeid = tenureTypeId;
                 machineExpObj.username = username;
-                machineExpObj.password = password;
                 machineExpObj.orderid = orderId;
                 machineExpObj.sshkey = sshkey;
                 machineExpObj.blockid = blockId;
@@ -294,6 +293,7 @@ namespace Welvivia.Managers
                 }
 
                 machineExpObj.orderid = orderId;
+                machineExpObj.password = password;
                 machineObj = JsonConvert.SerializeObject(machineExpObj);
                 IDictionary<string, object> paymentLinkObj = new ExpandoObject();
                 paymentLinkObj["orderamount"] = amountToBePaid;

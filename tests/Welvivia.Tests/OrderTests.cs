@@ -95,6 +95,7 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.Equal(472m, Host.Sql("select totalamount + taxamount from bizgazetransact_orders where organizationid = 9501"));
             Assert.Equal(0m, Host.Sql("select walletvalue from bizgazetransact_wallets where contactid = 9501"));
             Assert.Equal(472m, Host.Sql("select totalamount from bizgazewelvivia_payments where contactid = 9501 and orderstatus = 'ACTIVE'"));
+            Assert.Equal(true, Host.Sql("select description::jsonb->>'password' is null from bizgazetransact_orders where organizationid = 9501"));
         }
 
         [Fact]
