@@ -271,8 +271,7 @@ namespace Welvivia.Managers
         //To get all payments by contact id and order id
         public async Task<SelectResponse<List<WelviviaPayment>>> GetPaymentsByContactIdAndOrderIdAsync(SelectRequest sRequest, long ContactId, long OrderId)
         {
-            var exp = sRequest.Filter();
-            exp &= Exp.And(Exp.Eq(WelviviaPayment.Property.ContactId.ToString(), ContactId), Exp.Eq(WelviviaPayment.Property.OrderId.ToString(), OrderId));
+            var exp = Exp.And(Exp.Eq(WelviviaPayment.Property.ContactId.ToString(), ContactId), Exp.Eq(WelviviaPayment.Property.OrderId.ToString(), OrderId));
             sRequest.Filter(exp);
             return await GetListAsync<WelviviaPayment>(sRequest);
         }

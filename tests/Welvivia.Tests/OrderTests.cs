@@ -157,6 +157,15 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
         }
 
         [Fact]
+        public async Task CheckPaymentStatusPutsTheOrdersOlderActivePaymentOnHold()
+        {
+            var refOrderId = await PaymentAsync("SUCCESS");
+            Host.Sql("insert into bizgazewelvivia_payments (contactid, orderid, walletid, reforderid, orderstatus) select contactid, orderid, walletid, 'order_older9501', 'ACTIVE' from bizgazewelvivia_payments where reforderid = @r", ("r", refOrderId));
+            await CheckAsync(refOrderId);
+            Assert.Equal("ONHOLD", Host.Sql("select orderstatus from bizgazewelvivia_payments where reforderid = 'order_older9501'"));
+        }
+
+        [Fact]
         public async Task CheckPaymentStatusOfAPaidBareMetalOrderMountsTheImageAndStartsTheServer()
         {
             var response = await CheckAsync(await PaymentAsync("SUCCESS", true));
