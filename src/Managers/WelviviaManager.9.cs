@@ -62,7 +62,7 @@ namespace Welvivia.Managers
             {
                 return SelectResponse<Object>.CreateErrorResponse("404", "Invalid wallet id");
             }
-            var exp = Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.Id.ToString(), WalletId);
+            var exp = Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), WalletId);
             sRequest.Filter(exp);
             var response = await GetListAsync<Bizgaze.Transact.Wallets.Infos.WalletPayout>(sRequest);
             return SelectResponse<Object>.CreateSuccessResponse("Success", JsonConvert.SerializeObject(response), response.Result.Count);

@@ -399,7 +399,7 @@ namespace Bizgaze.Transact.Wallets.Infos
         public string Description { get; set; }
         public DateTime PayoutDate { get; set; }
         public override Unibase.Data.Sql.Select GetQuery() =>
-            new Unibase.Data.Sql.Select("bizgazetransact_walletpayouts").Columns("walletpayoutid", "walletid", "walletid as id", "payoutvalue", "requesttype", "description", "payoutdate");
+            new Unibase.Data.Sql.Select("bizgazetransact_walletpayouts").Columns("walletpayoutid", "walletid", "walletpayoutid as id", "payoutvalue", "requesttype", "description", "payoutdate");
     }
 }
 
