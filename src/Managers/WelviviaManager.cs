@@ -312,7 +312,8 @@ namespace Welvivia.Managers
             var where = Exp.Eq("pl.statusid", 1) & Exp.Le("pl.pricelistdate", DateTime.UtcNow) & !Exp.Eq("pv.listprice", 0) & Exp.Eq("pl.currencyid", currencyTypeId)& Exp.Eq("i.itemid",ItemId);
 
             // Plan, offer and volume joins are left joins, so an item without a plan still prices
-            // at list price × packcount. Each joined payout row adds another term to the sum.
+            // at list price × packcount. One row per tenure: the latest price list's price, less the
+            // largest plan volume payout; extra joined rows repeat, and add nothing.
             var select = new Select("bizgazetransact_items i")
                 .InnerJoin("bizgazetransact_pricevalues pv", Exp.EqColumns("i.itemid", "pv.itemid"))
                 .InnerJoin("bizgazetransact_pricelists pl", Exp.EqColumns("pv.pricelistid", "pl.pricelistid"))
@@ -322,8 +323,8 @@ namespace Welvivia.Managers
                 .LeftOuterJoin("bizgazetransact_offercontacts oc", Exp.EqColumns("o.offerid", "oc.offerid"))
                 .LeftOuterJoin("bizgazetransact_planvolumes pvol", Exp.EqColumns("p.planid", "pvol.planid"))
                 .InnerJoin("bizgazewelvivia_tenuretypes tt", Exp.EqColumns("pl.tenuretypeid", "tt.tenuretypeid"))
-                .Columns("tt.tenuretypeid,tt.tenuretypename,coalesce(sum((pv.listprice*i.packcount)-coalesce(pvol.payoutvalue,0)),0) as price")
-                .GroupBy("tt.tenuretypeid,tt.tenuretypename,pv.listprice")
+                .Columns("tt.tenuretypeid,tt.tenuretypename,coalesce((array_agg(pv.listprice*i.packcount order by pl.pricelistdate desc))[1]-coalesce(max(pvol.payoutvalue),0),0) as price")
+                .GroupBy("tt.tenuretypeid,tt.tenuretypename")
                 .Where(where);
             var dt = await GetDataTableAsync(sRequest, select, select.GetParameters(SqlDialect.Default()));
 

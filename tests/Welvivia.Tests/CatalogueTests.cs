@@ -18,8 +18,8 @@ namespace Welvivia.Tests
         private static void Seed() => Host.Sql(@"
             delete from bizgazetransact_items where itemid in (440001, 440002); delete from bizgazetransact_taxes where taxgroupid = 440200;
             delete from bizgazetransact_taxgroups where taxgroupid = 440200; delete from bizgazewelvivia_tenuretypes where tenuretypeid in (440300, 440301);
-            delete from bizgazecmn_lobs where lobid = 440400; delete from bizgazetransact_pricelists where pricelistid in (440500, 440501);
-            delete from bizgazetransact_pricevalues where pricelistid in (440500, 440501); delete from bizgazewelvivia_blocks where blockid = 440600;
+            delete from bizgazecmn_lobs where lobid = 440400; delete from bizgazetransact_pricelists where pricelistid in (440500, 440501, 440502);
+            delete from bizgazetransact_pricevalues where pricelistid in (440500, 440501, 440502); delete from bizgazetransact_planitems where itemid = 440002; delete from bizgazewelvivia_blocks where blockid = 440600;
             delete from bizgazecrm_contactaddress where contactaddressid in (440700, 440900); delete from bizgazewelvivia_usercurrencies where userid = 440700;
             delete from bizgazecrm_cities where cityid = 440901; delete from bizgazecrm_districts where districtid = 440902; delete from bizgazecrm_states where stateid = 440903;
             delete from bizgazetransact_dcs where dcid = 440910; delete from bizgazetransact_dcitems where dcitemid in (440911, 440912);
@@ -122,6 +122,18 @@ namespace Welvivia.Tests
             var rows = Rows(await Host.Call("getbaremetalprice", null, ("itemid", "440002"), ("contactid", "440700"), ("currencyid", "1"))).EnumerateArray().ToList();
             Assert.Equal(new[] { 500m, 5000m }, rows.Select(r => r.GetProperty("price").GetDecimal()).OrderBy(p => p));
             Assert.All(rows, r => Assert.Contains("CGST", r.GetProperty("taxes").GetString()));
+        }
+
+        [Fact]
+        public async Task BareMetalPriceTakesTheLatestListPriceOncePerTenure()
+        {
+            Seed();
+            Host.Sql(@"delete from bizgazetransact_offercontacts where offerid = 440800; delete from bizgazetransact_planvolumes where planid = 440800;
+                insert into bizgazetransact_offers values (440800) on conflict do nothing; insert into bizgazetransact_plans values (440800, 440800) on conflict do nothing;
+                insert into bizgazetransact_planitems values (440800, 440002); insert into bizgazetransact_offercontacts values (440800), (440800); insert into bizgazetransact_planvolumes values (440800, 50);
+                insert into bizgazetransact_pricelists (pricelistid, pricelistdate, currencyid, tenuretypeid, lobid) values (440502, '2025-01-01', 1, 440300, 440400); insert into bizgazetransact_pricevalues values (440502, 440002, 600)");
+            var rows = Rows(await Host.Call("getbaremetalprice", null, ("itemid", "440002"), ("contactid", "440700"), ("currencyid", "1"))).EnumerateArray();
+            Assert.Equal(new[] { 550m, 4950m }, rows.Select(r => r.GetProperty("price").GetDecimal()).OrderBy(p => p));
         }
 
         [Fact]
