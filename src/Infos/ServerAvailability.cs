@@ -48,7 +48,7 @@ namespace Welvivia.Infos
 		public override Unibase.Data.Sql.Select GetQuery()
 		{
 			string[] Properties = new string[] {
-				"bizgazetransact_items.itemid"
+				"bizgazetransact_itemavailability.itemid"
 			};
 
 			return new Unibase.Data.Sql.Select("bizgazetransact_itemavailability").Columns(Properties);

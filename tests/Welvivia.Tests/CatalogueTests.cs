@@ -83,6 +83,13 @@ namespace Welvivia.Tests
         }
 
         [Fact]
+        public async Task ServerAvailabilityInfoReadsItsTable()
+        {
+            Host.Start();
+            Assert.Empty((await Unibase.Platform.Managers.Db.InfoAsync<ServerAvailability>(new SelectRequest())).Rows);
+        }
+
+        [Fact]
         public async Task ServerAvailabilityRejectsBareMetalWithoutItem()
         {
             var response = await Call<string>("getserveravailability", ("noofcores", "4"), ("isbaremetal", "true"));
