@@ -89,17 +89,17 @@ namespace Welvivia.Managers
                 decimal intPaymentAmount = Convert.ToDecimal(parsedResult[0]["order_amount"].ToString());
                 decimal walletValue = Math.Round(walletResponse.Result.WalletValue,2); 
 
-                using (aRequest.BeginTransactionAsync())
+                using (await aRequest.BeginTransactionAsync())
                 {
                     // As the second operation depends on the first to succeed, check the response and rollback and return
                     var walletUpdateResponse = 
                         
                         await _repository.ExecuteAsync(aRequest, new Unibase.Data.Sql.Update("bizgazetransact_wallets")
                             .Value(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), Math.Round(walletValue + intPaymentAmount, 2))
-                            .Where(Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), walletResponse.Result.WalletId))
+                            .Where(Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), walletResponse.Result.WalletId) & Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), walletResponse.Result.WalletValue))
                         );
 
-                    if (walletUpdateResponse.Status == ResponseStatus.Error)
+                    if (walletUpdateResponse.Status == ResponseStatus.Error || Convert.ToInt32(walletUpdateResponse.Result) == 0)
                     {
                         await aRequest.RollbackTransactionAsync();
 
@@ -119,9 +119,9 @@ namespace Welvivia.Managers
                     // update amount adjusted flag on payment update
                     var paymentUpdateResponse = await _repository.ExecuteAsync(aRequest, new Unibase.Data.Sql.Update("bizgazewelvivia_payments")
                         .Values(valuePairs)
-                        .Where(Exp.Eq(WelviviaPayment.Property.PaymentId.ToString(),orderPaymentResponse.Result.PaymentId)));
+                        .Where(Exp.Eq(WelviviaPayment.Property.PaymentId.ToString(),orderPaymentResponse.Result.PaymentId) & Exp.Eq(WelviviaPayment.Property.IsAmtAdjusted.ToString(), false)));
 
-                    if (paymentUpdateResponse.Status == ResponseStatus.Error)
+                    if (paymentUpdateResponse.Status == ResponseStatus.Error || Convert.ToInt32(paymentUpdateResponse.Result) == 0)
                     {
                         await aRequest.RollbackTransactionAsync();
                         return ActionResponse.CreateErrorResponse("404", "Failed to update wallet amount");
