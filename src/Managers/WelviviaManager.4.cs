@@ -201,7 +201,7 @@ namespace Welvivia.Managers
                             es.PayLoad = esPayLoad;
 
                             response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "audits_getaudits", es);
-                            if (response.Status != ResponseStatus.Success && response.Result == null)
+                            if (response.Status != ResponseStatus.Success || response.Result == null)
                             {
                                 if (reqTran.StartedLocal)
                                 {
@@ -338,7 +338,7 @@ namespace Welvivia.Managers
                         //To Update The Invoice stage
                         var fn = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
                         DataTable dt = await GetDataTableAsync(sRequest, fn, fn.GetParameters(SqlDialect.Default()));
-                        if (dt.Rows.Count != 0 && dt != null)
+                        if (dt != null && dt.Rows.Count != 0)
                         {
                             var finstageres = await _stageManager.GetFirstStageAsync(sRequest, Convert.ToInt64(dt.Rows[0]["installedappid"].ToString()), 6);
                             ChangeStage cf = new ChangeStage
@@ -431,6 +431,14 @@ namespace Welvivia.Managers
             {
                 var requests = SelectRequest.FromRequest(request);
                 var ordInfo = await _orderManager.GetOrderAsync(requests, OrderId);
+                if (ordInfo.Result == null)
+                {
+                    if (reqTran.StartedLocal)
+                    {
+                        await request.RollbackTransactionAsync();
+                    }
+                    return ActionResponse.CreateErrorResponse("404", "Order info does not exists");
+                }
 
                 var stageInfo = await _stageManager.GetFirstStageAsync(requests, ordInfo.Result.InstalledAppId, OrderStatusId);
                 if (stageInfo != null && stageInfo.Result != null)
