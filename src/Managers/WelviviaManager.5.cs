@@ -115,18 +115,17 @@ namespace Welvivia.Managers
             }
             if(orderInfo.Result.OrderStatusId == 1)
             {
-            var response = await UpdateMachineOrderStageAsync(request, OrderId, (int)MachineStatus.Start);
-            if (response.Status == ResponseStatus.Failed)
-            {
-                return ActionResponse.CreateErrorResponse("404", response.Message);
-            }
-
-
             Select walletSelect = new Select("bizgazetransact_wallets").Columns("walletgroupid").Where(Exp.Eq("contactid", ContactId));
             DataTable walletdt = await GetDataTableAsync(sRequest, walletSelect, walletSelect.GetParameters(SqlDialect.Default()));
             if(walletdt.Rows.Count == 0)
             {
             return ActionResponse.CreateErrorResponse("404", "wallet doesnot exist");
+            }
+
+            var response = await UpdateMachineOrderStageAsync(request, OrderId, (int)MachineStatus.Start);
+            if (response.Status == ResponseStatus.Failed)
+            {
+                return ActionResponse.CreateErrorResponse("404", response.Message);
             }
 
             decimal Amount = Math.Round(orderInfo.Result.TotalAmount + orderInfo.Result.TaxAmount, 2);

@@ -88,7 +88,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Invalid currency type");
             currencyId = Convert.ToInt64(currencyInfo.Result.Rows[0]["currencyid"]);
             var walletGroup = await GetWalletGroupByNameAsync(sRequest, currencyInfo.Result.Rows[0]["currencyname"].ToString());
-            if (walletGroup == null || walletGroup.Result.Rows.Count == 0)
+            if (walletGroup == null || walletGroup.Result == null || walletGroup.Result.Rows.Count == 0)
                 return ActionResponse.CreateErrorResponse("404", "Please create wallet group");
             walletGroupId = Convert.ToInt64(walletGroup.Result.Rows[0]["walletgroupid"]);
             var branchInfo = await _companyManager.GetBranchAsync(sRequest, branchId);
