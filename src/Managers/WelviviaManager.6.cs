@@ -88,7 +88,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Invalid currency type");
             currencyId = Convert.ToInt64(currencyInfo.Result.Rows[0]["currencyid"]);
             var walletGroup = await GetWalletGroupByNameAsync(sRequest, currencyInfo.Result.Rows[0]["currencyname"].ToString());
-            if (walletGroup == null || walletGroup.Result.Rows.Count == 0)
+            if (walletGroup == null || walletGroup.Result == null || walletGroup.Result.Rows.Count == 0)
                 return ActionResponse.CreateErrorResponse("404", "Please create wallet group");
             walletGroupId = Convert.ToInt64(walletGroup.Result.Rows[0]["walletgroupid"]);
             var branchInfo = await _companyManager.GetBranchAsync(sRequest, branchId);
@@ -155,7 +155,6 @@ namespace Welvivia.Managers
                 machineExpObj.walletgroupid = walletGroupId;
                 machineExpObj.tenuretypeid = tenureTypeId;
                 machineExpObj.username = username;
-                machineExpObj.password = password;
                 machineExpObj.orderid = orderId;
                 machineExpObj.sshkey = sshkey;
                 machineExpObj.blockid = blockId;
@@ -294,6 +293,7 @@ namespace Welvivia.Managers
                 }
 
                 machineExpObj.orderid = orderId;
+                machineExpObj.password = password;
                 machineObj = JsonConvert.SerializeObject(machineExpObj);
                 IDictionary<string, object> paymentLinkObj = new ExpandoObject();
                 paymentLinkObj["orderamount"] = amountToBePaid;

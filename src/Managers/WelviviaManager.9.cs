@@ -62,7 +62,7 @@ namespace Welvivia.Managers
             {
                 return SelectResponse<Object>.CreateErrorResponse("404", "Invalid wallet id");
             }
-            var exp = Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.Id.ToString(), WalletId);
+            var exp = Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), WalletId);
             sRequest.Filter(exp);
             var response = await GetListAsync<Bizgaze.Transact.Wallets.Infos.WalletPayout>(sRequest);
             return SelectResponse<Object>.CreateSuccessResponse("Success", JsonConvert.SerializeObject(response), response.Result.Count);
@@ -271,8 +271,7 @@ namespace Welvivia.Managers
         //To get all payments by contact id and order id
         public async Task<SelectResponse<List<WelviviaPayment>>> GetPaymentsByContactIdAndOrderIdAsync(SelectRequest sRequest, long ContactId, long OrderId)
         {
-            var exp = sRequest.Filter();
-            exp &= Exp.And(Exp.Eq(WelviviaPayment.Property.ContactId.ToString(), ContactId), Exp.Eq(WelviviaPayment.Property.OrderId.ToString(), OrderId));
+            var exp = Exp.And(Exp.Eq(WelviviaPayment.Property.ContactId.ToString(), ContactId), Exp.Eq(WelviviaPayment.Property.OrderId.ToString(), OrderId));
             sRequest.Filter(exp);
             return await GetListAsync<WelviviaPayment>(sRequest);
         }

@@ -95,6 +95,7 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.Equal(472m, Host.Sql("select totalamount + taxamount from bizgazetransact_orders where organizationid = 9501"));
             Assert.Equal(0m, Host.Sql("select walletvalue from bizgazetransact_wallets where contactid = 9501"));
             Assert.Equal(472m, Host.Sql("select totalamount from bizgazewelvivia_payments where contactid = 9501 and orderstatus = 'ACTIVE'"));
+            Assert.Equal(true, Host.Sql("select description::jsonb->>'password' is null from bizgazetransact_orders where organizationid = 9501"));
         }
 
         [Fact]
@@ -153,6 +154,15 @@ delete from bizgazetransact_contactpricecodes where contactid = 9501; insert int
             Assert.Equal(472m, Host.Sql("select paymentamount from bizgazetransact_walletpayoutrequests where contactid = 9501 and requesttype = 1 order by payoutrequestid desc limit 1"));
             Assert.Equal("Provisioning", Host.Sql("select s.stagename from bizgazetransact_orders o inner join unibase_stages s on s.stageid = o.stageid where o.organizationid = 9501"));
             Assert.Equal("Start|running|Approved", Served());
+        }
+
+        [Fact]
+        public async Task CheckPaymentStatusPutsTheOrdersOlderActivePaymentOnHold()
+        {
+            var refOrderId = await PaymentAsync("SUCCESS");
+            Host.Sql("insert into bizgazewelvivia_payments (contactid, orderid, walletid, reforderid, orderstatus) select contactid, orderid, walletid, 'order_older9501', 'ACTIVE' from bizgazewelvivia_payments where reforderid = @r", ("r", refOrderId));
+            await CheckAsync(refOrderId);
+            Assert.Equal("ONHOLD", Host.Sql("select orderstatus from bizgazewelvivia_payments where reforderid = 'order_older9501'"));
         }
 
         [Fact]
