@@ -171,7 +171,7 @@ namespace Unibase.Platform.Host
                     { RequestObject = Value("RequestObject") as IDictionary<string, object>, DocParametersList = Docs(Value("DocParametersList")), DefaultPKValue = System.Convert.ToInt64(Value("DefaultPKValue") ?? 0L), IdValue = Value("IdValue"),
                       Form = Bound<Unibase.Platform.Forms.Infos.FormView>("Form"), CurrentApp = Bound<Unibase.Platform.Forms.Providers.CurrentApp>("CurrentApp") ?? new Unibase.Platform.Forms.Providers.CurrentApp() }
                 : p.ParameterType == typeof(List<Unibase.Platform.Forms.Providers.DocParameter>) ? Docs(Value(p.Name))
-                : p.ParameterType == typeof(object) || p.ParameterType == typeof(ExpandoObject) ? Value(p.Name)
+                : p.ParameterType == typeof(object) || p.ParameterType == typeof(ExpandoObject) || p.ParameterType == typeof(IDictionary<string, object>) ? Value(p.Name)
                 : Value(p.Name) == null ? null : Convert(System.Convert.ToString(Value(p.Name)), p.ParameterType)).ToArray();
             return await Await(m.Invoke(Activator.CreateInstance(type, true), args));
         }
