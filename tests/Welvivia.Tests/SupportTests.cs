@@ -167,6 +167,51 @@ namespace Welvivia.Tests
             Assert.Equal(ResponseStatus.Error, response.Status);
             Assert.Equal("Contact 9499 doesn't exist", response.Message);
         }
+
+        /// <summary>Runs the pre provider's contact linking (<paramref name="method"/>) of a new ticket, contact and user <paramref name="id"/> (serial
+        /// number C-id) of group <paramref name="id"/>, for a contact of app <paramref name="appId"/> (0: none yet), without a contact-number row when
+        /// <paramref name="phone"/> is null.</summary>
+        private static async Task<ActionResponse<FormActionResponse>> Linking(string method, long id, long appId, long contactType, string phone = "9876543210")
+        {
+            Host.Sql($"insert into bizgazesupport_tickets (ticketid) values ({id}); insert into bizgazecrm_contacts (contactid, contactname) values ({id}, 'Lin');" +
+                $"insert into unibasecmn_users (userid, cin) values ({id}, 'C-{id}'); insert into bizgazecrm_organizations (organizationid) values ({id + 1})");
+            var values = new { RequestObj = new { con_installedappid = appId, contact_type = contactType, unibaseid = "", supportmap = "[{\"Latitude\":\"1\",\"Longitude\":\"2\"}]",
+                navigationtag = "[{\"TagId\":0,\"TicketGroupId\":" + id + "}]" } };
+            var docs = new List<object> { new { DocType = "bizgazecrm_contacts", Parameters = new { contactid = id } }, new { DocType = "bizgazecrm_contactemails", Parameters = new { contactemailid = 0, emailaddress = "l@example.test" } },
+                new { DocType = "bizgazecrm_organizations", Parameters = new { organizationid = id + 1 } }, new { DocType = "bizgazesupport_tickets", Parameters = new { ticketid = id, installedappid = 901, createdby = 1 } } };
+            if (phone != null)
+                docs.Add(new { DocType = "bizgazecrm_contactnumbers", Parameters = new { contactnumberid = 0, phonenumber = phone } });
+            var body = JsonConvert.SerializeObject(new { RequestObject = values, obj = values, DocParametersList = docs });
+            return (ActionResponse<FormActionResponse>)await PluginHost.ProviderAsync("SupportPreActionProvider", method, body);
+        }
+
+        [Fact]
+        public async Task PreProviderLinksAContactWithoutNumber()
+        {
+            Assert.Equal(ResponseStatus.Success, (await Linking("Execute", 9701, 901, 1, null)).Status);
+        }
+
+        [Theory]
+        [InlineData("Execute", 9711)]
+        [InlineData("OnAfterSave", 9713)]
+        public async Task PreProviderGivesTheNewUserRoleTheGroupsApp(string method, long id)
+        {
+            // A help setting after those of the other tests, which place their contacts by the first.
+            Host.Sql($"insert into bizgazesupport_helpsettings (helpsettingid, branchid, roleid) values ({id}, {id}, {id}); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid) values ({id}, 'Role desk', 901)");
+            var role = (long)Host.Sql("select roleid from bizgazesupport_helpsettings order by helpsettingid limit 1");
+            Host.Sql($"insert into unibasepermissions_userroles (userroleid, userid, roleid) values ({role}, 9799, 7) on conflict do nothing");
+            Assert.Equal(ResponseStatus.Success, (await Linking(method, id, 0, 0)).Status);
+            Assert.Equal(role + ":901", Host.Sql($"select string_agg(roleid || ':' || installedappid, ',') from unibasepermissions_userroles where userid = {id}"));
+        }
+
+        [Theory]
+        [InlineData("Execute", 9721)]
+        [InlineData("OnAfterSave", 9723)]
+        public async Task PreProviderKeepsTheSerialNumberOfAContactWithAnApp(string method, long id)
+        {
+            Assert.Equal(ResponseStatus.Success, (await Linking(method, id, 901, 1)).Status);
+            Assert.Equal($"C-{id}", Host.Sql($"select cin from unibasecmn_users where userid = {id}"));
+        }
     
         private static Task<ActionResponse<FormActionResponse>> FieldService(long userId, long groupId)
         {
@@ -228,5 +273,6 @@ namespace Welvivia.Tests
             Assert.Equal("9601|9601|9606", vik["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["TicketStateId"].Value);
             Assert.Equal("Slow|Noisy", Assert.Single(((Dictionary<object, object>)vik["Tags"].ExtendedInfo["SuggestionMap"]).Keys) + "|" + Assert.Single(((Dictionary<object, object>)ada["Tags"].ExtendedInfo["SuggestionMap"]).Keys));
         }
+
     }
 }

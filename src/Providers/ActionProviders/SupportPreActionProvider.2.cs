@@ -51,8 +51,8 @@ namespace Welvivia.Providers.ActionProviders
             long contactemailid = Convert.ToInt64(((IDictionary<string, object>)contactemaildocpar.Parameters)["contactemailid"]);
             string emailaddress = ((IDictionary<string, object>)contactemaildocpar.Parameters)["emailaddress"].ToString();
             var contactnumberdocpar = docParametersList.Find(x => x.DocType == "bizgazecrm_contactnumbers");
-            long contactnumberid = Convert.ToInt64(((IDictionary<string, object>)contactnumberdocpar.Parameters)["contactnumberid"]);
-            string phonenumber = ((IDictionary<string, object>)contactnumberdocpar.Parameters)["phonenumber"].ToString();
+            long contactnumberid = Convert.ToInt64(((IDictionary<string, object>)contactnumberdocpar?.Parameters)?["contactnumberid"]);
+            string phonenumber = ((IDictionary<string, object>)contactnumberdocpar?.Parameters)?["phonenumber"].ToString();
             
             // A con_installedappid of 0 means the contact is not yet tied to an app. In that case
             // the app, stage and serial number all come from the ticket group.
@@ -182,8 +182,8 @@ namespace Welvivia.Providers.ActionProviders
             string cin = "";
 
             // A stage and serial number are only produced for contacts not yet tied to an app, and
-            // only when the group names an app. Otherwise stageid stays 0 and cin stays empty, and
-            // those values are still written to the user row.
+            // only when the group names an app. Otherwise stageid stays 0 and cin stays empty; the
+            // contact and user rows get them only when the contact is not yet tied to an app.
             if (con_installedappid == 0 && ticketgroup.Result != null && ticketgroup.Result.AppId != 0)
             {
                 var appobj = await appManager.GetInstalledAppAsync(selectRequest, ticketgroup.Result.AppId);
@@ -262,8 +262,8 @@ namespace Welvivia.Providers.ActionProviders
                     {
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("", "To Save Branch for new contact need to Create in HelpSetting App");
                     }
-                    // In this path role_id holds a role id. In the other path it holds a
-                    // userroleid. The update below matches on userroleid in both cases.
+                    // role_id then takes the userroleid of the row just added, as in the other
+                    // path, since the update below matches on userroleid.
                     role_id = branch.Result.RoleId;
                     var userRole = new UserRole()
                     {
@@ -271,7 +271,7 @@ namespace Welvivia.Providers.ActionProviders
                         RoleId = role_id,
                         IsSysGenerated = true
                     };
-                    await identityManager.AddRoleToUserAsync(request, userRole);
+                    role_id = Convert.ToInt64((await identityManager.AddRoleToUserAsync(request, userRole)).Result);
                 }
                 else
                 {
@@ -326,7 +326,8 @@ namespace Welvivia.Providers.ActionProviders
             Dictionary<string, object> uservalues = new Dictionary<string, object>();
             uservalues.Add("phonenumber", phonenumber);
             uservalues.Add("emailaddress", emailaddress);
-            uservalues.Add("cin", cin);
+            if (con_installedappid == 0)
+                uservalues.Add("cin", cin);
             // An empty unibaseid or "0" counts as absent. A new one is a GUID without hyphens, 32
             // hex characters.
             if (!string.IsNullOrEmpty(unibaseid) && unibaseid != "0")

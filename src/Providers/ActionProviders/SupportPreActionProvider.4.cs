@@ -41,15 +41,15 @@ namespace Welvivia.Providers.ActionProviders
             long contactEmailId = Convert.ToInt64(contactEmailparam.Parameters["contactemailid"]);
             string contactEmail = contactEmailparam.Parameters["emailaddress"].ToString();
             DocParameter contactNumbersparam = docParameters.Find(x => x.DocType == "bizgazecrm_contactnumbers");
-            long contactNumberId = Convert.ToInt64(contactNumbersparam.Parameters["contactnumberid"]);
-            string contactNumber = contactNumbersparam.Parameters["phonenumber"].ToString();
+            long contactNumberId = Convert.ToInt64(contactNumbersparam?.Parameters["contactnumberid"]);
+            string contactNumber = contactNumbersparam?.Parameters["phonenumber"].ToString();
             long installedAppId = Convert.ToInt64(dicRequestObj["con_installedappid"]);
             long contactType = Convert.ToInt64(dicRequestObj["contact_type"]);
             string uniId = Convert.ToString(dicRequestObj["unibaseid"]);
             long contactAddressId = 0;
             long userBranchId = 0;
-            // The length check runs only after contactNumber has been read, so a form without a
-            // contact-number parameter fails on the read above before reaching this test.
+            // A form without a contact-number parameter leaves contactNumber null and skips the
+            // length check.
             if (contactNumbersparam != null && contactNumber.Length < 10)
                 return ActionResponse<FormActionResponse>.CreateErrorResponse("", "Phone Number should contain 10 digits ");
 
@@ -246,11 +246,11 @@ namespace Welvivia.Providers.ActionProviders
                         RoleId = roleId,
                         IsSysGenerated = true,
                     };
-                    await identityMan.AddRoleToUserAsync(request, userRoles);
+                    roleId = Convert.ToInt64((await identityMan.AddRoleToUserAsync(request, userRoles)).Result);
 
                 }
-                // Sets the user and app reference on the role row found by roleId, whether that id
-                // came from the form or from the help setting.
+                // Sets the user and app reference on the role row found by roleId: the form's row, or
+                // the row just added with the help setting's role.
                 var userRoleUpd = new Update("unibasepermissions_userroles");
                 Dictionary<string, object> userRoleUpdFields = new Dictionary<string, object>();
                 userRoleUpdFields.Add("userid", contactId);
@@ -290,9 +290,10 @@ namespace Welvivia.Providers.ActionProviders
             Dictionary<string, object> userField = new Dictionary<string, object>();
             userField.Add("phonenumber", contactNumber);
             userField.Add("emailaddress", contactEmail);
-            // cin is written to the user row in every case, so when an installed app was given it
-            // is set to the empty series string.
-            userField.Add("cin", uniId1);
+            // cin is written to the user row only for a contact without an installed app, as for
+            // the contact row; an existing contact keeps its value.
+            if (installedAppId == 0)
+                userField.Add("cin", uniId1);
             // An empty or "0" unibaseid is replaced by a new GUID without dashes, 32 hex
             // characters, so every user row gets a non-empty id.
             if (!string.IsNullOrEmpty(uniId) && uniId != "0")
