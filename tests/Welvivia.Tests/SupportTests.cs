@@ -259,10 +259,10 @@ namespace Welvivia.Tests
             Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0), (9605, 'Ada Org', 0);" +
                 "insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601), (9605, 9699, 9604);" +
                 "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96'); insert into bizgazesupport_ticketgroups (groupname) select 'Z96 ' || n from generate_series(1, 11) n;" +
-                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603);" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603), (9604, 'Cable', 'TI2', '97', 9601, 9699);" +
                 "insert into unibase_stages (stageid, stagename, installedappid) values (9601, 'Triage', 901); insert into unibase_statecategories (statecategoryid, name, stageid) values (9606, 'Open', 9601);" +
-                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
-                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9603, 9603, 'Noisy')");
+                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9602, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9602, 9602, 'Slow'), (9603, 9603, 'Noisy')");
             var vik = await Prefill(9601, new { Id = 9601, Code = "portal" });
             var ada = await Prefill(9604, new { Code = "self-appl-mgmt" }, 9603);
             Assert.Equal(9602L, vik["RequestForId"].Value);
@@ -274,5 +274,10 @@ namespace Welvivia.Tests
             Assert.Equal("Slow|Noisy", Assert.Single(((Dictionary<object, object>)vik["Tags"].ExtendedInfo["SuggestionMap"]).Keys) + "|" + Assert.Single(((Dictionary<object, object>)ada["Tags"].ExtendedInfo["SuggestionMap"]).Keys));
         }
 
+        [Fact]
+        public async Task TicketRequestFormTakesAnAppWithoutCode()
+        {
+            Assert.Equal(1, (await Prefill(9690, new { Id = 9690 }))["Workflow"].ExtendedInfo["StateTypeSubmitted"]);
+        }
     }
 }

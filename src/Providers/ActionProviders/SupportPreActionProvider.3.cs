@@ -118,7 +118,7 @@ namespace Welvivia.Providers.ActionProviders
 
                         // One single-key dictionary per kept group; the TicketPoint options look
                         // their children up here by key. A dictionary key with no app issues has
-                        // no entry, so FirstOrDefault returns null and the indexer on it throws.
+                        // no entry and gets no option.
                         parameter.Add(new Dictionary<string, object>
                             {       {key,responseTmIssueDict.Response[key] }   });
                     }
@@ -134,9 +134,7 @@ namespace Welvivia.Providers.ActionProviders
             // Only parents that come from the default portal are considered as requesters.
             individualParents = individualParents.Where(x => x.IsFromDefaultPortal == true).ToList();
 
-            // Not awaited: userContacts is the task itself, so the null check below is on the task
-            // and reading .Response waits on it.
-            var userContacts = identityManager.GetUserContactsAsync(request.Session.UserId, request.Session.AppId);
+            var userContacts = await identityManager.GetUserContactsAsync(request.Session.UserId, request.Session.AppId);
 
             var onlyIndividualContactExists = false;
             if (userContacts != null && individualParents != null)
@@ -203,11 +201,11 @@ namespace Welvivia.Providers.ActionProviders
                 if (responseTmIssueDict.Success)
                 {
 
-                    // Each issue group becomes an option keyed by its numeric code, with the
-                    // pruned sub-issues as "children". Its label is the matching TicketGroup name
-                    // by Code, or "Unassigned" when the group is not among the 10 groups fetched
-                    // earlier.
-                    providerObject.Form.Data.Fields["TicketPoint"].Options = responseTmIssueDict.Response.Keys.Select(
+                    // Each issue group with issues of this app becomes an option keyed by its
+                    // numeric code, with the pruned sub-issues as "children". Its label is the
+                    // matching TicketGroup name by Code, or "Unassigned" when the group is not among
+                    // the 10 groups fetched earlier.
+                    providerObject.Form.Data.Fields["TicketPoint"].Options = responseTmIssueDict.Response.Keys.Where(x => parameter.Exists(y => y.ContainsKey(x))).Select(
                             x =>
                                 new FormFieldOption
                                 {
@@ -288,9 +286,9 @@ namespace Welvivia.Providers.ActionProviders
                         Value = x.Id,
                         Label = x.Name
                     }).ToList();
-                    // Defaults to the first group only when the form has no value yet; with an
-                    // empty group list ticketGroups[0] throws.
-                    if (providerObject.Form.Data.Fields["TicketGroup"].Value == null)
+                    // Defaults to the first group only when the form has no value yet and a group
+                    // exists.
+                    if (providerObject.Form.Data.Fields["TicketGroup"].Value == null && ticketGroups.Count > 0)
                     {
                         providerObject.Form.Data.Fields["TicketGroup"].Value = ticketGroups[0].Id;
                     }
@@ -312,7 +310,7 @@ namespace Welvivia.Providers.ActionProviders
                         Value = x.Id,
                         Label = x.Name
                     }).ToList();
-                    if (providerObject.Form.Data.Fields["TicketGroup"].Value == null)
+                    if (providerObject.Form.Data.Fields["TicketGroup"].Value == null && ticketGroups.Count > 0)
                     {
                         providerObject.Form.Data.Fields["TicketGroup"].Value = ticketGroups[0].Id;
                     }
@@ -323,7 +321,7 @@ namespace Welvivia.Providers.ActionProviders
                     // In English the label is the name of the group's "TI1" entry through
                     // GetStateCode, or "" when none exists. In other languages the same lookup
                     // falls back to the raw key.
-                    providerObject.Form.Data.Fields["TicketPoint"].Options = responseTmIssueDict.Response.Keys.Select(
+                    providerObject.Form.Data.Fields["TicketPoint"].Options = responseTmIssueDict.Response.Keys.Where(x => parameter.Exists(y => y.ContainsKey(x))).Select(
                             x =>
                                 new FormFieldOption
                                 {
@@ -353,7 +351,7 @@ namespace Welvivia.Providers.ActionProviders
             var stateCategoryInfo = new List<FormFieldInfo>();
             // "self-service" takes the workflow from the first help setting's value as a stage id;
             // a help settings response with no rows throws on [0].
-            if (providerObject.CurrentApp.Code.Equals("self-service"))
+            if ("self-service".Equals(providerObject.CurrentApp.Code))
             {
                 ticketManager = this.GetManager<ISupportManager>();
                 var helpSettings = await ticketManager.GetHelpSettingsAsync(selectRequest);
@@ -586,9 +584,9 @@ namespace Welvivia.Providers.ActionProviders
                         providerObject.Form.Data.Fields["Tags"].Value = setvalue;
                     }
                 }
-                // Keys and values are both the tag name; ToDictionary throws if two suggested tags
-                // share a name.
-                var smp = tags.Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
+                // Keys and values are both the tag name; a name shared by two suggested tags is
+                // kept once.
+                var smp = tags.Distinct().Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
                 providerObject.Form.Data.Fields["Tags"].ExtendedInfo["SuggestionMap"] = smp;
             }
             return new ActionResponse<FormActionResponse>(true)

@@ -550,7 +550,7 @@ namespace Unibase.Platform.Membership.Managers
     public partial interface IIdentityManager
     {
         Task<ActionResponse> AddRoleToUserAsync(ActionRequest request, UserRole role);
-        ListResponse<List<RoleRow>> GetUserContactsAsync(long userId, long appId);
+        Task<ListResponse<List<RoleRow>>> GetUserContactsAsync(long userId, long appId);
         Task<ListResponse<List<RoleRow>>> GetUserRoleMappingAsync(long userId, long appId);
         Task<ListResponse<List<RoleRow>>> GetUserRolesAsync(SelectRequest request);
     }
@@ -562,8 +562,8 @@ namespace Unibase.Platform.Membership.Managers
                 new[] { new Parameter("u", role.UserId), new Parameter("r", role.RoleId) }));
 
         /// <summary>The user's own contact and the contacts whose user it is.</summary>
-        public ListResponse<List<RoleRow>> GetUserContactsAsync(long userId, long appId) =>
-            new ListResponse<List<RoleRow>>(Db.QueryAsync<RoleRow>(new SelectRequest(), "select contactid as id from bizgazecrm_contacts where userid = @u or contactid = @u", null, "order by id", new Parameter("u", userId)).Result);
+        public async Task<ListResponse<List<RoleRow>>> GetUserContactsAsync(long userId, long appId) =>
+            new ListResponse<List<RoleRow>>(await Db.QueryAsync<RoleRow>(new SelectRequest(), "select contactid as id from bizgazecrm_contacts where userid = @u or contactid = @u", null, "order by id", new Parameter("u", userId)));
 
         public async Task<ListResponse<List<RoleRow>>> GetUserRoleMappingAsync(long userId, long appId) =>
             new ListResponse<List<RoleRow>>(await Db.QueryAsync<RoleRow>(new SelectRequest(), "select roleid from unibasepermissions_userroles where userid = @u", null, "", new Parameter("u", userId)));
