@@ -236,9 +236,8 @@ namespace Welvivia.Providers.ActionProviders
                     }
                     else if (TicketType != 0 && TicketCategory != 0)
                     {
-                        // Type and category are mapped to a category group. The result is only
-                        // taken into account if that group is among the groups already returned by
-                        // the ID lookup.
+                        // Type and category are mapped to a category group, which is looked up by
+                        // its ID.
                         var res = await supportManager.SelectCategoryGroupsAsync(
                       new SelectRequest()
                       {
@@ -262,7 +261,11 @@ namespace Welvivia.Providers.ActionProviders
                       });
                         if (res.Result.Any())
                         {
-                            ticket_ig = stage.Result.Where(x => x.ID == res.Result.FirstOrDefault().Group).FirstOrDefault();
+                            ticket_ig = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                            {
+                                PageSize = 0,
+                                Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = res.Result.FirstOrDefault().Group, FilterOperator = FilterConstants.EqualTo } }
+                            })).Result.FirstOrDefault();
                         }
                         // The ticket is only moved to the mapped group when that group has at
                         // least one user. Clearing type and category at the same time routes it to
@@ -559,9 +562,12 @@ namespace Welvivia.Providers.ActionProviders
 
                             ticket_group = tickeType.Group ?? 0;
                             // For "queueUser" and "category" queues, "emptyQueue" is replaced by
-                            // the parent group's queue type. This only happens when that parent is
-                            // among the groups already returned.
-                            var memo = stage.Result.Where(x => x.ID == tickeType.Group).FirstOrDefault();
+                            // the parent group's queue type, the parent being looked up by its ID.
+                            var memo = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                            {
+                                PageSize = 0,
+                                Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = tickeType.Group, FilterOperator = FilterConstants.EqualTo } }
+                            })).Result.FirstOrDefault();
                             if (memo != null)
                             {
                                 if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
@@ -621,7 +627,11 @@ namespace Welvivia.Providers.ActionProviders
                           });
                             if (res.Result.Any())
                             {
-                                ticket_ig = stage.Result.Where(x => x.ID == res.Result.FirstOrDefault().Group).FirstOrDefault();
+                                ticket_ig = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                                {
+                                    PageSize = 0,
+                                    Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = res.Result.FirstOrDefault().Group, FilterOperator = FilterConstants.EqualTo } }
+                                })).Result.FirstOrDefault();
                             }
                             if (ticket_ig != null && ticket_ig.Users != null && ticket_ig.Users.Any())
                             {
