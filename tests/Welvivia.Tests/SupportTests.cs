@@ -245,6 +245,51 @@ namespace Welvivia.Tests
             Assert.Equal(ResponseStatus.Error, response.Status);
             Assert.Equal("Contact 9499 doesn't exist", response.Message);
         }
+
+        /// <summary>Runs the pre provider's contact linking (<paramref name="method"/>) of a new ticket, contact and user <paramref name="id"/> (serial
+        /// number C-id) of group <paramref name="id"/>, for a contact of app <paramref name="appId"/> (0: none yet), without a contact-number row when
+        /// <paramref name="phone"/> is null.</summary>
+        private static async Task<ActionResponse<FormActionResponse>> Linking(string method, long id, long appId, long contactType, string phone = "9876543210")
+        {
+            Host.Sql($"insert into bizgazesupport_tickets (ticketid) values ({id}); insert into bizgazecrm_contacts (contactid, contactname) values ({id}, 'Lin');" +
+                $"insert into unibasecmn_users (userid, cin) values ({id}, 'C-{id}'); insert into bizgazecrm_organizations (organizationid) values ({id + 1})");
+            var values = new { RequestObj = new { con_installedappid = appId, contact_type = contactType, unibaseid = "", supportmap = "[{\"Latitude\":\"1\",\"Longitude\":\"2\"}]",
+                navigationtag = "[{\"TagId\":0,\"TicketGroupId\":" + id + "}]" } };
+            var docs = new List<object> { new { DocType = "bizgazecrm_contacts", Parameters = new { contactid = id } }, new { DocType = "bizgazecrm_contactemails", Parameters = new { contactemailid = 0, emailaddress = "l@example.test" } },
+                new { DocType = "bizgazecrm_organizations", Parameters = new { organizationid = id + 1 } }, new { DocType = "bizgazesupport_tickets", Parameters = new { ticketid = id, installedappid = 901, createdby = 1 } } };
+            if (phone != null)
+                docs.Add(new { DocType = "bizgazecrm_contactnumbers", Parameters = new { contactnumberid = 0, phonenumber = phone } });
+            var body = JsonConvert.SerializeObject(new { RequestObject = values, obj = values, DocParametersList = docs });
+            return (ActionResponse<FormActionResponse>)await PluginHost.ProviderAsync("SupportPreActionProvider", method, body);
+        }
+
+        [Fact]
+        public async Task PreProviderLinksAContactWithoutNumber()
+        {
+            Assert.Equal(ResponseStatus.Success, (await Linking("Execute", 9701, 901, 1, null)).Status);
+        }
+
+        [Theory]
+        [InlineData("Execute", 9711)]
+        [InlineData("OnAfterSave", 9713)]
+        public async Task PreProviderGivesTheNewUserRoleTheGroupsApp(string method, long id)
+        {
+            // A help setting after those of the other tests, which place their contacts by the first.
+            Host.Sql($"insert into bizgazesupport_helpsettings (helpsettingid, branchid, roleid) values ({id}, {id}, {id}); insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, appid) values ({id}, 'Role desk', 901)");
+            var role = (long)Host.Sql("select roleid from bizgazesupport_helpsettings order by helpsettingid limit 1");
+            Host.Sql($"insert into unibasepermissions_userroles (userroleid, userid, roleid) values ({role}, 9799, 7) on conflict do nothing");
+            Assert.Equal(ResponseStatus.Success, (await Linking(method, id, 0, 0)).Status);
+            Assert.Equal(role + ":901", Host.Sql($"select string_agg(roleid || ':' || installedappid, ',') from unibasepermissions_userroles where userid = {id}"));
+        }
+
+        [Theory]
+        [InlineData("Execute", 9721)]
+        [InlineData("OnAfterSave", 9723)]
+        public async Task PreProviderKeepsTheSerialNumberOfAContactWithAnApp(string method, long id)
+        {
+            Assert.Equal(ResponseStatus.Success, (await Linking(method, id, 901, 1)).Status);
+            Assert.Equal($"C-{id}", Host.Sql($"select cin from unibasecmn_users where userid = {id}"));
+        }
     
         private static Task<ActionResponse<FormActionResponse>> FieldService(long userId, long groupId)
         {
@@ -293,10 +338,10 @@ namespace Welvivia.Tests
             Host.Sql("insert into bizgazecrm_contacts (contactid, contactname, userid) values (9601, 'Vik', 9601), (9602, 'Vik Org', 0), (9605, 'Ada Org', 0);" +
                 "insert into bizgazecrm_contactparents (contactid, parentid, userid) values (9602, 9601, 9601), (9605, 9699, 9604);" +
                 "insert into bizgazesupport_ticketgroups (ticketgroupid, groupname, code) values (9601, 'A9 Desk', '96'); insert into bizgazesupport_ticketgroups (groupname) select 'Z96 ' || n from generate_series(1, 11) n;" +
-                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603);" +
+                "insert into bizgazesupport_issues (issueid, issuename, code, groupcode, parentid, appid) values (9601, 'Hardware', 'TI1', '96', 0, 9601), (9602, 'Disk', 'TI2', '96', 9601, 9601), (9603, 'Fan', 'TI2', '96', 9601, 9603), (9604, 'Cable', 'TI2', '97', 9601, 9699);" +
                 "insert into unibase_stages (stageid, stagename, installedappid) values (9601, 'Triage', 901); insert into unibase_statecategories (statecategoryid, name, stageid) values (9606, 'Open', 9601);" +
-                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
-                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9603, 9603, 'Noisy')");
+                "insert into unibasecmn_tagcategories (tagcategoryid, appid, entityname) values (9601, 9601, 'TicketRequest'), (9602, 9601, 'TicketRequest'), (9603, 9603, 'TicketRequest');" +
+                "insert into unibasecmn_tags (tagid, tagcategoryid, tagname) values (9601, 9601, 'Slow'), (9602, 9602, 'Slow'), (9603, 9603, 'Noisy')");
             var vik = await Prefill(9601, new { Id = 9601, Code = "portal" });
             var ada = await Prefill(9604, new { Code = "self-appl-mgmt" }, 9603);
             Assert.Equal(9602L, vik["RequestForId"].Value);
@@ -306,6 +351,12 @@ namespace Welvivia.Tests
             Assert.Equal("Disk|Fan", Child(vik["TicketPoint"]) + "|" + Child(ada["TicketPoint"]));
             Assert.Equal("9601|9601|9606", vik["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["Workflow"].ExtendedInfo["WorkflowId"] + "|" + ada["TicketStateId"].Value);
             Assert.Equal("Slow|Noisy", Assert.Single(((Dictionary<object, object>)vik["Tags"].ExtendedInfo["SuggestionMap"]).Keys) + "|" + Assert.Single(((Dictionary<object, object>)ada["Tags"].ExtendedInfo["SuggestionMap"]).Keys));
+        }
+
+        [Fact]
+        public async Task TicketRequestFormTakesAnAppWithoutCode()
+        {
+            Assert.Equal(1, (await Prefill(9690, new { Id = 9690 }))["Workflow"].ExtendedInfo["StateTypeSubmitted"]);
         }
     }
 }
