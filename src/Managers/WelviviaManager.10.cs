@@ -48,22 +48,9 @@ namespace Welvivia.Managers
                     }
                 }
 
-                // The new operating system and marketplace ids are written before any hypervisor
-                // call, so a later failure leaves the machine row pointing at the new image and
-                // script even though the restore did not happen or did not finish.
-                Dictionary<string, dynamic> updateMachine = new Dictionary<string, dynamic>();
-                updateMachine.Add("operatingsystemid", OsId);
-                updateMachine.Add("marketplaceid", marketplaceid);
-                Update updateBuilder = new Update("bizgazewelvivia_machines").Values(updateMachine).Where(Exp.Eq("machineid", MachineId));
-                ActionResponse updatedResult = await _repository.ExecuteAsync(request, updateBuilder);
-                if (updatedResult.Status == ResponseStatus.Error)
-                {
-                    return ActionResponse.CreateErrorResponse("404", "Failed to update operatingsystemid in machines");
-                }
-
-                // Stage 8 is set before the two machine actions and the restore; every failure
-                // after the restore call sets stage 11 instead, but failures before it (actions 6
-                // and 10, missing cluster) return with the machine left at stage 8.
+                // Stage 8 is set before the two machine actions and the restore; a missing cluster
+                // and every failure after the restore call set stage 11 instead, but failures of
+                // actions 6 and 10 return with the machine left at stage 8.
                 ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, 8);
                 if (updateStage.Status == ResponseStatus.Error)
                 {
@@ -89,6 +76,7 @@ namespace Welvivia.Managers
                 SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
                 if (clusterInfo == null || clusterInfo.Result == null)
                 {
+                    await UpdateMachineStageAsync(request, MachineId, 11);
                     return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");
                 }
 
@@ -140,6 +128,13 @@ namespace Welvivia.Managers
                 fdcData2.ParentResult.Add(JsonSerializer.Serialize(getPram1));
 
                 ActionResponse updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                // The restore task is still running right after the call that started it; its status
+                // is asked again every second until it has stopped and carries its exit status.
+                while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, dynamic>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
+                {
+                    await Task.Delay(1000);
+                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                }
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
@@ -172,6 +167,19 @@ namespace Welvivia.Managers
                 else
                 {
                     return ActionResponse.CreateErrorResponse("404", "Exit status not found in restore result");
+                }
+
+                // The new operating system and marketplace ids are written only once the restore
+                // has finished, so an earlier failure leaves the machine row on its old image and
+                // script; ConfigMachineAsync below reads the marketplace id back from the row.
+                Dictionary<string, dynamic> updateMachine = new Dictionary<string, dynamic>();
+                updateMachine.Add("operatingsystemid", OsId);
+                updateMachine.Add("marketplaceid", marketplaceid);
+                Update updateBuilder = new Update("bizgazewelvivia_machines").Values(updateMachine).Where(Exp.Eq("machineid", MachineId));
+                ActionResponse updatedResult = await _repository.ExecuteAsync(request, updateBuilder);
+                if (updatedResult.Status == ResponseStatus.Error)
+                {
+                    return ActionResponse.CreateErrorResponse("404", "Failed to update operatingsystemid in machines");
                 }
 
                 // A marketplace id of 0 means no setup script; only a non-zero id triggers the

@@ -168,6 +168,20 @@ namespace Welvivia.Managers
                     },
                     ParentResult = new List<object>() { JsonSerializer.Serialize(paramUpdatePost) }
                 });
+                // The restore task is still running right after the machine save started it; its status
+                // is asked again every second until it has stopped and carries its exit status.
+                while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, object>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
+                {
+                    await Task.Delay(1000);
+                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", new ExecuteService
+                    {
+                        GetOptions = new GetApiOptions
+                        {
+                            Parameters = paramUpdatePost
+                        },
+                        ParentResult = new List<object>() { JsonSerializer.Serialize(paramUpdatePost) }
+                    });
+                }
 
 
                 // Stage request 11 marks the machine as failed. It is used the same way after
@@ -307,8 +321,8 @@ namespace Welvivia.Managers
                 if (isBareMetal)
                 {
                    var mountResult = await MountIsoAsync(request, mInfo.OsId, mInfo.ILO, mInfo.MachineId);
-                    // If the mount fails and the machine is marked as failed, control falls
-                    // through to the final success response that returns mInfo.
+                    // If the mount fails, the machine is marked as failed and the mount's error is
+                    // returned.
                     if(mountResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
@@ -319,6 +333,7 @@ namespace Welvivia.Managers
                             //return error response
                             return ActionResponse.CreateErrorResponse("404", updateMachnieStageResult.Message + "- in failed stage updation");
                         }
+                        return ActionResponse.CreateErrorResponse("404", mountResult.Message);
                     }
                     else
                     {
@@ -328,8 +343,7 @@ namespace Welvivia.Managers
                 }
             }
             #endregion
-            // Reached by manual orders, by new virtual machines that passed every step, and by
-            // failed bare-metal mounts.
+            // Reached by manual orders and by new virtual machines that passed every step.
             return ActionResponse.CreateSuccessResponse("200", mInfo);
         }
     }

@@ -261,6 +261,16 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task ReinstallKeepsTheOldImageWhenTheVmWouldNotStop()
+        {
+            var id = Machine(88, 4, "");
+            var os = Host.Sql("insert into bizgazewelvivia_operatingsystems (operatingsystemname, osfilename, imagesize) values ('os6-88b', 'os6-88b.vma', 10) returning operatingsystemid");
+            var res = await Act("reinstallmachine", id, ("osid", os.ToString()), ("marketplaceid", "0"));
+            Assert.Equal(ResponseStatus.Error, res.Status);
+            Assert.Equal("os6-88", Host.Sql("select o.operatingsystemname from bizgazewelvivia_machines m join bizgazewelvivia_operatingsystems o using (operatingsystemid) where m.machineid = @m", ("m", id)));
+        }
+
+        [Fact]
         public async Task UpdateMachineDescriptionChangesTheOwnersMachine()
         {
             var id = Machine(73, 4);

@@ -1,7 +1,9 @@
 // Stand-in for the data-centre VM API (proxmoxdc_*): VMs by vmid with power state, tasks and their
 // exit status. Backup codes are answered in DataCentreBackups.cs.
 // State: kind "dc.vm" key vmid {vmid, node, location, status, name, cores, memory, disk, archive, ...};
-// kind "dc.task" key upid {status, exitstatus, log}. A node of a cluster is a server row with that clusterid.
+// kind "dc.task" key upid {status, exitstatus, starttime, log}. A node of a cluster is a server row with that clusterid.
+// A restore (qmrestore) runs on for a second after the call that starts it: until then its status answers
+// "running", with no exit status.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -31,7 +33,7 @@ namespace Unibase.Platform.Services
         internal static async Task<ActionResponse> TaskAsync(ActionRequest request, string type, string node, string vmid, string exitStatus, params string[] log)
         {
             var upid = "UPID:" + node + ":" + Guid.NewGuid().ToString("N").Substring(0, 8) + ":" + type + ":" + vmid + ":root@pam:";
-            var task = new JObject { ["status"] = "stopped", ["exitstatus"] = exitStatus, ["log"] = new JArray(log.Append("TASK " + exitStatus)) };
+            var task = new JObject { ["status"] = "stopped", ["exitstatus"] = exitStatus, ["starttime"] = DateTime.UtcNow, ["log"] = new JArray(log.Append("TASK " + exitStatus)) };
             await ServiceState.SetAsync(request, "dc.task", upid, task);
             return ServiceState.Answer(new JObject { ["data"] = upid, ["upid"] = upid, ["status"] = "stopped", ["exitstatus"] = exitStatus });
         }
@@ -53,6 +55,8 @@ namespace Unibase.Platform.Services
                 case "proxmoxdc_gettaskstatusbyupid":
                     var upid = Opt(service, "data") ?? "";
                     var task = await ServiceState.GetAsync(request, "dc.task", upid);
+                    if (task != null && upid.Contains(":qmrestore:") && (DateTime)task["starttime"] > DateTime.UtcNow.AddSeconds(-1))
+                        return ServiceState.Answer(new JObject { ["upid"] = upid, ["status"] = "running" });
                     return task == null ? ActionResponse.CreateErrorResponse("404", "no such task '" + upid + "'") : ServiceState.Answer(task);
                 case "proxmoxdc_getclusterresources":
                     return await ResourcesAsync(request, Opt(service, "location"));
