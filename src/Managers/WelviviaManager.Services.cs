@@ -119,8 +119,7 @@ namespace Welvivia.Managers
             executeService.ParentResult = new List<object>();
             executeService.ParentResult.Add(JsonSerializer.Serialize<Dictionary<string, Object>>(serviceParams));
             // The hypervisor call runs after the machine has already been moved to its
-            // transitional stage, so every failure path below has to move it back or leave it in
-            // that stage.
+            // transitional stage, so a failed call moves it back to the stage it had.
             var updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, serviceCode, executeService);
             if(updateServiceResult.Status == ResponseStatus.Failure)
             {
@@ -137,6 +136,14 @@ namespace Welvivia.Managers
                             return ActionResponse.CreateErrorResponse("404", UpdateStageResult.Message);
                         }
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + " - in " + serviceCode);
+                    }
+                }
+                else
+                {
+                    UpdateStageResult = await UpdateMachineStageAsync(aRequest, MachineId, oldstage);
+                    if (UpdateStageResult.Status == ResponseStatus.Failure)
+                    {
+                        return ActionResponse.CreateErrorResponse("404", UpdateStageResult.Message);
                     }
                 }
                 return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + " - in " + serviceCode);
@@ -224,9 +231,8 @@ namespace Welvivia.Managers
 
                         auditService.PayLoad = systemParams;
                         var auditSelectResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "audits_getaudits", auditService);
-                        // Both conditions must hold to return here, so a non-success result with a
-                        // non-null Result falls through to the Contains check.
-                        if (auditSelectResult.Status != ResponseStatus.Success && auditSelectResult.Result == null)
+                        // A non-success status or a null Result returns the audit service's message.
+                        if (auditSelectResult.Status != ResponseStatus.Success || auditSelectResult.Result == null)
                         {
                             return ActionResponse.CreateErrorResponse("404", auditSelectResult.Message);
                         }

@@ -176,6 +176,15 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task MachineActionGivesTheOldStageBackWhenTheVmIsMissing()
+        {
+            var id = Machine(89, 6, "");
+            var res = await Act("machineaction", id, ("statusid", "4"), ("isreinstall", "false"));
+            Assert.EndsWith(" - in proxmoxdc_startvm", res.Message);
+            Assert.Equal(6, Stage(id));
+        }
+
+        [Fact]
         public async Task BareMetalActionsPowersTheServerOffThroughItsBmc()
         {
             var id = Machine(68, 4, "", 2);
