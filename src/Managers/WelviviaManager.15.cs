@@ -55,13 +55,16 @@ namespace Welvivia.Managers
             return await GetSingleAsync<Address>(sRequest);
         }
 
+        private static System.Threading.Timer _syncTimer;
+
         public ActionResponse SyncDataAsync(ActionRequest aRequest, bool Start)
         {
             // Due time zero runs GetVirtualMachinesAsync at once, then every five minutes. The
-            // timer reference is not kept, and the async lambda is not awaited by the timer, so
-            // ticks can overlap.
-            var timer = new System.Threading.Timer(
-                    async e => await GetVirtualMachinesAsync(aRequest, Start),
+            // timer is kept in a static field so that it is not collected; the timer does not
+            // await the sync's task, so ticks can overlap, and a sync that throws faults only its
+            // own task.
+            _syncTimer = new System.Threading.Timer(
+                    e => GetVirtualMachinesAsync(aRequest, Start),
                     null,
                     TimeSpan.Zero,
                     TimeSpan.FromMinutes(5)

@@ -40,8 +40,8 @@ namespace Welvivia.Managers
             // success.
             if (dt.Rows.Count > 0)
             {
-                // This is declared outside the loop, so its value carries from one server row to
-                // the next.
+                // Declared outside the loop; each server row starts from its own stored stage, so a
+                // server with no matching node machines keeps its stage.
                 long newStageId = 0;
                 for (var i = 0; i < dt.Rows.Count; i++)
                 {
@@ -52,6 +52,7 @@ namespace Welvivia.Managers
                     {
                         var installedAppId = Convert.ToInt64(dt.Rows[i]["installedappid"].ToString());
                         var oldStageId = Convert.ToInt64(dt.Rows[i]["stageid"].ToString());
+                        newStageId = oldStageId;
                         var versionGuid = dt.Rows[i]["versionguid"].ToString();
                         List<VirtualMachine> serversData;
                         if (isError)
@@ -76,8 +77,8 @@ namespace Welvivia.Managers
                         else
                         {
                             // The stage fetched with 2 is used as the stop stage and the one
-                            // fetched with 4 as the error stage. Only the stop stage is required
-                            // here.
+                            // fetched with 4 as the error stage. The stop stage is always required,
+                            // the error stage in error mode.
                             SelectResponse<Stage> stopStageInfo = await _stageManager.GetFirstStageAsync(sRequest, installedAppId, 2);
                             SelectResponse<Stage> errorStageInfo = await _stageManager.GetFirstStageAsync(sRequest, installedAppId, 4);
                             if (stopStageInfo.Result == null)
@@ -86,15 +87,19 @@ namespace Welvivia.Managers
                             }
                             if(isError)
                             {
+                                if (errorStageInfo.Result == null)
+                                {
+                                    return ActionResponse.CreateErrorResponse("404", errorStageInfo.Message);
+                                }
                                 newStageId = errorStageInfo.Result.StageId;
                             }
                             else if (serversData != null && serversData.Count > 0)
                             {
-                                // One online machine is enough to start the server. If Find
-                                // returns null, the ?. yields null, the test fails and the server
-                                // goes to its stop stage.
+                                // One online machine is enough to start the server, whatever the
+                                // case of its status. If Find returns null, the ?. yields null, the
+                                // test fails and the server goes to its stop stage.
                                 if (serversData.Find(x => x.status.ToLower() ==
-                                ServerStatus.Online.ToString().ToLower())?.status == ServerStatus.Online.ToString().ToLower())
+                                ServerStatus.Online.ToString().ToLower())?.status.ToLower() == ServerStatus.Online.ToString().ToLower())
                                 {
                                     newStageId = startStageInfo.Result.StageId;
                                 }

@@ -320,6 +320,25 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task GetVirtualMachinesReportsAnUnreachableClusterWhoseServersHaveNoErrorStage()
+        {
+            Site(90);
+            Host.Sql(@"insert into unibase_apps (appkeyid, uniquename) values (2, 'app6-90');
+insert into unibase_stages (stagestatusid, stagename, installedappid) select n, 'st6-90-' || n, installedappid from unibase_apps, (values (1), (2)) v(n) where uniquename = 'app6-90';
+update bizgazewelvivia_servers set installedappid = s.installedappid, stageid = s.stageid from unibase_stages s where hostname = 'pve6-90' and s.stagename = 'st6-90-1';
+insert into stub_outsideservice (kind, key, state) values ('bmc', 'ilo6-90', '{""Power"":""Off""}')");
+            try
+            {
+                var res = (ActionResponse)await Host.Call("getvirtualmachines", null, ("start", "true"));
+                Assert.Equal(ResponseStatus.Error, res.Status);
+            }
+            finally
+            {
+                Host.Sql("delete from bizgazewelvivia_servers where hostname = 'pve6-90'");
+            }
+        }
+
+        [Fact]
         public async Task DeleteMachineInVmStopsTheVmOfARecentlyDeletedMachine()
         {
             var id = Machine(77, 4, "running");
