@@ -294,14 +294,14 @@ namespace Welvivia.Managers
             {
                 var appIdentity = new AppIdentity(res.Result.UserName, 0);
                 appIdentity = await _identityManager.GetIdentityAsync(srequest, res.Result.UserName);
-                appIdentity.SessionId = Guid.NewGuid().ToString();
-                appIdentity.Tenant = new Tenant() { ClusterCode = "#0000" };
-                IdentityRegistry.AddIdentitySession(appIdentity.SessionId, appIdentity);
-                appIdentity.ConfigureSettings();
                 if (appIdentity == null)
                 {
                     return null;
                 }
+                appIdentity.SessionId = Guid.NewGuid().ToString();
+                appIdentity.Tenant = new Tenant() { ClusterCode = "#0000" };
+                IdentityRegistry.AddIdentitySession(appIdentity.SessionId, appIdentity);
+                appIdentity.ConfigureSettings();
                 appIdentity.ConfigureSettings();
                 return appIdentity;
             }

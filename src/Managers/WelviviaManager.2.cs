@@ -264,9 +264,9 @@ namespace Welvivia.Managers
             else
             {
                 // The configure call's result is expected to be a JSON object with an "exitstatus"
-                // key; a missing key throws here rather than taking the empty-status branch, and
-                // any value other than "OK" marks the machine failed with stage 11.
-                string statusCode = JsonSerializer.Deserialize<Dictionary<string, object>>(updateServiceResult.Result.ToString())["exitstatus"].ToString();
+                // key; a missing or null one takes the empty-status branch, and any value other
+                // than "OK" marks the machine failed with stage 11.
+                string statusCode = JsonSerializer.Deserialize<Dictionary<string, object>>(updateServiceResult.Result.ToString()).GetValueOrDefault("exitstatus")?.ToString();
                 if (!string.IsNullOrEmpty(statusCode))
                 {
                     if (statusCode != "OK")

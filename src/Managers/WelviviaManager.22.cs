@@ -58,9 +58,13 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
             var response = await _repository.ExecuteAsync(aRequest, dmlQuery);
             if (response.Status == ResponseStatus.Error)
             {
-                return ActionResponse.CreateSuccessResponse("0", response.Message);
+                return ActionResponse.CreateErrorResponse("404", response.Message);
             }            
         }       
+        else
+        {
+            return ActionResponse.CreateErrorResponse("404", "Invalid machine id or user id");
+        }
         return ActionResponse.CreateSuccessResponse("Machine description updated successfully");
     }
 

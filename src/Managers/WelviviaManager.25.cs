@@ -30,8 +30,8 @@ namespace Welvivia.Managers
                         // Stops at the first missing machine and returns no partial map.
                         return ActionResponse<object>.CreateErrorResponse("404", "machineInfo Does not exist with machineId:" + machineidlist[i]);
                     }
-                    // A repeated id makes Add throw, since dictionary keys must be unique.
-                    RespIdList.Add(Convert.ToInt64(machineidlist[i]), Convert.ToInt32(response.Result.RefStatusId));
+                    // A repeated id sets the same key again.
+                    RespIdList[Convert.ToInt64(machineidlist[i])] = Convert.ToInt32(response.Result.RefStatusId);
                 }
             }
             return ActionResponse<object>.CreateSuccessResponse("200", RespIdList);
