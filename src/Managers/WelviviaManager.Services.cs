@@ -107,7 +107,10 @@ namespace Welvivia.Managers
             }
             var clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(aRequest),MachineId);
             if(clusterInfo == null || clusterInfo.Result == null) {
-
+                if (!IsReInstall)
+                {
+                    await UpdateMachineStageAsync(aRequest, MachineId, oldstage);
+                }
                 return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");
             }
             // The same parameters go to the service both as SetOptions and as a JSON string in

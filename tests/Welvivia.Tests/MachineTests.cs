@@ -185,6 +185,16 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task MachineActionGivesTheOldStageBackWhenTheServerHasNoCluster()
+        {
+            var id = Machine(91, 6, "stopped");
+            Host.Sql("update bizgazewelvivia_servers set clusterid = 0 where hostname = 'pve6-91'");
+            var res = await Act("machineaction", id, ("statusid", "4"), ("isreinstall", "false"));
+            Assert.Equal("No cluster selected in server of current machine", res.Message);
+            Assert.Equal(6, Stage(id));
+        }
+
+        [Fact]
         public async Task BareMetalActionsPowersTheServerOffThroughItsBmc()
         {
             var id = Machine(68, 4, "", 2);
