@@ -23,8 +23,9 @@ namespace Welvivia.Managers
                 for (int i = 0; i < machineidlist.Count; i++)
                 {
                     // Lookups run one at a time, in list order, so the error names the first
-                    // missing id.
-                    var response = await GetMachineByMachineIdAsync(req, Convert.ToInt64(machineidlist[i]));
+                    // missing id; each takes a request of its own, as the lookup adds its id to the
+                    // request's filter.
+                    var response = await GetMachineByMachineIdAsync(SelectRequest.FromRequest(request), Convert.ToInt64(machineidlist[i]));
                     if (response.Result == null)
                     {
                         // Stops at the first missing machine and returns no partial map.
