@@ -189,6 +189,25 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task MachineActionGivesTheOldStageBackWhenTheVmIsMissing()
+        {
+            var id = Machine(89, 6, "");
+            var res = await Act("machineaction", id, ("statusid", "4"), ("isreinstall", "false"));
+            Assert.EndsWith(" - in proxmoxdc_startvm", res.Message);
+            Assert.Equal(6, Stage(id));
+        }
+
+        [Fact]
+        public async Task MachineActionGivesTheOldStageBackWhenTheServerHasNoCluster()
+        {
+            var id = Machine(91, 6, "stopped");
+            Host.Sql("update bizgazewelvivia_servers set clusterid = 0 where hostname = 'pve6-91'");
+            var res = await Act("machineaction", id, ("statusid", "4"), ("isreinstall", "false"));
+            Assert.Equal("No cluster selected in server of current machine", res.Message);
+            Assert.Equal(6, Stage(id));
+        }
+
+        [Fact]
         public async Task BareMetalActionsPowersTheServerOffThroughItsBmc()
         {
             var id = Machine(68, 4, "", 2);
@@ -274,6 +293,16 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         }
 
         [Fact]
+        public async Task ReinstallKeepsTheOldImageWhenTheVmWouldNotStop()
+        {
+            var id = Machine(88, 4, "");
+            var os = Host.Sql("insert into bizgazewelvivia_operatingsystems (operatingsystemname, osfilename, imagesize) values ('os6-88b', 'os6-88b.vma', 10) returning operatingsystemid");
+            var res = await Act("reinstallmachine", id, ("osid", os.ToString()), ("marketplaceid", "0"));
+            Assert.Equal(ResponseStatus.Error, res.Status);
+            Assert.Equal("os6-88", Host.Sql("select o.operatingsystemname from bizgazewelvivia_machines m join bizgazewelvivia_operatingsystems o using (operatingsystemid) where m.machineid = @m", ("m", id)));
+        }
+
+        [Fact]
         public async Task UpdateMachineDescriptionChangesTheOwnersMachine()
         {
             var id = Machine(73, 4);
@@ -336,6 +365,25 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
             Host.Sql("insert into stub_outsideservice (kind, key, state) values ('bmc', 'ilo6-76', '{\"Power\":\"Off\"}')");
             await Host.Call("getvirtualmachines", null, ("start", "true"));
             Assert.Equal("Critical", ServerStage(76));
+        }
+
+        [Fact]
+        public async Task GetVirtualMachinesReportsAnUnreachableClusterWhoseServersHaveNoErrorStage()
+        {
+            Site(90);
+            Host.Sql(@"insert into unibase_apps (appkeyid, uniquename) values (2, 'app6-90');
+insert into unibase_stages (stagestatusid, stagename, installedappid) select n, 'st6-90-' || n, installedappid from unibase_apps, (values (1), (2)) v(n) where uniquename = 'app6-90';
+update bizgazewelvivia_servers set installedappid = s.installedappid, stageid = s.stageid from unibase_stages s where hostname = 'pve6-90' and s.stagename = 'st6-90-1';
+insert into stub_outsideservice (kind, key, state) values ('bmc', 'ilo6-90', '{""Power"":""Off""}')");
+            try
+            {
+                var res = (ActionResponse)await Host.Call("getvirtualmachines", null, ("start", "true"));
+                Assert.Equal(ResponseStatus.Error, res.Status);
+            }
+            finally
+            {
+                Host.Sql("delete from bizgazewelvivia_servers where hostname = 'pve6-90'");
+            }
         }
 
         [Fact]
