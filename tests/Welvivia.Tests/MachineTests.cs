@@ -345,7 +345,7 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         [Fact]
         public async Task GetVirtualMachinesReadsByteCountsAboveTwoGigabytes()
         {
-            Watched(88, "{\"disk\":3000000000,\"netin\":3000000000}", 0);
+            Watched(92, "{\"disk\":3000000000,\"netin\":3000000000}", 0);
             var res = (ActionResponse)await Host.Call("getvirtualmachines", null, ("start", "true"));
             Assert.Equal(ResponseStatus.Success, res.Status);
         }
@@ -353,9 +353,9 @@ update bizgazewelvivia_machines set userid = 96000 + @n, walletid = (select wall
         [Fact]
         public async Task GetVirtualMachinesRemindsOfDiskReadsAboveTheThreshold()
         {
-            Watched(89, "{\"diskread\":500}", 10);
+            Watched(93, "{\"diskread\":500}", 10);
             await Host.Call("getvirtualmachines", null, ("start", "true"));
-            Assert.Equal("Your m6-89 DiskRead - 500 is greater than your threshold criteria", Reminder("Your m6-89 DiskRead%"));
+            Assert.Equal("Your m6-93 DiskRead - 500 is greater than your threshold criteria", Reminder("Your m6-93 DiskRead%"));
         }
 
         [Fact]
