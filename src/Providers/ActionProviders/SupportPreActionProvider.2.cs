@@ -262,8 +262,8 @@ namespace Welvivia.Providers.ActionProviders
                     {
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("", "To Save Branch for new contact need to Create in HelpSetting App");
                     }
-                    // role_id then takes the userroleid of the row just added, as in the other
-                    // path, since the update below matches on userroleid.
+                    // In this path role_id holds a role id. In the other path it holds a
+                    // userroleid, so the update below matches this path's row by contact and role.
                     role_id = branch.Result.RoleId;
                     var userRole = new UserRole()
                     {
@@ -271,7 +271,7 @@ namespace Welvivia.Providers.ActionProviders
                         RoleId = role_id,
                         IsSysGenerated = true
                     };
-                    role_id = Convert.ToInt64((await identityManager.AddRoleToUserAsync(request, userRole)).Result);
+                    await identityManager.AddRoleToUserAsync(request, userRole);
                 }
                 else
                 {
@@ -284,8 +284,8 @@ namespace Welvivia.Providers.ActionProviders
                 if (con_installedappid != 0)
                     rolevalues.Add("installedappid", con_installedappid);
                 else
-                    rolevalues.Add("installedappid", ticketgroup.Result.AppId);
-                roleupdquery.Values(rolevalues).Where(Exp.Eq("userroleid", role_id));
+                    rolevalues.Add("installedappid", ticketgroup.Result?.AppId ?? 0);
+                roleupdquery.Values(rolevalues).Where(roledocpar != null ? Exp.Eq("userroleid", role_id) : Exp.Eq("userid", contactid) & Exp.Eq("roleid", role_id));
 
                 await _repository.ExecuteAsync(request, roleupdquery);
 
@@ -306,7 +306,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                contactvalues.Add("installedappid", ticketgroup.Result.AppId);
+                contactvalues.Add("installedappid", ticketgroup.Result?.AppId ?? 0);
                 contactvalues.Add("stageid", stageid);
 
                 if(contact_type == 0)
@@ -348,7 +348,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                uservalues.Add("installedappid", ticketgroup.Result.AppId);
+                uservalues.Add("installedappid", ticketgroup.Result?.AppId ?? 0);
             }
             userupdquery.Values(uservalues).Where(Exp.Eq("userid", contactid));
 
@@ -362,7 +362,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                emailvalues.Add("installedappid", ticketgroup.Result.AppId);
+                emailvalues.Add("installedappid", ticketgroup.Result?.AppId ?? 0);
             }
             emailupdquery.Values(emailvalues).Where(Exp.Eq("contactid", contactid));
 
@@ -376,7 +376,7 @@ namespace Welvivia.Providers.ActionProviders
             }
             else
             {
-                phonevalues.Add("installedappid", ticketgroup.Result.AppId);
+                phonevalues.Add("installedappid", ticketgroup.Result?.AppId ?? 0);
             }
             phoneupdquery.Values(phonevalues).Where(Exp.Eq("contactid", contactid));
 
@@ -391,7 +391,7 @@ namespace Welvivia.Providers.ActionProviders
                 Unibase.Platform.Forms.Requests.TagItem tagItem = new Unibase.Platform.Forms.Requests.TagItem();
                 // A TagId of 0 means the group has no tag, so no tag item or group-wise tag is
                 // saved.
-                if (ticketgroup.Result.TagId != 0)
+                if (ticketgroup.Result != null && ticketgroup.Result.TagId != 0)
                 {
                     tagItem.RefId = Convert.ToInt64(contactid);
                     tagItem.TagId = ticketgroup.Result.TagId;

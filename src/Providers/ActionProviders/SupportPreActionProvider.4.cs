@@ -246,11 +246,11 @@ namespace Welvivia.Providers.ActionProviders
                         RoleId = roleId,
                         IsSysGenerated = true,
                     };
-                    roleId = Convert.ToInt64((await identityMan.AddRoleToUserAsync(request, userRoles)).Result);
+                    await identityMan.AddRoleToUserAsync(request, userRoles);
 
                 }
-                // Sets the user and app reference on the role row found by roleId: the form's row, or
-                // the row just added with the help setting's role.
+                // Sets the user and app reference on the form's role row, found by roleId, or on the
+                // row just added with the help setting's role, found by contact and role.
                 var userRoleUpd = new Update("unibasepermissions_userroles");
                 Dictionary<string, object> userRoleUpdFields = new Dictionary<string, object>();
                 userRoleUpdFields.Add("userid", contactId);
@@ -260,8 +260,8 @@ namespace Welvivia.Providers.ActionProviders
                 if (installedAppId != 0)
                     userRoleUpdFields.Add("installedappid", installedAppId);
                 else
-                    userRoleUpdFields.Add("installedappid", supportData.Result.AppId);
-                userRoleUpd.Values(userRoleUpdFields).Where(Exp.Eq("userroleid", roleId));
+                    userRoleUpdFields.Add("installedappid", supportData.Result?.AppId ?? 0);
+                userRoleUpd.Values(userRoleUpdFields).Where(userRole != null ? Exp.Eq("userroleid", roleId) : Exp.Eq("userid", contactId) & Exp.Eq("roleid", roleId));
                 await _repository.ExecuteAsync(request, userRoleUpd);
             }
             var contUpdate = new Update("bizgazecrm_contacts");
@@ -274,7 +274,7 @@ namespace Welvivia.Providers.ActionProviders
                 contactFields.Add("installedappid", installedAppId);
             else
             {
-                contactFields.Add("installedappid", supportData.Result.AppId);
+                contactFields.Add("installedappid", supportData.Result?.AppId ?? 0);
                 contactFields.Add("stageid", stgId);
                 if (contactType == 0)
                 {
@@ -310,7 +310,7 @@ namespace Welvivia.Providers.ActionProviders
             if (installedAppId != 0)
                 userField.Add("installedappid", installedAppId);
             else
-                userField.Add("installedappid", supportData.Result.AppId);
+                userField.Add("installedappid", supportData.Result?.AppId ?? 0);
             userUpdate.Values(userField).Where(Exp.Eq("userid", contactId));
             await _repository.ExecuteAsync(request, userUpdate);
             var contactEmailUpdate = new Update("bizgazecrm_contactemails");
@@ -318,7 +318,7 @@ namespace Welvivia.Providers.ActionProviders
             if (installedAppId != 0)
                 contactEmailField.Add("installedappid", installedAppId);
             else
-                contactEmailField.Add("installedappid", supportData.Result.AppId);
+                contactEmailField.Add("installedappid", supportData.Result?.AppId ?? 0);
             contactEmailUpdate.Values(contactEmailField).Where(Exp.Eq("contactid", contactId));
             await _repository.ExecuteAsync(request, contactEmailUpdate);
             var contactNumberUpdate = new Update("bizgazecrm_contactnumbers");
@@ -326,7 +326,7 @@ namespace Welvivia.Providers.ActionProviders
             if (installedAppId != 0)
                 contactNumberField.Add("installedappid", installedAppId);
             else
-                contactNumberField.Add("installedappid", supportData.Result.AppId);
+                contactNumberField.Add("installedappid", supportData.Result?.AppId ?? 0);
             contactNumberUpdate.Values(contactNumberField).Where(Exp.Eq("contactid", contactId));
             await _repository.ExecuteAsync(request, contactNumberUpdate);
             if (installedAppId == 0)
@@ -335,7 +335,7 @@ namespace Welvivia.Providers.ActionProviders
                 var tagItem = new TagItem();
                 // A group TagId of 0 means no tag, so neither the contact tag nor the group-wise
                 // tag is saved.
-                if (supportData.Result.TagId != 0)
+                if (supportData.Result != null && supportData.Result.TagId != 0)
                 {
                     tagItem.RefId = Convert.ToInt64(contactId);
                     tagItem.TagId = supportData.Result.TagId;
