@@ -166,7 +166,7 @@ namespace Unibase.Platform.Host
             List<Unibase.Platform.Forms.Providers.DocParameter> Docs(object list) => ((IEnumerable<object>)list ?? new object[0]).Cast<IDictionary<string, object>>()
                 .Select(d => new Unibase.Platform.Forms.Providers.DocParameter { DocType = (string)d["DocType"], Parameters = new Unibase.Platform.Forms.Providers.RowValues((IDictionary<string, object>)d["Parameters"]) }).ToList();
             var args = m.GetParameters().Select(p =>
-                p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity(), Session = Bound<Session>("Session") ?? new Session() }
+                p.ParameterType == typeof(ActionRequest) ? new ActionRequest { Identity = Identity(), Session = Bound<Session>("Session") ?? new Session(), Entity = Value("Entity") as IDictionary<string, object> }
                 : p.ParameterType == typeof(Unibase.Platform.Forms.Providers.FormActionProviderObject) ? new Unibase.Platform.Forms.Providers.FormActionProviderObject
                     { RequestObject = Value("RequestObject") as IDictionary<string, object>, DocParametersList = Docs(Value("DocParametersList")), DefaultPKValue = System.Convert.ToInt64(Value("DefaultPKValue") ?? 0L), IdValue = Value("IdValue"),
                       Form = Bound<Unibase.Platform.Forms.Infos.FormView>("Form"), CurrentApp = Bound<Unibase.Platform.Forms.Providers.CurrentApp>("CurrentApp") ?? new Unibase.Platform.Forms.Providers.CurrentApp() }

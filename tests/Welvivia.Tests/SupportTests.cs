@@ -160,14 +160,13 @@ namespace Welvivia.Tests
         }
 
         /// <summary>Runs the provider's action for ticket <paramref name="id"/> of a <see cref="Requester"/>, with the ticket group and the form's installed app.</summary>
-        private static Task<ActionResponse<FormActionResponse>> Action(long id, long groupId, long appId = 0)
+        private static async Task<ActionResponse<FormActionResponse>> Action(long id, long groupId, long appId = 0)
         {
             var values = new { ticketid = id, installedappid = 901, createdby = 1, con_installedappid = appId, contact_type = 0, unibaseid = "", supportmap = "[{\"Latitude\":\"17.4\",\"Longitude\":\"78.5\"}]",
                 navigationtag = "[{\"TagId\":" + id + ",\"TicketGroupId\":" + groupId + "}]" };
-            var request = new ActionRequest { Identity = PluginHost.Identity(), Entity = new Dictionary<string, object> { ["RequestObj"] = Doc("", values).Parameters } };
-            return new SupportPostActionProvider().ExecuteActionAsync(request, null, null, null, new List<DocParameter> { Doc("bizgazecrm_contacts", new { contactid = id }),
-                Doc("bizgazecrm_contactemails", new { contactemailid = 0, emailaddress = "lin9@example.test" }), Doc("bizgazecrm_contactnumbers", new { contactnumberid = 0, phonenumber = "9876543210" }),
-                Doc("bizgazecrm_organizations", new { organizationid = id + 1 }), Doc("bizgazesupport_tickets", values) }, null, null);
+            return (ActionResponse<FormActionResponse>)await PluginHost.ProviderAsync("SupportPostActionProvider", "ExecuteActionAsync", JsonConvert.SerializeObject(new { Entity = new { RequestObj = values },
+                DocParametersList = new[] { Doc("bizgazecrm_contacts", new { contactid = id }), Doc("bizgazecrm_contactemails", new { contactemailid = 0, emailaddress = "lin9@example.test" }),
+                Doc("bizgazecrm_contactnumbers", new { contactnumberid = 0, phonenumber = "9876543210" }), Doc("bizgazecrm_organizations", new { organizationid = id + 1 }), Doc("bizgazesupport_tickets", values) } }));
         }
 
         [Fact]
