@@ -159,28 +159,22 @@ namespace Welvivia.Managers
 
 
                 //check updation status 
-                var updateServiceResult =
-                await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", new ExecuteService
+                var taskStatusService = new ExecuteService
                 {
                     GetOptions = new GetApiOptions
                     {
                         Parameters = paramUpdatePost
                     },
                     ParentResult = new List<object>() { JsonSerializer.Serialize(paramUpdatePost) }
-                });
+                };
+                var updateServiceResult =
+                await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
                 // The restore task is still running right after the machine save started it; its status
                 // is asked again every second until it has stopped and carries its exit status.
                 while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, object>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
                 {
                     await Task.Delay(1000);
-                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", new ExecuteService
-                    {
-                        GetOptions = new GetApiOptions
-                        {
-                            Parameters = paramUpdatePost
-                        },
-                        ParentResult = new List<object>() { JsonSerializer.Serialize(paramUpdatePost) }
-                    });
+                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
                 }
 
 
