@@ -12,9 +12,9 @@ namespace Welvivia.Infos
     {
         #region Public - Properties
         public enum Property
-		{
-			ClusterId, BranchId, ServerId
-		}
+        {
+            ClusterId, BranchId, ServerId
+        }
         public long ClusterId { get; set; }
         public long BranchId { get; set; }
         public long ServerId { get; set; }

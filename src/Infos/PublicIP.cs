@@ -1,4 +1,4 @@
-	using System;
+using System;
 using Newtonsoft.Json;
 using Unibase.Platform.Data;
 
