@@ -49,7 +49,7 @@ namespace Welvivia
             /// The final string is spelled this way on purpose here. Fixing the spelling would
             /// create a new key.
             /// </summary>
-            public static UniqueKey Welvivia_GenerateSerialNmbers_PostActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "Welvivia_GenerateSerialNmbers_PostActionProvider");
+            public static UniqueKey Welvivia_GenerateSerialNumbers_PostActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "Welvivia_GenerateSerialNmbers_PostActionProvider");
 
             public static UniqueKey FirewallGroupsPostActionProvider = new UniqueKey(KeyParameters.Company, KeyParameters.ModuleType, KeyParameters.Module, KeyParameters.App, UniqueType.ActionProvider, "FirewallGroupsPostActionProvider");
             /// <summary>

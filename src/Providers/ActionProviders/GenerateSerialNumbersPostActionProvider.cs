@@ -27,7 +27,7 @@ namespace WelviVia.Providers.ActionProviders
 
         public string Description => "Welvivia GenerateSerial Numbers";
 
-        public UniqueKey UniqueId => Welvivia.Resources.ActionProviders.Welvivia_GenerateSerialNmbers_PostActionProvider;
+        public UniqueKey UniqueId => Welvivia.Resources.ActionProviders.Welvivia_GenerateSerialNumbers_PostActionProvider;
 
         public int ActionType => (int)ActionProviderType.POST;
 
@@ -35,7 +35,7 @@ namespace WelviVia.Providers.ActionProviders
         {
             get
             {
-                return new() { Welvivia.Resources.ActionProviders.Welvivia_GenerateSerialNmbers_PostActionProvider };
+                return new() { Welvivia.Resources.ActionProviders.Welvivia_GenerateSerialNumbers_PostActionProvider };
             }
         }
 
