@@ -1,7 +1,4 @@
 using System;
-using Bizgaze.CRM.Contacts.Infos;
-using Bizgaze.Transact.Inventory.Infos;
-using Unibase.Security.Principal;
 using Unibase.Data.Sql;
 using Newtonsoft.Json;
 using Unibase.Platform.Data;

@@ -1,7 +1,4 @@
 using Unibase.Platform.Data;
-using Unibase.Platform.Keys;
-using System.Dynamic;
-using Newtonsoft.Json.Linq;
 
 namespace Welvivia.Requests
 {

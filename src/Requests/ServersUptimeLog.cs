@@ -1,8 +1,5 @@
 using System;
 using Unibase.Platform.Data;
-using Unibase.Platform.Keys;
-using System.Dynamic;
-using Newtonsoft.Json.Linq;
 
 namespace Welvivia.Requests
 {

@@ -1,6 +1,5 @@
 using System;
 using Unibase.Platform.Data;
-using System.Dynamic;
 
 namespace Welvivia.Requests
 {
