@@ -89,28 +89,28 @@ namespace Welvivia.Providers.ActionProviders
             var ticketDocParameters = docParameters.Find(x => x.DocType.Equals("bizgazesupport_tickets"));
             // supportmap arrives as a JSON array encoded in a string; only the first element is
             // read, and it must carry Latitude and Longitude or the lookup throws.
-            IDictionary<string, dynamic> citizenDetails = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(p["supportmap"].ToString(), typeof(List<object>)) as List<object>)![0].ToString()!, typeof(ExpandoObject));
+            IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(p["supportmap"].ToString(), typeof(List<object>)) as List<object>)![0].ToString()!, typeof(ExpandoObject));
 
-            var loc_latitude = Convert.ChangeType(citizenDetails["Latitude"].ToString(), typeof(object)).ToString();
-            var loc_longitude = Convert.ChangeType(citizenDetails["Longitude"].ToString(), typeof(object)).ToString();
+            var loc_latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
+            var loc_longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
             // navigationtag has the same shape as supportmap. Its first element supplies TagId and
             // TicketGroupId and may carry an IsPortabilityProvider flag that changes how issueids
             // is read.
             IDictionary<string, dynamic> navigationTags = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(p["navigationtag"].ToString()!, typeof(List<object>)) as List<object>)![0].ToString()!, typeof(ExpandoObject));
-            var tagIdResult = Convert.ToInt64(Convert.ChangeType(navigationTags["TagId"].ToString(), typeof(object)).ToString());
+            var tagId = Convert.ToInt64(Convert.ChangeType(navigationTags["TagId"].ToString(), typeof(object)).ToString());
 
-            var serviceId = Convert.ToInt64(Convert.ChangeType(navigationTags["TicketGroupId"].ToString(), typeof(object)).ToString());
-            var issueId = Convert.ToInt64(((dynamic)ticketDocParameters)!.Parameters.ticketid);
-            var tInstalledAppId = Convert.ToInt64(((dynamic)ticketDocParameters).Parameters.installedappid);
-            var createdbyId = Convert.ToInt64(((dynamic)ticketDocParameters).Parameters.createdby);
+            var ticketGroupId = Convert.ToInt64(Convert.ChangeType(navigationTags["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var ticketId = Convert.ToInt64(ticketDocParameters.Parameters.ticketid);
+            var tInstalledAppId = Convert.ToInt64(ticketDocParameters.Parameters.installedappid);
+            var createdbyId = Convert.ToInt64(ticketDocParameters.Parameters.createdby);
 
 
-            // The ticket is linked to the contact, tag, service group and location first. A later
+            // The ticket is linked to the contact, tag, ticket group and location first. A later
             // error return leaves this update and any issue links in place.
             var updateTicket = new Update("bizgazesupport_tickets");
-            var updateValues = new Dictionary<string, object> {{"contactid", Convert.ToInt64(contactId)}, {"tagid", Convert.ToInt64(tagIdResult)}, {"ticketgroupid", serviceId}, {"latitude", loc_latitude}, {"longitude", loc_longitude}};
+            var updateValues = new Dictionary<string, object> {{"contactid", contactId}, {"tagid", tagId}, {"ticketgroupid", ticketGroupId}, {"latitude", loc_latitude}, {"longitude", loc_longitude}};
 
-            updateTicket.Values(updateValues).Where(Exp.Eq("ticketid", issueId));
+            updateTicket.Values(updateValues).Where(Exp.Eq("ticketid", ticketId));
             await _repository.ExecuteAsync(request, updateTicket);
 
 
@@ -123,11 +123,11 @@ namespace Welvivia.Providers.ActionProviders
                 // is already a pipe-separated id list.
                 if (navigationTags.ContainsKey("IsPortabilityProvider"))
                 {
-                    IDictionary<string, dynamic> temp = (ExpandoObject)JsonSerializer.Deserialize(
+                    IDictionary<string, dynamic> issueObject = (ExpandoObject)JsonSerializer.Deserialize(
                         (JsonSerializer.Deserialize(p["issueids"].ToString()!, typeof(List<object>)) as List<object>)![0].ToString()!,
                         typeof(ExpandoObject));
-                    var tmp = Convert.ChangeType(temp["issuename"].ToString(), typeof(object)).ToString();
-                    foreach (var issueName in tmp.Split('|'))
+                    var issueNameText = Convert.ChangeType(issueObject["issuename"].ToString(), typeof(object)).ToString();
+                    foreach (var issueName in issueNameText.Split('|'))
                     {
                         if (issueName != "")
                         {
@@ -143,7 +143,7 @@ namespace Welvivia.Providers.ActionProviders
 
                 // A trailing pipe or blank entries give empty parts, which are skipped after
                 // trimming. A non-numeric id throws in Convert.ToInt64.
-                var issues = issueText.ToString().Split('|');
+                var issues = issueText.Split('|');
                 foreach(var issueid in issues)
                 {
                     var issueIdvalue = issueid.Trim();
@@ -152,28 +152,24 @@ namespace Welvivia.Providers.ActionProviders
                         // A pair is linked only when this ticket has no existing link to that
                         // issue id. Resubmitting the form, or repeating an id in the list,
                         // therefore adds no duplicate rows.
-                        if ((await    supportManager.GetTicketIssuesAsync(parameter,issueId,Convert.ToInt64(issueIdvalue))).Result.Count==0)
+                        if ((await    supportManager.GetTicketIssuesAsync(parameter,ticketId,Convert.ToInt64(issueIdvalue))).Result.Count==0)
                         {
-                            issue.TicketId = issueId;
+                            issue.TicketId = ticketId;
                             issue.IssueId = Convert.ToInt64(issueIdvalue);
                             issue.InstalledappId = tInstalledAppId;
 
                             await supportManager.SaveTicketIssueAsync(request, issue);
 
                         }
-
-                        issue = null;
                     }
-                    issueIdvalue = null;
                 }
             }
 
             // The shared parameter now carries this ticket-group filter, and it is reused by every
             // later manager call that takes the parameter.
-            var con = Exp.Eq(TicketGroup.Property.TicketGroupId.ToString(), serviceId);
-            parameter.Filter(con);
-            var ticketGroupList = await base.GetSingleAsync<TicketGroup>(parameter);
-            var ticketGroup = ticketGroupList;
+            var groupFilter = Exp.Eq(TicketGroup.Property.TicketGroupId.ToString(), ticketGroupId);
+            parameter.Filter(groupFilter);
+            var ticketGroup = await base.GetSingleAsync<TicketGroup>(parameter);
 
             #region Contact Updation
 
