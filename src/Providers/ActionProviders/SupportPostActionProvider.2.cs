@@ -85,15 +85,15 @@ namespace Welvivia.Providers.ActionProviders
                 orgId = Convert.ToInt64(organizationParameters.Parameters["organizationid"]);
 
             }
-            var tickets = docParametersList.Find(x => x.DocType == "bizgazesupport_tickets");
+            var ticketDocParameter = docParametersList.Find(x => x.DocType == "bizgazesupport_tickets");
 
             // supportmap arrives as a JSON array text, and only its first element is used. For
             // example, [{"Latitude":"17.4","Longitude":"78.5"}] yields latitude "17.4" and
             // longitude "78.5".
-            IDictionary<string, dynamic> contactSupportMapList = (ExpandoObject)JsonSerializer.Deserialize(((JsonSerializer.Deserialize(requestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0]).ToString(), typeof(ExpandoObject));
+            IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize(((JsonSerializer.Deserialize(requestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0]).ToString(), typeof(ExpandoObject));
 
-            var latitude = Convert.ChangeType(contactSupportMapList["Latitude"].ToString(), typeof(object)).ToString();
-            var longitude = Convert.ChangeType(contactSupportMapList["Longitude"].ToString(), typeof(object)).ToString();
+            var latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
+            var longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
 
             // navigationtag is decoded the same way: only the first array element supplies TagId,
             // TicketGroupId and, optionally, IsPortabilityProvider.
@@ -103,9 +103,9 @@ namespace Welvivia.Providers.ActionProviders
 
             var tagId = Convert.ToInt64(Convert.ChangeType(dicTags["TagId"].ToString(), typeof(object)).ToString());
             var ticketGroupId = Convert.ToInt64(Convert.ChangeType(dicTags["TicketGroupId"].ToString(), typeof(object)).ToString());
-            var ticketid = Convert.ToInt64(tickets.Parameters["ticketid"]);
-            var installedappid = Convert.ToInt64(tickets.Parameters["installedappid"]);
-            var createdby = Convert.ToInt64(tickets.Parameters["createdby"]);
+            var ticketid = Convert.ToInt64(ticketDocParameter.Parameters["ticketid"]);
+            var installedappid = Convert.ToInt64(ticketDocParameter.Parameters["installedappid"]);
+            var createdby = Convert.ToInt64(ticketDocParameter.Parameters["createdby"]);
 
             Unibase.Data.Sql.Update update1 = new Unibase.Data.Sql.Update("bizgazesupport_tickets");
             var ticketattribute = new Dictionary<string, object>();
@@ -136,9 +136,9 @@ namespace Welvivia.Providers.ActionProviders
                 {
                     IDictionary<string, dynamic> issueObjects = (ExpandoObject)JsonSerializer.Deserialize(((JsonSerializer.Deserialize(requestObj["issueids"].ToString(), typeof(List<object>)) as List<object>)[0]).ToString(), typeof(ExpandoObject));
 
-                    var IssueId2 = Convert.ChangeType(issueObjects["issuename"].ToString(), typeof(object)).ToString();
+                    var issueNameText = Convert.ChangeType(issueObjects["issuename"].ToString(), typeof(object)).ToString();
 
-                    var issueNames = IssueId2.Split('|');
+                    var issueNames = issueNameText.Split('|');
                     foreach (var issueName in issueNames)
                     {
                         if (issueName != "")
@@ -150,39 +150,35 @@ namespace Welvivia.Providers.ActionProviders
                 }
 
                 // A trailing '|' leaves an empty last entry, and the blank check below skips it.
-                var IssueId = issueIds.ToString().Split('|');
-                foreach (var issue in IssueId)
+                var issueIdList = issueIds.Split('|');
+                foreach (var issue in issueIdList)
                 {
-                    var issName = issue.Trim();
-                    if (issName != "")
+                    var issueId = issue.Trim();
+                    if (issueId != "")
                     {
                         TicketIssue ticketIssue = new TicketIssue();
 
                         // Checking for an existing issue link first keeps resubmissions from
                         // saving the same ticket and issue pair twice.
-                        if ((await supportManager.GetTicketIssuesAsync(req, ticketid, Convert.ToInt64(issName))).Result.Count == 0)
+                        if ((await supportManager.GetTicketIssuesAsync(req, ticketid, Convert.ToInt64(issueId))).Result.Count == 0)
                         {
                             ticketIssue.TicketId = ticketid;
-                            ticketIssue.IssueId = Convert.ToInt64(issName);
+                            ticketIssue.IssueId = Convert.ToInt64(issueId);
                             ticketIssue.InstalledappId = installedappid;
                             await supportManager.SaveTicketIssueAsync(request, ticketIssue);
                         }
 
-                        ticketIssue = null;
-
                     }
-                    issName = null;
                 }
             }
 
             // The ticket group filter is added to req, which is also reused by every later manager
             // call in this method.
-            var tagFilter = Exp.Eq(TicketGroup.Property.TicketGroupId.ToString(), ticketGroupId);
-            req.Filter(tagFilter);
-            var groupObj = await GetSingleAsync<TicketGroup>(req);
+            var groupFilter = Exp.Eq(TicketGroup.Property.TicketGroupId.ToString(), ticketGroupId);
+            req.Filter(groupFilter);
+            var checkTicketGroup = await GetSingleAsync<TicketGroup>(req);
 
 
-            var checkTicketGroup = groupObj;
             var stageManager = DependencyConfig.Resolve<IStageManager>();
             var appManager = DependencyConfig.Resolve<IAppManager>();
             var contactManager = DependencyConfig.Resolve<IContactManager>();

@@ -66,7 +66,7 @@ namespace Welvivia.Providers.ActionProviders
         public async Task<ActionResponse<FormActionResponse>> ExecuteAsync(ActionRequest request, object IdValue, ExpandoObject obj, List<DocParameter> docParametersList, long defaultPKValue)
         {
 
-            var ISupportManager = GetService<ISupportManager>();
+            var supportManager = GetService<ISupportManager>();
 
             var appManager = GetService<IAppManager>();
             var contactManager = GetService<IContactManager>();
@@ -94,7 +94,6 @@ namespace Welvivia.Providers.ActionProviders
                 var contactAddressDocParameter = docParametersList.Find(x => x.DocType == "bizgazecrm_contactaddress");
                 var userRoleDocParameter = docParametersList.Find(x => x.DocType == "unibasepermissions_userroles");
 
-                var tiketIdValue = new object();
                 if (ticketDocParameter != null)
                 {
                     IDictionary<string, object> ticketObj = new ExpandoObject();
@@ -112,9 +111,9 @@ namespace Welvivia.Providers.ActionProviders
                         {
                             var fieldTagManager = GetService<ITagManager>();
                             var ticketGroupId = Convert.ToInt64(ticketObj["TicketGroupId"]);
-                            var ticket = Convert.ToInt64(ticketObj["TicketId"]);
+                            var ticketId = Convert.ToInt64(ticketObj["TicketId"]);
 
-                            var ticketGroup = await ISupportManager.GetTicketGroupAsync(new SelectRequest()
+                            var ticketGroup = await supportManager.GetTicketGroupAsync(new SelectRequest()
                             {
                                 WireId = ticketGroupId,
                                 Fillers = new List<Filler<TicketGroup>>() {
@@ -226,16 +225,14 @@ namespace Welvivia.Providers.ActionProviders
                                     // throws.
                                     var role = userResponse.Data.FirstOrDefault();
 
-                                    TicketIssue ticketDetail = new TicketIssue();
-
-                                    List<TicketIssue> ticketIssue1 = new List<TicketIssue>();
+                                    List<TicketIssue> ticketIssues = new List<TicketIssue>();
 
                                     List<GroupWiseTag> fieldTags = new List<GroupWiseTag>();
 
                                     // Only the WireId is set on this ticket. Issues and tags
                                     // attach to this stub, and UpdateTicketsByTicketGroup receives
                                     // it as the ticket to update.
-                                    var ticketnew = new Ticket() { WireId = ticket };
+                                    var ticketnew = new Ticket() { WireId = ticketId };
 
                                     ticketnew.GroupWiseTags = new List<GroupWiseTag>();
 
@@ -272,14 +269,13 @@ namespace Welvivia.Providers.ActionProviders
 
                                                 ticketIssue.IsEditable = false;
 
-                                                ticketIssue1.Add(ticketIssue);
+                                                ticketIssues.Add(ticketIssue);
                                             }
                                         }
                                     }
 
                                     // This walks the same form dictionary a second time, now
                                     // collecting fields whose key contains lowercase "tag".
-                                    ticketIssueObj = obj as IDictionary<string, object>;
                                     foreach (KeyValuePair<string, object> kvp in ticketIssueObj)
                                     {
                                         GroupWiseTag fieldtag = new GroupWiseTag();
@@ -323,7 +319,7 @@ namespace Welvivia.Providers.ActionProviders
                                     // Issues replace the ticket's list outright, while tags are
                                     // appended to the list created above. Both must be set before
                                     // the update call, which reads them from ticketnew.
-                                    ticketnew.TicketIssues = ticketIssue1;
+                                    ticketnew.TicketIssues = ticketIssues;
                                     ticketnew.GroupWiseTags.AddRange(fieldTags);
 
                                     await UpdateTicketsByTicketGroup(ticketGroupId, ticketnew, contact);
