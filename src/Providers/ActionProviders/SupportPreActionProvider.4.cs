@@ -65,22 +65,22 @@ namespace Welvivia.Providers.ActionProviders
             DocParameter ticketParam = docParameters.Find(x => x.DocType == "bizgazesupport_tickets");
             // "supportmap" and "navigationtag" arrive as JSON arrays held as strings; only element
             // 0 is read, so an empty array throws here instead of saving partial data.
-            IDictionary<string, dynamic> navTag = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)
+            IDictionary<string, dynamic> supportMap = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)
           [0].ToString(),
               typeof(ExpandoObject)) as ExpandoObject;
-            var lat = Convert.ChangeType(navTag["Latitude"].ToString(), typeof(object)).ToString();
-            var lon = Convert.ChangeType(navTag["Longitude"].ToString(), typeof(object)).ToString();
+            var lat = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
+            var lon = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
 
 
             var obj = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["navigationtag"].ToString(), typeof(List<object>)) as List<object>)
           [0].ToString(),
               typeof(ExpandoObject)) as ExpandoObject;
 
-            IDictionary<string, dynamic> tagType = obj;
+            IDictionary<string, dynamic> navigationTag = obj;
             // The ticket's tagid comes from the navigation tag's TagId, while its ticketgroupid
             // comes from TicketGroupId; the group id is also used below to load the TicketGroup.
-            var ticketGrpId = Convert.ToInt64(Convert.ChangeType(tagType["TagId"].ToString(), typeof(object)).ToString());
-            var srvGrpId = Convert.ToInt64(Convert.ChangeType(tagType["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var tagId = Convert.ToInt64(Convert.ChangeType(navigationTag["TagId"].ToString(), typeof(object)).ToString());
+            var ticketGroupId = Convert.ToInt64(Convert.ChangeType(navigationTag["TicketGroupId"].ToString(), typeof(object)).ToString());
             var ticketId = Convert.ToInt64(ticketParam.Parameters["ticketid"]);
             var insId = Convert.ToInt64(ticketParam.Parameters["installedappid"]);
             var createdby = Convert.ToInt64(ticketParam.Parameters["createdby"]);
@@ -89,8 +89,8 @@ namespace Welvivia.Providers.ActionProviders
             var ticketUpdate = new Update("bizgazesupport_tickets");
             Dictionary<string, object> ticUpdt = new Dictionary<string, object>();
             ticUpdt.Add("contactid", Convert.ToInt64(contactId));
-            ticUpdt.Add("tagid", Convert.ToInt64(ticketGrpId));
-            ticUpdt.Add("ticketgroupid", srvGrpId);
+            ticUpdt.Add("tagid", tagId);
+            ticUpdt.Add("ticketgroupid", ticketGroupId);
             ticUpdt.Add("latitude", lat);
             ticUpdt.Add("longitude", lon);
             ticketUpdate.Values(ticUpdt).Where(Exp.Eq("ticketid", ticketId));
@@ -102,7 +102,7 @@ namespace Welvivia.Providers.ActionProviders
                 // When the navigation tag has an IsPortabilityProvider key, issues arrive by name
                 // in the first "issuename" entry, e.g. "A|B|", and each name is resolved to its
                 // id; otherwise "issueids" is already a pipe-separated id list.
-                if (tagType.ContainsKey("IsPortabilityProvider"))
+                if (navigationTag.ContainsKey("IsPortabilityProvider"))
                 {
                     var navTagIssue = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["issueids"].ToString(), typeof(List<object>)) as List<object>)
           [0].ToString(),
@@ -133,25 +133,23 @@ namespace Welvivia.Providers.ActionProviders
                     if (issueId != "")
                     {
                         var ticketIssue = new Bizgaze.Support.Requests.TicketIssue();
-                        var issId = await supMan.GetTicketIssuesAsync(req, ticketId, Convert.ToInt64(issueId));
+                        var existingIssues = await supMan.GetTicketIssuesAsync(req, ticketId, Convert.ToInt64(issueId));
 
                         // Only adds the issue if the ticket does not already have it, so saving
                         // the same ticket again does not duplicate ticket-issue rows.
-                        if (issId.Result.Count == 0)
+                        if (existingIssues.Result.Count == 0)
                         {
                             ticketIssue.TicketId = ticketId;
                             ticketIssue.IssueId = Convert.ToInt64(issueId);
                             ticketIssue.InstalledappId = insId;
                             await supMan.SaveTicketIssueAsync(request, ticketIssue);
                         }
-                        ticketIssue = null;
                     }
                 }
-                ids = null;
             }
             // Loads the TicketGroup by id; its AppId, TagId and LoBId decide the stage, series
             // number, tags and app reference for a contact with no installed app.
-            var grpCriteria = Exp.Eq(TicketGroup.Property.Id.ToString(), srvGrpId);
+            var grpCriteria = Exp.Eq(TicketGroup.Property.Id.ToString(), ticketGroupId);
             req.Filter(grpCriteria);
             var grpData = await GetSingleAsync<TicketGroup>(req);
             var supportData = grpData;
@@ -165,7 +163,7 @@ namespace Welvivia.Providers.ActionProviders
             var membershipManager = DependencyConfig.Resolve<IMembershipManager>();
             var contact = await contactMan.GetContactAsync(req, contactId);
             long stgId = 0;
-            var uniId1 = "";
+            var cin = "";
             // A contact with no installed app is treated as new: its stage is looked up through
             // the app's key with stage status 3, and a series number is generated from the group's
             // app.
@@ -181,7 +179,7 @@ namespace Welvivia.Providers.ActionProviders
                         stgId = stage.Result.StageId;
                     }
                 }
-                uniId1 = await contactMan.GenerateSeriesAsync(request, supportData.Result.AppId);
+                cin = await contactMan.GenerateSeriesAsync(request, supportData.Result.AppId);
             }
             // Contact type 0 gets a branch and a role; when the form gave neither, both defaults
             // come from the help setting, and the save stops with an error if that setting is
@@ -189,9 +187,9 @@ namespace Welvivia.Providers.ActionProviders
             if (contactType == 0)
             {
                 long roleId = 0;
-                DocParameter contactaddparam = docParameters.Find(x => x.DocType == "bizgazecrm_userbranches");
-                if (contactaddparam != null)
-                    userBranchId = Convert.ToInt64(contactaddparam.Parameters["userbranchid"]);
+                DocParameter userBranchParam = docParameters.Find(x => x.DocType == "bizgazecrm_userbranches");
+                if (userBranchParam != null)
+                    userBranchId = Convert.ToInt64(userBranchParam.Parameters["userbranchid"]);
                 else
                 {
                     var help = await supMan.GetHelpSettingAsync(req);
@@ -281,7 +279,7 @@ namespace Welvivia.Providers.ActionProviders
                     contactFields.Add("defaultbranchid", userBranchId);
                     contactFields.Add("defaultaddressid", contactAddressId);
                 }
-                contactFields.Add("cin", uniId1);
+                contactFields.Add("cin", cin);
             }
             contUpdate.Values(contactFields).Where(Exp.Eq("contactid", contactId));
             await _repository.ExecuteAsync(request, contUpdate);
@@ -293,7 +291,7 @@ namespace Welvivia.Providers.ActionProviders
             // cin is written to the user row only for a contact without an installed app, as for
             // the contact row; an existing contact keeps its value.
             if (installedAppId == 0)
-                userField.Add("cin", uniId1);
+                userField.Add("cin", cin);
             // An empty or "0" unibaseid is replaced by a new GUID without dashes, 32 hex
             // characters, so every user row gets a non-empty id.
             if (!string.IsNullOrEmpty(uniId) && uniId != "0")
