@@ -83,16 +83,16 @@ namespace Welvivia.Providers.ActionProviders
             // "supportmap" holds a JSON array string. Its first element is serialized again and
             // read as an ExpandoObject so its fields can be looked up by key. The keys are
             // case-sensitive, so "Latitude" and "Longitude" must match exactly.
-            IDictionary<string, dynamic> supportobj = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
+            IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
             // Latitude and longitude are kept as strings and written to the ticket unchanged.
-            var latitude = Convert.ChangeType(supportobj["Latitude"].ToString(), typeof(object)).ToString();
-            var longitude = Convert.ChangeType(supportobj["Longitude"].ToString(), typeof(object)).ToString();
+            var latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
+            var longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
             // "navigationtag" uses the same array-of-one-object shape. TagId and TicketGroupId go
             // through their string form so that a JSON number or a JSON string both convert to
             // long.
-            IDictionary<string, dynamic> tagprovider = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["navigationtag"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
-            var tagid = Convert.ToInt64(Convert.ChangeType(tagprovider["TagId"].ToString(), typeof(object)).ToString());
-            var ticketgroupid = Convert.ToInt64(Convert.ChangeType(tagprovider["TicketGroupId"].ToString(), typeof(object)).ToString());
+            IDictionary<string, dynamic> navigationTag = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["navigationtag"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
+            var tagid = Convert.ToInt64(Convert.ChangeType(navigationTag["TagId"].ToString(), typeof(object)).ToString());
+            var ticketgroupid = Convert.ToInt64(Convert.ChangeType(navigationTag["TicketGroupId"].ToString(), typeof(object)).ToString());
             long ticketid = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["ticketid"]);
             long installed_appid = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["installedappid"]);
             long createdby = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["createdby"]);
@@ -120,7 +120,7 @@ namespace Welvivia.Providers.ActionProviders
                 // object has a pipe-separated "issuename". Each name is looked up and rebuilt into
                 // the same id list format. For example, "A|B" becomes "12|34|" if A has id 12 and
                 // B has id 34.
-                if (tagprovider.ContainsKey("IsPortabilityProvider"))
+                if (navigationTag.ContainsKey("IsPortabilityProvider"))
                 {
                     IDictionary<string, dynamic> issueobj = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["issueids"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
                     var issuename = Convert.ChangeType(issueobj["issuename"].ToString(), typeof(object)).ToString();
@@ -199,8 +199,7 @@ namespace Welvivia.Providers.ActionProviders
                     }
                 }
 
-                var serialnumber = await contactManager.GenerateSeriesAsync(request, ticketgroup.Result.AppId);
-                cin = serialnumber;
+                cin = await contactManager.GenerateSeriesAsync(request, ticketgroup.Result.AppId);
             }
 
 
@@ -216,14 +215,14 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 else
                 {
-                    var branch = await _supportManager.GetHelpSettingAsync(selectRequest);
-                    if(branch.Result == null)
+                    var helpSetting = await _supportManager.GetHelpSettingAsync(selectRequest);
+                    if(helpSetting.Result == null)
                     {
                         // Returning here skips the contact and user updates, but the ticket update
                         // and issue links above are already saved.
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("", "To Save Branch for new contact need to Create in HelpSetting App");
                     }
-                    userbranch_id = branch.Result.BranchId;
+                    userbranch_id = helpSetting.Result.BranchId;
                     Unibase.Platform.Data.EntityOptions entityOptions = new Unibase.Platform.Data.EntityOptions()
                     {
                         Id = 0,
@@ -257,14 +256,14 @@ namespace Welvivia.Providers.ActionProviders
                 // system generated.
                 if (roledocpar == null)
                 {
-                    var branch = await _supportManager.GetHelpSettingAsync(selectRequest);
-                    if (branch.Result == null)
+                    var helpSetting = await _supportManager.GetHelpSettingAsync(selectRequest);
+                    if (helpSetting.Result == null)
                     {
                         return ActionResponse<FormActionResponse>.CreateErrorResponse("", "To Save Branch for new contact need to Create in HelpSetting App");
                     }
                     // In this path role_id holds a role id. In the other path it holds a
                     // userroleid, so the update below matches this path's row by contact and role.
-                    role_id = branch.Result.RoleId;
+                    role_id = helpSetting.Result.RoleId;
                     var userRole = new UserRole()
                     {
                         UserId = contactid,
