@@ -76,9 +76,8 @@ namespace WelviVia.Providers.ActionProviders
         public ActionResponse<ExpandoObject> Execute(ActionRequest request, object IdValue,
             ExpandoObject obj, List<DocParameter> docParametersList, ref long defaultPKValue)
         {
-            IDictionary<string, object> requestObj = obj;
             return ActionResponse<ExpandoObject>.CreateSuccessResponse("200",
-                (ExpandoObject)requestObj);
+                obj);
         }
 
         /// <summary>
@@ -90,10 +89,7 @@ namespace WelviVia.Providers.ActionProviders
         public async Task<ActionResponse<FormActionResponse>> ExecuteAsync(ActionRequest request,
             FormActionProviderObject providerObject)
         {
-            var IdValue = providerObject.IdValue;
             IDictionary<string, dynamic> requestObj = providerObject.RequestObject;
-            var docParametersList = providerObject.DocParametersList;
-            long defaultPKValue = providerObject.DefaultPKValue;
             var selectRequest = SelectRequest.FromRequest(request);
             var machinesAdded = "";
             var machinesRemoved = "";
@@ -225,9 +221,9 @@ namespace WelviVia.Providers.ActionProviders
                                         // deleted as plain rules using the stored tracker.
                                         if (Convert.ToInt32(firewallRulesTable.Rows[j]["ruletype"].ToString()) == 1)
                                         {
-                                            var WelviviaManager =
+                                            var welviviaManager =
                                             DependencyConfig.Resolve<IWelviviaManager>();
-                                            var updateNat = await WelviviaManager.UpdateFirewallNatAsync(
+                                            var updateNat = await welviviaManager.UpdateFirewallNatAsync(
                                                 selectRequest, ipAddress, apiToken,
                                                 (long)tracker);
                                             // If the tracker lookup returns no result, the whole
@@ -262,9 +258,9 @@ namespace WelviVia.Providers.ActionProviders
                                             // The delete response is expected to be a JSON object
                                             // with a "code" member. A missing member or non-JSON
                                             // text throws here.
-                                            var Code = JsonSerializer.Deserialize<Dictionary<string, object>>
+                                            var code = JsonSerializer.Deserialize<Dictionary<string, object>>
                                                 (deleteFirewallNatJson.ToString())["code"].ToString();
-                                            if (Code == "200")
+                                            if (code == "200")
                                             {
                                                 // Removing entry k shifts the later entries down one
                                                 // place, so k steps back to check the entry that
