@@ -98,12 +98,12 @@ namespace WelviVia.Providers.ActionProviders
                 }
             }
 
-            var docType = new FormActionResponse()
+            var formActionResponse = new FormActionResponse()
             {
                 Obj = null,
                 PkValue = defaultPKValue
             };
-            return ActionResponse<FormActionResponse>.CreateSuccessResponse("", docType);
+            return ActionResponse<FormActionResponse>.CreateSuccessResponse("", formActionResponse);
         }
 
         /// <summary>
@@ -112,8 +112,8 @@ namespace WelviVia.Providers.ActionProviders
         /// </summary>
         public async Task<ActionResponse<ExpandoObject>> GenerateSerialNoAsync(ActionRequest request,long BranchId, long DcId)
         {
-            var _iWelviviaManager = DependencyConfig.Resolve<IWelviviaManager>();
-            var generated = await _iWelviviaManager.HyperfuisonGenerateSerialNosAsync(request, BranchId, DcId);
+            var welviviaManager = DependencyConfig.Resolve<IWelviviaManager>();
+            var generated = await welviviaManager.HyperfuisonGenerateSerialNosAsync(request, BranchId, DcId);
             if (generated.Status == ResponseStatus.Error)
                 return ActionResponse<ExpandoObject>.CreateErrorResponse(generated.Code, generated.Message);
 

@@ -41,7 +41,7 @@ namespace WelviVia.Providers.ActionProviders
             // the save.
             SelectRequest sRequest = SelectRequest.FromRequest(request);
 
-            var FollowerManager = DependencyConfig.Resolve<IFollowerManager>();
+            var followerManager = DependencyConfig.Resolve<IFollowerManager>();
             var _companyManager = DependencyConfig.Resolve<ICompanyManager>();
 
             // The saved customer's key serves as both the followed record and the following user;
@@ -53,10 +53,10 @@ namespace WelviVia.Providers.ActionProviders
                 UserId = providerObject.DefaultPKValue,
             };
 
-            await FollowerManager.AddFollowerAsync(request, follower);
-            var rm = DependencyConfig.Resolve<IRuleManager>();
+            await followerManager.AddFollowerAsync(request, follower);
+            var ruleManager = DependencyConfig.Resolve<IRuleManager>();
             // Pricing rules are refreshed after every save, even when branches already exist.
-            await rm.RefreshPriceCodeRuleByContactAndLobAsync(request, providerObject.DefaultPKValue);
+            await ruleManager.RefreshPriceCodeRuleByContactAndLobAsync(request, providerObject.DefaultPKValue);
             var userBranches = await _companyManager.GetUserBranchesAsync(sRequest, providerObject.DefaultPKValue);
             // The default branch is assigned only when the customer has no branch yet, so saving
             // again does not add duplicate rows.
@@ -116,12 +116,12 @@ namespace WelviVia.Providers.ActionProviders
                     return ActionResponse<FormActionResponse>.CreateErrorResponse("404", userBranchResponse.Message);
                 }
             }
-            var docType = new FormActionResponse()
+            var formActionResponse = new FormActionResponse()
             {
                 Obj = dictObj as ExpandoObject,
                 PkValue = providerObject.DefaultPKValue
             };
-            return ActionResponse<FormActionResponse>.CreateSuccessResponse("200", docType);
+            return ActionResponse<FormActionResponse>.CreateSuccessResponse("200", formActionResponse);
         }
     }
 }

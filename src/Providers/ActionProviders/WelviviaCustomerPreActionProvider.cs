@@ -62,12 +62,12 @@ namespace WelviVia.Providers.ActionProviders
                 }
             }
 
-            var docType = new FormActionResponse()
+            var formActionResponse = new FormActionResponse()
             {
                 Obj = dictObj as ExpandoObject,
                 PkValue = providerObject.DefaultPKValue
             };
-            return ActionResponse<FormActionResponse>.CreateSuccessResponse("200", docType);
+            return ActionResponse<FormActionResponse>.CreateSuccessResponse("200", formActionResponse);
         }
     }
 }
