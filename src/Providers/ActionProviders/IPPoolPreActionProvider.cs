@@ -79,7 +79,7 @@ namespace WelviVia.Providers.ActionProviders
           List<DocParameter> docParametersList,
           ref long defaultPKValue)
         {
-            return (ActionResponse<ExpandoObject>)null;
+            return null;
         }
 
         /// <summary>
@@ -89,8 +89,7 @@ namespace WelviVia.Providers.ActionProviders
           ActionRequest request,
           FormActionProviderObject providerObject)
         {
-            SelectRequest request1 = SelectRequest.FromRequest(request);
-            new ActionResponse();
+            SelectRequest selectRequest = SelectRequest.FromRequest(request);
             IDictionary<string, object> requestObject = providerObject.RequestObject;
             var _WelviviaManager = DependencyConfig.Resolve<IWelviviaManager>();
             // The privateip, branchid and ippoolid keys must be in the request object. Non-numeric
@@ -100,14 +99,14 @@ namespace WelviVia.Providers.ActionProviders
             long ipPoolId = Convert.ToInt64(requestObject["ippoolid"].ToString());
             // Match on both private IP and branch, so the same IP in a different branch is
             // allowed.
-            Exp exp1= Exp.Eq("privateip", PrivateIP) & Exp.Eq("branchid", branchId);
-            Select select = new Select("bizgazewelvivia_ippool sr").Where((SqlExpression)exp1);
-            DataTable dataTable = await GetDataTableAsync(request1, select, select.GetParameters(SqlDialect.Default()));
+            Exp condition = Exp.Eq("privateip", PrivateIP) & Exp.Eq("branchid", branchId);
+            Select select = new Select("bizgazewelvivia_ippool sr").Where((SqlExpression)condition);
+            DataTable dataTable = await GetDataTableAsync(selectRequest, select, select.GetParameters(SqlDialect.Default()));
             // Hand the request object and default key back unchanged so the save continues with
             // them.
             FormActionResponse formActionResponse = new FormActionResponse()
             {
-                Obj = (object)requestObject as ExpandoObject,
+                Obj = requestObject as ExpandoObject,
                 PkValue = providerObject.DefaultPKValue
             };
            // No matching rows means the IP is unused in this branch, so the save proceeds.
