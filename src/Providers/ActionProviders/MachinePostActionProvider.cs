@@ -30,9 +30,9 @@ namespace WelviVia.Providers.ActionProviders
         {
             var sRequest = SelectRequest.FromRequest(request);
             var _welviviaManager = DependencyConfig.Resolve<IWelviviaManager>();
-            IDictionary<string, object> j = providerObject.RequestObject;
-            IDictionary<string, dynamic> macObj = j["RequestObj"] as IDictionary<string, dynamic>;
-            bool success = Convert.ToBoolean(macObj["ismanual"].ToString());
+            IDictionary<string, object> requestObject = providerObject.RequestObject;
+            IDictionary<string, dynamic> macObj = requestObject["RequestObj"] as IDictionary<string, dynamic>;
+            bool isManual = Convert.ToBoolean(macObj["ismanual"].ToString());
             long ipPoolId = Convert.ToInt64(macObj["ippoolid"].ToString());
             long publicIpId = Convert.ToInt64(macObj["publicipid"].ToString()); ;
             long serverId = Convert.ToInt64(macObj["serverid"].ToString());
@@ -44,7 +44,7 @@ namespace WelviVia.Providers.ActionProviders
             {
                 isReInstall = Convert.ToBoolean(macObj["isreinstall"].ToString());
             }
-            if (success)
+            if (isManual)
             {
                 macObj["machineid"] = providerObject.DefaultPKValue;
                 var orderResult = await _welviviaManager.CreateMachineOrderAsync(request, macObj as ExpandoObject);
