@@ -41,8 +41,7 @@ namespace Welvivia.Providers.ActionProviders
         /// </summary>
         public ActionResponse<ExpandoObject> Execute(ActionRequest request, object IdValue, ExpandoObject obj, List<DocParameter> docParametersList, ref long defaultPKValue)
         {
-            IDictionary<string, object> dictionaryObj = obj;
-            return ActionResponse<ExpandoObject>.CreateSuccessResponse("200", dictionaryObj as ExpandoObject);
+            return ActionResponse<ExpandoObject>.CreateSuccessResponse("200", obj);
         }
 
         public async Task<ActionResponse<FormActionResponse>> ExecuteAsync(ActionRequest request, FormActionProviderObject providerObject)
@@ -79,13 +78,13 @@ namespace Welvivia.Providers.ActionProviders
                 osInfo.Add(osObj.Result);
             }
             // Gives a JSON array in the same order as the ids in os.
-            string osobj = JsonSerializer.Serialize(osInfo).ToString();
+            string osobj = JsonSerializer.Serialize(osInfo);
             Update osobjQuery = new Update("bizgazewelvivia_marketplace")
                .Value("osobj", osobj)
                .Where(Exp.Eq("marketplaceid", marketplaceId));
             // Writes only osobj. The os column is left as it was.
-            var InsertResponse = await _repository.ExecuteAsync(request, osobjQuery);
-            if (InsertResponse.Status == ResponseStatus.Error)
+            var updateResponse = await _repository.ExecuteAsync(request, osobjQuery);
+            if (updateResponse.Status == ResponseStatus.Error)
             {
                 return ActionResponse<FormActionResponse>.CreateErrorResponse("404", "Failed to update bizgazewelvivia_marketplace");
             }
