@@ -142,16 +142,16 @@ namespace Welvivia.Providers.ActionProviders
                 });
                 if (stage.Result.Any())
                 {
-                    var tickeType = stage.Result.FirstOrDefault();
+                    var ticketGroup = stage.Result.FirstOrDefault();
                     // "emptyQueue" is only overwritten when the caller already put that key in the
                     // ticket values. It is never added here, so callers opt in by sending the key.
                     if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
                     {
-                        tkobj["emptyQueue"] = tickeType.QueueType;
+                        tkobj["emptyQueue"] = ticketGroup.QueueType;
                     }
-                    if (tickeType.QueueType == "queueUser" || tickeType.QueueType == "category")
+                    if (ticketGroup.QueueType == "queueUser" || ticketGroup.QueueType == "category")
                     {
-                        ticket_group = tickeType.Group ?? 0;
+                        ticket_group = ticketGroup.Group ?? 0;
                     }
                 }
             }
@@ -552,27 +552,27 @@ namespace Welvivia.Providers.ActionProviders
                     });
                     if (stage.Result.Any())
                     {
-                        var tickeType = stage.Result.FirstOrDefault();
+                        var ticketGroup = stage.Result.FirstOrDefault();
                         if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
                         {
-                            tkobj["emptyQueue"] = tickeType.QueueType;
+                            tkobj["emptyQueue"] = ticketGroup.QueueType;
                         }
-                        if (tickeType.QueueType == "queueUser" || tickeType.QueueType == "category")
+                        if (ticketGroup.QueueType == "queueUser" || ticketGroup.QueueType == "category")
                         {
 
-                            ticket_group = tickeType.Group ?? 0;
+                            ticket_group = ticketGroup.Group ?? 0;
                             // For "queueUser" and "category" queues, "emptyQueue" is replaced by
                             // the parent group's queue type, the parent being looked up by its ID.
-                            var memo = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                            var parentGroup = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                             {
                                 PageSize = 0,
-                                Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = tickeType.Group, FilterOperator = FilterConstants.EqualTo } }
+                                Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = ticketGroup.Group, FilterOperator = FilterConstants.EqualTo } }
                             })).Result.FirstOrDefault();
-                            if (memo != null)
+                            if (parentGroup != null)
                             {
                                 if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
                                 {
-                                    tkobj["emptyQueue"] = memo.QueueType;
+                                    tkobj["emptyQueue"] = parentGroup.QueueType;
                                 }
                             }
                         }
@@ -760,7 +760,7 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 // Knowledge mapping runs on every completed save, whatever the outcome of the
                 // issue steps, and it is passed the raw ticket values.
-                var hr11 = await supportManager.ExecuteTicketGroupActionAsync(new ActionRequest
+                var knowledgeMapping = await supportManager.ExecuteTicketGroupActionAsync(new ActionRequest
                 {
                     AppId = Resources.Apps.WelviviaConfiguration,
                     UniqueId = Resources.ActionProviders.StartKnowledgeMappingActionProvider,
@@ -778,7 +778,7 @@ namespace Welvivia.Providers.ActionProviders
                     // The flag is appended as plain text to the diagnostics. For example, an
                     // active mapping adds "@emptyKnowledgeMappingtrue". A missing mapping adds
                     // "@emptyKnowledgeMappingfalse".
-                    mm.Additional += "@emptyKnowledgeMapping" + (((TicketIssueKnowledgArticleMapping)hr11.Additional) != null ? (((TicketIssueKnowledgArticleMapping)hr11.Additional).IsActive ? "true" : "false") : "false");
+                    mm.Additional += "@emptyKnowledgeMapping" + (((TicketIssueKnowledgArticleMapping)knowledgeMapping.Additional) != null ? (((TicketIssueKnowledgArticleMapping)knowledgeMapping.Additional).IsActive ? "true" : "false") : "false");
                 }
 
                 if (contactid != 0)
