@@ -567,11 +567,11 @@ namespace Welvivia.Providers.ActionProviders
                     if (request.Data["Tags"].ToString().Contains(";"))
                     {
                         var setvalue = new[] { tags.ElementAt(0) };
-                        foreach(var letter in tags)
+                        foreach(var tag in tags)
                         {
-                            if(request.Data["Tags"].ToString().Split(';').Contains(letter))
+                            if(request.Data["Tags"].ToString().Split(';').Contains(tag))
                             {
-                                setvalue = new[] { letter };
+                                setvalue = new[] { tag };
                             }
                         }
                         providerObject.Form.Data.Fields["Tags"].Value = setvalue;
@@ -586,8 +586,8 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 // Keys and values are both the tag name; a name shared by two suggested tags is
                 // kept once.
-                var smp = tags.Distinct().Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
-                providerObject.Form.Data.Fields["Tags"].ExtendedInfo["SuggestionMap"] = smp;
+                var suggestionMap = tags.Distinct().Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
+                providerObject.Form.Data.Fields["Tags"].ExtendedInfo["SuggestionMap"] = suggestionMap;
             }
             return new ActionResponse<FormActionResponse>(true)
             {
