@@ -125,9 +125,9 @@ namespace Welvivia.Providers.ActionProviders
                 }
             
             }
-            var accountManager = this.GetManager<Bizgaze.CRM.Contacts.Managers.IContactManager>();
+            var contactManager = this.GetManager<Bizgaze.CRM.Contacts.Managers.IContactManager>();
             var identityManager = this.GetManager<Unibase.Platform.Membership.Managers.IIdentityManager>();
-            var contactSelectResponse = await accountManager.GetIndividualContactParentsAsync(request.Session.AccountId,
+            var contactSelectResponse = await contactManager.GetIndividualContactParentsAsync(request.Session.AccountId,
                 request.Session.UserId, request.Session.AppId);
             var individualParents = contactSelectResponse.Response;
 
@@ -604,12 +604,12 @@ namespace Welvivia.Providers.ActionProviders
         public string GetStateCode(string x, Dictionary<string, List<TicketIssue>> ticketIssueDict)
         {
             string stateCode = "";
-            foreach (TicketIssue ticketIssue1 in ticketIssueDict[x])
+            foreach (TicketIssue ticketIssue in ticketIssueDict[x])
             {
 
-                if (ticketIssue1.Code == "TI1")
+                if (ticketIssue.Code == "TI1")
                 {
-                    stateCode = ticketIssue1.Name;
+                    stateCode = ticketIssue.Name;
 
                 }
             }
