@@ -125,9 +125,9 @@ namespace Welvivia.Providers.ActionProviders
                 }
             
             }
-            var accountManager = this.GetManager<Bizgaze.CRM.Contacts.Managers.IContactManager>();
+            var contactManager = this.GetManager<Bizgaze.CRM.Contacts.Managers.IContactManager>();
             var identityManager = this.GetManager<Unibase.Platform.Membership.Managers.IIdentityManager>();
-            var contactSelectResponse = await accountManager.GetIndividualContactParentsAsync(request.Session.AccountId,
+            var contactSelectResponse = await contactManager.GetIndividualContactParentsAsync(request.Session.AccountId,
                 request.Session.UserId, request.Session.AppId);
             var individualParents = contactSelectResponse.Response;
 
@@ -567,11 +567,11 @@ namespace Welvivia.Providers.ActionProviders
                     if (request.Data["Tags"].ToString().Contains(";"))
                     {
                         var setvalue = new[] { tags.ElementAt(0) };
-                        foreach(var letter in tags)
+                        foreach(var tag in tags)
                         {
-                            if(request.Data["Tags"].ToString().Split(';').Contains(letter))
+                            if(request.Data["Tags"].ToString().Split(';').Contains(tag))
                             {
-                                setvalue = new[] { letter };
+                                setvalue = new[] { tag };
                             }
                         }
                         providerObject.Form.Data.Fields["Tags"].Value = setvalue;
@@ -586,8 +586,8 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 // Keys and values are both the tag name; a name shared by two suggested tags is
                 // kept once.
-                var smp = tags.Distinct().Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
-                providerObject.Form.Data.Fields["Tags"].ExtendedInfo["SuggestionMap"] = smp;
+                var suggestionMap = tags.Distinct().Select(t => new KeyValuePair<object, object>(t, t)).ToDictionary(x => x.Key, x => x.Value);
+                providerObject.Form.Data.Fields["Tags"].ExtendedInfo["SuggestionMap"] = suggestionMap;
             }
             return new ActionResponse<FormActionResponse>(true)
             {
@@ -604,12 +604,12 @@ namespace Welvivia.Providers.ActionProviders
         public string GetStateCode(string x, Dictionary<string, List<TicketIssue>> ticketIssueDict)
         {
             string stateCode = "";
-            foreach (TicketIssue ticketIssue1 in ticketIssueDict[x])
+            foreach (TicketIssue ticketIssue in ticketIssueDict[x])
             {
 
-                if (ticketIssue1.Code == "TI1")
+                if (ticketIssue.Code == "TI1")
                 {
-                    stateCode = ticketIssue1.Name;
+                    stateCode = ticketIssue.Name;
 
                 }
             }
