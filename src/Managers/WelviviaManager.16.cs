@@ -52,7 +52,7 @@ namespace Welvivia.Managers
 
         public async Task<ActionResponse> GetVirtualMachinesAsync(ActionRequest aRequest, bool Start)
         {
-            List<VirtualMachine> vmList1 = new List<VirtualMachine>();
+            List<VirtualMachine> reportedVms = new List<VirtualMachine>();
             List<VirtualMachine> serversData = null;
             SelectRequest sRequest = SelectRequest.FromRequest(aRequest);
 
@@ -61,13 +61,13 @@ namespace Welvivia.Managers
 
             if (locationsResponse.Result != null)
             {
-                foreach (var clusters in locationsResponse.Result)
+                foreach (var cluster in locationsResponse.Result)
                 {
                     var executeServiceRequest = new ExecuteService();
                     var parameterDict = new Dictionary<string, object>();
 
                     // Add key-value pairs to the dictionary
-                    parameterDict.Add("location", clusters.ClusterId.ToString());
+                    parameterDict.Add("location", cluster.ClusterId.ToString());
 
                     executeServiceRequest = new ExecuteService
                     {
@@ -90,7 +90,7 @@ namespace Welvivia.Managers
                         // When the cluster call fails, the sync runs with a null list and the
                         // failure flag set. If that sync itself fails, the whole run returns at
                         // once, and later clusters are neither queried nor saved.
-                        var proxmoxServersSyncResponse = await ServersSyncStatusAsync(aRequest, serversData, clusters.ClusterId,true);
+                        var proxmoxServersSyncResponse = await ServersSyncStatusAsync(aRequest, serversData, cluster.ClusterId,true);
                         if (proxmoxServersSyncResponse.Status == ResponseStatus.Failure)
                         {
                             return ActionResponse.CreateErrorResponse("404", proxmoxServersSyncResponse.Message);
@@ -101,13 +101,13 @@ namespace Welvivia.Managers
                     {
                         // The service result must be a JSON object whose "data" property holds the
                         // machine array; only the array is deserialized into VirtualMachine.
-                        var vmList11 = JsonSerializer.Deserialize<List<VirtualMachine>>(JObject.Parse(vmStringList.ToString())["data"].ToString());
-                        if (vmList11 != null)
+                        var clusterVms = JsonSerializer.Deserialize<List<VirtualMachine>>(JObject.Parse(vmStringList)["data"].ToString());
+                        if (clusterVms != null)
                         {
                             // Every cluster's machines are collected here, so the stage checks,
                             // reminders and final save cover all clusters together.
-                            vmList1 = vmList1.Concat(vmList11).ToList();
-                            var proxmoxServersSyncResponse = await ServersSyncStatusAsync(aRequest, vmList11, clusters.ClusterId, false);
+                            reportedVms = reportedVms.Concat(clusterVms).ToList();
+                            var proxmoxServersSyncResponse = await ServersSyncStatusAsync(aRequest, clusterVms, cluster.ClusterId, false);
 
                             if (proxmoxServersSyncResponse.Status == ResponseStatus.Failure)
                             {
@@ -118,13 +118,13 @@ namespace Welvivia.Managers
                     }
                 }
 
-                if(vmList1!=null && vmList1.Count!=0)
+                if(reportedVms!=null && reportedVms.Count!=0)
                 {
                     var machines = await GetMachinesAsync(sRequest);
                     // Machines are matched to stored records by VMID compared as strings. Reported
                     // machines with no stored record get no stage change.
                     var machinesVmIDs = new HashSet<string>(machines.Result.Select(s => s.VMID.ToString()));
-                    List<VirtualMachine> matchedData = vmList1.Where(m => machinesVmIDs.Contains(m.vmid.ToString())).ToList();
+                    List<VirtualMachine> matchedData = reportedVms.Where(m => machinesVmIDs.Contains(m.vmid.ToString())).ToList();
                     
                     // The start (4) and stop (6) stages are taken from the first machine's
                     // InstalledAppId and used as the filter for every machine in the loop.
@@ -202,8 +202,8 @@ namespace Welvivia.Managers
                                 // reported status instead.
                                 if (stageId == createStageInfo.Result.StageId)
                                 {
-                                    var praeted = await _stageManager.GetFirstStageAsync(sRequest, machine.InstalledAppId, 11);
-                                    if (praeted.Result.StageId != machine.StageId)
+                                    var failed = await _stageManager.GetFirstStageAsync(sRequest, machine.InstalledAppId, 11);
+                                    if (failed.Result.StageId != machine.StageId)
                                     {
                                         await UpdateMachineStageAsync(aRequest, (long)machine.MachineId, 11);
                                     }
@@ -238,18 +238,18 @@ namespace Welvivia.Managers
                     }
                 }
                 
-                var get = await GetListAsync<VirtualMachine>(sRequest);
+                var storedVms = await GetListAsync<VirtualMachine>(sRequest);
 
                 // Reminders are only considered when both the reported list and the stored records
                 // are non-empty.
-                if (vmList1 != null && vmList1.Count > 0 && get.Result.Count > 0 && get.Result != null)
+                if (reportedVms != null && reportedVms.Count > 0 && storedVms.Result.Count > 0 && storedVms.Result != null)
                 {
                     // This is an inner join on vmid, so a reminder is only possible for machines
                     // that are both reported and stored. Values from the service are paired here
                     // with thresholds from the stored record.
                     var query =
-                        from data in vmList1
-                        join data2 in get.Result
+                        from data in reportedVms
+                        join data2 in storedVms.Result
                             on data.vmid equals data2.vmid
                         select new
                         {
@@ -305,13 +305,13 @@ namespace Welvivia.Managers
 
                     // A zero threshold disables each of the checks below. Each reminder is sent to
                     // the stored contact of the machine.
-                    var cpuNotifications1 = query
+                    var diskReadNotification = query
                     .Where(x => Convert.ToInt64(x.thresholdDiskRead) < Convert.ToInt64(x.proxmoxDiskRead) && x.thresholdDiskRead!=0)
                     .ToList();
 
-                    if (cpuNotifications1.Count > 0)
+                    if (diskReadNotification.Count > 0)
                     {
-                        foreach (var not in cpuNotifications1)
+                        foreach (var not in diskReadNotification)
                         {
                             remobj.Message = string.Format("Your {0} DiskRead - {1} is greater than your threshold criteria", not.machineName, not.proxmoxDiskRead);
                             remobj.Subject = string.Format("{0} DiskRead {1} ", not.machineName, not.proxmoxDiskRead);
@@ -339,13 +339,13 @@ namespace Welvivia.Managers
                         }
                     }
 
-                    var netoutNotification = query
+                    var netinNotification = query
                     .Where(x => Convert.ToInt64(x.thresholdNetin) < Convert.ToInt64(x.proxmoxNetin) && x.thresholdNetin!=0)
                     .ToList();
 
-                    if (netoutNotification.Count > 0)
+                    if (netinNotification.Count > 0)
                     {
-                        foreach (var not in netoutNotification)
+                        foreach (var not in netinNotification)
                         {
                             remobj.Message = string.Format("Your {0} net incomingtraffic - {1} is greater than your threshold criteria", not.machineName, not.proxmoxNetin);
                             remobj.Subject = string.Format("{0} cpu incomingtraffic {1} ", not.machineName, not.proxmoxNetin);
@@ -356,13 +356,13 @@ namespace Welvivia.Managers
                         }
                     }
 
-                    var netinNotification = query
+                    var netoutNotification = query
                     .Where(x => Convert.ToInt64(x.thresholdnetout) < Convert.ToInt64(x.proxmoxNetOut) && x.thresholdnetout!=0)
                     .ToList();
 
-                    if (netinNotification.Count > 0)
+                    if (netoutNotification.Count > 0)
                     {
-                        foreach (var not in netinNotification)
+                        foreach (var not in netoutNotification)
                         {
                             remobj.Message = string.Format("Your {0} outboundtraffic - {1} is greater than your threshold criteria", not.machineName, (double)not.proxmoxNetOut);
                             remobj.Subject = string.Format("{0} outboundtraffic {1} ", not.machineName, (double)not.proxmoxNetOut);
@@ -392,13 +392,13 @@ namespace Welvivia.Managers
                 }
                 // The full collected list is written even when empty, and this happens before the
                 // record count decides which response is returned.
-                await _nsdbContext.SaveObjectsToCollectionAsync(GetConnection(aRequest), vmList1, "bizgazewelvivia_virtualmachinedetails");
+                await _nsdbContext.SaveObjectsToCollectionAsync(GetConnection(aRequest), reportedVms, "bizgazewelvivia_virtualmachinedetails");
                 
                 // A non-empty list reports how many records were inserted; an empty one returns
                 // "No data found" even though the save above still ran.
-                if (vmList1.Count > 0)
+                if (reportedVms.Count > 0)
                 {
-                    return ActionResponse.CreateSuccessResponse("200", vmList1.Count + " records inserted");
+                    return ActionResponse.CreateSuccessResponse("200", reportedVms.Count + " records inserted");
                 }
                 return ActionResponse.CreateErrorResponse("404", "No data found");
             }
