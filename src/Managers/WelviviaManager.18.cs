@@ -25,48 +25,48 @@ namespace Welvivia.Managers
                 {
                     SelectRequest srequest = SelectRequest.FromRequest(request);            
 
-                    IDictionary<string, object> j = obj;
+                    IDictionary<string, object> data = obj;
 
                     // Missing ServerId or BranchId becomes 0, which skips that filter below. Page
                     // and Rows have no such default, so a request without them throws.
-                    dynamic m = !j.ContainsKey("ServerId") ? 0 : Convert.ToInt64(j["ServerId"].ToString());
-                    dynamic page = Convert.ToInt32(j["Page"].ToString());
-                    dynamic o = !j.ContainsKey("BranchId") ? 0 : Convert.ToInt64(j["BranchId"].ToString());
-                    dynamic rows = Convert.ToInt32(j["Rows"].ToString());
-                    dynamic s = !j.ContainsKey("Stage") ? "All" : j["Stage"].ToString();
-                    dynamic w = !j.ContainsKey("FromDate") ? "" : j["FromDate"].ToString();
-                    dynamic e = !j.ContainsKey("ToDate") ? "" : j["ToDate"].ToString();                    
+                    dynamic serverId = !data.ContainsKey("ServerId") ? 0 : Convert.ToInt64(data["ServerId"].ToString());
+                    dynamic page = Convert.ToInt32(data["Page"].ToString());
+                    dynamic branchId = !data.ContainsKey("BranchId") ? 0 : Convert.ToInt64(data["BranchId"].ToString());
+                    dynamic rows = Convert.ToInt32(data["Rows"].ToString());
+                    dynamic stage = !data.ContainsKey("Stage") ? "All" : data["Stage"].ToString();
+                    dynamic fromDate = !data.ContainsKey("FromDate") ? "" : data["FromDate"].ToString();
+                    dynamic toDate = !data.ContainsKey("ToDate") ? "" : data["ToDate"].ToString();                    
 
                     Exp exp = srequest.Filter();
 
-                    if (m != 0)
+                    if (serverId != 0)
                     {
-                        exp = (Exp)exp & Exp.Eq(Infos.Machine.Property.ServerId.ToString(), m);
+                        exp = exp & Exp.Eq(Infos.Machine.Property.ServerId.ToString(), serverId);
                         srequest.Filter(exp);
                     }
 
-                    if (o != 0)
+                    if (branchId != 0)
                     {
-                        exp = exp & Exp.Eq(Infos.Machine.Property.BranchId.ToString(), o);
+                        exp = exp & Exp.Eq(Infos.Machine.Property.BranchId.ToString(), branchId);
                         srequest.Filter(exp);
                     }
 
                     // The date range is applied only when both ends are given; a lone FromDate or
                     // ToDate is ignored.
-                    if (!string.IsNullOrEmpty(w) && !string.IsNullOrEmpty(e))
+                    if (!string.IsNullOrEmpty(fromDate) && !string.IsNullOrEmpty(toDate))
                     {
 
-                        DateTime CreatedOnFrom = Convert.ToDateTime(w);
-                        DateTime CreatedOnTo = Convert.ToDateTime(e);
+                        DateTime CreatedOnFrom = Convert.ToDateTime(fromDate);
+                        DateTime CreatedOnTo = Convert.ToDateTime(toDate);
 
                         exp = exp & Exp.Between(Infos.Machine.Property.CreatedDate.ToString(), CreatedOnFrom, CreatedOnTo);
                     }
 
                     // "All", also the default when Stage is absent, means no stage filter; any
                     // other text is matched against IsActive.
-                    if (s != "All")
+                    if (stage != "All")
                     {
-                        exp = (Exp)exp & Exp.Eq(Unibase.Platform.Apps.Infos.Stage.Property.IsActive.ToString(), s);
+                        exp = exp & Exp.Eq(Unibase.Platform.Apps.Infos.Stage.Property.IsActive.ToString(), stage);
                     }
 
                     if (exp != null)
@@ -76,7 +76,7 @@ namespace Welvivia.Managers
 
                     // Run before SetPaging so the count covers every match; its Count becomes
                     // TotalRecords for the pager.
-                    var _count = await base.GetListAsync<Machine>(srequest);
+                    var allMatches = await base.GetListAsync<Machine>(srequest);
 
                     srequest.SetPaging(page, rows);
 
@@ -98,10 +98,10 @@ namespace Welvivia.Managers
                     foreach (var item in list.Result)
                     {
 
-                        var ventas = virtualMachines.Where(x => x.vmid == item.VMID).FirstOrDefault();
+                        var virtualMachine = virtualMachines.Where(x => x.vmid == item.VMID).FirstOrDefault();
                         // A machine with no matching virtual machine gets an empty ActualStage
                         // rather than null; with duplicate vmids the first row wins.
-                        item.ActualStage = ventas == null ? "" : ventas.status;
+                        item.ActualStage = virtualMachine == null ? "" : virtualMachine.status;
 
                     }
 
@@ -109,7 +109,7 @@ namespace Welvivia.Managers
                     return new ActionResponse<List<Machine>>
                     {
                         Result = list.Result,
-                        TotalRecords = _count.Result.Count                       
+                        TotalRecords = allMatches.Result.Count                       
                     };
 
                 }
