@@ -51,7 +51,7 @@ namespace Welvivia.Managers
                 // the calls. Machines run one at a time, blocking on each call. For each machine,
                 // the stop action (6) runs before the stage update to 12. The stage update is
                 // attempted even when the action fails.
-                var Resultss = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
+                var results = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
                     machineId= MachineId,
                     ActionResult =  MachineActionAsync(request,  MachineId, 6, false).GetAwaiter().GetResult(),
                     UpdateResult = UpdateMachineStageAsync(request,  MachineId, 12).GetAwaiter().GetResult()
@@ -59,16 +59,16 @@ namespace Welvivia.Managers
 
                 // Statuses are matched by name. A status that is neither Success nor Error falls
                 // into no count, so success plus error can be less than the row count.
-                var UpdateActionerrorMachines = Resultss.Where(y => y.UpdateResult.Status.ToString() == ResponseStatus.Success.ToString()).ToList(); ;
-                var UpdateerrorMachines = Resultss.Where(y => y.UpdateResult.Status.ToString() == ResponseStatus.Error.ToString()).ToList(); ;
-                MachineStageerrorcount = UpdateerrorMachines.Count;
-                MachineStagesuccesscount = UpdateActionerrorMachines.Count; ;
-                var ActionsuccessMachines = Resultss.Where(y => y.ActionResult.Status.ToString() == ResponseStatus.Success.ToString()).ToList(); ;
-                var ActionerrorMachines = Resultss.Where(y => y.ActionResult.Status.ToString() == ResponseStatus.Error.ToString()).ToList(); ;
+                var UpdateStagesuccessMachines = results.Where(y => y.UpdateResult.Status.ToString() == ResponseStatus.Success.ToString()).ToList();
+                var UpdateStageerrorMachines = results.Where(y => y.UpdateResult.Status.ToString() == ResponseStatus.Error.ToString()).ToList();
+                MachineStageerrorcount = UpdateStageerrorMachines.Count;
+                MachineStagesuccesscount = UpdateStagesuccessMachines.Count;
+                var ActionsuccessMachines = results.Where(y => y.ActionResult.Status.ToString() == ResponseStatus.Success.ToString()).ToList();
+                var ActionerrorMachines = results.Where(y => y.ActionResult.Status.ToString() == ResponseStatus.Error.ToString()).ToList();
                 MachineActionerrorcount = ActionerrorMachines.Count;
                 MachineActionsuccesscount = ActionsuccessMachines.Count;
 
-                var errorMachines = UpdateerrorMachines.Select(z => z.machineId).ToList();
+                var errorMachines = UpdateStageerrorMachines.Select(z => z.machineId).ToList();
                 var errorAction = ActionerrorMachines.Select(z => z.machineId).ToList();
                 var ActionErrorMachines = string.Empty;
                 var stageErrorMachines = string.Empty;
@@ -133,13 +133,13 @@ namespace Welvivia.Managers
             {
                 // Each selected machine gets a stage update to 10, run one at a time and blocking.
                 // A failure for one machine does not stop the rest.
-                var Resultss = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
+                var results = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
                     Machineid = MachineId,
                     result = UpdateMachineStageAsync(Request, MachineId, 10).GetAwaiter().GetResult()
                 }).ToList();
 
-                var UpdateStagesuccessMachines = Resultss.Where(y => y.result.Status.ToString() == ResponseStatus.Success.ToString()).ToList(); ;
-                var UpdateStageerrorMachines = Resultss.Where(y => y.result.Status.ToString() == ResponseStatus.Error.ToString()).ToList(); ;
+                var UpdateStagesuccessMachines = results.Where(y => y.result.Status.ToString() == ResponseStatus.Success.ToString()).ToList();
+                var UpdateStageerrorMachines = results.Where(y => y.result.Status.ToString() == ResponseStatus.Error.ToString()).ToList();
                 UpdateStagesuccesscount = UpdateStagesuccessMachines.Count;
                 UpdateStageerrorcount = UpdateStageerrorMachines.Count;
                 var errorMachines = UpdateStageerrorMachines.Select(z => z.Machineid).ToList();
