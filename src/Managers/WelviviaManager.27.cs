@@ -17,14 +17,11 @@ namespace Welvivia.Managers
         /// serversperfmetriclog. On any exception it returns null instead of a response, so callers
         /// must check for null.
         /// </summary>
-        public async Task<ActionResponse> SetupKubeCluster(ActionRequest request)
+        public async Task<ActionResponse> GetLogFormsAsync(ActionRequest request)
         {
             try
             {
-                // The "as" cast yields null when the request is not a ServersUptimeLog. Obj is
-                // never read below, so the lookup runs the same for any request type.
-                ServersUptimeLog Obj = (object)request as ServersUptimeLog;
-                var newIDs = new SelectRequest
+                var formsRequest = new SelectRequest
                 {
                     Criterias = new()
                     {
@@ -77,7 +74,7 @@ namespace Welvivia.Managers
                 };
                 // The SelectResponse of Form is returned as the ActionResponse without further
                 // checks, so an empty match set passes straight to the caller.
-                var response = await HEM.ExecReqRespAsync<SelectResponse<Form>>(RequestType.FormsSelect, newIDs);
+                var response = await HEM.ExecReqRespAsync<SelectResponse<Form>>(RequestType.FormsSelect, formsRequest);
                 return new ActionResponse { Status = response.Status, Message = response.Message, Result = response.Result };
             }
             catch (Exception ex)
