@@ -16,7 +16,7 @@ namespace Welvivia.Managers
         /// Turns an uptime-monitor notification into a new server up-time log record, returning a
         /// 404-coded error response when the form is absent or the save reports an error.
         /// </summary>
-        public async Task<ActionResponse> GetWelviviaPerformanceAsync(ActionRequest request, Welvivia.Requests.ServersUptimeLog Obj)
+        public async Task<ActionResponse> SaveServerUptimeLogAsync(ActionRequest request, Welvivia.Requests.ServersUptimeLog Obj)
         {
             // Monitor and Heartbeat are round-tripped through JSON so their fields can be read by
             // key; a missing "name", "time" or "status" key throws KeyNotFoundException rather
@@ -28,13 +28,13 @@ namespace Welvivia.Managers
 
             SelectRequest selrequest = SelectRequest.FromRequest(request);
 
-            dynamic p = new ExpandoObject();
-            p.name=parsedMonitor["name"].ToString();
-            p.message =Obj.Msg;
-            p.datetime=parsedHeartbeat["time"].ToString();
-            p.status=parsedHeartbeat["status"].ToString();
+            dynamic uptimeLog = new ExpandoObject();
+            uptimeLog.name=parsedMonitor["name"].ToString();
+            uptimeLog.message =Obj.Msg;
+            uptimeLog.datetime=parsedHeartbeat["time"].ToString();
+            uptimeLog.status=parsedHeartbeat["status"].ToString();
             // Zero as the record id marks this as a new log entry to be created.
-            p.serveruptimelogid=0;
+            uptimeLog.serveruptimelogid=0;
   
             // The target form is looked up by this fixed name, so renaming the form breaks every
             // save.
@@ -45,9 +45,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Form Info doesn't exists");
             }
         
-            var taskobj =  _formManager.SaveDynamicFormAsync(request, formResponse.Result.FormId, p, null, 0, true);
-        
-            var data = await taskobj;
+            var data = await _formManager.SaveDynamicFormAsync(request, formResponse.Result.FormId, uptimeLog, null, 0, true);
 
             if (data.Status == ResponseStatus.Error)
                 return ActionResponse.CreateErrorResponse("404", data.Message);
