@@ -65,7 +65,7 @@ namespace Welvivia.Managers
 
 		Task<ActionResponse<Stock>> HyperfuisonGenerateSerialNosAsync(ActionRequest request, long BranchId,long DcId);
 		Task<AppIdentity> WelviviaGenerateIdentityForParentAnonymousUserAsync();
-		Task<SelectResponse<string>> UpdateFirewallNatAsync(SelectRequest sRequest, string url, string token, long RuleTrackerId);
+		Task<SelectResponse<string>> GetFirewallNatIndexAsync(SelectRequest sRequest, string url, string token, long RuleTrackerId);
 		Task<SelectResponse<Cluster>> GetClusterByServerIdAsync(SelectRequest sRequest, long ServerId);
 	}
 }

@@ -32,10 +32,10 @@ namespace Welvivia.Managers
         )]
         public async Task<ActionResponse> DeleteFirewallGroupsAsync(ActionRequest aRequest, ExpandoObject Obj)
         {
-            dynamic groupids = (dynamic)Obj;
+            dynamic body = Obj;
             // groupid arrives as a JSON array of strings, for example ["12","40"], and is
             // deserialized into a list of group ids.
-            dynamic objGroupIds = Convert.ChangeType(groupids.groupid.ToString(), typeof(object)).ToString();
+            dynamic objGroupIds = body.groupid.ToString();
             dynamic groupList = JsonSerializer.Deserialize(objGroupIds, typeof(List<string>));
             SelectRequest sRequest = SelectRequest.FromRequest(aRequest);
             if (groupList.Count != 0)
@@ -56,7 +56,7 @@ namespace Welvivia.Managers
                             .LeftOuterJoin("bizgazewelvivia_firewalls fw", Exp.EqColumns("fw.firewallid", "s.firewallid"))
                             .LeftOuterJoin("bizgazewelvivia_firewallruletrackers fwt", Exp.EqColumns("m.machineid", "fwt.machineid") & Exp.EqColumns("fwr.firewallruleid", "fwt.firewallruleid"))
                             .Columns("fwt.firewallruletrackerid,m.machineid,fw.apitoken,fw.firewallip,fwt.trackerid,fwr.ruletype")
-                            .Where(Exp.Eq("fwg.firewallgroupid", (long)groupId) & !Exp.Eq("m.machineid", 0));
+                            .Where(Exp.Eq("fwg.firewallgroupid", groupId) & !Exp.Eq("m.machineid", 0));
                         DataTable machinesDt = await GetDataTableAsync(sRequest, machinesQuery, machinesQuery.GetParameters(SqlDialect.Default()));
                         bool isGroupDataDeleted = false;
                         if (machinesDt != null && machinesDt.Rows.Count > 0)
@@ -85,19 +85,19 @@ namespace Welvivia.Managers
                                     // as 0, goes to the plain rule delete service.
                                     if (ruleType == 1)
                                     {
-                                        SelectResponse<string> updateFirewallnat = await UpdateFirewallNatAsync(sRequest, drRow["firewallip"].ToString(), drRow["apitoken"].ToString(), firewallRuleTrackerId);
-                                        if (updateFirewallnat.Result == null)
+                                        SelectResponse<string> natIndex = await GetFirewallNatIndexAsync(sRequest, drRow["firewallip"].ToString(), drRow["apitoken"].ToString(), firewallRuleTrackerId);
+                                        if (natIndex.Result == null)
                                         {
                                             // A failed NAT lookup ends the whole request with a
                                             // 404. Groups earlier in the list stay deleted, and
                                             // later groups are never processed.
-                                            return ActionResponse.CreateErrorResponse("404", updateFirewallnat.Message);
+                                            return ActionResponse.CreateErrorResponse("404", natIndex.Message);
                                         }
                                         // The NAT lookup result replaces the tracker set earlier.
                                         // This is safe only because PayLoad holds the same
                                         // ExpandoObject, so the change reaches the request sent
                                         // below.
-                                        deleteService.tracker = updateFirewallnat.Result.ToString();
+                                        deleteService.tracker = natIndex.Result.ToString();
                                         deleteResponse = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "pfsense_deletenatportforward", executeService);
                                     }
                                     else
@@ -114,7 +114,7 @@ namespace Welvivia.Managers
                                         // firewallgroupid to 0.
                                         if (!String.IsNullOrEmpty(responseStatus) && responseStatus.Equals("200"))
                                         {
-                                            Update machinesFirewallgroupUpdateQuery = new Update("bizgazewelvivia_machines m").Value("firewallgroupid", 0).Where(Exp.Eq("m.machineid", (long)machineId));
+                                            Update machinesFirewallgroupUpdateQuery = new Update("bizgazewelvivia_machines m").Value("firewallgroupid", 0).Where(Exp.Eq("m.machineid", machineId));
                                             await _repository.ExecuteAsync(aRequest, machinesFirewallgroupUpdateQuery);
                                             isGroupDataDeleted = true;
                                         }

@@ -94,7 +94,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
         }
     }
 
-    public async Task<SelectResponse<string>> UpdateFirewallNatAsync(SelectRequest sRequest, string url, string token, long RuleTrackerId)
+    public async Task<SelectResponse<string>> GetFirewallNatIndexAsync(SelectRequest sRequest, string url, string token, long RuleTrackerId)
     {
         if (RuleTrackerId == 0) { return SelectResponse<string>.CreateErrorResponse("404", "Invalid rule tracker id"); }
         else

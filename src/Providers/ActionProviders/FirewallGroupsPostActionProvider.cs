@@ -219,7 +219,7 @@ namespace WelviVia.Providers.ActionProviders
 
                                         ActionResponse deleteFirewallNatResponse = new ActionResponse();
                                         // Rule type 1 is handled as a port forward. Its tracker is
-                                        // first resolved through UpdateFirewallNatAsync, and the
+                                        // first resolved through GetFirewallNatIndexAsync, and the
                                         // resolved value replaces the stored tracker in the
                                         // payload before the NAT delete call. All other types are
                                         // deleted as plain rules using the stored tracker.
@@ -227,7 +227,7 @@ namespace WelviVia.Providers.ActionProviders
                                         {
                                             var WelviviaManager =
                                             DependencyConfig.Resolve<IWelviviaManager>();
-                                            var updateNat = await WelviviaManager.UpdateFirewallNatAsync(
+                                            var updateNat = await WelviviaManager.GetFirewallNatIndexAsync(
                                                 selectRequest, ipAddress, apiToken,
                                                 (long)tracker);
                                             // If the tracker lookup returns no result, the whole
