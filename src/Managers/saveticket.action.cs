@@ -70,8 +70,8 @@ namespace Welvivia.Managers
                 foreach (dynamic item in resultDownloads)
                 {
                     IDictionary<string, object> fileInfo = item as IDictionary<string, object>;
-                    string data = Convert.ChangeType(fileInfo["FileData"].ToString(), typeof(object)).ToString();
-                    string FilePath = "_files/documents/"+ sRequest.Identity.TenantId +"/"+ Guid.NewGuid()+"/" + GetFileNamePart(Convert.ChangeType(fileInfo["FileName"].ToString(), typeof(object)).ToString()) + "." + GetFileNamePart(Convert.ChangeType(fileInfo["FileType"].ToString(), typeof(object)).ToString());
+                    string data = fileInfo["FileData"].ToString();
+                    string FilePath = "_files/documents/"+ sRequest.Identity.TenantId +"/"+ Guid.NewGuid()+"/" + GetFileNamePart(fileInfo["FileName"].ToString()) + "." + GetFileNamePart(fileInfo["FileType"].ToString());
                     File file = new File(data, string.Empty);
 
                     file.FilePath = FilePath;
@@ -85,12 +85,12 @@ namespace Welvivia.Managers
                 documentData = JsonSerializer.Serialize(Documents);
             }
 
-            var Supportsettingid = await _supportManager.GetTicketGroupAsync(sRequest, obj.TicketGroupId);
-            if (Supportsettingid.Result == null)
+            var ticketGroupInfo = await _supportManager.GetTicketGroupAsync(sRequest, obj.TicketGroupId);
+            if (ticketGroupInfo.Result == null)
             {
                 return ActionResponse<Ticket>.CreateErrorResponse("404", "Ticket group doesn't exist");
             }
-            long Supportsettingid1 = Supportsettingid.Result.SupportSettingId;
+            long supportSettingId = ticketGroupInfo.Result.SupportSettingId;
             sRequest.Filter(Exp.Eq(TagCategory.Property.CategoryName.ToString(), "Support"));
             var tags = await _tagManager.GetTagsAsync(sRequest);
 
@@ -112,7 +112,7 @@ namespace Welvivia.Managers
             portalTag.TagId = tags.Result[0].TagId;
             portalTag.TagName = tags.Result[0].TagName;
             portalTag.TicketGroupId = obj.TicketGroupId;
-            portalTag.SupportSettingId = Supportsettingid1;
+            portalTag.SupportSettingId = supportSettingId;
             string navigationtag = JsonSerializer.Serialize(new List<ExpandoObject> { portalTag as ExpandoObject });
             dynamic support = new ExpandoObject();
             support.Latitude = "0";
