@@ -17,7 +17,7 @@ namespace Welvivia.Managers
         /// <param name="request">The <see cref="ActionRequest"/> object with apikey, appname and message.</param>
         /// <param name="InvoiceId">sales invoice id</param>
         /// <param name="PrintProviderUniqueKey">Pdf Provider Name</param>
-        /// <returns>It returns ActionProof as response.</returns>
+        /// <returns>It returns ActionResponse as response.</returns>
         [ActionMethod(
         AppName = "hireserver",
         PackageName = "welvivia",
