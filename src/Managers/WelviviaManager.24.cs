@@ -40,9 +40,9 @@ namespace Welvivia.Managers
             long walletGroupId = Convert.ToInt64(objValues["walletgroupid"].ToString());
             var contactId = Convert.ToInt64(objValues["contactid"].ToString());
             //verify if the currency type is not 0 and if of valid currency type 
-            var isValidCurrency = await GetCurrencyTypeAsync(request, currencyTypeId);
+            var currencyResponse = await GetCurrencyTypeAsync(request, currencyTypeId);
 
-            if (isValidCurrency.Result == null || isValidCurrency.Result.Rows.Count == 0)
+            if (currencyResponse.Result == null || currencyResponse.Result.Rows.Count == 0)
             {
                 return ActionResponse.CreateErrorResponse("404", "Invalid currency type");
             }
@@ -86,7 +86,7 @@ namespace Welvivia.Managers
 
             if (parsedResult[0]["payment_status"].ToString().ToUpper() == "SUCCESS")
             {
-                decimal intPaymentAmount = Convert.ToDecimal(parsedResult[0]["order_amount"].ToString());
+                decimal paymentAmount = Convert.ToDecimal(parsedResult[0]["order_amount"].ToString());
                 decimal walletValue = Math.Round(walletResponse.Result.WalletValue,2); 
 
                 using (await aRequest.BeginTransactionAsync())
@@ -95,7 +95,7 @@ namespace Welvivia.Managers
                     var walletUpdateResponse = 
                         
                         await _repository.ExecuteAsync(aRequest, new Unibase.Data.Sql.Update("bizgazetransact_wallets")
-                            .Value(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), Math.Round(walletValue + intPaymentAmount, 2))
+                            .Value(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), Math.Round(walletValue + paymentAmount, 2))
                             .Where(Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletId.ToString(), walletResponse.Result.WalletId) & Exp.Eq(Bizgaze.Transact.Wallets.Infos.Wallet.Property.WalletValue.ToString(), walletResponse.Result.WalletValue))
                         );
 
@@ -139,7 +139,7 @@ namespace Welvivia.Managers
                         RequestType = Bizgaze.Transact.Payments.Enums.PaymentRequestType.Payout,
                         CreditNoteDate = DateTime.UtcNow,
                         PaymentDate = DateTime.UtcNow,
-                        PaymentAmount = intPaymentAmount,
+                        PaymentAmount = paymentAmount,
                         WalletId = walletResponse.Result.WalletId,
                         Description = "Amount credited to the wallet after payment",
                         IsSeriesForCredit = true
@@ -155,7 +155,7 @@ namespace Welvivia.Managers
 
                     await aRequest.CommitTransactionAsync();
 
-                    return ActionResponse.CreateSuccessResponse($"Amount: {intPaymentAmount} added to wallet");
+                    return ActionResponse.CreateSuccessResponse($"Amount: {paymentAmount} added to wallet");
                 }
                 
             }
