@@ -13,9 +13,9 @@ namespace Welvivia.Managers
         public async Task<ActionResponse<object>> GetMachineList(Request request, IDictionary<string, dynamic> Obj)
         {
             var req = SelectRequest.FromRequest(request);
-            var machineids = Convert.ChangeType(Obj["machineids"].ToString(), typeof(object)).ToString();
+            var machineids = Obj["machineids"].ToString();
             var machineidlist = System.Text.Json.JsonSerializer.Deserialize(machineids, typeof(List<string>));
-            Dictionary<long, int> RespIdList = new Dictionary<long, int>();
+            Dictionary<long, int> refStatusIds = new Dictionary<long, int>();
             // An empty list, or one whose first entry is empty, skips every lookup and returns an
             // empty map with code 200.
             if (machineidlist.Count > 0 && !string.IsNullOrEmpty(machineidlist[0]))
@@ -32,10 +32,10 @@ namespace Welvivia.Managers
                         return ActionResponse<object>.CreateErrorResponse("404", "machineInfo Does not exist with machineId:" + machineidlist[i]);
                     }
                     // A repeated id sets the same key again.
-                    RespIdList[Convert.ToInt64(machineidlist[i])] = Convert.ToInt32(response.Result.RefStatusId);
+                    refStatusIds[Convert.ToInt64(machineidlist[i])] = Convert.ToInt32(response.Result.RefStatusId);
                 }
             }
-            return ActionResponse<object>.CreateSuccessResponse("200", RespIdList);
+            return ActionResponse<object>.CreateSuccessResponse("200", refStatusIds);
         }
     }
 }
