@@ -163,14 +163,14 @@ namespace Welvivia.Managers
                      Description = "To Get Servers", ParamName1 = "term", ParamName2 = "authtoken")]
         public async Task<SelectResponse<List<Option>>> ServersAutoCompleteAsync(SelectRequest srequest, string term, string authtoken)
         {
-            return await GetServerAsyncForServer(srequest, term);
+            return await GetServerOptionsAsync(srequest, term);
         }
         [SelectMethod(UniqueName = "galmelio_welvivia_servers_getlocationsautocomplete", ApiName = "Get Locations Autocomplete",
                     ModuleName = "machines", AppName = "hireserver", PackageName = "welvivia", MethodName = "locationsautocomplete",
                     Description = "To Get locations", ParamName1 = "term", ParamName2 = "authtoken")]
         public async Task<SelectResponse<List<Option>>> LocationsAutoCompleteAsync(SelectRequest srequest, string term, string authtoken)
         {
-            return await GetBranchAsyncForServer(srequest, term);
+            return await GetBranchOptionsAsync(srequest, term);
         }
 
     }

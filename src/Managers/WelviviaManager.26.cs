@@ -10,7 +10,7 @@ namespace Welvivia.Managers
 {
     internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
-        public async Task<SelectResponse<List<Option>>> GetServerAsyncForServer(SelectRequest srequest, string term)
+        public async Task<SelectResponse<List<Option>>> GetServerOptionsAsync(SelectRequest srequest, string term)
         {
             var filter = srequest.Filter();
             // The literal "undefined" is skipped like an empty term, so no name filter is added
@@ -41,7 +41,7 @@ namespace Welvivia.Managers
             };
         }
 
-        public async Task<SelectResponse<List<Option>>> GetBranchAsyncForServer(SelectRequest srequest, string term)
+        public async Task<SelectResponse<List<Option>>> GetBranchOptionsAsync(SelectRequest srequest, string term)
         {
             var filter = srequest.Filter();
             if (!string.IsNullOrEmpty(term) && term != "undefined")
