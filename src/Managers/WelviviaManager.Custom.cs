@@ -68,9 +68,9 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateWalletResponse.Message);
                 }
                 //update marchine order stage(6 : provisioning)
-                var updateOrderStageResonse = await UpdateMachineOrderStageAsync(request, orderId, 6);
+                var updateOrderStageResponse = await UpdateMachineOrderStageAsync(request, orderId, 6);
                 // chech wether the updation is Failed or not 
-                if (updateOrderStageResonse.Status == ResponseStatus.Error)
+                if (updateOrderStageResponse.Status == ResponseStatus.Error)
                 {
                     //return error response
                     return ActionResponse.CreateErrorResponse("404", "order Stage not Updated with orderId" + orderId);
@@ -183,12 +183,12 @@ namespace Welvivia.Managers
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                     //check whether the updation is Failed or not 
-                    if (updateMachnieStageResult.Status == ResponseStatus.Error)
+                    if (updateMachineStageResult.Status == ResponseStatus.Error)
                     {
                         //return error response
-                        return ActionResponse.CreateErrorResponse("404", updateMachnieStageResult.Message + "- in failed stage updation");
+                        return ActionResponse.CreateErrorResponse("404", updateMachineStageResult.Message + "- in failed stage updation");
                     }
 
                     return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
@@ -208,7 +208,7 @@ namespace Welvivia.Managers
                     if (exitstatus != "OK")
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         // The message comes from the service call, which succeeded, not from the
                         // exit status.
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
@@ -230,8 +230,8 @@ namespace Welvivia.Managers
                 {
                     // The setup script is looked up only for a nonzero marketplace id. With zero,
                     // the script step is skipped and the machine goes straight to configuration.
-                    var getMarketPlaceepSel = new Select("bizgazewelvivia_marketplace").Columns("marketplaceid,script").Where(Exp.Eq("marketplaceid", marketPlaceId));
-                    var getDt = await GetDataTableAsync(sRequest, getMarketPlaceepSel, getMarketPlaceepSel.GetParameters(SqlDialect.Default()));
+                    var marketPlaceSelect = new Select("bizgazewelvivia_marketplace").Columns("marketplaceid,script").Where(Exp.Eq("marketplaceid", marketPlaceId));
+                    var getDt = await GetDataTableAsync(sRequest, marketPlaceSelect, marketPlaceSelect.GetParameters(SqlDialect.Default()));
                     // A marketplace id with no matching row stops provisioning, and the machine is
                     // not marked as failed.
                     if (getDt.Rows.Count == 0)
@@ -266,12 +266,12 @@ namespace Welvivia.Managers
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         //check whether the updation is Failed or not 
-                        if (updateMachnieStageResult.Status == ResponseStatus.Error)
+                        if (updateMachineStageResult.Status == ResponseStatus.Error)
                         {
                             //return error response
-                            return ActionResponse.CreateErrorResponse("404", updateMachnieStageResult.Message);
+                            return ActionResponse.CreateErrorResponse("404", updateMachineStageResult.Message);
                         }
 
                         return ActionResponse.CreateErrorResponse("404", updateServiceCloudResult.Message + " - in customcloudinit");
@@ -290,12 +290,12 @@ namespace Welvivia.Managers
                 if (configResponse.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                     //check whether the updation is Failed or not 
-                    if (updateMachnieStageResult.Status == ResponseStatus.Error)
+                    if (updateMachineStageResult.Status == ResponseStatus.Error)
                     {
                         //return error response
-                        return ActionResponse.CreateErrorResponse("404", updateMachnieStageResult.Message + "- in failed stage updation");
+                        return ActionResponse.CreateErrorResponse("404", updateMachineStageResult.Message + "- in failed stage updation");
                     }
                     return ActionResponse.CreateErrorResponse("404", configResponse.Message);
                 }
@@ -320,12 +320,12 @@ namespace Welvivia.Managers
                     if(mountResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachnieStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
                         //check whether the updation is Failed or not 
-                        if (updateMachnieStageResult.Status == ResponseStatus.Error)
+                        if (updateMachineStageResult.Status == ResponseStatus.Error)
                         {
                             //return error response
-                            return ActionResponse.CreateErrorResponse("404", updateMachnieStageResult.Message + "- in failed stage updation");
+                            return ActionResponse.CreateErrorResponse("404", updateMachineStageResult.Message + "- in failed stage updation");
                         }
                         return ActionResponse.CreateErrorResponse("404", mountResult.Message);
                     }
