@@ -43,11 +43,11 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
             )]
     public async Task<ActionResponse> UpdateMachineDescriptionAsync(ActionRequest aRequest, ExpandoObject Obj)
     {
-        IDictionary<string, object> request = Obj;
-        var MachineId = Convert.ToInt64(request["machineid"].ToString());
-        var UserId = Convert.ToInt64(request["userid"].ToString());
-        var description = request["description"].ToString();
-        var isBackupEnabled = Convert.ToBoolean(request["isbackupenabled"].ToString());
+        IDictionary<string, object> body = Obj;
+        var MachineId = Convert.ToInt64(body["machineid"].ToString());
+        var UserId = Convert.ToInt64(body["userid"].ToString());
+        var description = body["description"].ToString();
+        var isBackupEnabled = Convert.ToBoolean(body["isbackupenabled"].ToString());
 
         var values = new Dictionary<string,object>();
         values.Add("description",description);
@@ -197,8 +197,8 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
         int machineRenewalSuccessCount = 0;
         if (Duedateinfo.Rows.Count > 0)
         {
-            var result = Duedateinfo.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList();
-            var machineRenewalResult = result.Select(MachineId => new { Machineid = MachineId, result = MachineRenewalAsync(request, MachineId).GetAwaiter().GetResult() }).ToList();
+            var machineIds = Duedateinfo.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList();
+            var machineRenewalResult = machineIds.Select(MachineId => new { Machineid = MachineId, result = MachineRenewalAsync(request, MachineId).GetAwaiter().GetResult() }).ToList();
             var successMachineIdsList = machineRenewalResult.Where(x => x.result.Status.ToString() == ResponseStatus.Success.ToString()).ToList();
             var ErrorMachineIdsList = machineRenewalResult.Where(y => y.result.Status.ToString() == ResponseStatus.Error.ToString()).ToList();
             machineRenewalSuccessCount = successMachineIdsList.Count;
