@@ -32,9 +32,9 @@ namespace Welvivia.Managers
         public async Task<DataTable> GetStorageByIdAsync(SelectRequest sRequest, long StorageId)
         {
             // Selects straight from the storages table, not through the typed entity path.
-            var Select = new Select("bizgazewelvivia_storages").Where(Exp.Eq("storageid", StorageId));
-            var param = Select.GetParameters(SqlDialect.Default());
-            return await GetDataTableAsync(sRequest, Select, param);
+            var select = new Select("bizgazewelvivia_storages").Where(Exp.Eq("storageid", StorageId));
+            var param = select.GetParameters(SqlDialect.Default());
+            return await GetDataTableAsync(sRequest, select, param);
         }
 
         public async Task<SelectResponse<Address>> GetAddressByOrgOrSpocAsync(SelectRequest sRequest, long ContactId)
