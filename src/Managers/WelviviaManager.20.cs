@@ -214,7 +214,7 @@ namespace Welvivia.Managers
         }
         #endregion
 
-        #region Server Attribute
+        #region Sales Invoice
         [ActionMethod(ApiName = "Save SalesInvoice",
             AppName = "hireserver",
             Description = "Save Sales Invoice",
