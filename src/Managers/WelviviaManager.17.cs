@@ -20,10 +20,10 @@ namespace Welvivia.Managers
 
         /// <summary>
         /// Walks every server of the cluster and moves it to its start, stop or error stage
-        /// according to the machines in VMobj. It stops at the first failure, so servers handled
-        /// earlier in the loop keep their new stage.
+        /// according to the machines in virtualMachines. It stops at the first failure, so
+        /// servers handled earlier in the loop keep their new stage.
         /// </summary>
-        public async Task<ActionResponse> ServersSyncStatusAsync(ActionRequest aRequest, List<VirtualMachine> VMobj, long clusterid, bool isError)
+        public async Task<ActionResponse> ServersSyncStatusAsync(ActionRequest aRequest, List<VirtualMachine> virtualMachines, long clusterid, bool isError)
         {
             var sRequest = SelectRequest.FromRequest(aRequest);
             // Only servers in the given cluster are read, and servers whose stage status has
@@ -59,13 +59,13 @@ namespace Welvivia.Managers
                         {
                             // In error mode every passed machine counts for every server, whatever
                             // its host.
-                            serversData = VMobj;
+                            serversData = virtualMachines;
                         }
                         else
                         {
                             // Only node-type machines whose node equals the host name count here.
                             // Both sides are lower-cased, so the match ignores case.
-                            serversData = VMobj.FindAll(x => x.type.ToLower() == ServerType.node.ToString().ToLower() && x.node.ToLower() == hostName);
+                            serversData = virtualMachines.FindAll(x => x.type.ToLower() == ServerType.node.ToString().ToLower() && x.node.ToLower() == hostName);
                         }
                         // The stage fetched with 1 is used as the start stage and is required. If
                         // it is missing, the whole sync ends with an error.
