@@ -80,8 +80,8 @@ namespace Welvivia.Managers
             dt.Columns.Add("ProxmoxStage", typeof(string));
             // Each host-reported entry is matched to an exported row by vmid; rows with no
             // matching entry keep an empty ProxmoxStage.
-            var wildMachines = await _nsdbContext.GetListAsync<VirtualMachine>(GetConnection(request), "bizgazewelvivia_virtualmachinedetails");
-            foreach (VirtualMachine item in wildMachines)
+            var virtualMachines = await _nsdbContext.GetListAsync<VirtualMachine>(GetConnection(request), "bizgazewelvivia_virtualmachinedetails");
+            foreach (VirtualMachine item in virtualMachines)
             {
                 // Field<long> throws if a vmid cell is DBNull, which the left joins do not
                 // prevent, since vmid comes straight from the machines table. Only the first row
