@@ -81,10 +81,10 @@ namespace Welvivia.Managers
             {
                 // Only the exception message is kept. The stack trace and inner exceptions are
                 // lost.
-                string l = "The Exception is " + ex.Message;
+                string message = "The Exception is " + ex.Message;
                 // The context label names InsertMultiServerData, not this method, so log entries
                 // from here carry that label.
-                MessageLog("WelviviaManager -> InsertMultiServerData", ref l);
+                MessageLog("WelviviaManager -> InsertMultiServerData", ref message);
                 return null;
             }
         }
