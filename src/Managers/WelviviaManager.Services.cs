@@ -223,7 +223,7 @@ namespace Welvivia.Managers
                 // For a marketplace machine, a start only sets the Start stage once the audit log
                 // for its VersionGuid mentions "Start"; otherwise the machine keeps the
                 // transitional stage 3.
-                if (Convert.ToInt64(machineInfo.Result.MarketPlaceId) != 0)
+                if (machineInfo.Result.MarketPlaceId != 0)
                 {
                     if (StatusId == (int)MachineStatus.Start)
                     {
