@@ -223,9 +223,9 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
                 };
                 await _remindermanager.SendReminderAsync(request, reminder);
             }
-            return ActionResponse.CreateSuccessResponse(200.ToString(), $"Success Count : {machineRenewalSuccessCount}, Error Count : {machineRenewalErrorCount}  ,Error MachineIds: {ErrorMachineIds.ToString()}");
+            return ActionResponse.CreateSuccessResponse("200", $"Success Count : {machineRenewalSuccessCount}, Error Count : {machineRenewalErrorCount}  ,Error MachineIds: {ErrorMachineIds}");
 
         }
-        return ActionResponse.CreateErrorResponse(200.ToString(), "Table data Not Found");
+        return ActionResponse.CreateErrorResponse("200", "Table data Not Found");
     }
 }

@@ -98,10 +98,10 @@ namespace Welvivia.Managers
 
                 // Partial failure still returns a success response. Only the counts and id lists
                 // in the message show the errors.
-                return ActionResponse.CreateSuccessResponse(200.ToString(), $"Machine Action Success Count : {MachineActionsuccesscount}, Machine Action Error Count : {MachineActionerrorcount}  , MachineIds : {ActionErrorMachines} machine stop not changed , Machine Stage Change Success Count : {MachineStagesuccesscount}, Machine Stage Change  Error Count : {MachineStageerrorcount} Error machineIds  {stageErrorMachines}  stage not changed ");
+                return ActionResponse.CreateSuccessResponse("200", $"Machine Action Success Count : {MachineActionsuccesscount}, Machine Action Error Count : {MachineActionerrorcount}  , MachineIds : {ActionErrorMachines} machine stop not changed , Machine Stage Change Success Count : {MachineStagesuccesscount}, Machine Stage Change  Error Count : {MachineStageerrorcount} Error machineIds  {stageErrorMachines}  stage not changed ");
             }
             // An empty selection returns an error response carrying code "200".
-            return ActionResponse.CreateErrorResponse(200.ToString(), "Table data Not Found");
+            return ActionResponse.CreateErrorResponse("200", "Table data Not Found");
         }
 
         [ActionMethod(ApiName = "Machines delete stage update", AppName = "hireserver", Description = "Machines having 7 days Onholded stage ", UniqueName = "bizgaze_welvivia_servers_machinesdeletestageupdate", MethodName = "machinesdeletestageupdate", ModuleName = "machines", PackageName = "welvivia")]
@@ -165,9 +165,9 @@ namespace Welvivia.Managers
                 }
 
                 // As in the first job, errors are reported inside a success response.
-                return ActionResponse.CreateSuccessResponse(200.ToString(), $"Machine Delete Stage Update Success Count : {UpdateStagesuccesscount}, Machine Delete Stage Update  Error Count : {UpdateStageerrorcount} , Machineids {errorMachinesasstring.ToString()}");
+                return ActionResponse.CreateSuccessResponse("200", $"Machine Delete Stage Update Success Count : {UpdateStagesuccesscount}, Machine Delete Stage Update  Error Count : {UpdateStageerrorcount} , Machineids {errorMachinesasstring}");
             }
-            return ActionResponse.CreateErrorResponse(200.ToString(), "Table data Not Found");
+            return ActionResponse.CreateErrorResponse("200", "Table data Not Found");
         }
     }
 }
