@@ -209,8 +209,7 @@ namespace Welvivia.Managers
             }
 
 
-            var message = "serial numbers generated";
-            return ActionResponse<Stock>.CreateSuccessResponse(message, info.Result);
+            return ActionResponse<Stock>.CreateSuccessResponse("serial numbers generated", info.Result);
         }
         #endregion
 
@@ -286,8 +285,7 @@ namespace Welvivia.Managers
             }
 
             // The success response carries no invoice data, only a message.
-            var saveResponse = ActionResponse<Bizgaze.Transact.Invoices.Requests.Invoice>.CreateSuccessResponse("Sales Invoice  created successfully");
-            return saveResponse;
+            return ActionResponse<Bizgaze.Transact.Invoices.Requests.Invoice>.CreateSuccessResponse("Sales Invoice  created successfully");
 
         }
         #endregion
