@@ -17,14 +17,11 @@ namespace Welvivia.Managers
         /// serversperfmetriclog. On any exception it returns null instead of a response, so callers
         /// must check for null.
         /// </summary>
-        public async Task<ActionResponse> SetupKubeCluster(ActionRequest request)
+        public async Task<ActionResponse> GetLogFormsAsync(ActionRequest request)
         {
             try
             {
-                // The "as" cast yields null when the request is not a ServersUptimeLog. Obj is
-                // never read below, so the lookup runs the same for any request type.
-                ServersUptimeLog Obj = (object)request as ServersUptimeLog;
-                var newIDs = new SelectRequest
+                var formsRequest = new SelectRequest
                 {
                     Criterias = new()
                     {
@@ -77,17 +74,17 @@ namespace Welvivia.Managers
                 };
                 // The SelectResponse of Form is returned as the ActionResponse without further
                 // checks, so an empty match set passes straight to the caller.
-                var response = await HEM.ExecReqRespAsync<SelectResponse<Form>>(RequestType.FormsSelect, newIDs);
+                var response = await HEM.ExecReqRespAsync<SelectResponse<Form>>(RequestType.FormsSelect, formsRequest);
                 return new ActionResponse { Status = response.Status, Message = response.Message, Result = response.Result };
             }
             catch (Exception ex)
             {
                 // Only the exception message is kept. The stack trace and inner exceptions are
                 // lost.
-                string l = "The Exception is " + ex.Message;
+                string message = "The Exception is " + ex.Message;
                 // The context label names InsertMultiServerData, not this method, so log entries
                 // from here carry that label.
-                MessageLog("WelviviaManager -> InsertMultiServerData", ref l);
+                MessageLog("WelviviaManager -> InsertMultiServerData", ref message);
                 return null;
             }
         }
