@@ -97,7 +97,7 @@ namespace Welvivia.Managers
                 // The archive name from the operating system record is what gets restored over the
                 // machine's VMID on its host; the cluster id travels both as the "location" option
                 // and as a serialized copy in ParentResult.
-                ActionResponse updateServiceTasksResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_restorebackup", fdcData);
+                ActionResponse updateServiceTasksResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_restorebackup", fdcData);
 
                 if (updateServiceTasksResult.Status == ResponseStatus.Error)
                 {
@@ -127,13 +127,13 @@ namespace Welvivia.Managers
                 fdcData2.ParentResult = new List<dynamic>();
                 fdcData2.ParentResult.Add(JsonSerializer.Serialize(getPram1));
 
-                ActionResponse updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
                 // The restore task is still running right after the call that started it; its status
                 // is asked again every second until it has stopped and carries its exit status.
                 while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, dynamic>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
                 {
                     await Task.Delay(1000);
-                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                    updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
                 }
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
@@ -213,7 +213,7 @@ namespace Welvivia.Managers
                     ExecuteService fdcData3 = new ExecuteService();
                     fdcData3.PayLoad = (ExpandoObject)cloudInitPayLoad;
 
-                    ActionResponse updateServiceCloudResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", fdcData3);
+                    ActionResponse updateServiceCloudResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", fdcData3);
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
                         ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
@@ -304,7 +304,7 @@ namespace Welvivia.Managers
                 fdcData.ParentResult = new List<dynamic>();
                 fdcData.ParentResult.Add(JsonSerializer.Serialize(getPram));
 
-                ActionResponse updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData);
+                ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData);
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {

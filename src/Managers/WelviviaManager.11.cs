@@ -341,7 +341,7 @@ namespace Welvivia.Managers
             executeService.ParentResult.Add(JsonSerializer.Serialize(dict));
 
             executeService.PayLoad = updateService as ExpandoObject;
-            var orderSchedularResp = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
+            var orderSchedularResp = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
             if (orderSchedularResp.Status == ResponseStatus.Failure)
             {
                 return ActionResponse.CreateErrorResponse("404", orderSchedularResp.Message + "- in Create Single Machine Backup");

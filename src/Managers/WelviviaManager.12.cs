@@ -111,7 +111,7 @@ namespace Welvivia.Managers
 
 
 
-                                ActionResponse backupRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                                ActionResponse backupRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                               aRequest,
                                              "proxmoxdc_createbackup",
                                                executeParams);
@@ -218,7 +218,7 @@ namespace Welvivia.Managers
                                                             { "data",machineBackup.ProcessId.ToString()}
                                                         } ) },
                     };
-                    ActionResponse taskRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                    ActionResponse taskRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                      aRequest,
                                     "proxmoxdc_gettaskstatusbyupid",
                                       executeParamsForTask);
@@ -258,7 +258,7 @@ namespace Welvivia.Managers
                             };
                             // The task log is needed because the archive file name is only
                             // reported in the log text.
-                            ActionResponse taskLogRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                            ActionResponse taskLogRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                             aRequest,
                            "proxmoxdc_gettasklog",
                              executeParamsForTaskLog);
@@ -340,7 +340,7 @@ namespace Welvivia.Managers
 
                                             };
 
-                                            ActionResponse delBackupRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                                            ActionResponse delBackupRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                                                                                  aRequest,
                                                                                                 "proxmoxdc_deletebackup",
                                                                                                   executeParamsForDelBackup);

@@ -78,7 +78,7 @@ namespace Welvivia.Managers
                         ParentResult = new List<object> { JsonSerializer.Serialize(parameterDict) }
                     };
 
-                    var response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "proxmoxdc_getclusterresources", executeServiceRequest);
+                    var response = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "proxmoxdc_getclusterresources", executeServiceRequest);
 
                     string vmStringList = string.Empty;
                     if (response.Status != ResponseStatus.Failure)

@@ -98,11 +98,11 @@ namespace Welvivia.Managers
                                         // ExpandoObject, so the change reaches the request sent
                                         // below.
                                         deleteService.tracker = updateFirewallnat.Result.ToString();
-                                        deleteResponse = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "pfsense_deletenatportforward", executeService);
+                                        deleteResponse = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "pfsense_deletenatportforward", executeService);
                                     }
                                     else
                                     {
-                                        deleteResponse = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "pfsense_deleterule", executeService);
+                                        deleteResponse = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "pfsense_deleterule", executeService);
                                     }
 
                                     if (deleteResponse.Result != null)

@@ -110,7 +110,7 @@ partial class WelviviaManager : BaseManager, IWelviviaManager
             reqJson["url"] = url;
             rRequest.PayLoad = reqJson as ExpandoObject;
 
-            var datResponse = await _intergrationManager.ExecuteRequestByServiceCodeAsync(actionReq,"pfsense_getnatrule", rRequest);
+            var datResponse = await _integrationManager.ExecuteRequestByServiceCodeAsync(actionReq,"pfsense_getnatrule", rRequest);
             if (datResponse.Result != null)
             {
                 var result = datResponse.Result.ToString();

@@ -76,7 +76,7 @@ namespace Welvivia.Managers
 
             intergrationRequest.PayLoad = (ExpandoObject)objService;
 
-            var paymentDetailsresponse = await _intergrationManager
+            var paymentDetailsresponse = await _integrationManager
                     .ExecuteRequestByServiceCodeAsync(aRequest,"welviviapaymentgateway_getwelviviapaymentdetails", intergrationRequest);
 
             if (paymentDetailsresponse.Status == ResponseStatus.Error)

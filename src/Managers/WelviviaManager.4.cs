@@ -200,7 +200,7 @@ namespace Welvivia.Managers
                             esPayLoad.refguid = machineInfo.Result.VersionGuid.ToString();
                             es.PayLoad = esPayLoad;
 
-                            response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "audits_getaudits", es);
+                            response = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "audits_getaudits", es);
                             if (response.Status != ResponseStatus.Success || response.Result == null)
                             {
                                 if (reqTran.StartedLocal)
@@ -323,7 +323,7 @@ namespace Welvivia.Managers
 
                             var rr = new ExecuteService();
                             rr.PayLoad = esPayLoad as ExpandoObject;
-                            response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "hireserverinternal_createfirewallgroups", rr);
+                            response = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "hireserverinternal_createfirewallgroups", rr);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)

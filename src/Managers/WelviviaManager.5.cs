@@ -82,7 +82,7 @@ namespace Welvivia.Managers
                 response.PayLoad = eo1 as ExpandoObject;
 
 
-                var intResponse = await this._intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", response);
+                var intResponse = await this._integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", response);
 
                 if (intResponse.Status == ResponseStatus.Failed)
                 {

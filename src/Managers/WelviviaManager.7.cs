@@ -50,7 +50,7 @@ namespace Welvivia.Managers
             integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            var IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getsysteminfo", integrationreq);
+            var IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getsysteminfo", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal System Info");
@@ -75,7 +75,7 @@ namespace Welvivia.Managers
             integrationreq.SetOptions = new SetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getmountstatus", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getmountstatus", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal ISO Mount Status");
@@ -89,7 +89,7 @@ namespace Welvivia.Managers
                 integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
                 integrationreq.ParentResult = new List<object>();
                 integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-                IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_hpejectmedia", integrationreq);
+                IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_hpejectmedia", integrationreq);
                 if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal Unmount Image");
@@ -104,7 +104,7 @@ namespace Welvivia.Managers
             IDictionary<string, object> MountPost = new ExpandoObject();
             MountPost.Add("image", osinfo.Result.OSFileName);
             integrationreq.PayLoad = MountPost as ExpandoObject;
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_mountiso", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_mountiso", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal ISO Mount");
@@ -121,7 +121,7 @@ namespace Welvivia.Managers
             MountPost = new ExpandoObject();
             MountPost.Add("Boot", bootInf);
             integrationreq.PayLoad = MountPost as ExpandoObject;
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_updatebios", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_updatebios", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal Update BIOS");
@@ -314,7 +314,7 @@ namespace Welvivia.Managers
             integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            var backupJobInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_getbackupjobs", integrationreq);
+            var backupJobInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_getbackupjobs", integrationreq);
             if (backupJobInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404",backupJobInf.Message+"- in Create Machine Backups");
@@ -335,7 +335,7 @@ namespace Welvivia.Managers
             IDictionary<string, object> BackupJobActionPost = new ExpandoObject();
             BackupJobActionPost.Add("vmid", machineInfo.Result.VMID.ToString()+","+backupJobList[0]["vmid"].ToString());
             integrationreq.PayLoad = BackupJobActionPost as ExpandoObject;
-            var BackupJobInfActionInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_updatebackupjob", integrationreq);
+            var BackupJobInfActionInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_updatebackupjob", integrationreq);
             if (BackupJobInfActionInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", BackupJobInfActionInf.Message + "- in update machine backup jobs");

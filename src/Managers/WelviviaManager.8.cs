@@ -376,7 +376,7 @@ namespace Welvivia.Managers
             OrderRequest.order_meta = OrderMetaJson;
             sExecuteRequest.PayLoad = OrderRequest as ExpandoObject;
 
-            var pResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_createorder", sExecuteRequest);
+            var pResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_createorder", sExecuteRequest);
 
             if (pResult.Status == ResponseStatus.Error)
             {

@@ -137,7 +137,7 @@ namespace Welvivia.Managers
             eReq.PayLoad = queryPrms as ExpandoObject;
             Dictionary<string, object> updValues = new Dictionary<string, object>();
 
-            var paymentStatus = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_getwelviviapaymentdetails", eReq);
+            var paymentStatus = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_getwelviviapaymentdetails", eReq);
             if (paymentStatus.Status == ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", paymentStatus.Message + " - in getwelviviapaymentdetails");

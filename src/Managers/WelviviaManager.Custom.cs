@@ -168,13 +168,13 @@ namespace Welvivia.Managers
                     ParentResult = new List<object>() { JsonSerializer.Serialize(paramUpdatePost) }
                 };
                 var updateServiceResult =
-                await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
+                await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
                 // The restore task is still running right after the machine save started it; its status
                 // is asked again every second until it has stopped and carries its exit status.
                 while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, object>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
                 {
                     await Task.Delay(1000);
-                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
+                    updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", taskStatusService);
                 }
 
 
@@ -257,7 +257,7 @@ namespace Welvivia.Managers
                     cusCloudPayLoad["machineid"] = mInfo.MachineId;
                     //customcloudinit update request 
                     var updateServiceCloudResult =
-                        await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", new ExecuteService
+                        await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", new ExecuteService
                         {
                             PayLoad = cusCloudPayLoad as ExpandoObject
                         });

@@ -123,7 +123,7 @@ namespace Welvivia.Managers
             executeService.ParentResult.Add(JsonSerializer.Serialize<Dictionary<string, Object>>(serviceParams));
             // The hypervisor call runs after the machine has already been moved to its
             // transitional stage, so a failed call moves it back to the stage it had.
-            var updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, serviceCode, executeService);
+            var updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, serviceCode, executeService);
             if(updateServiceResult.Status == ResponseStatus.Failure)
             {
                 if (IsReInstall)
@@ -233,7 +233,7 @@ namespace Welvivia.Managers
                         systemParams.refguid = machineInfo.Result.VersionGuid.ToString();
 
                         auditService.PayLoad = systemParams;
-                        var auditSelectResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "audits_getaudits", auditService);
+                        var auditSelectResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "audits_getaudits", auditService);
                         // A non-success status or a null Result returns the audit service's message.
                         if (auditSelectResult.Status != ResponseStatus.Success || auditSelectResult.Result == null)
                         {

@@ -36,7 +36,7 @@ namespace Welvivia.Managers
         private readonly ICompanyManager _companyManager;
         private readonly IOrderManager _orderManager;
         private readonly IOrganizationManager _organizationManager;
-        private readonly IIntegratorManager _intergrationManager;
+        private readonly IIntegratorManager _integrationManager;
         private readonly IAddressManager _addressManager;
         private readonly IAppManager _appManager;
         private readonly IFormManager _formManager;
@@ -62,7 +62,7 @@ namespace Welvivia.Managers
             _companyManager = DependencyConfig.Resolve<ICompanyManager>();
             _orderManager = DependencyConfig.Resolve<IOrderManager>();
             _organizationManager = DependencyConfig.Resolve<IOrganizationManager>();
-            _intergrationManager = DependencyConfig.Resolve<IIntegratorManager>();
+            _integrationManager = DependencyConfig.Resolve<IIntegratorManager>();
             _addressManager = DependencyConfig.Resolve<IAddressManager>();
             _appManager = DependencyConfig.Resolve<IAppManager>();
             _formManager = DependencyConfig.Resolve<IFormManager>();
