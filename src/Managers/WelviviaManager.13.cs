@@ -555,7 +555,7 @@ namespace Welvivia.Managers
                 }
 
                 //Map to default employee
-                var employeeInfo = await _conatactManager.GetEmployeeByNameAsync(sRequest, "Hire Server Employee");
+                var employeeInfo = await _contactManager.GetEmployeeByNameAsync(sRequest, "Hire Server Employee");
                 if (employeeInfo.Result == null)
                 {
                     if (reqTran.StartedLocal)
@@ -564,7 +564,7 @@ namespace Welvivia.Managers
                     }
                     return ActionResponse.CreateErrorResponse("404", "Employee info doesn't exists");
                 }
-                var managerInfo = await _conatactManager.GetManagerAsync(sRequest, Obj.LobId, contactAddressId);
+                var managerInfo = await _contactManager.GetManagerAsync(sRequest, Obj.LobId, contactAddressId);
 
                 options = new EntityOptions
                 {

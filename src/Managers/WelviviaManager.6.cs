@@ -130,7 +130,7 @@ namespace Welvivia.Managers
             if (priceResp.Status == ResponseStatus.Failed)
                 return ActionResponse.CreateErrorResponse("404", priceResp.Message);
             var unitPrice = priceResp.Result;
-            var salesPersonInfo = await _conatactManager.GetManagerAsync(sRequest, lobId, branchId);
+            var salesPersonInfo = await _contactManager.GetManagerAsync(sRequest, lobId, branchId);
             if (salesPersonInfo.Result == null)
                 return ActionResponse.CreateErrorResponse("404", "Please assign manager to branch");
             if (isBareMetal)

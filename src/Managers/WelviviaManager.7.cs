@@ -242,7 +242,7 @@ namespace Welvivia.Managers
             decimal redeemValue = 0;
             if (inputParameters.ContainsKey("redeemvalue")) { redeemValue = Convert.ToDecimal(inputParameters["redeemvalue"].ToString()); }
             long contactId = Convert.ToInt64(inputParameters["contactid"].ToString());
-            var contactInfo = await _conatactManager.GetContactAsync(sRequest, contactId);
+            var contactInfo = await _contactManager.GetContactAsync(sRequest, contactId);
             if (contactInfo.Result == null)
             {
                 return ActionResponse.CreateErrorResponse("404", "Contact info doesn't exists");

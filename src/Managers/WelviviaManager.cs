@@ -42,7 +42,7 @@ namespace Welvivia.Managers
         private readonly IFormManager _formManager;
         private readonly IWalletManager _walletManager;
         private readonly IPriceListManager _pricelistManager;
-        private readonly IContactManager _conatactManager;
+        private readonly IContactManager _contactManager;
         private readonly IInvoiceManager _invoiceManager;
         private readonly ISeriesManager _seriesManager;
         private readonly IStageManager _stageManager;
@@ -68,7 +68,7 @@ namespace Welvivia.Managers
             _formManager = DependencyConfig.Resolve<IFormManager>();
             _walletManager = DependencyConfig.Resolve<IWalletManager>();
             _pricelistManager = DependencyConfig.Resolve<IPriceListManager>();
-            _conatactManager = DependencyConfig.Resolve<IContactManager>();
+            _contactManager = DependencyConfig.Resolve<IContactManager>();
             _invoiceManager = DependencyConfig.Resolve<IInvoiceManager>();
             _seriesManager = DependencyConfig.Resolve<ISeriesManager>();
             _stageManager = DependencyConfig.Resolve<IStageManager>();

@@ -49,7 +49,7 @@ namespace Welvivia.Managers
             if(obj.ContactId == 0){
                 return ActionResponse<Ticket>.CreateErrorResponse("404", "Invalid contact id");
             }
-            var cInfo = await _conatactManager.GetContactAsync(sRequest, obj.ContactId);
+            var cInfo = await _contactManager.GetContactAsync(sRequest, obj.ContactId);
             if (cInfo.Status == ResponseStatus.Failure || cInfo.Result == null)
             {
                 return ActionResponse<Ticket>.CreateErrorResponse("404", cInfo.Message);
