@@ -22,7 +22,7 @@ namespace Welvivia.Managers
 		/// ServerId is used only when IsManual is true. NoOfCores and IsBareMetal narrow which
 		/// servers are eligible.
 		/// </summary>
-		Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request, int NoOfCores, bool IsBareMetal , long ItemId, long LocataionId, bool IsManual, long ServerId);
+		Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request, int NoOfCores, bool IsBareMetal , long ItemId, long LocationId, bool IsManual, long ServerId);
 		Task<SelectResponse<IPPool>> PickAvailableIPAsync(SelectRequest srequest);
 		Task<SelectResponse<Machine>> GetMachineAsync(SelectRequest srequest, long MachineId);
 		Task<SelectResponse<object>> GetBranchDetailsAsync(SelectRequest sRequest, long BranchId);

@@ -34,7 +34,7 @@ namespace Welvivia.Managers
 {
     internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
-        public async Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request,int NoOfCores, bool IsBareMetal, long ItemId, long LocataionId, bool IsManual, long ServerId)
+        public async Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request,int NoOfCores, bool IsBareMetal, long ItemId, long LocationId, bool IsManual, long ServerId)
         {
             List<string> gorupByColumns = new List<string>();
             Server server = null;
@@ -67,7 +67,7 @@ namespace Welvivia.Managers
             // Only delivery records of type 1 are considered, and their stage status must not be 1
             // or 5, while the server's own stage status must be 1.
             filter = filter & Exp.In("DcTypeId", validStatusId) & !Exp.In("ss.RefStatusId", invalidStatuses);
-            filter = filter & Exp.Eq("shipbranchid", LocataionId) & Exp.Eq("srss.RefStatusId", 1);
+            filter = filter & Exp.Eq("shipbranchid", LocationId) & Exp.Eq("srss.RefStatusId", 1);
             if (IsManual || IsBareMetal)
             {
                 if (ServerId != 0)
