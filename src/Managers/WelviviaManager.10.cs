@@ -1,4 +1,5 @@
 using Bizgaze.Transact.Wallets.Infos;
+using Welvivia.Enums;
 using Welvivia.Infos;
 using System.Collections.Generic;
 using System.Data;
@@ -51,7 +52,7 @@ namespace Welvivia.Managers
                 // Stage 8 is set before the two machine actions and the restore; a missing cluster
                 // and every failure after the restore call set stage 11 instead, but failures of
                 // actions 6 and 10 return with the machine left at stage 8.
-                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, 8);
+                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Reinstall);
                 if (updateStage.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", updateStage.Message);
@@ -59,13 +60,13 @@ namespace Welvivia.Managers
 
                 // Actions 6 and then 10 run in this order before the restore; a failure of 6 stops
                 // the run before 10 is attempted.
-                response = await MachineActionAsync(request, MachineId, 6, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Stop, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 10, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Delete, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
@@ -76,7 +77,7 @@ namespace Welvivia.Managers
                 SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
                 if (clusterInfo == null || clusterInfo.Result == null)
                 {
-                    await UpdateMachineStageAsync(request, MachineId, 11);
+                    await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                     return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");
                 }
 
@@ -101,7 +102,7 @@ namespace Welvivia.Managers
 
                 if (updateServiceTasksResult.Status == ResponseStatus.Error)
                 {
-                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                     if (updateMachineStage.Status == ResponseStatus.Error)
                     {
                         return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message + "- in failed stage updation at ReInstallMachineAsync method");
@@ -138,7 +139,7 @@ namespace Welvivia.Managers
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
-                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                     if (updateMachineStage.Status == ResponseStatus.Error)
                     {
                         return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message + "- in failed stage updation at ReInstallMachineAsync method");
@@ -159,7 +160,7 @@ namespace Welvivia.Managers
                 {
                     if (result2 != "OK")
                     {
-                        await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                        await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
 
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
                     }
@@ -216,7 +217,7 @@ namespace Welvivia.Managers
                     ActionResponse updateServiceCloudResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", fdcData3);
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
-                        ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                        ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                         if (updateMachineStage.Status == ResponseStatus.Error)
                         {
                             return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message);
@@ -251,19 +252,19 @@ namespace Welvivia.Managers
                 }
 
                 
-                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, 8);
+                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Reinstall);
                 if (updateStage.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", updateStage.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 6, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Stop, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 10, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Delete, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);

@@ -166,7 +166,7 @@ namespace Welvivia.Managers
                             return ActionResponse.CreateErrorResponse("404", machineUpdate.Message);
                         }
 
-                        if (machineInfo.Result.MachineType == 1)
+                        if (machineInfo.Result.MachineType == (int)MachineType.Machine)
                         {
                             var invoiceResponse = await CreateInvoiceForMachineAsync(aRequest, machineInfo.Result.OrderId);
                             if (invoiceResponse.Status == ResponseStatus.Failure)
@@ -178,9 +178,9 @@ namespace Welvivia.Managers
                                 return ActionResponse.CreateErrorResponse("404", "Failed To Create Sales Invoice At Payment Renewal : -" + invoiceResponse.Message);
                             }
                         }
-                        if (machineInfo.Result.RefStatusId == 12)
+                        if (machineInfo.Result.RefStatusId == (int)MachineStatus.OnHold)
                         {
-                            response = await MachineActionAsync(aRequest, MachineId, 4, false);
+                            response = await MachineActionAsync(aRequest, MachineId, (int)MachineStatus.Start, false);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)

@@ -19,6 +19,7 @@ using Unibase.Platform.Forms.Infos;
 using Bizgaze.CRM.Companies.Managers;
 using Bizgaze.CRM.Companies.Infos;
 using Unibase.Platform.Integrations.Managers;
+using Welvivia.Enums;
 using Welvivia.Infos;
 using System.Net.Http;
 using System.Text.Json;
@@ -39,7 +40,7 @@ namespace Welvivia.Managers
             SelectResponse<List<Branch>> locations = await _companyManager.GetBranchesAsync(sRequest);
             // Only machines with backup enabled and a status outside 10 and 12 are selected. The
             // backup-record query further down is limited to these machines.
-            sRequest.Filter(!Exp.In("refstatusid", new long[] { 10, 12 }) &
+            sRequest.Filter(!Exp.In("refstatusid", new long[] { (long)MachineStatus.Delete, (long)MachineStatus.OnHold }) &
                             Exp.Eq(Machine.Property.IsBackupEnabled.ToString(), true));
             SelectResponse<List<Machine>> machineList = await GetMachinesAsync(sRequest);
             // Any early return leaves in place the backups already started and the records already

@@ -29,6 +29,7 @@ using Unibase.Helpers.FileHelper;
 using Microsoft.Extensions.Configuration;
 using SshKeyGenerator;
 using Unibase.Core;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -254,7 +255,7 @@ namespace Welvivia.Managers
             {
                 // Stage 11 is the failure stage set on every failed step; if recording that stage
                 // also fails, its message is returned instead of the integration error.
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if(response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -273,7 +274,7 @@ namespace Welvivia.Managers
                     {
                         // Unlike the other failure paths, the result of this stage update is not
                         // checked before returning.
-                        response = await UpdateMachineStageAsync(request, MachineId, 11);
+                        response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                         return ActionResponse<Machine>.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
                     }
                 }
@@ -288,7 +289,7 @@ namespace Welvivia.Managers
             decimal Size = Convert.ToDecimal(machineInfo.Result.Storage) - osInfo.Result.ImageSize;
             if (Size < 0)
             {
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if (response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -312,7 +313,7 @@ namespace Welvivia.Managers
 
             if (updateServiceResult.Status == ResponseStatus.Failure)
             {
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if (response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -321,7 +322,7 @@ namespace Welvivia.Managers
             }
             // Only after both the configure and extend calls succeed is action 4 run on the
             // machine, and a failure there is returned without changing the stage.
-            response = await MachineActionAsync(request, MachineId, 4, false);
+            response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Start, false);
             if (response.Status == ResponseStatus.Failure)
             {
                 return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);

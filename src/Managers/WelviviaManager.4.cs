@@ -69,7 +69,7 @@ namespace Welvivia.Managers
                 IDmlQuery update = new Update("");
                 ActionResponse response = new ActionResponse();
 
-                if (StatusId == 10)
+                if (StatusId == (int)MachineStatus.Delete)
                 {
                     if (machineInfo.Result.StageName != MachineStatus.Delete.ToString())
                     {

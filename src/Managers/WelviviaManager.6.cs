@@ -100,7 +100,7 @@ namespace Welvivia.Managers
                 isManual = Convert.ToBoolean(dictObj["ismanual"].ToString());
             dictObj["ismanual"] = isManual;
             bool isBareMetal = false;
-            if (machineType == 2)
+            if (machineType == (int)MachineType.BareMetal)
                 isBareMetal = true;
             SelectResponse<Server> serverInfo = null;
             if (isBareMetal || isManual)
@@ -252,7 +252,7 @@ namespace Welvivia.Managers
                 dictObj["contactid"] = contactId;
                 dictObj["ismanual"] = isManual;
                 dictObj["isbaremetal"] = isBareMetal;
-                dictObj["machinetype"] = isBareMetal ? 2 : 1;
+                dictObj["machinetype"] = isBareMetal ? (int)MachineType.BareMetal : (int)MachineType.Machine;
 
                 var paymentStatus = false;
                 var paymentInfo = await GetPaymentsByContactIdAndOrderIdAsync(sRequest, contactId, orderId);

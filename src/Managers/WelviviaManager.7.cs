@@ -24,6 +24,7 @@ using Unibase.Platform.Integrations.Requests;
 using Bizgaze.Transact.Wallets.Requests;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Payments.Enums;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -58,10 +59,10 @@ namespace Welvivia.Managers
             var PowerStatus = JsonSerializer.Deserialize<Dictionary<string, object>>(IloInf.Result.ToString());
             if (PowerStatus["Power"].ToString() == "On")
             {
-                var BareMatelPowerOff = await BareMetalActionsAsync(request, MachineId, 6, false);
-                if (BareMatelPowerOff.Status == Unibase.Platform.Data.ResponseStatus.Error)
+                var bareMetalPowerOff = await BareMetalActionsAsync(request, MachineId, (int)MachineStatus.Stop, false);
+                if (bareMetalPowerOff.Status == Unibase.Platform.Data.ResponseStatus.Error)
                 {
-                    return ActionResponse.CreateErrorResponse("404", BareMatelPowerOff.Message + "- in Bare Metal System Info");
+                    return ActionResponse.CreateErrorResponse("404", bareMetalPowerOff.Message + "- in Bare Metal System Info");
                 }
             }
             var osinfo = await GetOperatingSystemAsync(sRequest, OsId);
@@ -126,10 +127,10 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal Update BIOS");
             }
-            var BareMatelPowerOn = await BareMetalActionsAsync(request, MachineId, 4, false);
-            if (BareMatelPowerOn.Status == Unibase.Platform.Data.ResponseStatus.Error)
+            var bareMetalPowerOn = await BareMetalActionsAsync(request, MachineId, (int)MachineStatus.Start, false);
+            if (bareMetalPowerOn.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
-                return ActionResponse.CreateErrorResponse("404", BareMatelPowerOn.Message + "- in Bare Metal Stopping Action At Mount Iso Method");
+                return ActionResponse.CreateErrorResponse("404", bareMetalPowerOn.Message + "- in Bare Metal Stopping Action At Mount Iso Method");
             }
             return ActionResponse.CreateSuccessResponse("200", "ISO mounted Succesfully");
         }

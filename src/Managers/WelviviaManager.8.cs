@@ -28,6 +28,7 @@ using Unibase.Platform.Series.Requests;
 using Bizgaze.Transact.PriceLists.Infos;
 using Bizgaze.Transact.Wallets.Infos;
 
+using Welvivia.Enums;
 using Welvivia.Infos;
 using Unibase.Helpers;
 using System.Net.Http;
@@ -312,7 +313,7 @@ namespace Welvivia.Managers
                 TotalOrderAmount = Convert.ToDecimal(Record["totalorderamount"].ToString());
                 if (MachineObj == "renewal")
                 {
-                    if (Record.ContainsKey("machinetype") && Convert.ToInt32(Record["machinetype"].ToString()) == 2)
+                    if (Record.ContainsKey("machinetype") && Convert.ToInt32(Record["machinetype"].ToString()) == (int)MachineType.BareMetal)
                     {
                         isBaremetalMachine = true;
                     }
