@@ -2,6 +2,7 @@ using Bizgaze.Transact.Invoices.Enums;
 using Bizgaze.Transact.Invoices.Requests;
 using Bizgaze.Transact.Orders.Infos;
 using Bizgaze.Transact.Orders.Requests;
+using Bizgaze.Transact.Payments.Enums;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Wallets.Requests;
 using Welvivia.Enums;
@@ -112,7 +113,7 @@ namespace Welvivia.Managers
                     else
                     {
                         IDictionary<string, object> walletUpdateData = new ExpandoObject();
-                        walletUpdateData["walletpayouttype"] = 2;
+                        walletUpdateData["walletpayouttype"] = (int)PaymentRequestType.Debit;
                         walletUpdateData["walletgroupid"] = walletGroup;
                         walletUpdateData["orderamount"] = orderAmount;
                         walletUpdateData["contactid"] = contactId;
