@@ -238,8 +238,8 @@ namespace Welvivia.Managers
                     { "isamtadjusted",false }
                      })
                     .Where(Exp.In(WelviviaPayment.Property.PaymentId.ToString(), paymentIdList));
-                    var respons = await _repository.ExecuteAsync(request, command);
-                    if (respons.Status == ResponseStatus.Failure)
+                    var updateResp = await _repository.ExecuteAsync(request, command);
+                    if (updateResp.Status == ResponseStatus.Failure)
                     {
                         return ActionResponse.CreateErrorResponse("404", "Failed to update payment status");
                     }
@@ -342,12 +342,12 @@ namespace Welvivia.Managers
             executeService.ParentResult.Add(JsonSerializer.Serialize(dict));
 
             executeService.PayLoad = updateService as ExpandoObject;
-            var orderSchedularResp = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
-            if (orderSchedularResp.Status == ResponseStatus.Failure)
+            var backupResp = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
+            if (backupResp.Status == ResponseStatus.Failure)
             {
-                return ActionResponse.CreateErrorResponse("404", orderSchedularResp.Message + "- in Create Single Machine Backup");
+                return ActionResponse.CreateErrorResponse("404", backupResp.Message + "- in Create Single Machine Backup");
             }
-            var schedTask = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(orderSchedularResp.Result.ToString());
+            var schedTask = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(backupResp.Result.ToString());
             string exitStatus = schedTask.TryGetValue("exitstatus", out object exitStatusValue) ? exitStatusValue.ToString() : null;
             if (!string.IsNullOrEmpty(exitStatus))
             {

@@ -317,8 +317,8 @@ namespace Welvivia.Managers
                             }
                             return ActionResponse.CreateErrorResponse("404", resp.Message);
                         }
-                        var dynamic = resp.Result as IDictionary<string, object>;
-                        long orgContactId = Convert.ToInt64(dynamic["_Id"].ToString());
+                        var savedRow = resp.Result as IDictionary<string, object>;
+                        long orgContactId = Convert.ToInt64(savedRow["_Id"].ToString());
                         //Insert into gstindetails table
                         options = new EntityOptions
                         {
@@ -344,8 +344,8 @@ namespace Welvivia.Managers
                             }
                             return ActionResponse.CreateErrorResponse("404", resp.Message);
                         }
-                        dynamic = resp.Result as IDictionary<string, object>;
-                        gstInDetailId = Convert.ToInt64(dynamic["_Id"].ToString());
+                        savedRow = resp.Result as IDictionary<string, object>;
+                        gstInDetailId = Convert.ToInt64(savedRow["_Id"].ToString());
 
                         var parms = new Dictionary<string, object>();
                         parms = new Dictionary<string, object>();

@@ -37,9 +37,9 @@ namespace Welvivia.Managers
     {
         public async Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request,int NoOfCores, bool IsBareMetal, long ItemId, long LocationId, bool IsManual, long ServerId)
         {
-            List<string> gorupByColumns = new List<string>();
+            List<string> groupByColumns = new List<string>();
             Server server = null;
-            gorupByColumns.Add("st.serialno,sr.serverid,sr.hostname,sr.installedappid,sr.macaddress,ca.aliasname,shipbranchid");
+            groupByColumns.Add("st.serialno,sr.serverid,sr.hostname,sr.installedappid,sr.macaddress,ca.aliasname,shipbranchid");
             // Available cores are summed per grouped server as total minus allotted cores, and a
             // null sum becomes 0.
             string[] columnsArr = new string[] { "sr.macaddress,sr.serverid,sr.hostname,sr.installedappid,shipbranchid as branchid,coalesce(sum (sr.numberofcores-sr.allottedcores), 0)  as availcores,ca.aliasname as location" };
@@ -61,13 +61,13 @@ namespace Welvivia.Managers
                 // Bare-metal selection also groups by the item id, so each item on a server forms
                 // its own row.
                 columnsArr[0] = "dci.itemid,sr.macaddress,sr.serverid,sr.hostname,sr.installedappid,shipbranchid as branchid,coalesce(sum (sr.numberofcores-sr.allottedcores), 0)  as availcores,ca.aliasname as location";
-                gorupByColumns.Add("dci.itemid");
+                groupByColumns.Add("dci.itemid");
             }
-            var validStatusId = new long[] { 1 };
+            var dcTypeIds = new long[] { 1 };
             var invalidStatuses = new long[] { 1, 5 }; // Not in (1, 5)
             // Only delivery records of type 1 are considered, and their stage status must not be 1
             // or 5, while the server's own stage status must be 1.
-            filter = filter & Exp.In("DcTypeId", validStatusId) & !Exp.In("ss.RefStatusId", invalidStatuses);
+            filter = filter & Exp.In("DcTypeId", dcTypeIds) & !Exp.In("ss.RefStatusId", invalidStatuses);
             filter = filter & Exp.Eq("shipbranchid", LocationId) & Exp.Eq("srss.RefStatusId", 1);
             if (IsManual || IsBareMetal)
             {
@@ -92,7 +92,7 @@ namespace Welvivia.Managers
                   .InnerJoin("unibase_stagestatus srss", Exp.EqColumns("srstage.stagestatusid", "srss.stagestatusid"))
                   .InnerJoin("bizgazecrm_contactaddress ca", Exp.EqColumns("dcs.shipbranchid", "ca.contactaddressid"))
                   .Columns(columnsArr)
-                  .GroupBy(gorupByColumns.ToArray())
+                  .GroupBy(groupByColumns.ToArray())
                   .Where(filter)
                   .OrderBy("sr.availcores",true);
             var dt = await GetDataTableAsync(request, select, select.GetParameters(SqlDialect.Default()));

@@ -31,7 +31,7 @@ namespace Welvivia.Managers
         {
             string payLoadAction = "";
             int stageStatus = 0;
-            ActionResponse j = new ActionResponse();
+            ActionResponse stageResponse = new ActionResponse();
 
             if (StatusId == (int)MachineStatus.Start)
             {
@@ -62,10 +62,10 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Machine doesn't exist");
             }
 
-            j = await UpdateMachineStageAsync(request, MachineId, stageStatus);
-            if (j.Status == ResponseStatus.Failed)
+            stageResponse = await UpdateMachineStageAsync(request, MachineId, stageStatus);
+            if (stageResponse.Status == ResponseStatus.Failed)
             {
-                return ActionResponse.CreateErrorResponse("404", j.Message + "in stage updation");
+                return ActionResponse.CreateErrorResponse("404", stageResponse.Message + "in stage updation");
             }
 
             if ((MachineStatus)StatusId != MachineStatus.Delete)
@@ -77,10 +77,10 @@ namespace Welvivia.Managers
                 response.SetOptions = new SetApiOptions { Parameters = param };
                 response.ParentResult = new List<object>();
                 response.ParentResult.Add(JsonSerializer.Serialize(param));
-                IDictionary<string, object> eo1 = new ExpandoObject();
+                IDictionary<string, object> payLoad = new ExpandoObject();
 
-                eo1.Add("action", payLoadAction);
-                response.PayLoad = eo1 as ExpandoObject;
+                payLoad.Add("action", payLoadAction);
+                response.PayLoad = payLoad as ExpandoObject;
 
 
                 var intResponse = await this._integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", response);
@@ -91,10 +91,10 @@ namespace Welvivia.Managers
                 }
             }
 
-            j = await UpdateMachineStageAsync(request, MachineId, StatusId);
-            if (j.Status == ResponseStatus.Failed)
+            stageResponse = await UpdateMachineStageAsync(request, MachineId, StatusId);
+            if (stageResponse.Status == ResponseStatus.Failed)
             {
-                return ActionResponse.CreateErrorResponse("404", j.Message);
+                return ActionResponse.CreateErrorResponse("404", stageResponse.Message);
             }
 
             return ActionResponse.CreateSuccessResponse("200", "Machine" + ((MachineStatus)StatusId).ToString() + "ed successfully");

@@ -115,8 +115,8 @@ namespace Welvivia.Managers
             // The delivery stage statuses in this array are excluded by the NOT IN below, and the
             // server's own stage status must equal 1. The array is compared against
             // ss.refstatusid, not against branch ids.
-            long[] shipbranchids = { 1, 5 };
-            where = where & Exp.In("DcTypeId", DcTypeId) & !Exp.In("ss.refstatusid", shipbranchids) & Exp.Eq("stagestatus.refstatusid", 1) & Exp.In("dcs.shipbranchid",new Select("bizgazewelvivia_ippool")
+            long[] excludedStatusIds = { 1, 5 };
+            where = where & Exp.In("DcTypeId", DcTypeId) & !Exp.In("ss.refstatusid", excludedStatusIds) & Exp.Eq("stagestatus.refstatusid", 1) & Exp.In("dcs.shipbranchid",new Select("bizgazewelvivia_ippool")
                 .Columns("distinct branchid").Where(Exp.Eq("ipstatus",5))) & Exp.In("sts.countryid", new Select("bizgazewelvivia_publicips")
                 .Columns("distinct countryid").Where(Exp.Eq("ipstatus", 5)))
                  & Exp.Ge ("strg.availablestorage", Math.Round( NoOfCores * StorageSize,2));
