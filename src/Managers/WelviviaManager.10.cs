@@ -116,13 +116,12 @@ namespace Welvivia.Managers
                 // status lookup. A missing member throws KeyNotFoundException here, after the
                 // machine has already been moved to stage 8 and put through actions 6 and 10.
                 var result1 = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(dataa)["data"].ToString();
-                var data2 = result1;
 
                 ExecuteService fdcData2 = new ExecuteService();
                 Dictionary<string, dynamic> getPram1 = new Dictionary<string, dynamic>();
                 getPram1.Add("location", clusterInfo.Result.ClusterId.ToString());
                 getPram1.Add("node", machineInfo.Result.HostName.ToString());
-                getPram1.Add("data", data2);
+                getPram1.Add("data", result1);
 
                 fdcData2.GetOptions = new GetApiOptions { Parameters = getPram1 };
                 fdcData2.ParentResult = new List<dynamic>();

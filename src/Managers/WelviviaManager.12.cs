@@ -133,7 +133,7 @@ namespace Welvivia.Managers
                                 {
                                     if (exitStatus != "OK")
                                     {
-                                        return ActionResponse.CreateErrorResponse("404", exitStatus.ToString() + " - in create machine backup");
+                                        return ActionResponse.CreateErrorResponse("404", exitStatus + " - in create machine backup");
                                     }
 
                                 }

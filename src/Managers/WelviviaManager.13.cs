@@ -348,7 +348,6 @@ namespace Welvivia.Managers
                         gstInDetailId = Convert.ToInt64(savedRow["_Id"].ToString());
 
                         var parms = new Dictionary<string, object>();
-                        parms = new Dictionary<string, object>();
                         parms.Add("organizationtypeid", (int)OrganizationType.Customer);
                         parms.Add("defaultorgcontactid", orgContactId);
                         var u = new Update("bizgazecrm_organizations")
@@ -416,7 +415,7 @@ namespace Welvivia.Managers
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = addressInfo.Result.Count == 0 ? true : false,
+                    IsNewEntity = addressInfo.Result.Count == 0,
                     TableName = "bizgazecrm_contactaddress",
                     PkColumn = "contactaddressid",
                     IsExcludeFromAudit = false,
@@ -569,7 +568,7 @@ namespace Welvivia.Managers
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = managerInfo.Result != null ? false : true,
+                    IsNewEntity = managerInfo.Result == null,
                     TableName = "bizgazecrm_managers",
                     PkColumn = "managerid",
                     IsExcludeFromAudit = false,
@@ -612,7 +611,7 @@ namespace Welvivia.Managers
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = usercurrencyId == 0 ? true : false,
+                    IsNewEntity = usercurrencyId == 0,
                     TableName = "bizgazewelvivia_usercurrencies",
                     PkColumn = "usercurrencyid",
                     IsExcludeFromAudit = false,

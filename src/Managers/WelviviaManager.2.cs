@@ -138,7 +138,6 @@ namespace Welvivia.Managers
         public async Task<ActionResponse<Machine>> SaveMachineAsync(ActionRequest request, ExpandoObject Obj)
         {
             SelectRequest sRequest = SelectRequest.FromRequest(request);
-            Unibase.Platform.Forms.Managers.IFormManager _formManager = DependencyConfig.Resolve<Unibase.Platform.Forms.Managers.IFormManager>();
             IDictionary<string, object> existsFields = Obj;
             // A machineid of 0 makes the form save create a new machine; serverid keeps a
             // caller-supplied value and defaults to 0, while ippoolid is always reset to 0.

@@ -93,7 +93,7 @@ namespace Welvivia.Managers
             {
                 DefaultSort = "pricelistdate",
                 Parameters = PrSelect.GetParameters(),
-                Query = _sql.ToString(),
+                Query = _sql,
                 __TableName = ""
             };
 
@@ -116,8 +116,6 @@ namespace Welvivia.Managers
                                                                   long CurrencyTypeId,
                                                                   long ContactId)
         {
-            var PriceValuesInfo = new SelectResponse<List<PriceValue>>();
-            PriceValuesInfo.Result = new List<PriceValue>();
             if (ProductId == 0)
             {
                 return SelectResponse<DataTable>.CreateErrorResponse("404", "Invalid product id");
@@ -356,7 +354,7 @@ namespace Welvivia.Managers
 
             dynamic OrderRequest = new ExpandoObject();
             OrderRequest.OrderAmount = OrderAmount;
-            OrderRequest.OrderCurrency = Convert.ToString(curTypeInfo.Result.Rows[0]["currencyname"].ToString());
+            OrderRequest.OrderCurrency = curTypeInfo.Result.Rows[0]["currencyname"].ToString();
 
             dynamic CustomerDetailRequest = new ExpandoObject();
             CustomerDetailRequest.CustomerId = "CUSTOMER_ID";

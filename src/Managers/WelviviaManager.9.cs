@@ -143,7 +143,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", paymentStatus.Message + " - in getwelviviapaymentdetails");
             }
-            var paymentResponse = System.Text.Json.JsonSerializer.Deserialize(paymentStatus.Result.ToString(), typeof(List<Dictionary<string, object>>)) as List<Dictionary<string, object>>;
+            var paymentResponse = System.Text.Json.JsonSerializer.Deserialize<List<Dictionary<string, object>>>(paymentStatus.Result.ToString());
 
             //Get Actual/Payment Amount
             var curPaymentInfo = await GetPaymentByRefOrderIdAsync(sRequest, RefOrderId, ContactId);
@@ -154,7 +154,7 @@ namespace Welvivia.Managers
             var machineObj = new ExpandoObject();
             if ((curPaymentInfo.Result.MachineObject != "renewal"))
             {
-                machineObj = (ExpandoObject)System.Text.Json.JsonSerializer.Deserialize(curPaymentInfo.Result.MachineObject, typeof(ExpandoObject));
+                machineObj = System.Text.Json.JsonSerializer.Deserialize<ExpandoObject>(curPaymentInfo.Result.MachineObject);
             };
             // Get User all payments against order id
             var prevPaymentsInfo = await GetPaymentsByContactIdAndOrderIdAsync(sRequest, ContactId, curPaymentInfo.Result.OrderId);
