@@ -110,18 +110,18 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateServiceTasksResult.Message + "- ReInstallMachineAsync method");
                 }
 
-                var dataa = updateServiceTasksResult.Result.ToString();
+                var restoreBody = updateServiceTasksResult.Result.ToString();
                 // The restore call's response body must be a JSON object with a "data" member; its
                 // string form is the hypervisor task id passed on as the "data" parameter of the
                 // status lookup. A missing member throws KeyNotFoundException here, after the
                 // machine has already been moved to stage 8 and put through actions 6 and 10.
-                var result1 = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(dataa)["data"].ToString();
+                var taskId = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(restoreBody)["data"].ToString();
 
                 ExecuteService fdcData2 = new ExecuteService();
                 Dictionary<string, dynamic> getPram1 = new Dictionary<string, dynamic>();
                 getPram1.Add("location", clusterInfo.Result.ClusterId.ToString());
                 getPram1.Add("node", machineInfo.Result.HostName.ToString());
-                getPram1.Add("data", result1);
+                getPram1.Add("data", taskId);
 
                 fdcData2.GetOptions = new GetApiOptions { Parameters = getPram1 };
                 fdcData2.ParentResult = new List<dynamic>();
@@ -146,18 +146,18 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status at ReInstallMachineAsync method");
                 }
 
-                var dataa3 = updateServiceResult.Result.ToString();
+                var statusBody = updateServiceResult.Result.ToString();
                 // The status response must carry an "exitstatus" member; only the exact string
                 // "OK" is taken as a successful restore. Any other non-empty value sets stage 11,
                 // and the result of that stage update is not checked.
-                var result2 = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(dataa3)["exitstatus"].ToString();
+                var exitStatus = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(statusBody)["exitstatus"].ToString();
 
 
                 // An empty exit status returns an error without setting stage 11, so the machine
                 // stays at stage 8.
-                if (!string.IsNullOrEmpty(result2))
+                if (!string.IsNullOrEmpty(exitStatus))
                 {
-                    if (result2 != "OK")
+                    if (exitStatus != "OK")
                     {
                         await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
 
@@ -227,13 +227,13 @@ namespace Welvivia.Managers
 
                 // ConfigMachineAsync runs last, after the restore and optional script, and its
                 // machine result is what a successful call returns.
-                ActionResponse<Machine> resultss = await ConfigMachineAsync(request, MachineId);
-                if (resultss.Status == ResponseStatus.Error)
+                ActionResponse<Machine> configResult = await ConfigMachineAsync(request, MachineId);
+                if (configResult.Status == ResponseStatus.Error)
                 {
-                    return ActionResponse.CreateErrorResponse("404", resultss.Message);
+                    return ActionResponse.CreateErrorResponse("404", configResult.Message);
                 }
 
-                return ActionResponse.CreateSuccessResponse("200", resultss.Result);
+                return ActionResponse.CreateSuccessResponse("200", configResult.Result);
         }
         public async Task<ActionResponse> ReInstallMachineAsync_old(ActionRequest request, long MachineId, long OsId)
         {

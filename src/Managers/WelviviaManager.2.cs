@@ -178,7 +178,6 @@ namespace Welvivia.Managers
             SelectRequest sRequest = SelectRequest.FromRequest(request);
             ActionResponse response = new ActionResponse();
             
-            IIntegratorManager _integrationmgr = DependencyConfig.Resolve<IIntegratorManager>();
 
             SelectResponse<Machine> machineInfo = await GetMachineByMachineIdAsync(sRequest, MachineId);
 
@@ -248,7 +247,7 @@ namespace Welvivia.Managers
             executeService.ParentResult = new List<object>();
             (executeService.ParentResult as List<object>).Add(JsonSerializer.Serialize(serviceParams));
             executeService.PayLoad = updateService as System.Dynamic.ExpandoObject;
-            ActionResponse updateServiceResult = await _integrationmgr.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_configvm", executeService);
+            ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_configvm", executeService);
 
             if (updateServiceResult.Status == ResponseStatus.Failure)
             {
@@ -308,7 +307,7 @@ namespace Welvivia.Managers
             executeService.SetOptions = new SetApiOptions { Parameters = param };
             executeService.ParentResult = new List<object>();
             (executeService.ParentResult as List<object>).Add(JsonSerializer.Serialize(serviceParams));
-            updateServiceResult = await _integrationmgr.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_extenddisk", executeService);
+            updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_extenddisk", executeService);
 
             if (updateServiceResult.Status == ResponseStatus.Failure)
             {

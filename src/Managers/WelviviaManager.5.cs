@@ -70,20 +70,20 @@ namespace Welvivia.Managers
 
             if ((MachineStatus)StatusId != MachineStatus.Delete)
             {
-                var response = new ExecuteService();
+                var executeService = new ExecuteService();
 
                 var param = new Dictionary<string, object>();
                 param.Add("ilourl", machineInfo.Result.ILO);
-                response.SetOptions = new SetApiOptions { Parameters = param };
-                response.ParentResult = new List<object>();
-                response.ParentResult.Add(JsonSerializer.Serialize(param));
+                executeService.SetOptions = new SetApiOptions { Parameters = param };
+                executeService.ParentResult = new List<object>();
+                executeService.ParentResult.Add(JsonSerializer.Serialize(param));
                 IDictionary<string, object> payLoad = new ExpandoObject();
 
                 payLoad.Add("action", payLoadAction);
-                response.PayLoad = payLoad as ExpandoObject;
+                executeService.PayLoad = payLoad as ExpandoObject;
 
 
-                var intResponse = await this._integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", response);
+                var intResponse = await this._integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", executeService);
 
                 if (intResponse.Status == ResponseStatus.Failed)
                 {

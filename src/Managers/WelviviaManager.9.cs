@@ -95,8 +95,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", invoiceRes.Message);
             }
-            var stageManager = DependencyConfig.Resolve<IStageManager>();
-            var stageRes = await stageManager.GetFirstStageAsync(sRequest, invoiceRes.Result.InstalledAppId, 3);
+            var stageRes = await _stageManager.GetFirstStageAsync(sRequest, invoiceRes.Result.InstalledAppId, 3);
             if (stageRes.Result == null)
             {
                 return ActionResponse.CreateErrorResponse("404", stageRes.Message);
@@ -108,7 +107,7 @@ namespace Welvivia.Managers
                 OldStageId = invoiceRes.Result.StageId,
                 StageId = stageRes.Result.StageId
             };
-            var stageResponse = await stageManager.ChangeStageAsync(aRequest, changeStage);
+            var stageResponse = await _stageManager.ChangeStageAsync(aRequest, changeStage);
             if (stageResponse.Status == ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", stageResponse.Message);
