@@ -336,19 +336,19 @@ namespace Welvivia.Managers
                         }
 
                         //To Update The Invoice stage
-                        var fn = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
-                        DataTable dt = await GetDataTableAsync(sRequest, fn, fn.GetParameters(SqlDialect.Default()));
+                        var invoiceSelect = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
+                        DataTable dt = await GetDataTableAsync(sRequest, invoiceSelect, invoiceSelect.GetParameters(SqlDialect.Default()));
                         if (dt != null && dt.Rows.Count != 0)
                         {
                             var finstageres = await _stageManager.GetFirstStageAsync(sRequest, Convert.ToInt64(dt.Rows[0]["installedappid"].ToString()), 6);
-                            ChangeStage cf = new ChangeStage
+                            ChangeStage invoiceStageChange = new ChangeStage
                             {
                                 StageId = finstageres.Result.StageId,  // Target Stage
                                 VersionGuid = dt.Rows[0]["versionguid"].ToString(),
                                 InstalledAppId = Convert.ToInt64(dt.Rows[0]["installedappid"].ToString()),
                                 OldStageId = Convert.ToInt64(dt.Rows[0]["stageid"].ToString()),
                             };
-                            response = await _stageManager.ChangeStageAsync(request, cf);
+                            response = await _stageManager.ChangeStageAsync(request, invoiceStageChange);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 // Rollback transaction on failure
