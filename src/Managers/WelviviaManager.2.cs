@@ -122,7 +122,7 @@ namespace Welvivia.Managers
         {
            
             // Only addresses whose IpStatus is 5 count as available; the first match is returned.
-            var dataFilter = srequest.Filter() & Exp.Eq(PublicIP.Property.IpStatus.ToString(), 5);
+            var dataFilter = srequest.Filter() & Exp.Eq(PublicIP.Property.IpStatus.ToString(), (int)IPStatus.Available);
             srequest.Filter(dataFilter);
             return await GetSingleAsync<PublicIP>(srequest);
         }

@@ -27,6 +27,7 @@ using System.Data;
 using System.Dynamic;
 using System.Threading.Tasks;
 using System.Text.Json;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -117,8 +118,8 @@ namespace Welvivia.Managers
             // ss.refstatusid, not against branch ids.
             long[] excludedStatusIds = { 1, 5 };
             where = where & Exp.In("DcTypeId", DcTypeId) & !Exp.In("ss.refstatusid", excludedStatusIds) & Exp.Eq("stagestatus.refstatusid", 1) & Exp.In("dcs.shipbranchid",new Select("bizgazewelvivia_ippool")
-                .Columns("distinct branchid").Where(Exp.Eq("ipstatus",5))) & Exp.In("sts.countryid", new Select("bizgazewelvivia_publicips")
-                .Columns("distinct countryid").Where(Exp.Eq("ipstatus", 5)))
+                .Columns("distinct branchid").Where(Exp.Eq("ipstatus", (int)IPStatus.Available))) & Exp.In("sts.countryid", new Select("bizgazewelvivia_publicips")
+                .Columns("distinct countryid").Where(Exp.Eq("ipstatus", (int)IPStatus.Available)))
                  & Exp.Ge ("strg.availablestorage", Math.Round( NoOfCores * StorageSize,2));
 
             // Joins go from delivery item to stock to server, then to stage, ship-branch address
