@@ -1,4 +1,5 @@
 using Bizgaze.Transact.Wallets.Infos;
+using Welvivia.Enums;
 using Welvivia.Infos;
 using System.Collections.Generic;
 using System.Data;
@@ -51,7 +52,7 @@ namespace Welvivia.Managers
                 // Stage 8 is set before the two machine actions and the restore; a missing cluster
                 // and every failure after the restore call set stage 11 instead, but failures of
                 // actions 6 and 10 return with the machine left at stage 8.
-                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, 8);
+                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Reinstall);
                 if (updateStage.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", updateStage.Message);
@@ -59,13 +60,13 @@ namespace Welvivia.Managers
 
                 // Actions 6 and then 10 run in this order before the restore; a failure of 6 stops
                 // the run before 10 is attempted.
-                response = await MachineActionAsync(request, MachineId, 6, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Stop, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 10, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Delete, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
@@ -76,7 +77,7 @@ namespace Welvivia.Managers
                 SelectResponse<Cluster> clusterInfo = await GetClusterByMachineIdAsync(SelectRequest.FromRequest(request), MachineId);
                 if (clusterInfo == null || clusterInfo.Result == null)
                 {
-                    await UpdateMachineStageAsync(request, MachineId, 11);
+                    await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                     return ActionResponse.CreateErrorResponse("404", "No cluster selected in server of current machine");
                 }
 
@@ -97,11 +98,11 @@ namespace Welvivia.Managers
                 // The archive name from the operating system record is what gets restored over the
                 // machine's VMID on its host; the cluster id travels both as the "location" option
                 // and as a serialized copy in ParentResult.
-                ActionResponse updateServiceTasksResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_restorebackup", fdcData);
+                ActionResponse updateServiceTasksResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_restorebackup", fdcData);
 
                 if (updateServiceTasksResult.Status == ResponseStatus.Error)
                 {
-                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                     if (updateMachineStage.Status == ResponseStatus.Error)
                     {
                         return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message + "- in failed stage updation at ReInstallMachineAsync method");
@@ -109,36 +110,35 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateServiceTasksResult.Message + "- ReInstallMachineAsync method");
                 }
 
-                var dataa = updateServiceTasksResult.Result.ToString();
+                var restoreBody = updateServiceTasksResult.Result.ToString();
                 // The restore call's response body must be a JSON object with a "data" member; its
                 // string form is the hypervisor task id passed on as the "data" parameter of the
                 // status lookup. A missing member throws KeyNotFoundException here, after the
                 // machine has already been moved to stage 8 and put through actions 6 and 10.
-                var result1 = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(dataa)["data"].ToString();
-                var data2 = result1;
+                var taskId = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(restoreBody)["data"].ToString();
 
                 ExecuteService fdcData2 = new ExecuteService();
                 Dictionary<string, dynamic> getPram1 = new Dictionary<string, dynamic>();
                 getPram1.Add("location", clusterInfo.Result.ClusterId.ToString());
                 getPram1.Add("node", machineInfo.Result.HostName.ToString());
-                getPram1.Add("data", data2);
+                getPram1.Add("data", taskId);
 
                 fdcData2.GetOptions = new GetApiOptions { Parameters = getPram1 };
                 fdcData2.ParentResult = new List<dynamic>();
                 fdcData2.ParentResult.Add(JsonSerializer.Serialize(getPram1));
 
-                ActionResponse updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
                 // The restore task is still running right after the call that started it; its status
                 // is asked again every second until it has stopped and carries its exit status.
                 while (updateServiceResult.Status != ResponseStatus.Error && JsonSerializer.Deserialize<Dictionary<string, dynamic>>(updateServiceResult.Result.ToString())["status"].ToString() == "running")
                 {
                     await Task.Delay(1000);
-                    updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
+                    updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData2);
                 }
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
-                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                    ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                     if (updateMachineStage.Status == ResponseStatus.Error)
                     {
                         return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message + "- in failed stage updation at ReInstallMachineAsync method");
@@ -146,20 +146,20 @@ namespace Welvivia.Managers
                     return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status at ReInstallMachineAsync method");
                 }
 
-                var dataa3 = updateServiceResult.Result.ToString();
+                var statusBody = updateServiceResult.Result.ToString();
                 // The status response must carry an "exitstatus" member; only the exact string
                 // "OK" is taken as a successful restore. Any other non-empty value sets stage 11,
                 // and the result of that stage update is not checked.
-                var result2 = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(dataa3)["exitstatus"].ToString();
+                var exitStatus = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(statusBody)["exitstatus"].ToString();
 
 
                 // An empty exit status returns an error without setting stage 11, so the machine
                 // stays at stage 8.
-                if (!string.IsNullOrEmpty(result2))
+                if (!string.IsNullOrEmpty(exitStatus))
                 {
-                    if (result2 != "OK")
+                    if (exitStatus != "OK")
                     {
-                        await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                        await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
 
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
                     }
@@ -213,10 +213,10 @@ namespace Welvivia.Managers
                     ExecuteService fdcData3 = new ExecuteService();
                     fdcData3.PayLoad = (ExpandoObject)cloudInitPayLoad;
 
-                    ActionResponse updateServiceCloudResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", fdcData3);
+                    ActionResponse updateServiceCloudResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "customcloudinit_cloudinit", fdcData3);
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
-                        ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, 11);
+                        ActionResponse updateMachineStage = await UpdateMachineStageAsync(request, machineInfo.Result.MachineId, (int)MachineStatus.Failed);
                         if (updateMachineStage.Status == ResponseStatus.Error)
                         {
                             return ActionResponse.CreateErrorResponse("404", updateMachineStage.Message);
@@ -227,13 +227,13 @@ namespace Welvivia.Managers
 
                 // ConfigMachineAsync runs last, after the restore and optional script, and its
                 // machine result is what a successful call returns.
-                ActionResponse<Machine> resultss = await ConfigMachineAsync(request, MachineId);
-                if (resultss.Status == ResponseStatus.Error)
+                ActionResponse<Machine> configResult = await ConfigMachineAsync(request, MachineId);
+                if (configResult.Status == ResponseStatus.Error)
                 {
-                    return ActionResponse.CreateErrorResponse("404", resultss.Message);
+                    return ActionResponse.CreateErrorResponse("404", configResult.Message);
                 }
 
-                return ActionResponse.CreateSuccessResponse("200", resultss.Result);
+                return ActionResponse.CreateSuccessResponse("200", configResult.Result);
         }
         public async Task<ActionResponse> ReInstallMachineAsync_old(ActionRequest request, long MachineId, long OsId)
         {
@@ -251,19 +251,19 @@ namespace Welvivia.Managers
                 }
 
                 
-                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, 8);
+                ActionResponse updateStage = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Reinstall);
                 if (updateStage.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", updateStage.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 6, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Stop, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
                 }
 
-                response = await MachineActionAsync(request, MachineId, 10, true);
+                response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Delete, true);
                 if (response.Status == ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", response.Message);
@@ -304,7 +304,7 @@ namespace Welvivia.Managers
                 fdcData.ParentResult = new List<dynamic>();
                 fdcData.ParentResult.Add(JsonSerializer.Serialize(getPram));
 
-                ActionResponse updateServiceResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData);
+                ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_gettaskstatusbyupid", fdcData);
 
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {

@@ -2,6 +2,7 @@ using Bizgaze.Transact.Invoices.Enums;
 using Bizgaze.Transact.Invoices.Requests;
 using Bizgaze.Transact.Orders.Infos;
 using Bizgaze.Transact.Orders.Requests;
+using Bizgaze.Transact.Payments.Enums;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Wallets.Requests;
 using Welvivia.Enums;
@@ -112,7 +113,7 @@ namespace Welvivia.Managers
                     else
                     {
                         IDictionary<string, object> walletUpdateData = new ExpandoObject();
-                        walletUpdateData["walletpayouttype"] = 2;
+                        walletUpdateData["walletpayouttype"] = (int)PaymentRequestType.Debit;
                         walletUpdateData["walletgroupid"] = walletGroup;
                         walletUpdateData["orderamount"] = orderAmount;
                         walletUpdateData["contactid"] = contactId;
@@ -166,7 +167,7 @@ namespace Welvivia.Managers
                             return ActionResponse.CreateErrorResponse("404", machineUpdate.Message);
                         }
 
-                        if (machineInfo.Result.MachineType == 1)
+                        if (machineInfo.Result.MachineType == (int)MachineType.Machine)
                         {
                             var invoiceResponse = await CreateInvoiceForMachineAsync(aRequest, machineInfo.Result.OrderId);
                             if (invoiceResponse.Status == ResponseStatus.Failure)
@@ -178,9 +179,9 @@ namespace Welvivia.Managers
                                 return ActionResponse.CreateErrorResponse("404", "Failed To Create Sales Invoice At Payment Renewal : -" + invoiceResponse.Message);
                             }
                         }
-                        if (machineInfo.Result.RefStatusId == 12)
+                        if (machineInfo.Result.RefStatusId == (int)MachineStatus.OnHold)
                         {
-                            response = await MachineActionAsync(aRequest, MachineId, 4, false);
+                            response = await MachineActionAsync(aRequest, MachineId, (int)MachineStatus.Start, false);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)
@@ -237,8 +238,8 @@ namespace Welvivia.Managers
                     { "isamtadjusted",false }
                      })
                     .Where(Exp.In(WelviviaPayment.Property.PaymentId.ToString(), paymentIdList));
-                    var respons = await _repository.ExecuteAsync(request, command);
-                    if (respons.Status == ResponseStatus.Failure)
+                    var updateResp = await _repository.ExecuteAsync(request, command);
+                    if (updateResp.Status == ResponseStatus.Failure)
                     {
                         return ActionResponse.CreateErrorResponse("404", "Failed to update payment status");
                     }
@@ -341,18 +342,18 @@ namespace Welvivia.Managers
             executeService.ParentResult.Add(JsonSerializer.Serialize(dict));
 
             executeService.PayLoad = updateService as ExpandoObject;
-            var orderSchedularResp = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
-            if (orderSchedularResp.Status == ResponseStatus.Failure)
+            var backupResp = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_createbackup", executeService);
+            if (backupResp.Status == ResponseStatus.Failure)
             {
-                return ActionResponse.CreateErrorResponse("404", orderSchedularResp.Message + "- in Create Single Machine Backup");
+                return ActionResponse.CreateErrorResponse("404", backupResp.Message + "- in Create Single Machine Backup");
             }
-            var schedTask = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(orderSchedularResp.Result.ToString());
+            var schedTask = JsonSerializer.Deserialize<Dictionary<string, dynamic>>(backupResp.Result.ToString());
             string exitStatus = schedTask.TryGetValue("exitstatus", out object exitStatusValue) ? exitStatusValue.ToString() : null;
             if (!string.IsNullOrEmpty(exitStatus))
             {
                 if (exitStatus != "OK")
                 {
-                    return ActionResponse.CreateErrorResponse("404", exitStatus.ToString() + " - in create machine backup");
+                    return ActionResponse.CreateErrorResponse("404", exitStatus + " - in create machine backup");
                 }
             }
             else

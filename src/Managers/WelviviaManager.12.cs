@@ -19,6 +19,7 @@ using Unibase.Platform.Forms.Infos;
 using Bizgaze.CRM.Companies.Managers;
 using Bizgaze.CRM.Companies.Infos;
 using Unibase.Platform.Integrations.Managers;
+using Welvivia.Enums;
 using Welvivia.Infos;
 using System.Net.Http;
 using System.Text.Json;
@@ -39,7 +40,7 @@ namespace Welvivia.Managers
             SelectResponse<List<Branch>> locations = await _companyManager.GetBranchesAsync(sRequest);
             // Only machines with backup enabled and a status outside 10 and 12 are selected. The
             // backup-record query further down is limited to these machines.
-            sRequest.Filter(!Exp.In("refstatusid", new long[] { 10, 12 }) &
+            sRequest.Filter(!Exp.In("refstatusid", new long[] { (long)MachineStatus.Delete, (long)MachineStatus.OnHold }) &
                             Exp.Eq(Machine.Property.IsBackupEnabled.ToString(), true));
             SelectResponse<List<Machine>> machineList = await GetMachinesAsync(sRequest);
             // Any early return leaves in place the backups already started and the records already
@@ -111,7 +112,7 @@ namespace Welvivia.Managers
 
 
 
-                                ActionResponse backupRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                                ActionResponse backupRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                               aRequest,
                                              "proxmoxdc_createbackup",
                                                executeParams);
@@ -132,7 +133,7 @@ namespace Welvivia.Managers
                                 {
                                     if (exitStatus != "OK")
                                     {
-                                        return ActionResponse.CreateErrorResponse("404", exitStatus.ToString() + " - in create machine backup");
+                                        return ActionResponse.CreateErrorResponse("404", exitStatus + " - in create machine backup");
                                     }
 
                                 }
@@ -218,7 +219,7 @@ namespace Welvivia.Managers
                                                             { "data",machineBackup.ProcessId.ToString()}
                                                         } ) },
                     };
-                    ActionResponse taskRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                    ActionResponse taskRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                      aRequest,
                                     "proxmoxdc_gettaskstatusbyupid",
                                       executeParamsForTask);
@@ -258,7 +259,7 @@ namespace Welvivia.Managers
                             };
                             // The task log is needed because the archive file name is only
                             // reported in the log text.
-                            ActionResponse taskLogRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                            ActionResponse taskLogRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                             aRequest,
                            "proxmoxdc_gettasklog",
                              executeParamsForTaskLog);
@@ -340,7 +341,7 @@ namespace Welvivia.Managers
 
                                             };
 
-                                            ActionResponse delBackupRes = await _intergrationManager.ExecuteRequestByServiceCodeAsync(
+                                            ActionResponse delBackupRes = await _integrationManager.ExecuteRequestByServiceCodeAsync(
                                                                                                  aRequest,
                                                                                                 "proxmoxdc_deletebackup",
                                                                                                   executeParamsForDelBackup);

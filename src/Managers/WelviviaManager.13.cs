@@ -49,7 +49,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", "Organization id shouldn't be zero");
             }
-            if (Obj.ContactId == 0 && Obj.OrganizationType == 1 && Obj.BillingInfoExists == true)
+            if (Obj.ContactId == 0 && Obj.OrganizationType == (int)OrganizationType.Customer && Obj.BillingInfoExists == true)
                 {
                 return ActionResponse.CreateErrorResponse("404", "Contact id shouldn't be zero");
                 }
@@ -84,7 +84,7 @@ namespace Welvivia.Managers
             DataTable dt;
             using (var reqTran = await aRequest.BeginTransactionAsync())
             {
-                if (Obj.OrganizationType == 1)
+                if (Obj.OrganizationType == (int)OrganizationType.Customer)
                 {
                     if (Obj.ContactId != 0)
                     {
@@ -317,8 +317,8 @@ namespace Welvivia.Managers
                             }
                             return ActionResponse.CreateErrorResponse("404", resp.Message);
                         }
-                        var dynamic = resp.Result as IDictionary<string, object>;
-                        long orgContactId = Convert.ToInt64(dynamic["_Id"].ToString());
+                        var savedRow = resp.Result as IDictionary<string, object>;
+                        long orgContactId = Convert.ToInt64(savedRow["_Id"].ToString());
                         //Insert into gstindetails table
                         options = new EntityOptions
                         {
@@ -344,11 +344,10 @@ namespace Welvivia.Managers
                             }
                             return ActionResponse.CreateErrorResponse("404", resp.Message);
                         }
-                        dynamic = resp.Result as IDictionary<string, object>;
-                        gstInDetailId = Convert.ToInt64(dynamic["_Id"].ToString());
+                        savedRow = resp.Result as IDictionary<string, object>;
+                        gstInDetailId = Convert.ToInt64(savedRow["_Id"].ToString());
 
                         var parms = new Dictionary<string, object>();
-                        parms = new Dictionary<string, object>();
                         parms.Add("organizationtypeid", (int)OrganizationType.Customer);
                         parms.Add("defaultorgcontactid", orgContactId);
                         var u = new Update("bizgazecrm_organizations")
@@ -416,7 +415,7 @@ namespace Welvivia.Managers
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = addressInfo.Result.Count == 0 ? true : false,
+                    IsNewEntity = addressInfo.Result.Count == 0,
                     TableName = "bizgazecrm_contactaddress",
                     PkColumn = "contactaddressid",
                     IsExcludeFromAudit = false,
@@ -555,7 +554,7 @@ namespace Welvivia.Managers
                 }
 
                 //Map to default employee
-                var employeeInfo = await _conatactManager.GetEmployeeByNameAsync(sRequest, "Hire Server Employee");
+                var employeeInfo = await _contactManager.GetEmployeeByNameAsync(sRequest, "Hire Server Employee");
                 if (employeeInfo.Result == null)
                 {
                     if (reqTran.StartedLocal)
@@ -564,12 +563,12 @@ namespace Welvivia.Managers
                     }
                     return ActionResponse.CreateErrorResponse("404", "Employee info doesn't exists");
                 }
-                var managerInfo = await _conatactManager.GetManagerAsync(sRequest, Obj.LobId, contactAddressId);
+                var managerInfo = await _contactManager.GetManagerAsync(sRequest, Obj.LobId, contactAddressId);
 
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = managerInfo.Result != null ? false : true,
+                    IsNewEntity = managerInfo.Result == null,
                     TableName = "bizgazecrm_managers",
                     PkColumn = "managerid",
                     IsExcludeFromAudit = false,
@@ -612,7 +611,7 @@ namespace Welvivia.Managers
                 options = new EntityOptions
                 {
                     IsIdentity = true,
-                    IsNewEntity = usercurrencyId == 0 ? true : false,
+                    IsNewEntity = usercurrencyId == 0,
                     TableName = "bizgazewelvivia_usercurrencies",
                     PkColumn = "usercurrencyid",
                     IsExcludeFromAudit = false,

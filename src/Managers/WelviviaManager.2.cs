@@ -29,16 +29,17 @@ using Unibase.Helpers.FileHelper;
 using Microsoft.Extensions.Configuration;
 using SshKeyGenerator;
 using Unibase.Core;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
     internal partial class WelviviaManager : BaseManager, IWelviviaManager
     {
-        public async Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request,int NoOfCores, bool IsBareMetal, long ItemId, long LocataionId, bool IsManual, long ServerId)
+        public async Task<SelectResponse<Server>> PickBestServerAsync(SelectRequest request,int NoOfCores, bool IsBareMetal, long ItemId, long LocationId, bool IsManual, long ServerId)
         {
-            List<string> gorupByColumns = new List<string>();
+            List<string> groupByColumns = new List<string>();
             Server server = null;
-            gorupByColumns.Add("st.serialno,sr.serverid,sr.hostname,sr.installedappid,sr.macaddress,ca.aliasname,shipbranchid");
+            groupByColumns.Add("st.serialno,sr.serverid,sr.hostname,sr.installedappid,sr.macaddress,ca.aliasname,shipbranchid");
             // Available cores are summed per grouped server as total minus allotted cores, and a
             // null sum becomes 0.
             string[] columnsArr = new string[] { "sr.macaddress,sr.serverid,sr.hostname,sr.installedappid,shipbranchid as branchid,coalesce(sum (sr.numberofcores-sr.allottedcores), 0)  as availcores,ca.aliasname as location" };
@@ -60,14 +61,14 @@ namespace Welvivia.Managers
                 // Bare-metal selection also groups by the item id, so each item on a server forms
                 // its own row.
                 columnsArr[0] = "dci.itemid,sr.macaddress,sr.serverid,sr.hostname,sr.installedappid,shipbranchid as branchid,coalesce(sum (sr.numberofcores-sr.allottedcores), 0)  as availcores,ca.aliasname as location";
-                gorupByColumns.Add("dci.itemid");
+                groupByColumns.Add("dci.itemid");
             }
-            var validStatusId = new long[] { 1 };
+            var dcTypeIds = new long[] { 1 };
             var invalidStatuses = new long[] { 1, 5 }; // Not in (1, 5)
             // Only delivery records of type 1 are considered, and their stage status must not be 1
             // or 5, while the server's own stage status must be 1.
-            filter = filter & Exp.In("DcTypeId", validStatusId) & !Exp.In("ss.RefStatusId", invalidStatuses);
-            filter = filter & Exp.Eq("shipbranchid", LocataionId) & Exp.Eq("srss.RefStatusId", 1);
+            filter = filter & Exp.In("DcTypeId", dcTypeIds) & !Exp.In("ss.RefStatusId", invalidStatuses);
+            filter = filter & Exp.Eq("shipbranchid", LocationId) & Exp.Eq("srss.RefStatusId", 1);
             if (IsManual || IsBareMetal)
             {
                 if (ServerId != 0)
@@ -91,7 +92,7 @@ namespace Welvivia.Managers
                   .InnerJoin("unibase_stagestatus srss", Exp.EqColumns("srstage.stagestatusid", "srss.stagestatusid"))
                   .InnerJoin("bizgazecrm_contactaddress ca", Exp.EqColumns("dcs.shipbranchid", "ca.contactaddressid"))
                   .Columns(columnsArr)
-                  .GroupBy(gorupByColumns.ToArray())
+                  .GroupBy(groupByColumns.ToArray())
                   .Where(filter)
                   .OrderBy("sr.availcores",true);
             var dt = await GetDataTableAsync(request, select, select.GetParameters(SqlDialect.Default()));
@@ -121,7 +122,7 @@ namespace Welvivia.Managers
         {
            
             // Only addresses whose IpStatus is 5 count as available; the first match is returned.
-            var dataFilter = srequest.Filter() & Exp.Eq(PublicIP.Property.IpStatus.ToString(), 5);
+            var dataFilter = srequest.Filter() & Exp.Eq(PublicIP.Property.IpStatus.ToString(), (int)IPStatus.Available);
             srequest.Filter(dataFilter);
             return await GetSingleAsync<PublicIP>(srequest);
         }
@@ -137,7 +138,6 @@ namespace Welvivia.Managers
         public async Task<ActionResponse<Machine>> SaveMachineAsync(ActionRequest request, ExpandoObject Obj)
         {
             SelectRequest sRequest = SelectRequest.FromRequest(request);
-            Unibase.Platform.Forms.Managers.IFormManager _formManager = DependencyConfig.Resolve<Unibase.Platform.Forms.Managers.IFormManager>();
             IDictionary<string, object> existsFields = Obj;
             // A machineid of 0 makes the form save create a new machine; serverid keeps a
             // caller-supplied value and defaults to 0, while ippoolid is always reset to 0.
@@ -178,7 +178,6 @@ namespace Welvivia.Managers
             SelectRequest sRequest = SelectRequest.FromRequest(request);
             ActionResponse response = new ActionResponse();
             
-            IIntegratorManager _integrationmgr = DependencyConfig.Resolve<IIntegratorManager>();
 
             SelectResponse<Machine> machineInfo = await GetMachineByMachineIdAsync(sRequest, MachineId);
 
@@ -248,13 +247,13 @@ namespace Welvivia.Managers
             executeService.ParentResult = new List<object>();
             (executeService.ParentResult as List<object>).Add(JsonSerializer.Serialize(serviceParams));
             executeService.PayLoad = updateService as System.Dynamic.ExpandoObject;
-            ActionResponse updateServiceResult = await _integrationmgr.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_configvm", executeService);
+            ActionResponse updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_configvm", executeService);
 
             if (updateServiceResult.Status == ResponseStatus.Failure)
             {
                 // Stage 11 is the failure stage set on every failed step; if recording that stage
                 // also fails, its message is returned instead of the integration error.
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if(response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -273,7 +272,7 @@ namespace Welvivia.Managers
                     {
                         // Unlike the other failure paths, the result of this stage update is not
                         // checked before returning.
-                        response = await UpdateMachineStageAsync(request, MachineId, 11);
+                        response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                         return ActionResponse<Machine>.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
                     }
                 }
@@ -288,7 +287,7 @@ namespace Welvivia.Managers
             decimal Size = Convert.ToDecimal(machineInfo.Result.Storage) - osInfo.Result.ImageSize;
             if (Size < 0)
             {
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if (response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -308,11 +307,11 @@ namespace Welvivia.Managers
             executeService.SetOptions = new SetApiOptions { Parameters = param };
             executeService.ParentResult = new List<object>();
             (executeService.ParentResult as List<object>).Add(JsonSerializer.Serialize(serviceParams));
-            updateServiceResult = await _integrationmgr.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_extenddisk", executeService);
+            updateServiceResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_extenddisk", executeService);
 
             if (updateServiceResult.Status == ResponseStatus.Failure)
             {
-                response = await UpdateMachineStageAsync(request, MachineId, 11);
+                response = await UpdateMachineStageAsync(request, MachineId, (int)MachineStatus.Failed);
                 if (response.Status == ResponseStatus.Failure)
                 {
                     return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);
@@ -321,7 +320,7 @@ namespace Welvivia.Managers
             }
             // Only after both the configure and extend calls succeed is action 4 run on the
             // machine, and a failure there is returned without changing the stage.
-            response = await MachineActionAsync(request, MachineId, 4, false);
+            response = await MachineActionAsync(request, MachineId, (int)MachineStatus.Start, false);
             if (response.Status == ResponseStatus.Failure)
             {
                 return ActionResponse<Machine>.CreateErrorResponse("404", response.Message);

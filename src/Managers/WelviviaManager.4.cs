@@ -69,7 +69,7 @@ namespace Welvivia.Managers
                 IDmlQuery update = new Update("");
                 ActionResponse response = new ActionResponse();
 
-                if (StatusId == 10)
+                if (StatusId == (int)MachineStatus.Delete)
                 {
                     if (machineInfo.Result.StageName != MachineStatus.Delete.ToString())
                     {
@@ -200,7 +200,7 @@ namespace Welvivia.Managers
                             esPayLoad.refguid = machineInfo.Result.VersionGuid.ToString();
                             es.PayLoad = esPayLoad;
 
-                            response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "audits_getaudits", es);
+                            response = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "audits_getaudits", es);
                             if (response.Status != ResponseStatus.Success || response.Result == null)
                             {
                                 if (reqTran.StartedLocal)
@@ -323,7 +323,7 @@ namespace Welvivia.Managers
 
                             var rr = new ExecuteService();
                             rr.PayLoad = esPayLoad as ExpandoObject;
-                            response = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "hireserverinternal_createfirewallgroups", rr);
+                            response = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "hireserverinternal_createfirewallgroups", rr);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)
@@ -336,19 +336,19 @@ namespace Welvivia.Managers
                         }
 
                         //To Update The Invoice stage
-                        var fn = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
-                        DataTable dt = await GetDataTableAsync(sRequest, fn, fn.GetParameters(SqlDialect.Default()));
+                        var invoiceSelect = new Select("bizgazetransact_invoices").Columns("orderid,invoiceid,versionguid,installedappid,stageid,lastupdateddate,createddate").Where(Exp.Eq("orderid", machineInfo.Result.OrderId));
+                        DataTable dt = await GetDataTableAsync(sRequest, invoiceSelect, invoiceSelect.GetParameters(SqlDialect.Default()));
                         if (dt != null && dt.Rows.Count != 0)
                         {
                             var finstageres = await _stageManager.GetFirstStageAsync(sRequest, Convert.ToInt64(dt.Rows[0]["installedappid"].ToString()), 6);
-                            ChangeStage cf = new ChangeStage
+                            ChangeStage invoiceStageChange = new ChangeStage
                             {
                                 StageId = finstageres.Result.StageId,  // Target Stage
                                 VersionGuid = dt.Rows[0]["versionguid"].ToString(),
                                 InstalledAppId = Convert.ToInt64(dt.Rows[0]["installedappid"].ToString()),
                                 OldStageId = Convert.ToInt64(dt.Rows[0]["stageid"].ToString()),
                             };
-                            response = await _stageManager.ChangeStageAsync(request, cf);
+                            response = await _stageManager.ChangeStageAsync(request, invoiceStageChange);
                             if (response.Status == ResponseStatus.Failure)
                             {
                                 // Rollback transaction on failure

@@ -18,6 +18,7 @@ using Unibase.Platform.Integrations.Requests;
 using System.Data.Common;
 using Welvivia.Enums;
 using Bizgaze.Transact.Orders.Managers;
+using Bizgaze.Transact.Payments.Enums;
 using System.Text.Json;
 
 namespace Welvivia.Managers
@@ -30,7 +31,7 @@ namespace Welvivia.Managers
         {
             string payLoadAction = "";
             int stageStatus = 0;
-            ActionResponse j = new ActionResponse();
+            ActionResponse stageResponse = new ActionResponse();
 
             if (StatusId == (int)MachineStatus.Start)
             {
@@ -61,28 +62,28 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Machine doesn't exist");
             }
 
-            j = await UpdateMachineStageAsync(request, MachineId, stageStatus);
-            if (j.Status == ResponseStatus.Failed)
+            stageResponse = await UpdateMachineStageAsync(request, MachineId, stageStatus);
+            if (stageResponse.Status == ResponseStatus.Failed)
             {
-                return ActionResponse.CreateErrorResponse("404", j.Message + "in stage updation");
+                return ActionResponse.CreateErrorResponse("404", stageResponse.Message + "in stage updation");
             }
 
             if ((MachineStatus)StatusId != MachineStatus.Delete)
             {
-                var response = new ExecuteService();
+                var executeService = new ExecuteService();
 
                 var param = new Dictionary<string, object>();
                 param.Add("ilourl", machineInfo.Result.ILO);
-                response.SetOptions = new SetApiOptions { Parameters = param };
-                response.ParentResult = new List<object>();
-                response.ParentResult.Add(JsonSerializer.Serialize(param));
-                IDictionary<string, object> eo1 = new ExpandoObject();
+                executeService.SetOptions = new SetApiOptions { Parameters = param };
+                executeService.ParentResult = new List<object>();
+                executeService.ParentResult.Add(JsonSerializer.Serialize(param));
+                IDictionary<string, object> payLoad = new ExpandoObject();
 
-                eo1.Add("action", payLoadAction);
-                response.PayLoad = eo1 as ExpandoObject;
+                payLoad.Add("action", payLoadAction);
+                executeService.PayLoad = payLoad as ExpandoObject;
 
 
-                var intResponse = await this._intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", response);
+                var intResponse = await this._integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_actions", executeService);
 
                 if (intResponse.Status == ResponseStatus.Failed)
                 {
@@ -90,10 +91,10 @@ namespace Welvivia.Managers
                 }
             }
 
-            j = await UpdateMachineStageAsync(request, MachineId, StatusId);
-            if (j.Status == ResponseStatus.Failed)
+            stageResponse = await UpdateMachineStageAsync(request, MachineId, StatusId);
+            if (stageResponse.Status == ResponseStatus.Failed)
             {
-                return ActionResponse.CreateErrorResponse("404", j.Message);
+                return ActionResponse.CreateErrorResponse("404", stageResponse.Message);
             }
 
             return ActionResponse.CreateSuccessResponse("200", "Machine" + ((MachineStatus)StatusId).ToString() + "ed successfully");
@@ -130,7 +131,7 @@ namespace Welvivia.Managers
 
             decimal Amount = Math.Round(orderInfo.Result.TotalAmount + orderInfo.Result.TaxAmount, 2);
             IDictionary<string, object> eo = new ExpandoObject();
-            eo["walletpayouttype"] = 1;
+            eo["walletpayouttype"] = (int)PaymentRequestType.Credit;
             eo["walletgroupid"] = System.Convert.ToInt64(walletdt.Rows[0]["walletgroupid"].ToString());
             eo["orderamount"] = Amount;
             eo["contactid"] = ContactId;

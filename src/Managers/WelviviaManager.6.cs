@@ -100,7 +100,7 @@ namespace Welvivia.Managers
                 isManual = Convert.ToBoolean(dictObj["ismanual"].ToString());
             dictObj["ismanual"] = isManual;
             bool isBareMetal = false;
-            if (machineType == 2)
+            if (machineType == (int)MachineType.BareMetal)
                 isBareMetal = true;
             SelectResponse<Server> serverInfo = null;
             if (isBareMetal || isManual)
@@ -130,7 +130,7 @@ namespace Welvivia.Managers
             if (priceResp.Status == ResponseStatus.Failed)
                 return ActionResponse.CreateErrorResponse("404", priceResp.Message);
             var unitPrice = priceResp.Result;
-            var salesPersonInfo = await _conatactManager.GetManagerAsync(sRequest, lobId, branchId);
+            var salesPersonInfo = await _contactManager.GetManagerAsync(sRequest, lobId, branchId);
             if (salesPersonInfo.Result == null)
                 return ActionResponse.CreateErrorResponse("404", "Please assign manager to branch");
             if (isBareMetal)
@@ -252,7 +252,7 @@ namespace Welvivia.Managers
                 dictObj["contactid"] = contactId;
                 dictObj["ismanual"] = isManual;
                 dictObj["isbaremetal"] = isBareMetal;
-                dictObj["machinetype"] = isBareMetal ? 2 : 1;
+                dictObj["machinetype"] = isBareMetal ? (int)MachineType.BareMetal : (int)MachineType.Machine;
 
                 var paymentStatus = false;
                 var paymentInfo = await GetPaymentsByContactIdAndOrderIdAsync(sRequest, contactId, orderId);

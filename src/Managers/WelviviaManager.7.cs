@@ -24,6 +24,7 @@ using Unibase.Platform.Integrations.Requests;
 using Bizgaze.Transact.Wallets.Requests;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Payments.Enums;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -50,7 +51,7 @@ namespace Welvivia.Managers
             integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            var IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getsysteminfo", integrationreq);
+            var IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getsysteminfo", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal System Info");
@@ -58,10 +59,10 @@ namespace Welvivia.Managers
             var PowerStatus = JsonSerializer.Deserialize<Dictionary<string, object>>(IloInf.Result.ToString());
             if (PowerStatus["Power"].ToString() == "On")
             {
-                var BareMatelPowerOff = await BareMetalActionsAsync(request, MachineId, 6, false);
-                if (BareMatelPowerOff.Status == Unibase.Platform.Data.ResponseStatus.Error)
+                var bareMetalPowerOff = await BareMetalActionsAsync(request, MachineId, (int)MachineStatus.Stop, false);
+                if (bareMetalPowerOff.Status == Unibase.Platform.Data.ResponseStatus.Error)
                 {
-                    return ActionResponse.CreateErrorResponse("404", BareMatelPowerOff.Message + "- in Bare Metal System Info");
+                    return ActionResponse.CreateErrorResponse("404", bareMetalPowerOff.Message + "- in Bare Metal System Info");
                 }
             }
             var osinfo = await GetOperatingSystemAsync(sRequest, OsId);
@@ -75,7 +76,7 @@ namespace Welvivia.Managers
             integrationreq.SetOptions = new SetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getmountstatus", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_getmountstatus", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal ISO Mount Status");
@@ -89,7 +90,7 @@ namespace Welvivia.Managers
                 integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
                 integrationreq.ParentResult = new List<object>();
                 integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-                IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_hpejectmedia", integrationreq);
+                IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_hpejectmedia", integrationreq);
                 if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
                 {
                     return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal Unmount Image");
@@ -104,7 +105,7 @@ namespace Welvivia.Managers
             IDictionary<string, object> MountPost = new ExpandoObject();
             MountPost.Add("image", osinfo.Result.OSFileName);
             integrationreq.PayLoad = MountPost as ExpandoObject;
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_mountiso", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_mountiso", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal ISO Mount");
@@ -121,15 +122,15 @@ namespace Welvivia.Managers
             MountPost = new ExpandoObject();
             MountPost.Add("Boot", bootInf);
             integrationreq.PayLoad = MountPost as ExpandoObject;
-            IloInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_updatebios", integrationreq);
+            IloInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "redfish_updatebios", integrationreq);
             if (IloInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", IloInf.Message + "- in Bare Metal Update BIOS");
             }
-            var BareMatelPowerOn = await BareMetalActionsAsync(request, MachineId, 4, false);
-            if (BareMatelPowerOn.Status == Unibase.Platform.Data.ResponseStatus.Error)
+            var bareMetalPowerOn = await BareMetalActionsAsync(request, MachineId, (int)MachineStatus.Start, false);
+            if (bareMetalPowerOn.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
-                return ActionResponse.CreateErrorResponse("404", BareMatelPowerOn.Message + "- in Bare Metal Stopping Action At Mount Iso Method");
+                return ActionResponse.CreateErrorResponse("404", bareMetalPowerOn.Message + "- in Bare Metal Stopping Action At Mount Iso Method");
             }
             return ActionResponse.CreateSuccessResponse("200", "ISO mounted Succesfully");
         }
@@ -242,7 +243,7 @@ namespace Welvivia.Managers
             decimal redeemValue = 0;
             if (inputParameters.ContainsKey("redeemvalue")) { redeemValue = Convert.ToDecimal(inputParameters["redeemvalue"].ToString()); }
             long contactId = Convert.ToInt64(inputParameters["contactid"].ToString());
-            var contactInfo = await _conatactManager.GetContactAsync(sRequest, contactId);
+            var contactInfo = await _contactManager.GetContactAsync(sRequest, contactId);
             if (contactInfo.Result == null)
             {
                 return ActionResponse.CreateErrorResponse("404", "Contact info doesn't exists");
@@ -314,7 +315,7 @@ namespace Welvivia.Managers
             integrationreq.GetOptions = new GetApiOptions { Parameters = Params };
             integrationreq.ParentResult = new List<object>();
             integrationreq.ParentResult.Add(JsonSerializer.Serialize(Params));
-            var backupJobInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_getbackupjobs", integrationreq);
+            var backupJobInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_getbackupjobs", integrationreq);
             if (backupJobInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404",backupJobInf.Message+"- in Create Machine Backups");
@@ -335,7 +336,7 @@ namespace Welvivia.Managers
             IDictionary<string, object> BackupJobActionPost = new ExpandoObject();
             BackupJobActionPost.Add("vmid", machineInfo.Result.VMID.ToString()+","+backupJobList[0]["vmid"].ToString());
             integrationreq.PayLoad = BackupJobActionPost as ExpandoObject;
-            var BackupJobInfActionInf = await _intergrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_updatebackupjob", integrationreq);
+            var BackupJobInfActionInf = await _integrationManager.ExecuteRequestByServiceCodeAsync(request, "proxmoxdc_updatebackupjob", integrationreq);
             if (BackupJobInfActionInf.Status == Unibase.Platform.Data.ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", BackupJobInfActionInf.Message + "- in update machine backup jobs");

@@ -28,6 +28,7 @@ using Unibase.Platform.Series.Requests;
 using Bizgaze.Transact.PriceLists.Infos;
 using Bizgaze.Transact.Wallets.Infos;
 
+using Welvivia.Enums;
 using Welvivia.Infos;
 using Unibase.Helpers;
 using System.Net.Http;
@@ -92,7 +93,7 @@ namespace Welvivia.Managers
             {
                 DefaultSort = "pricelistdate",
                 Parameters = PrSelect.GetParameters(),
-                Query = _sql.ToString(),
+                Query = _sql,
                 __TableName = ""
             };
 
@@ -115,8 +116,6 @@ namespace Welvivia.Managers
                                                                   long CurrencyTypeId,
                                                                   long ContactId)
         {
-            var PriceValuesInfo = new SelectResponse<List<PriceValue>>();
-            PriceValuesInfo.Result = new List<PriceValue>();
             if (ProductId == 0)
             {
                 return SelectResponse<DataTable>.CreateErrorResponse("404", "Invalid product id");
@@ -312,7 +311,7 @@ namespace Welvivia.Managers
                 TotalOrderAmount = Convert.ToDecimal(Record["totalorderamount"].ToString());
                 if (MachineObj == "renewal")
                 {
-                    if (Record.ContainsKey("machinetype") && Convert.ToInt32(Record["machinetype"].ToString()) == 2)
+                    if (Record.ContainsKey("machinetype") && Convert.ToInt32(Record["machinetype"].ToString()) == (int)MachineType.BareMetal)
                     {
                         isBaremetalMachine = true;
                     }
@@ -355,7 +354,7 @@ namespace Welvivia.Managers
 
             dynamic OrderRequest = new ExpandoObject();
             OrderRequest.OrderAmount = OrderAmount;
-            OrderRequest.OrderCurrency = Convert.ToString(curTypeInfo.Result.Rows[0]["currencyname"].ToString());
+            OrderRequest.OrderCurrency = curTypeInfo.Result.Rows[0]["currencyname"].ToString();
 
             dynamic CustomerDetailRequest = new ExpandoObject();
             CustomerDetailRequest.CustomerId = "CUSTOMER_ID";
@@ -376,7 +375,7 @@ namespace Welvivia.Managers
             OrderRequest.order_meta = OrderMetaJson;
             sExecuteRequest.PayLoad = OrderRequest as ExpandoObject;
 
-            var pResult = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_createorder", sExecuteRequest);
+            var pResult = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_createorder", sExecuteRequest);
 
             if (pResult.Status == ResponseStatus.Error)
             {

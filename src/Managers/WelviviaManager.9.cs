@@ -25,6 +25,7 @@ using Bizgaze.Support;
 
 using Bizgaze.Transact.Invoices.Managers;
 using Bizgaze.Transact.Invoices.Requests;
+using Bizgaze.Transact.Payments.Enums;
 using Bizgaze.Transact.Wallets.Managers;
 using Bizgaze.Transact.Wallets.Requests;
 
@@ -94,8 +95,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", invoiceRes.Message);
             }
-            var stageManager = DependencyConfig.Resolve<IStageManager>();
-            var stageRes = await stageManager.GetFirstStageAsync(sRequest, invoiceRes.Result.InstalledAppId, 3);
+            var stageRes = await _stageManager.GetFirstStageAsync(sRequest, invoiceRes.Result.InstalledAppId, 3);
             if (stageRes.Result == null)
             {
                 return ActionResponse.CreateErrorResponse("404", stageRes.Message);
@@ -107,7 +107,7 @@ namespace Welvivia.Managers
                 OldStageId = invoiceRes.Result.StageId,
                 StageId = stageRes.Result.StageId
             };
-            var stageResponse = await stageManager.ChangeStageAsync(aRequest, changeStage);
+            var stageResponse = await _stageManager.ChangeStageAsync(aRequest, changeStage);
             if (stageResponse.Status == ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", stageResponse.Message);
@@ -137,12 +137,12 @@ namespace Welvivia.Managers
             eReq.PayLoad = queryPrms as ExpandoObject;
             Dictionary<string, object> updValues = new Dictionary<string, object>();
 
-            var paymentStatus = await _intergrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_getwelviviapaymentdetails", eReq);
+            var paymentStatus = await _integrationManager.ExecuteRequestByServiceCodeAsync(aRequest, "welviviapaymentgateway_getwelviviapaymentdetails", eReq);
             if (paymentStatus.Status == ResponseStatus.Error)
             {
                 return ActionResponse.CreateErrorResponse("404", paymentStatus.Message + " - in getwelviviapaymentdetails");
             }
-            var paymentResponse = System.Text.Json.JsonSerializer.Deserialize(paymentStatus.Result.ToString(), typeof(List<Dictionary<string, object>>)) as List<Dictionary<string, object>>;
+            var paymentResponse = System.Text.Json.JsonSerializer.Deserialize<List<Dictionary<string, object>>>(paymentStatus.Result.ToString());
 
             //Get Actual/Payment Amount
             var curPaymentInfo = await GetPaymentByRefOrderIdAsync(sRequest, RefOrderId, ContactId);
@@ -153,7 +153,7 @@ namespace Welvivia.Managers
             var machineObj = new ExpandoObject();
             if ((curPaymentInfo.Result.MachineObject != "renewal"))
             {
-                machineObj = (ExpandoObject)System.Text.Json.JsonSerializer.Deserialize(curPaymentInfo.Result.MachineObject, typeof(ExpandoObject));
+                machineObj = System.Text.Json.JsonSerializer.Deserialize<ExpandoObject>(curPaymentInfo.Result.MachineObject);
             };
             // Get User all payments against order id
             var prevPaymentsInfo = await GetPaymentsByContactIdAndOrderIdAsync(sRequest, ContactId, curPaymentInfo.Result.OrderId);
@@ -238,7 +238,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Payment not completed in payment gateway");
             }
             IDictionary<string, object> walletAmountPrms = new ExpandoObject();
-            walletAmountPrms["walletpayouttype"] = 1;
+            walletAmountPrms["walletpayouttype"] = (int)PaymentRequestType.Credit;
             walletAmountPrms["walletgroupid"] = curPaymentInfo.Result.WalletGroupId;
             walletAmountPrms["orderamount"] = curPaymentInfo.Result.TotalAmount;
             walletAmountPrms["contactid"] = ContactId;

@@ -27,6 +27,7 @@ using System.Data;
 using System.Dynamic;
 using System.Threading.Tasks;
 using System.Text.Json;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -36,13 +37,13 @@ namespace Welvivia.Managers
         private readonly ICompanyManager _companyManager;
         private readonly IOrderManager _orderManager;
         private readonly IOrganizationManager _organizationManager;
-        private readonly IIntegratorManager _intergrationManager;
+        private readonly IIntegratorManager _integrationManager;
         private readonly IAddressManager _addressManager;
         private readonly IAppManager _appManager;
         private readonly IFormManager _formManager;
         private readonly IWalletManager _walletManager;
         private readonly IPriceListManager _pricelistManager;
-        private readonly IContactManager _conatactManager;
+        private readonly IContactManager _contactManager;
         private readonly IInvoiceManager _invoiceManager;
         private readonly ISeriesManager _seriesManager;
         private readonly IStageManager _stageManager;
@@ -62,13 +63,13 @@ namespace Welvivia.Managers
             _companyManager = DependencyConfig.Resolve<ICompanyManager>();
             _orderManager = DependencyConfig.Resolve<IOrderManager>();
             _organizationManager = DependencyConfig.Resolve<IOrganizationManager>();
-            _intergrationManager = DependencyConfig.Resolve<IIntegratorManager>();
+            _integrationManager = DependencyConfig.Resolve<IIntegratorManager>();
             _addressManager = DependencyConfig.Resolve<IAddressManager>();
             _appManager = DependencyConfig.Resolve<IAppManager>();
             _formManager = DependencyConfig.Resolve<IFormManager>();
             _walletManager = DependencyConfig.Resolve<IWalletManager>();
             _pricelistManager = DependencyConfig.Resolve<IPriceListManager>();
-            _conatactManager = DependencyConfig.Resolve<IContactManager>();
+            _contactManager = DependencyConfig.Resolve<IContactManager>();
             _invoiceManager = DependencyConfig.Resolve<IInvoiceManager>();
             _seriesManager = DependencyConfig.Resolve<ISeriesManager>();
             _stageManager = DependencyConfig.Resolve<IStageManager>();
@@ -115,10 +116,10 @@ namespace Welvivia.Managers
             // The delivery stage statuses in this array are excluded by the NOT IN below, and the
             // server's own stage status must equal 1. The array is compared against
             // ss.refstatusid, not against branch ids.
-            long[] shipbranchids = { 1, 5 };
-            where = where & Exp.In("DcTypeId", DcTypeId) & !Exp.In("ss.refstatusid", shipbranchids) & Exp.Eq("stagestatus.refstatusid", 1) & Exp.In("dcs.shipbranchid",new Select("bizgazewelvivia_ippool")
-                .Columns("distinct branchid").Where(Exp.Eq("ipstatus",5))) & Exp.In("sts.countryid", new Select("bizgazewelvivia_publicips")
-                .Columns("distinct countryid").Where(Exp.Eq("ipstatus", 5)))
+            long[] excludedStatusIds = { 1, 5 };
+            where = where & Exp.In("DcTypeId", DcTypeId) & !Exp.In("ss.refstatusid", excludedStatusIds) & Exp.Eq("stagestatus.refstatusid", 1) & Exp.In("dcs.shipbranchid",new Select("bizgazewelvivia_ippool")
+                .Columns("distinct branchid").Where(Exp.Eq("ipstatus", (int)IPStatus.Available))) & Exp.In("sts.countryid", new Select("bizgazewelvivia_publicips")
+                .Columns("distinct countryid").Where(Exp.Eq("ipstatus", (int)IPStatus.Available)))
                  & Exp.Ge ("strg.availablestorage", Math.Round( NoOfCores * StorageSize,2));
 
             // Joins go from delivery item to stock to server, then to stage, ship-branch address
