@@ -17,6 +17,7 @@ using System.Security.Cryptography;
 using Unibase.Helpers.EmailHelper;
 using System.Data;
 using System.Data.Common;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -183,7 +184,7 @@ namespace Welvivia.Managers
                 if (updateServiceResult.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, (int)MachineStatus.Failed);
                     //check whether the updation is Failed or not 
                     if (updateMachineStageResult.Status == ResponseStatus.Error)
                     {
@@ -208,7 +209,7 @@ namespace Welvivia.Managers
                     if (exitstatus != "OK")
                     {
                         //update machinestage as failed
-                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, (int)MachineStatus.Failed);
                         // The message comes from the service call, which succeeded, not from the
                         // exit status.
                         return ActionResponse.CreateErrorResponse("404", updateServiceResult.Message + "- in restoration status");
@@ -266,7 +267,7 @@ namespace Welvivia.Managers
                     if (updateServiceCloudResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, (int)MachineStatus.Failed);
                         //check whether the updation is Failed or not 
                         if (updateMachineStageResult.Status == ResponseStatus.Error)
                         {
@@ -290,7 +291,7 @@ namespace Welvivia.Managers
                 if (configResponse.Status == ResponseStatus.Error)
                 {
                     //update machinestage as failed
-                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                    var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, (int)MachineStatus.Failed);
                     //check whether the updation is Failed or not 
                     if (updateMachineStageResult.Status == ResponseStatus.Error)
                     {
@@ -320,7 +321,7 @@ namespace Welvivia.Managers
                     if(mountResult.Status == ResponseStatus.Error)
                     {
                         //update machinestage as failed
-                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, 11);
+                        var updateMachineStageResult = await UpdateMachineStageAsync(request, mInfo.MachineId, (int)MachineStatus.Failed);
                         //check whether the updation is Failed or not 
                         if (updateMachineStageResult.Status == ResponseStatus.Error)
                         {

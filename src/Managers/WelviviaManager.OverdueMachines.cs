@@ -9,6 +9,7 @@ using Unibase.Platform.Data;
 using Unibase.Platform.DataSources.Attributes;
 using Unibase.Platform.Managers;
 using Unibase.Platform.Reminders.Requests;
+using Welvivia.Enums;
 
 namespace Welvivia.Managers
 {
@@ -54,7 +55,7 @@ namespace Welvivia.Managers
                 var results = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
                     machineId= MachineId,
                     ActionResult =  MachineActionAsync(request,  MachineId, 6, false).GetAwaiter().GetResult(),
-                    UpdateResult = UpdateMachineStageAsync(request,  MachineId, 12).GetAwaiter().GetResult()
+                    UpdateResult = UpdateMachineStageAsync(request,  MachineId, (int)MachineStatus.OnHold).GetAwaiter().GetResult()
                  }).ToList();
 
                 // Statuses are matched by name. A status that is neither Success nor Error falls
@@ -135,7 +136,7 @@ namespace Welvivia.Managers
                 // A failure for one machine does not stop the rest.
                 var results = dataResponse.AsEnumerable().Select(row => Convert.ToInt64(row["machineid"])).ToList().Select(MachineId => new {
                     Machineid = MachineId,
-                    result = UpdateMachineStageAsync(Request, MachineId, 10).GetAwaiter().GetResult()
+                    result = UpdateMachineStageAsync(Request, MachineId, (int)MachineStatus.Delete).GetAwaiter().GetResult()
                 }).ToList();
 
                 var UpdateStagesuccessMachines = results.Where(y => y.result.Status.ToString() == ResponseStatus.Success.ToString()).ToList();

@@ -55,7 +55,7 @@ namespace Welvivia.Managers
             }
             // Stage 10 is checked alongside the Delete stage name, so a machine in either state is
             // refused before any stage change or hypervisor call.
-            if (machineInfo.Result.StageName == MachineStatus.Delete.ToString() || oldstage == 10)
+            if (machineInfo.Result.StageName == MachineStatus.Delete.ToString() || oldstage == (int)MachineStatus.Delete)
             {
                    return ActionResponse.CreateErrorResponse("404", "Machine was deleted");
             }
@@ -66,17 +66,17 @@ namespace Welvivia.Managers
             ActionResponse UpdateStageResult = new ActionResponse();
             if (StatusId == (int)MachineStatus.Start)
             {
-                stage = 3; /*Starting Stage id=3 */
+                stage = (int)MachineStatus.PreStart;
                 serviceCode = "proxmoxdc_startvm";
             }
             else if (StatusId == (int)MachineStatus.Stop)
             {
-                stage = 5;/* Stopping Stage id=5 */
+                stage = (int)MachineStatus.PreStop;
                 serviceCode = "proxmoxdc_stopvm";
             }
             else if (StatusId == (int)MachineStatus.Delete)
             {
-                stage = 9; /*Deleting of server stage id=9 */
+                stage = (int)MachineStatus.PreDelete;
                 // Without reinstall, a delete only stops the VM on the hypervisor and marks the
                 // machine as deleting; the VM itself is removed only on reinstall.
                 if (IsReInstall)
@@ -90,7 +90,7 @@ namespace Welvivia.Managers
             }
             else if(StatusId == (int)MachineStatus.Reboot) // Reboot of the server
             {
-                stage = 7;
+                stage = (int)MachineStatus.Reboot;
                 serviceCode = "proxmoxdc_rebootvm";
             }
             ExecuteService executeService = new ExecuteService();
@@ -181,9 +181,9 @@ namespace Welvivia.Managers
                         // A machine that was still in stage 1 has never run, so a failed task
                         // moves it to stage 11 rather than back to stage 1, and the response
                         // reports success.
-                        if (oldstage == 1) //here change from new stage to Failed stage
+                        if (oldstage == (int)MachineStatus.Create)
                         {
-                            UpdateStageResult = await UpdateMachineStageAsync(aRequest, MachineId, 11);
+                            UpdateStageResult = await UpdateMachineStageAsync(aRequest, MachineId, (int)MachineStatus.Failed);
                             if (UpdateStageResult.Status == ResponseStatus.Failure)
                             {
                                 return ActionResponse.CreateErrorResponse("404", UpdateStageResult.Message);
