@@ -21,21 +21,10 @@ using Unibase.Helpers.FileHelper;
 
 namespace Welvivia.Managers
 {
-    using System.Collections.Generic;
-    using System.Data;
     using System.Dynamic;
     using System.Text.Json;
     using System.Text.Json.Nodes;
-    using System.Threading.Tasks;
-    using Unibase.Data.Expressions;
-    using Unibase.Data.Sql;
-    using Unibase.Platform.Data;
-    using Unibase.Platform.DataSources.Attributes;
-    using Welvivia.Enums;
     using Unibase.Data;
-    using Unibase.Platform.Managers;
-    using Unibase.Platform.Apps.Managers;
-    using Unibase.Platform.Apps.Infos;
     using Unibase.Platform.Integrations.Managers;
     using Unibase.Platform.Integrations.Requests;
     using Bizgaze.Transact.Wallets.Managers;
