@@ -128,7 +128,7 @@ namespace Welvivia.Providers.ActionProviders
             // 0.
             if (ticket_group != 0)
             {
-                var stage = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                var ticketGroups = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                 {
                     PageSize = 0,
                     Filters = new List<FilterExpression>()
@@ -140,9 +140,9 @@ namespace Welvivia.Providers.ActionProviders
                         }
                     }
                 });
-                if (stage.Result.Any())
+                if (ticketGroups.Result.Any())
                 {
-                    var ticketGroup = stage.Result.FirstOrDefault();
+                    var ticketGroup = ticketGroups.Result.FirstOrDefault();
                     // "emptyQueue" is only overwritten when the caller already put that key in the
                     // ticket values. It is never added here, so callers opt in by sending the key.
                     if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
@@ -211,7 +211,7 @@ namespace Welvivia.Providers.ActionProviders
             {
                 // The group is looked up again using ticket_group, which may by now be the parent
                 // group chosen above.
-                var stage = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                var ticketGroups = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                 {
                     PageSize = 0,
                     Filters = new List<FilterExpression>()
@@ -223,12 +223,12 @@ namespace Welvivia.Providers.ActionProviders
                         }
                     }
                 });
-                if (stage.Result.Any())
+                if (ticketGroups.Result.Any())
                 {
                     // A group named "BOT: Issue Queue" clears type and category. That makes the
                     // impact-only issue lookup below run instead of the type/category one.
-                    var ticket_ig = stage.Result.Where(x => x.Name == "BOT: Issue Queue").FirstOrDefault();
-                    if (ticket_ig != null)
+                    var routingGroup = ticketGroups.Result.Where(x => x.Name == "BOT: Issue Queue").FirstOrDefault();
+                    if (routingGroup != null)
                     {
                         TicketType = 0;
                         TicketCategory = 0;
@@ -261,7 +261,7 @@ namespace Welvivia.Providers.ActionProviders
                       });
                         if (res.Result.Any())
                         {
-                            ticket_ig = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                            routingGroup = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                             {
                                 PageSize = 0,
                                 Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = res.Result.FirstOrDefault().Group, FilterOperator = FilterConstants.EqualTo } }
@@ -270,9 +270,9 @@ namespace Welvivia.Providers.ActionProviders
                         // The ticket is only moved to the mapped group when that group has at
                         // least one user. Clearing type and category at the same time routes it to
                         // the impact-only issue lookup.
-                        if (ticket_ig != null && ticket_ig.Users != null && ticket_ig.Users.Any())
+                        if (routingGroup != null && routingGroup.Users != null && routingGroup.Users.Any())
                         {
-                            ticket_group = ticket_ig.ID;
+                            ticket_group = routingGroup.ID;
                             TicketType = 0;
                             TicketCategory = 0;
                         }
@@ -310,7 +310,7 @@ namespace Welvivia.Providers.ActionProviders
                             // One start-issue action is run for each matching issue, in the order
                             // returned. Each is passed the ticket id together with the issue's own
                             // id and problem description.
-                            var hr = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
+                            var issueStart = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
                             {
                                 AppId = Resources.Apps.WelviviaConfiguration,
                                 UniqueId = Resources.ActionProviders.StartTicketIssueActionProvider,
@@ -329,7 +329,7 @@ namespace Welvivia.Providers.ActionProviders
                             }, Convert.ToInt64(ticket_id));
                             // Diagnostics from each started issue are concatenated with no
                             // separator. For example, "A" then "B" gives "AB".
-                            if (hr.Additional != null && hr.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
+                            if (issueStart.Additional != null && issueStart.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
                             {
                                 if (IsResult.Additional == null)
                                     IsResult.Additional = "";
@@ -381,7 +381,7 @@ namespace Welvivia.Providers.ActionProviders
                     {
                         foreach (var tik in ticket_issueResult.Result)
                         {
-                            var hr = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
+                            var issueStart = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
                             {
                                 AppId = Resources.Apps.WelviviaConfiguration,
                                 UniqueId = Resources.ActionProviders.StartTicketIssueActionProvider,
@@ -398,7 +398,7 @@ namespace Welvivia.Providers.ActionProviders
                                     }
                                 }
                             }, Convert.ToInt64(ticket_id));
-                            if (hr.Additional != null && hr.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
+                            if (issueStart.Additional != null && issueStart.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
                             {
                                 if (IsResult.Additional == null)
                                     IsResult.Additional = "";
@@ -538,7 +538,7 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 if (ticket_group != 0)
                 {
-                    var stage = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                    var ticketGroups = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                     {
                         PageSize = 0,
                         Filters = new List<FilterExpression>()
@@ -550,9 +550,9 @@ namespace Welvivia.Providers.ActionProviders
                         }
                     }
                     });
-                    if (stage.Result.Any())
+                    if (ticketGroups.Result.Any())
                     {
-                        var ticketGroup = stage.Result.FirstOrDefault();
+                        var ticketGroup = ticketGroups.Result.FirstOrDefault();
                         if (tkobj != null && tkobj.Keys.Any(x => x == "emptyQueue"))
                         {
                             tkobj["emptyQueue"] = ticketGroup.QueueType;
@@ -581,7 +581,7 @@ namespace Welvivia.Providers.ActionProviders
                 }
                 if (ticket_group != 0)
                 {
-                    var stage = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                    var ticketGroups = await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                     {
                         PageSize = 0,
                         Filters = new List<FilterExpression>()
@@ -593,10 +593,10 @@ namespace Welvivia.Providers.ActionProviders
                         }
                         }
                     });
-                    if (stage.Result.Any())
+                    if (ticketGroups.Result.Any())
                     {
-                        var ticket_ig = stage.Result.Where(x => x.Name == "BOT: Issue Queue").FirstOrDefault();
-                        if (ticket_ig != null)
+                        var routingGroup = ticketGroups.Result.Where(x => x.Name == "BOT: Issue Queue").FirstOrDefault();
+                        if (routingGroup != null)
                         {
                             TicketType = 0;
                             TicketCategory = 0;
@@ -627,15 +627,15 @@ namespace Welvivia.Providers.ActionProviders
                           });
                             if (res.Result.Any())
                             {
-                                ticket_ig = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
+                                routingGroup = (await supportManager.SelectTicketGroupsAsync(new SelectRequest()
                                 {
                                     PageSize = 0,
                                     Filters = new List<FilterExpression>() { new FilterExpression() { FieldName = "ID", FilterValue = res.Result.FirstOrDefault().Group, FilterOperator = FilterConstants.EqualTo } }
                                 })).Result.FirstOrDefault();
                             }
-                            if (ticket_ig != null && ticket_ig.Users != null && ticket_ig.Users.Any())
+                            if (routingGroup != null && routingGroup.Users != null && routingGroup.Users.Any())
                             {
-                                ticket_group = ticket_ig.ID;
+                                ticket_group = routingGroup.ID;
                                 TicketType = 0;
                                 TicketCategory = 0;
                             }
@@ -665,7 +665,7 @@ namespace Welvivia.Providers.ActionProviders
                     {
                         foreach (var tik in ticket_issueResult.Result)
                         {
-                            var hr = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
+                            var issueStart = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
                             {
                                 AppId = Resources.Apps.WelviviaConfiguration,
                                 UniqueId = Resources.ActionProviders.StartTicketIssueActionProvider,
@@ -683,7 +683,7 @@ namespace Welvivia.Providers.ActionProviders
                                 }
                             }, Convert.ToInt64(ticket_id));
 
-                            if (hr.Additional != null && hr.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
+                            if (issueStart.Additional != null && issueStart.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
                             {
                                 if (mm.Additional == null)
                                     mm.Additional = "";
@@ -728,7 +728,7 @@ namespace Welvivia.Providers.ActionProviders
                     {
                         foreach (var tik in ticket_issueResult.Result)
                         {
-                            var hr = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
+                            var issueStart = await supportManager.ExecuteUserRoleActionAsync(new ActionRequest
                             {
                                 AppId = Resources.Apps.WelviviaConfiguration,
                                 UniqueId = Resources.ActionProviders.StartTicketIssueActionProvider,
@@ -745,7 +745,7 @@ namespace Welvivia.Providers.ActionProviders
                                     }
                                 }
                             }, Convert.ToInt64(ticket_id));
-                            if (hr.Additional != null && hr.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
+                            if (issueStart.Additional != null && issueStart.Additional is TicketIssue mag && !String.IsNullOrEmpty(mag.DiagnosticsMessage))
                             {
                                 if (mm.Additional == null)
                                     mm.Additional = "";
