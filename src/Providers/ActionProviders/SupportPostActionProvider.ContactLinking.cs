@@ -92,8 +92,8 @@ namespace Welvivia.Providers.ActionProviders
             // longitude "78.5".
             IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize(((JsonSerializer.Deserialize(requestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0]).ToString(), typeof(ExpandoObject));
 
-            var latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
-            var longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
+            var latitude = supportMap["Latitude"].ToString();
+            var longitude = supportMap["Longitude"].ToString();
 
             // navigationtag is decoded the same way: only the first array element supplies TagId,
             // TicketGroupId and, optionally, IsPortabilityProvider.
@@ -101,8 +101,8 @@ namespace Welvivia.Providers.ActionProviders
 
             IDictionary<String, dynamic> dicTags = tags;
 
-            var tagId = Convert.ToInt64(Convert.ChangeType(dicTags["TagId"].ToString(), typeof(object)).ToString());
-            var ticketGroupId = Convert.ToInt64(Convert.ChangeType(dicTags["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var tagId = Convert.ToInt64(dicTags["TagId"].ToString());
+            var ticketGroupId = Convert.ToInt64(dicTags["TicketGroupId"].ToString());
             var ticketid = Convert.ToInt64(ticketDocParameter.Parameters["ticketid"]);
             var installedappid = Convert.ToInt64(ticketDocParameter.Parameters["installedappid"]);
             var createdby = Convert.ToInt64(ticketDocParameter.Parameters["createdby"]);
@@ -136,7 +136,7 @@ namespace Welvivia.Providers.ActionProviders
                 {
                     IDictionary<string, dynamic> issueObjects = (ExpandoObject)JsonSerializer.Deserialize(((JsonSerializer.Deserialize(requestObj["issueids"].ToString(), typeof(List<object>)) as List<object>)[0]).ToString(), typeof(ExpandoObject));
 
-                    var issueNameText = Convert.ChangeType(issueObjects["issuename"].ToString(), typeof(object)).ToString();
+                    var issueNameText = issueObjects["issuename"].ToString();
 
                     var issueNames = issueNameText.Split('|');
                     foreach (var issueName in issueNames)

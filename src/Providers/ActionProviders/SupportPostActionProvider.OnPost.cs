@@ -91,15 +91,15 @@ namespace Welvivia.Providers.ActionProviders
             // read, and it must carry Latitude and Longitude or the lookup throws.
             IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(p["supportmap"].ToString(), typeof(List<object>)) as List<object>)![0].ToString()!, typeof(ExpandoObject));
 
-            var loc_latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
-            var loc_longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
+            var loc_latitude = supportMap["Latitude"].ToString();
+            var loc_longitude = supportMap["Longitude"].ToString();
             // navigationtag has the same shape as supportmap. Its first element supplies TagId and
             // TicketGroupId and may carry an IsPortabilityProvider flag that changes how issueids
             // is read.
             IDictionary<string, dynamic> navigationTags = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(p["navigationtag"].ToString()!, typeof(List<object>)) as List<object>)![0].ToString()!, typeof(ExpandoObject));
-            var tagId = Convert.ToInt64(Convert.ChangeType(navigationTags["TagId"].ToString(), typeof(object)).ToString());
+            var tagId = Convert.ToInt64(navigationTags["TagId"].ToString());
 
-            var ticketGroupId = Convert.ToInt64(Convert.ChangeType(navigationTags["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var ticketGroupId = Convert.ToInt64(navigationTags["TicketGroupId"].ToString());
             var ticketId = Convert.ToInt64(ticketDocParameters.Parameters.ticketid);
             var tInstalledAppId = Convert.ToInt64(ticketDocParameters.Parameters.installedappid);
             var createdbyId = Convert.ToInt64(ticketDocParameters.Parameters.createdby);
@@ -126,7 +126,7 @@ namespace Welvivia.Providers.ActionProviders
                     IDictionary<string, dynamic> issueObject = (ExpandoObject)JsonSerializer.Deserialize(
                         (JsonSerializer.Deserialize(p["issueids"].ToString()!, typeof(List<object>)) as List<object>)![0].ToString()!,
                         typeof(ExpandoObject));
-                    var issueNameText = Convert.ChangeType(issueObject["issuename"].ToString(), typeof(object)).ToString();
+                    var issueNameText = issueObject["issuename"].ToString();
                     foreach (var issueName in issueNameText.Split('|'))
                     {
                         if (issueName != "")

@@ -68,8 +68,8 @@ namespace Welvivia.Providers.ActionProviders
             IDictionary<string, dynamic> supportMap = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)
           [0].ToString(),
               typeof(ExpandoObject)) as ExpandoObject;
-            var lat = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
-            var lon = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
+            var lat = supportMap["Latitude"].ToString();
+            var lon = supportMap["Longitude"].ToString();
 
 
             var obj = JsonSerializer.Deserialize((JsonSerializer.Deserialize(dicRequestObj["navigationtag"].ToString(), typeof(List<object>)) as List<object>)
@@ -79,8 +79,8 @@ namespace Welvivia.Providers.ActionProviders
             IDictionary<string, dynamic> navigationTag = obj;
             // The ticket's tagid comes from the navigation tag's TagId, while its ticketgroupid
             // comes from TicketGroupId; the group id is also used below to load the TicketGroup.
-            var tagId = Convert.ToInt64(Convert.ChangeType(navigationTag["TagId"].ToString(), typeof(object)).ToString());
-            var ticketGroupId = Convert.ToInt64(Convert.ChangeType(navigationTag["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var tagId = Convert.ToInt64(navigationTag["TagId"].ToString());
+            var ticketGroupId = Convert.ToInt64(navigationTag["TicketGroupId"].ToString());
             var ticketId = Convert.ToInt64(ticketParam.Parameters["ticketid"]);
             var insId = Convert.ToInt64(ticketParam.Parameters["installedappid"]);
             var createdby = Convert.ToInt64(ticketParam.Parameters["createdby"]);
@@ -109,7 +109,7 @@ namespace Welvivia.Providers.ActionProviders
      typeof(ExpandoObject)) as ExpandoObject;
                     IDictionary<string, dynamic> issueName = navTagIssue;
 
-                    var issueVal = Convert.ChangeType(issueName["issuename"].ToString(), typeof(object)).ToString();
+                    var issueVal = issueName["issuename"].ToString();
                     var issueNames = issueVal.Split('|');
                     foreach (var iss in issueNames)
                     {

@@ -85,14 +85,14 @@ namespace Welvivia.Providers.ActionProviders
             // case-sensitive, so "Latitude" and "Longitude" must match exactly.
             IDictionary<string, dynamic> supportMap = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["supportmap"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
             // Latitude and longitude are kept as strings and written to the ticket unchanged.
-            var latitude = Convert.ChangeType(supportMap["Latitude"].ToString(), typeof(object)).ToString();
-            var longitude = Convert.ChangeType(supportMap["Longitude"].ToString(), typeof(object)).ToString();
+            var latitude = supportMap["Latitude"].ToString();
+            var longitude = supportMap["Longitude"].ToString();
             // "navigationtag" uses the same array-of-one-object shape. TagId and TicketGroupId go
             // through their string form so that a JSON number or a JSON string both convert to
             // long.
             IDictionary<string, dynamic> navigationTag = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["navigationtag"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
-            var tagid = Convert.ToInt64(Convert.ChangeType(navigationTag["TagId"].ToString(), typeof(object)).ToString());
-            var ticketgroupid = Convert.ToInt64(Convert.ChangeType(navigationTag["TicketGroupId"].ToString(), typeof(object)).ToString());
+            var tagid = Convert.ToInt64(navigationTag["TagId"].ToString());
+            var ticketgroupid = Convert.ToInt64(navigationTag["TicketGroupId"].ToString());
             long ticketid = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["ticketid"]);
             long installed_appid = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["installedappid"]);
             long createdby = Convert.ToInt64(((IDictionary<string, object>)supportdocpar.Parameters)["createdby"]);
@@ -123,7 +123,7 @@ namespace Welvivia.Providers.ActionProviders
                 if (navigationTag.ContainsKey("IsPortabilityProvider"))
                 {
                     IDictionary<string, dynamic> issueobj = (ExpandoObject)JsonSerializer.Deserialize((JsonSerializer.Deserialize(reqObj["issueids"].ToString(), typeof(List<object>)) as List<object>)[0].ToString(), typeof(ExpandoObject));
-                    var issuename = Convert.ChangeType(issueobj["issuename"].ToString(), typeof(object)).ToString();
+                    var issuename = issueobj["issuename"].ToString();
                     var issuenamesplit = issuename.Split('|');
                     foreach (var i in issuenamesplit)
                     {
