@@ -91,13 +91,13 @@ namespace Welvivia.Managers
                         if (!string.IsNullOrEmpty(Obj.ContactName))
                         {
 
-                            var o = new Update("unibasecmn_users")
+                            var userUpdate = new Update("unibasecmn_users")
                                    .Value("username", Obj.ContactName)
                                  .Where(
                                      Exp.Eq("userid", Obj.ContactId)
                                      );
 
-                            var resUpdate = await _repository.ExecuteAsync(aRequest, o);
+                            var resUpdate = await _repository.ExecuteAsync(aRequest, userUpdate);
                             if (resUpdate.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)
@@ -107,13 +107,13 @@ namespace Welvivia.Managers
                                 return ActionResponse.CreateErrorResponse("404", resUpdate.Message);
                             }
 
-                            var n = new Update("bizgazecrm_contacts")
+                            var contactUpdate = new Update("bizgazecrm_contacts")
                                            .Value("contactname", Obj.ContactName)
                                          .Where(
                                              Exp.Eq("contactid", Obj.ContactId)
                                              );
 
-                            var resContactUpdate = await _repository.ExecuteAsync(aRequest, n);
+                            var resContactUpdate = await _repository.ExecuteAsync(aRequest, contactUpdate);
                             if (resContactUpdate.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)
@@ -125,13 +125,13 @@ namespace Welvivia.Managers
                         }
                         if (!string.IsNullOrEmpty(Obj.TaxNo))
                         {
-                            var o = new Update("bizgazecrm_gstindetails")
+                            var gstinUpdate = new Update("bizgazecrm_gstindetails")
                                    .Value("gstinno", Obj.TaxNo)
                                  .Where(
                                      Exp.Eq("contactid", Obj.OrganizationId)
                                      );
 
-                            var resUpdate = await _repository.ExecuteAsync(aRequest, o);
+                            var resUpdate = await _repository.ExecuteAsync(aRequest, gstinUpdate);
                             if (resUpdate.Status == ResponseStatus.Failure)
                             {
                                 if (reqTran.StartedLocal)
@@ -350,12 +350,12 @@ namespace Welvivia.Managers
                         var parms = new Dictionary<string, object>();
                         parms.Add("organizationtypeid", (int)OrganizationType.Customer);
                         parms.Add("defaultorgcontactid", orgContactId);
-                        var u = new Update("bizgazecrm_organizations")
+                        var organizationUpdate = new Update("bizgazecrm_organizations")
                             .Values(parms)
                             .Where(
                                 Exp.Eq("organizationid", Obj.OrganizationId)
                                 );
-                        var orgResp = await _repository.ExecuteAsync(aRequest, u);
+                        var orgResp = await _repository.ExecuteAsync(aRequest, organizationUpdate);
                         if (orgResp.Status == ResponseStatus.Failure)
                         {
                             if (reqTran.StartedLocal)
@@ -370,13 +370,13 @@ namespace Welvivia.Managers
 
                 if (!string.IsNullOrEmpty(Obj.OrganizationName))
                 {
-                    var o = new Update("unibasecmn_users")
+                    var userUpdate = new Update("unibasecmn_users")
                                .Value("username", Obj.OrganizationName)
                              .Where(
                                  Exp.Eq("userid", Obj.OrganizationId)
                                  );
 
-                    var resUpdate = await _repository.ExecuteAsync(aRequest, o);
+                    var resUpdate = await _repository.ExecuteAsync(aRequest, userUpdate);
                     if (resUpdate.Status == ResponseStatus.Failure)
                     {
                         if (reqTran.StartedLocal)
@@ -387,13 +387,13 @@ namespace Welvivia.Managers
                     }
 
 
-                    var n = new Update("bizgazecrm_contacts")
+                    var contactUpdate = new Update("bizgazecrm_contacts")
                                    .Value("contactname", Obj.OrganizationName)
                                  .Where(
                                      Exp.Eq("contactid", Obj.OrganizationId)
                                      );
 
-                    var resContactUpdate = await _repository.ExecuteAsync(aRequest, n);
+                    var resContactUpdate = await _repository.ExecuteAsync(aRequest, contactUpdate);
                     if (resContactUpdate.Status == ResponseStatus.Failure)
                     {
                         if (reqTran.StartedLocal)
@@ -448,13 +448,13 @@ namespace Welvivia.Managers
 
                 if (!string.IsNullOrEmpty(Obj.PhoneNumber))
                 {
-                    var p = new Update("bizgazecrm_contactnumbers")
+                    var numberUpdate = new Update("bizgazecrm_contactnumbers")
                                .Value("phonenumber", Obj.PhoneNumber)
                              .Where(
                                  Exp.Eq("contactid", Obj.OrganizationId)
                                  );
 
-                    var resPhoneUpdate = await _repository.ExecuteAsync(aRequest, p);
+                    var resPhoneUpdate = await _repository.ExecuteAsync(aRequest, numberUpdate);
                     if (resPhoneUpdate.Status == ResponseStatus.Failure)
                     {
                         if (reqTran.StartedLocal)
@@ -465,12 +465,12 @@ namespace Welvivia.Managers
                     }
                 }
 
-                var q = new Update("bizgazecrm_contacts")
+                var defaultAddressUpdate = new Update("bizgazecrm_contacts")
                            .Value("defaultaddressid", contactAddressId)
                          .Where(
                              Exp.Eq("contactid", Obj.OrganizationId)
                              );
-                var resContUpdate = await _repository.ExecuteAsync(aRequest, q);
+                var resContUpdate = await _repository.ExecuteAsync(aRequest, defaultAddressUpdate);
                 if (resContUpdate.Status == ResponseStatus.Failure)
                 {
                     if (reqTran.StartedLocal)
