@@ -107,7 +107,7 @@ namespace Welvivia.Providers.ActionProviders
             var installedappid = Convert.ToInt64(ticketDocParameter.Parameters["installedappid"]);
             var createdby = Convert.ToInt64(ticketDocParameter.Parameters["createdby"]);
 
-            Unibase.Data.Sql.Update update1 = new Unibase.Data.Sql.Update("bizgazesupport_tickets");
+            Unibase.Data.Sql.Update ticketUpdate = new Unibase.Data.Sql.Update("bizgazesupport_tickets");
             var ticketattribute = new Dictionary<string, object>();
             ticketattribute.Add("contactid", Convert.ToInt64(cId));
             ticketattribute.Add("tagid", Convert.ToInt64(tagId));
@@ -116,8 +116,8 @@ namespace Welvivia.Providers.ActionProviders
             ticketattribute.Add("longitude", longitude);
             // This is the first database write; the ticket is updated before any of the later
             // checks can return an error.
-            update1.Values(ticketattribute).Where(Exp.Eq("ticketid", ticketid));
-            await _repository.ExecuteAsync(request, update1);
+            ticketUpdate.Values(ticketattribute).Where(Exp.Eq("ticketid", ticketid));
+            await _repository.ExecuteAsync(request, ticketUpdate);
 
 
             if (requestObj.ContainsKey("issueids"))
@@ -334,7 +334,7 @@ namespace Welvivia.Providers.ActionProviders
             update.Values(attribute).Where(Exp.Eq("contactid", cId));
             await _repository.ExecuteAsync(request, update);
 
-            Unibase.Data.Sql.Update update2 = new Unibase.Data.Sql.Update("unibasecmn_users");
+            Unibase.Data.Sql.Update userUpdate = new Unibase.Data.Sql.Update("unibasecmn_users");
             var userattribute = new Dictionary<string, object>();
             userattribute.Add("phonenumber", phoneNumber);
             userattribute.Add("emailaddress", emailAddress);
@@ -366,39 +366,39 @@ namespace Welvivia.Providers.ActionProviders
             {
                 userattribute.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
-            update2.Values(userattribute).Where(Exp.Eq("userid", cId));
-            await _repository.ExecuteAsync(request, update2);
+            userUpdate.Values(userattribute).Where(Exp.Eq("userid", cId));
+            await _repository.ExecuteAsync(request, userUpdate);
 
-            Unibase.Data.Sql.Update update3 = new Unibase.Data.Sql.Update("bizgazecrm_contactemails");
-            var attribute1 = new Dictionary<string, object>();
+            Unibase.Data.Sql.Update emailUpdate = new Unibase.Data.Sql.Update("bizgazecrm_contactemails");
+            var emailValues = new Dictionary<string, object>();
 
 
             if (InstalledAppId != 0)
             {
-                attribute1.Add("installedappid", InstalledAppId);
+                emailValues.Add("installedappid", InstalledAppId);
             }
             else
             {
-                attribute1.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
+                emailValues.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
             // Every email and phone row of the contact gets the app id, not just the default ones.
-            update3.Values(attribute1).Where(Exp.Eq("contactid", cId));
-            await _repository.ExecuteAsync(request, update3);
+            emailUpdate.Values(emailValues).Where(Exp.Eq("contactid", cId));
+            await _repository.ExecuteAsync(request, emailUpdate);
 
-            Unibase.Data.Sql.Update update4 = new Unibase.Data.Sql.Update("bizgazecrm_contactnumbers");
-            var attribute2 = new Dictionary<string, object>();
+            Unibase.Data.Sql.Update numberUpdate = new Unibase.Data.Sql.Update("bizgazecrm_contactnumbers");
+            var numberValues = new Dictionary<string, object>();
 
 
             if (InstalledAppId != 0)
             {
-                attribute2.Add("installedappid", InstalledAppId);
+                numberValues.Add("installedappid", InstalledAppId);
             }
             else
             {
-                attribute2.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
+                numberValues.Add("installedappid", checkTicketGroup.Result?.AppId ?? 0);
             }
-            update4.Values(attribute2).Where(Exp.Eq("contactid", cId));
-            await _repository.ExecuteAsync(request, update4);
+            numberUpdate.Values(numberValues).Where(Exp.Eq("contactid", cId));
+            await _repository.ExecuteAsync(request, numberUpdate);
 
             if (InstalledAppId == 0)
             {
