@@ -281,14 +281,13 @@ namespace Welvivia.Managers
                                     // Example: for a piece containing
                                     // "'/var/lib/vz/dump/vzdump-a.zst'", this cut starts the
                                     // string at "/vzdump-a.zst'".
-                                    var index_0 = backupFileName.IndexOf("/vzdump", 0);
+                                    var dumpIndex = backupFileName.IndexOf("/vzdump", 0);
                                     // Remove specified characters from the start of string
-                                    backupFileName = backupFileName.Substring(index_0);
+                                    backupFileName = backupFileName.Substring(dumpIndex);
                                     // Continuing the example, ".zst" sits at index 9 of
                                     // "/vzdump-a.zst'". Substring(1, 12) skips the leading slash
                                     // and keeps 12 characters, giving "vzdump-a.zst".
                                     var index = backupFileName.IndexOf(".zst", 0);
-                                    // Remove specified characters from the start of string
                                     backupFileName = backupFileName.Substring(1, index + 3);
                                     //save backupfilename in table
                                     Update update = new Update("bizgazewelvivia_machinebackups").Value("backupfilename", backupFileName).
