@@ -18,7 +18,6 @@ using Unibase.Platform.Integrations.Requests;
 using System.Data.Common;
 using Welvivia.Enums;
 using Bizgaze.Transact.Orders.Managers;
-using Bizgaze.Transact.Payments.Enums;
 using System.Text.Json;
 
 namespace Welvivia.Managers
@@ -131,7 +130,7 @@ namespace Welvivia.Managers
 
             decimal Amount = Math.Round(orderInfo.Result.TotalAmount + orderInfo.Result.TaxAmount, 2);
             IDictionary<string, object> eo = new ExpandoObject();
-            eo["walletpayouttype"] = (int)PaymentRequestType.Credit;
+            eo["walletpayouttype"] = 1;
             eo["walletgroupid"] = System.Convert.ToInt64(walletdt.Rows[0]["walletgroupid"].ToString());
             eo["orderamount"] = Amount;
             eo["contactid"] = ContactId;

@@ -49,7 +49,7 @@ namespace Welvivia.Managers
             {
                 return ActionResponse.CreateErrorResponse("404", "Organization id shouldn't be zero");
             }
-            if (Obj.ContactId == 0 && Obj.OrganizationType == (int)OrganizationType.Customer && Obj.BillingInfoExists == true)
+            if (Obj.ContactId == 0 && Obj.OrganizationType == 1 && Obj.BillingInfoExists == true)
                 {
                 return ActionResponse.CreateErrorResponse("404", "Contact id shouldn't be zero");
                 }
@@ -84,7 +84,7 @@ namespace Welvivia.Managers
             DataTable dt;
             using (var reqTran = await aRequest.BeginTransactionAsync())
             {
-                if (Obj.OrganizationType == (int)OrganizationType.Customer)
+                if (Obj.OrganizationType == 1)
                 {
                     if (Obj.ContactId != 0)
                     {

@@ -25,7 +25,6 @@ using Bizgaze.Support;
 
 using Bizgaze.Transact.Invoices.Managers;
 using Bizgaze.Transact.Invoices.Requests;
-using Bizgaze.Transact.Payments.Enums;
 using Bizgaze.Transact.Wallets.Managers;
 using Bizgaze.Transact.Wallets.Requests;
 
@@ -238,7 +237,7 @@ namespace Welvivia.Managers
                 return ActionResponse.CreateErrorResponse("404", "Payment not completed in payment gateway");
             }
             IDictionary<string, object> walletAmountPrms = new ExpandoObject();
-            walletAmountPrms["walletpayouttype"] = (int)PaymentRequestType.Credit;
+            walletAmountPrms["walletpayouttype"] = 1;
             walletAmountPrms["walletgroupid"] = curPaymentInfo.Result.WalletGroupId;
             walletAmountPrms["orderamount"] = curPaymentInfo.Result.TotalAmount;
             walletAmountPrms["contactid"] = ContactId;

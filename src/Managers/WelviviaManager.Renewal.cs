@@ -2,7 +2,6 @@ using Bizgaze.Transact.Invoices.Enums;
 using Bizgaze.Transact.Invoices.Requests;
 using Bizgaze.Transact.Orders.Infos;
 using Bizgaze.Transact.Orders.Requests;
-using Bizgaze.Transact.Payments.Enums;
 using Bizgaze.Transact.Wallets.Infos;
 using Bizgaze.Transact.Wallets.Requests;
 using Welvivia.Enums;
@@ -113,7 +112,7 @@ namespace Welvivia.Managers
                     else
                     {
                         IDictionary<string, object> walletUpdateData = new ExpandoObject();
-                        walletUpdateData["walletpayouttype"] = (int)PaymentRequestType.Debit;
+                        walletUpdateData["walletpayouttype"] = 2;
                         walletUpdateData["walletgroupid"] = walletGroup;
                         walletUpdateData["orderamount"] = orderAmount;
                         walletUpdateData["contactid"] = contactId;
